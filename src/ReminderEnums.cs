@@ -1,0 +1,19 @@
+namespace Recall {
+    /// <summary>
+    /// A persisted value depends on member order, so new members should be appended.
+    /// </summary>
+    public enum ReminderRepeat {
+        Once,
+        Daily,
+        Weekly,
+        Weekday,
+        Monthly,
+        Hourly,
+        Minutes
+    }
+
+    public enum ReminderMode {
+        Subtle,
+        Aggressive
+    }
+}
