@@ -16,7 +16,7 @@ using Microsoft.Win32;
 
 namespace Recall
 {
-    public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class MainWindow : Window
     {
         // Loads the track's screenshot as cover art off the UI thread; a newer
         // request supersedes an older one still loading.

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
-using EmailDoc = Recall.Email.EmailDoc;
 
 namespace Recall;
 

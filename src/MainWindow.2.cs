@@ -9,7 +9,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Microsoft.Data.Sqlite;
-using Recall.Core;
 
 namespace Recall;
 

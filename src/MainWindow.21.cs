@@ -7,14 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using Recall.Capture;
-using Recall.Agenda;
-using Recall.Rules;
-using Recall.Rules.Providers;
-using Recall.Updates;
-using Recall.Users;
-using Recall.Versions;
-using Recall.Voice;
 
 namespace Recall;
 
@@ -615,43 +607,6 @@ public partial class MainWindow : Window
         ctx.Cts.Cancel();
     }
 
-    private async void StartTour(TourDef def)
-    {
-        // Only one tour runs at a time. Starting another while one is active does nothing.
-        if (_tour != null) return;
-        // The snapshot is taken before anything else happens, so it holds the screen exactly as
-        // the user left it.
-        var ctx = new TourCtx(def) { Snap = TakeTourSnap() };
-        _tour = ctx;
-        Snd.Play("tile");
-        Log.Write("[tour] " + def.Key + ": starting");
-        try
-        {
-            try { RemoveTips(); } catch { }
-            try { HideHover(); } catch { }
-            // a tour isn't the menu, so the project note goes
-            try { Summary.Visibility = Visibility.Collapsed; } catch { }
-
-            WireTours();
-            ShowTourBar(ctx);
-            await def.Run(ctx);
-            Log.Write("[tour] " + def.Key + ": finished");
-        }
-        catch (OperationCanceledException)
-        {
-            Log.Write("[tour] " + def.Key + ": stopped" + (string.IsNullOrEmpty(ctx.StopReason) ? "" : "  (" + ctx.StopReason + ")"));
-        }
-        catch (Exception ex)
-        {
-            Log.Write("[tour] " + def.Key + ": " + ex.Message);
-        }
-        finally
-        {
-            // Runs after a normal finish, a cancel or a failure alike, so the tour is always wound
-            // down.
-            await EndTourCo();
-        }
-    }
 
     #endregion
 }

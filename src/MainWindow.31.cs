@@ -248,22 +248,4 @@ public partial class MainWindow
 
     private sealed record OutsideAi(string Key, string Name, string Maker, string Url, string C1, string C2, string Mark, bool Connector);
 
-    private sealed partial record AgentResult
-    {
-        public List<long> Created { get; init; }
-
-        /// <summary>
-        /// The explicit constructor sets every property itself. Created is declared here, and the
-        /// other properties live in the rest of the partial record.
-        /// </summary>
-        public AgentResult(List<long> Created, List<long> Existing, int Files, int Links, int Notes, string BatchId)
-        {
-            this.Created = Created;
-            this.Existing = Existing;
-            this.Files = Files;
-            this.Links = Links;
-            this.Notes = Notes;
-            this.BatchId = BatchId;
-        }
-    }
 }

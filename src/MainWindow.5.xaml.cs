@@ -1,11 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Diagnostics;
-using Recall.Capture;
-using Recall.Imports;
-using Recall.Ocr;
-using Recall.Services;
-using Recall.Tools;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Resources;

@@ -457,8 +457,4 @@ public partial class MainWindow : Window
         blocks != 0 ? Spaced($"{blocks} BLOCK{(blocks == 1 ? "" : "S")} FOUND" +
                              (chains > 0 ? $" IN {chains} CHAIN{(chains == 1 ? "" : "S")}" : ""))
                     : Spaced("NOTHING IN YOUR CHAINS");
-
-    /// <summary>Letter spacing the wide way — "S E A R C H   D O N E".</summary>
-    private static string Spaced(string s) => string.Join("   ", s.Split(' ')
-        .Select(w => string.Join(" ", w.ToCharArray())));
 }

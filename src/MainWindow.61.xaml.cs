@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
-using MinuteByMinute;
 using System.Speech.Synthesis;
 using System.Text.Json;
 using System.Windows;

@@ -116,5 +116,4 @@ public partial class MainWindow : Window
         public Task Done = Task.CompletedTask;
     }
 
-    private readonly partial record struct Gathered(BlockVM Vm, int At, long Group, Brush Core, Brush Halo, Brush Edge, bool Tucked);
 }

@@ -44,7 +44,6 @@ namespace Recall;
 
 public partial class MainWindow
 {
-    private sealed partial record ArtistHome(string Key, string Name, string Artist, List<Block> Songs, Block List, long Chain);
     private sealed record PhoneChatMsg(string App, string Thread, string Sender, string Dir, string Text, string Time,
         long Seen, string Hash);
 

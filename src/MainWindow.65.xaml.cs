@@ -24,27 +24,6 @@ public partial class MainWindow : Window
     // clicks, types and drags for real. Every settings key a tour
     // changes is snapshot-saved first.
 
-    private sealed partial record TourDef
-    {
-        public int Steps { get => fnh; init => fnh = value; }
-        public int Seconds { get => fni; init => fni = value; }
-        public Func<TourCtx, Task> Run { get => fnj; init => fnj = value; }
-
-        public void Deconstruct(out string Key, out string Title, out string Blurb,
-                                out string Glyph, out string C1, out string C2,
-                                out int Steps, out int Seconds, out Func<TourCtx, Task> Run)
-        {
-            Key = this.Key;
-            Title = this.Title;
-            Blurb = this.Blurb;
-            Glyph = this.Glyph;
-            C1 = this.C1;
-            C2 = this.C2;
-            Steps = this.Steps;
-            Seconds = this.Seconds;
-            Run = this.Run;
-        }
-    }
 
     private sealed class TourCtx
     {

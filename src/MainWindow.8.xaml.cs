@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;
 using System.Linq;
-using TotalRecall.Source;
 
 namespace Recall
 {

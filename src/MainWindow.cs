@@ -194,7 +194,6 @@ public partial class MainWindow
     /// capture guard instead of being hidden. The step records the slide generation so the
     /// panel is only brought back when nothing else put it away meanwhile.
     sealed record CapStep(CapKind Kind, int Gen);
-    enum CapKind { NotUp, Kept, Hid }
 
     CapStep StepAsideForCapture(string what)
     {
