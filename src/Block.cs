@@ -27,6 +27,8 @@ public class Block
     public const string DestinationProc = "__destination__";
     public const string FaceProc = "__face__";
     public const string LiveProc = "__live__";
+    /// <summary>A playlist block (shown as a normal block, so no double-underscore prefix).</summary>
+    public const string PlaylistProc = "playlist";
 
     /// Processes that were never an app the user opened — Live crew,
     /// producer, voice path. They stay out of every Apps roster and header.
@@ -85,4 +87,7 @@ public class Block
     /// a reincarnation across restart). Lets PreCapture foreground a block
     /// whose previous-instance PE was dropped during reseat.
     public nint Hwnd { get; set; } = 0;
+
+    /// <summary>A block that carries a file on disk (its target is an existing local file).</summary>
+    public bool IsEntry => !IsMachinery(Proc) && !string.IsNullOrEmpty(Target) && System.IO.File.Exists(Target);
 }

@@ -87,7 +87,7 @@ namespace Recall
                 // used beyond zero or not.
                 var gap = seg.BlanksBefore > 0 ? 9.0 : 0.0;   // preserved paste gap before this block
 
-                if (seg.Kind == TextStruct.Kind.Bullet || seg.Kind == TextStruct.Kind.Number)
+                if (seg.Kind == TextStruct.Kind.Bullet || seg.Kind == TextStruct.Kind.Numbered)
                 {
                     var markerStyle = seg.Kind == TextStruct.Kind.Bullet ? TextMarkerStyle.Disc : TextMarkerStyle.Decimal;
                     // A bullet following a numbered item (or the reverse) closes the open list and

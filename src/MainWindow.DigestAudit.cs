@@ -108,7 +108,7 @@ public partial class MainWindow
                     break;
                 }
                 string? shotPath = img.ScreenshotPath;
-                byte[]? bytes = shotPath != null ? await Task.Run(() => ShotCrypto.ReadAllBytes(shotPath)) : null;
+                byte[]? bytes = shotPath != null ? await Task.Run(() => ShotCrypto.DecryptFile(shotPath)) : null;
                 if (bytes == null)
                 {
                     // No recoverable shot at all — mark it covered (a done-marker)
@@ -166,7 +166,7 @@ public partial class MainWindow
                 AskEngine.FullThrottle = DigestTurbo();
                 AskEngine.TameServer();
                 var swp = Stopwatch.StartNew();
-                byte[]? bytes = await Task.Run(() => ShotCrypto.ReadAllBytes(pf.Path));
+                byte[]? bytes = await Task.Run(() => ShotCrypto.DecryptFile(pf.Path));
                 long msPng = swp.ElapsedMilliseconds;
                 if (bytes == null)
                 {
@@ -224,7 +224,7 @@ public partial class MainWindow
             {
                 var rec = (await OffUi(s => s.BlocksNeedingTotalRead(1))).FirstOrDefault();
                 string? recPath = rec?.ScreenshotPath;
-                byte[]? recBytes = recPath != null ? await Task.Run(() => ShotCrypto.ReadAllBytes(recPath)) : null;
+                byte[]? recBytes = recPath != null ? await Task.Run(() => ShotCrypto.DecryptFile(recPath)) : null;
                 if (rec != null && recBytes != null)
                 {
                     string? tot = await AskEngine.ReadTotalAsync(recBytes);

@@ -617,7 +617,7 @@ public partial class MainWindow
             e.Handled = true;
             // Clearing the key is wrapped in a try, so a failed save still resets the panel for a
             // new key. The log still says "forgotten" even when the save threw.
-            try { _store.Settings.GeminiKey = ""; }
+            try { _store.SetSetting("geminiApiKey", ""); }
             catch (Exception ex) { Log.Write("[gemini] forget: " + ex.Message); }
             Log.Write("[gemini] key forgotten");
             haveKey = false;

@@ -147,7 +147,7 @@ public static class MirrorBackup
         new DirectoryInfo(dir).EnumerateFiles("vault-*.trauto").OrderByDescending(f => f.LastWriteTimeUtc);
 
     // ---- Disaster recovery: stage a snapshot to be restored on next launch ----
-    static string PendingPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TotalRecall", "restore-pending.txt");
+    static string PendingPath => Path.Combine(Store.DataDirFromEnv(), "restore-pending.txt");
 
     /// <summary>Records a .trauto to APPLY before any file is opened — swapping the DB under a running app corrupts WAL state.</summary>
     public static void ScheduleRestore(string trautoPath) => System.IO.File.WriteAllText(PendingPath, trautoPath);

@@ -9,11 +9,13 @@ namespace Recall {
         Weekday,
         Monthly,
         Hourly,
-        Minutes
+        Minutes,
+        None = Once
     }
 
     public enum ReminderMode {
         Subtle,
-        Aggressive
+        Aggressive,
+        Normal = Subtle
     }
 }

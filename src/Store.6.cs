@@ -36,7 +36,7 @@ public partial class Store
     public sealed class ChainSnapshot
     {
         public long Id;
-        public List<(string Key, object Val)> Row = new();
+        public List<(string col, object value)> Row = new();
         public List<(long BlockId, int Pos)> Members = new();
     }
 

@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.Data.Sqlite;
 
 namespace Recall;
@@ -75,11 +76,17 @@ public partial class Store : IDisposable
         catch { }
     }
 
-    public Store()
+    /// <summary>The data folder: ZALVEMEX_DATA_DIR when set, else %LOCALAPPDATA%\TotalRecall.</summary>
+    public static string DataDirFromEnv()
     {
         var dataDir = Environment.GetEnvironmentVariable("ZALVEMEX_DATA_DIR");
-        DataDir = dataDir is { Length: > 0 } ? dataDir
+        return dataDir is { Length: > 0 } ? dataDir
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TotalRecall");
+    }
+
+    public Store()
+    {
+        DataDir = DataDirFromEnv();
         ShotsDir = Path.Combine(DataDir, "shots");
         FilesDir = Path.Combine(DataDir, "files");
         Directory.CreateDirectory(DataDir);
@@ -95,7 +102,7 @@ public partial class Store : IDisposable
         var dbPath = Path.Combine(DataDir, "vault.db");
 
         // Open the ENCRYPTED database with the vault key. Three cases for an existing file:
-        // plaintext → one-time sqlcipher_export migration; anything else → open with the key.
+        // plaintext → one-time encrypting migration; anything else → open with the key.
 
         var swAll = System.Diagnostics.Stopwatch.StartNew();
         // The key is fetched before the file checks because every branch below, including the
@@ -406,7 +413,7 @@ WHERE origin IS NULL AND target IS NOT NULL AND window <> target
 
     /// <summary>
     /// One-time migration: copy the plaintext vault into an encrypted database via
-    /// sqlcipher_export, keeping a plaintext .plainbak of the original for safety.
+    /// VACUUM INTO, keeping a plaintext .plainbak of the original for safety.
     /// Returns true on success (caller then opens with the key).
     /// </summary>
     private static bool TryEncryptInPlace(string dbPath, string key)
@@ -428,12 +435,10 @@ WHERE origin IS NULL AND target IS NOT NULL AND window <> target
             {
                 conn.Open();
                 using var cmd = conn.CreateCommand();
-                cmd.CommandText =
-                    "ATTACH DATABASE $path AS enc KEY $key;" +
-                    "SELECT sqlcipher_export('enc');" +
-                    "DETACH DATABASE enc;";
-                cmd.Parameters.AddWithValue("$path", tmp);
-                cmd.Parameters.AddWithValue("$key", key);
+                // SQLite3 Multiple Ciphers has no sqlcipher_export: VACUUM INTO a URI that carries
+                // the key writes the encrypted copy (default cipher, same as a keyed open).
+                cmd.CommandText = "VACUUM INTO $uri";
+                cmd.Parameters.AddWithValue("$uri", new Uri(tmp).AbsoluteUri + "?key=" + Uri.EscapeDataString(key));
                 cmd.ExecuteNonQuery();
             }
             // Release file handles, swap in the encrypted database.

@@ -1,3 +1,4 @@
+using System.IO;
 namespace Recall;
 
 /// <summary>Finds every block whose target lives under ZalveMex's own backup mirror or its vault
@@ -50,7 +51,7 @@ public static class VaultCleanup
         if (dryRun || targets.Count == 0)
             return new Report(targets.Count, 0, 0, null, folders, null);
 
-        var snapshotDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TotalRecall", "snapshots");
+        var snapshotDir = Path.Combine(store.DataDir, "snapshots");
         Directory.CreateDirectory(snapshotDir);
         var snapshot = Path.Combine(snapshotDir, $"vaultcleanup-{DateTime.Now:yyyyMMdd-HHmmss}.json");
         File.WriteAllText(snapshot, System.Text.Json.JsonSerializer.Serialize(new
