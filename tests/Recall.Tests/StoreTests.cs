@@ -1,0 +1,290 @@
+using System.Globalization;
+using Microsoft.Data.Sqlite;
+using Recall;
+using Xunit;
+
+namespace Recall.Tests;
+
+/// <summary>One vault per test process: Store applies its schema once per process, so every test
+/// here shares the data folder the fixture opened first (ZALVEMEX_DATA_DIR at a temp folder).</summary>
+public sealed class VaultFixture : IDisposable
+{
+    public string Dir { get; } = Path.Combine(Path.GetTempPath(), "zmx-vault-" + Guid.NewGuid().ToString("N"));
+    public Store S { get; set; }
+
+    public VaultFixture()
+    {
+        SQLitePCL.Batteries_V2.Init();
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+        Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", Dir);
+        S = new Store();
+    }
+
+    /// <summary>Closes the vault as a quitting app would, so the next start can swap files.</summary>
+    public void Reopen(Action whileClosed)
+    {
+        S.Dispose();
+        SqliteConnection.ClearAllPools();
+        whileClosed();
+        S = new Store();
+    }
+
+    public void Dispose() { try { S.Dispose(); SqliteConnection.ClearAllPools(); Directory.Delete(Dir, true); } catch { } }
+}
+
+[CollectionDefinition("vault")] public sealed class VaultCollection : ICollectionFixture<VaultFixture> { }
+
+[Collection("vault")]
+public class StoreTests(VaultFixture fx)
+{
+    private Store S => fx.S;
+
+    private long Add(string title, string ocr = "", string? target = null, long chain = 0)
+    {
+        if (chain == 0) chain = S.GetOrCreateChainByTitle("tests");
+        return S.AddBlock(new Block { Title = title, AppName = "Note", OcrText = ocr, Target = target! }, chain).Id;
+    }
+
+    private static SqliteConnection Open(string path, string? key)
+    {
+        var cs = new SqliteConnectionStringBuilder { DataSource = path, Pooling = false };
+        if (key != null) cs.Password = key;
+        var c = new SqliteConnection(cs.ToString());
+        c.Open();
+        return c;
+    }
+
+    private static long Count(string path, string? key, string table)
+    {
+        using var c = Open(path, key);
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = "SELECT COUNT(*) FROM " + table;
+        return (long)cmd.ExecuteScalar()!;
+    }
+
+    [Fact]
+    public void VaultIsEncryptedOnDisk()
+    {
+        Add("secret memo");
+        S.Checkpoint();
+        var db = Path.Combine(fx.Dir, "vault.db");
+        Assert.False(File.ReadAllBytes(db)[..15].SequenceEqual("SQLite format 3"u8.ToArray()));
+        Assert.Throws<SqliteException>(() => Count(db, null, "blocks"));
+        Assert.True(Count(db, S.Key, "blocks") > 0);
+    }
+
+    [Fact]
+    public void BlocksChainsAndSettingsOutliveARestart()
+    {
+        var chain = S.CreateChain("Garden", ChainKind.Topic).Id;
+        var id = Add("tomato seedlings", chain: chain);
+        S.SetSetting("test:color", "green");
+        fx.Reopen(() => { });
+        Assert.Equal("tomato seedlings", S.GetBlock(id)!.Title);
+        Assert.Equal(new[] { id }, S.GetChainOrder(chain));
+        Assert.Equal("green", S.GetSetting("test:color"));
+        S.SetSetting("test:color", null);
+        Assert.Null(S.GetSetting("test:color"));
+    }
+
+    [Fact]
+    public void PlaintextVaultIsEncryptedOnceOnOpen()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "zmx-legacy-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var db = Path.Combine(dir, "vault.db");
+        using (var c = Open(db, null))
+        using (var cmd = c.CreateCommand())
+        {
+            cmd.CommandText = "CREATE TABLE settings(key TEXT PRIMARY KEY, value TEXT); INSERT INTO settings VALUES('legacy','yes');";
+            cmd.ExecuteNonQuery();
+        }
+        try
+        {
+            Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", dir);
+            using var legacy = new Store();
+            Assert.Equal("yes", legacy.GetSetting("legacy"));
+            Assert.True(File.Exists(db + ".plainbak"));
+            Assert.Throws<SqliteException>(() => Count(db, null, "settings"));
+        }
+        finally { Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", fx.Dir); }
+    }
+
+    [Fact]
+    public void SearchFindsWordFormsAndRanksTheLabelFirst()
+    {
+        var inBody = Add("weekly notes", "the invoice from the plumber");
+        var inTitle = Add("Plumber invoice");
+        var hits = S.Search("invoices plumber", out var weak, 20);
+        Assert.False(weak);
+        Assert.Equal(inTitle, hits[0].Id);
+        Assert.Contains(hits, b => b.Id == inBody);
+        Assert.Empty(S.Search("plumber zebra", out _, 20));
+        Assert.NotEmpty(S.Search("plumber zebra", out weak, 20, true, anyWord: true));
+        Assert.True(weak);
+    }
+
+    [Fact]
+    public void SoftDeleteHidesRestoreBringsBackPurgeForgetsForGood()
+    {
+        var file = Path.Combine(fx.Dir, "kept.txt");
+        File.WriteAllText(file, "hello");
+        var id = Add("quarterly walrus report", target: file);
+        var rem = S.AddReminder(id, DateTime.UtcNow.AddDays(1), ReminderMode.Subtle, "walrus");
+
+        var batch = S.SoftDelete(new[] { id });
+        Assert.True(S.IsTrashed(id));
+        Assert.Empty(S.Search("walrus", 10));
+        Assert.DoesNotContain(S.GetPendingReminders(), r => r.Id == rem);
+
+        S.Restore(batch);
+        Assert.False(S.IsTrashed(id));
+        Assert.Single(S.Search("walrus", 10));
+        Assert.Contains(S.GetPendingReminders(), r => r.Id == rem);
+
+        S.PurgeTrash(S.SoftDelete(new[] { id }));
+        Assert.Null(S.GetBlock(id));
+        Assert.True(S.IsNeverAgainFile(file));
+        var again = S.AddBlock(new Block { Title = "walrus again", AppName = "Note", Target = file }, S.GetOrCreateChainByTitle("tests"));
+        Assert.Equal(0, again.Id);   // refused: deleted for good
+    }
+
+    [Fact]
+    public void RemindersComeDueInTimeAndSnoozeMovesThem()
+    {
+        var id = Add("call the dentist");
+        var past = S.AddReminder(id, DateTime.UtcNow.AddMinutes(-5), ReminderMode.Aggressive, "now", ReminderRepeat.Weekday, 0, 0, times: 3);
+        var future = S.AddReminder(id, DateTime.UtcNow.AddHours(2), ReminderMode.Subtle, "later");
+        var due = S.GetDueReminders();
+        var r = Assert.Single(due, x => x.Id == past);
+        Assert.Equal((ReminderRepeat.Weekday, 3, ReminderMode.Aggressive), (r.Repeat, r.Times, r.Mode));
+        Assert.DoesNotContain(due, x => x.Id == future);
+
+        S.MarkReminderDone(past);
+        Assert.DoesNotContain(S.GetDueReminders(), x => x.Id == past);
+        S.SnoozeReminder(future, DateTime.UtcNow.AddMinutes(-1));
+        Assert.Contains(S.GetDueReminders(), x => x.Id == future);
+
+        Assert.True(S.SyncRemindersChain());
+        Assert.Contains(id, S.GetChainOrder(S.ChainIdByExactTitle(Store.RemindersChainTitle)!.Value));
+    }
+
+    [Fact]
+    public void DayChainsAreMadeOnceAndOldTitlesBecomeDates()
+    {
+        var today = S.GetOrCreateTodayChain();
+        Assert.Equal(Store.DayTitle(DateTime.Now), today.Title);
+        Assert.Equal(today.Id, S.GetOrCreateCapturesChain().Id);
+
+        var old = S.CreateChain("Friday, March 5, 2027 — Captures", ChainKind.Daily).Id;
+        var dupTarget = S.CreateChain("March 6 2027", ChainKind.Daily).Id;
+        var dup = S.CreateChain("Saturday, March 6, 2027 — Program Activity", ChainKind.Daily).Id;
+        var moved = Add("from the old day", chain: dup);
+        S.RenameDayChainsToDates();
+        Assert.Equal("March 5 2027", S.GetChain(old).Title);
+        Assert.Null(S.GetChain(dup));
+        Assert.Contains(moved, S.GetChainOrder(dupTarget));
+    }
+
+    [Fact]
+    public void AutoSnapshotIsAKeyedCopy()
+    {
+        Add("snapshot me");
+        var snap = AutoBackup.SnapshotNow(S, "test");
+        Assert.NotNull(snap);
+        Assert.Throws<SqliteException>(() => Count(snap!, null, "blocks"));
+        Assert.Equal(S.CountAllBlocks(), Count(snap!, S.Key, "blocks"));
+    }
+
+    [Fact]
+    public void MirrorRestoreBringsTheDataBack()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "zmx-drive-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        File.WriteAllBytes(Path.Combine(S.ShotsDir, "shot1.bin"), new byte[] { 1, 2, 3 });
+        var keep = Add("mirrored heron");
+        S.SetSetting(MirrorBackup.RootKey, root);
+        S.SetSetting(MirrorBackup.OnKey, "1");
+        var done = new ManualResetEventSlim();
+        MirrorBackup.Finished += done.Set;
+        MirrorBackup.RunIfDue(S, force: true);
+        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+        MirrorBackup.Finished -= done.Set;
+        var mirror = MirrorBackup.MirrorDir(S)!;
+        Assert.True(File.Exists(Path.Combine(mirror, "shots", "shot1.bin")));
+        var snap = Directory.GetFiles(Path.Combine(mirror, "autobackups"), "vault-*.trauto").Single();
+
+        S.DeleteBlocks(new[] { keep });                 // lost after the mirror pass
+        Assert.Null(S.GetBlock(keep));
+        MirrorBackup.ScheduleRestore(snap);
+        fx.Reopen(MirrorBackup.ApplyPendingRestore);    // what the next start does first
+        Assert.Equal("mirrored heron", S.GetBlock(keep)!.Title);
+        Assert.NotEmpty(Directory.GetFiles(fx.Dir, "vault-pre-restore-*.trauto"));
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void MoveFileRoundTripsAndRefusesAWrongPassphrase()
+    {
+        var before = Add("moved kestrel");
+        var file = Path.Combine(Path.GetTempPath(), "zmx-" + Guid.NewGuid().ToString("N") + ".trvault");
+        int unreadable = VaultBackup.Export(S, "correct horse", file);
+        Assert.Equal(0, unreadable);
+        Assert.True(VaultBackup.LooksLikeBackup(file));
+        var after = Add("written after the move file");
+
+        Assert.Throws<InvalidDataException>(() => VaultBackup.Restore(fx.Dir, file, "wrong horse"));
+        VaultBackup.Restore(fx.Dir, file, "correct horse");
+        fx.Reopen(() => VaultBackup.ApplyPendingRestore(fx.Dir));
+        Assert.Equal("moved kestrel", S.GetBlock(before)!.Title);
+        Assert.Null(S.GetBlock(after));
+        Assert.True(File.Exists(Path.Combine(fx.Dir, "vault.db.before-move")));
+        Assert.True(File.Exists(Path.Combine(fx.Dir, "restored-from-move-file.flag")));
+        File.Delete(file);
+    }
+
+    [Fact]
+    public void CleanupTrashesBlocksPointingIntoTheMirror()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "zmx-drive-" + Guid.NewGuid().ToString("N"));
+        S.SetSetting(MirrorBackup.RootKey, root);
+        var polluted = Add("copy of a copy", target: Path.Combine(root, "TotalRecall Backup", "files", "a.txt"));
+        var fine = Add("a real file", target: Path.Combine(fx.Dir, "real.txt"));
+        var dry = VaultCleanup.Run(S, dryRun: true);
+        Assert.Equal(0, dry.Removed);
+        var rep = VaultCleanup.Run(S, dryRun: false);
+        Assert.True(rep.Removed >= 1);
+        Assert.True(S.IsTrashed(polluted));
+        Assert.False(S.IsTrashed(fine));
+        Assert.True(File.Exists(rep.SnapshotPath));
+    }
+
+    [Fact]
+    public async Task ScanWalksByTheRulesAndFillsContent()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "zmx-scan-" + Guid.NewGuid().ToString("N"));
+        foreach (var d in new[] { "docs", "private", "node_modules" }) Directory.CreateDirectory(Path.Combine(root, d));
+        File.WriteAllText(Path.Combine(root, "docs", "recipe.txt"), "lemon tart with almond crust");
+        File.WriteAllText(Path.Combine(root, "private", "diary.txt"), "not for the index");
+        File.WriteAllText(Path.Combine(root, "node_modules", "dep.txt"), "dependency noise");
+        IndexRules.Save(S, new[] { root }, new[] { Path.Combine(root, "private") });
+        try
+        {
+            Assert.False(IndexRules.DirIncluded(Path.Combine(root, "private", "sub")));
+            Assert.True(IndexRules.ShouldDescend(root));
+            ScanIndex.InvalidateKnown();
+            await ScanIndex.EnumerateAsync(new[] { root });
+            var names = S.ScanQuery(null, limit: 1000).Where(f => f.Path.StartsWith(root)).Select(f => f.Name).ToList();
+            Assert.Equal(new[] { "recipe.txt" }, names);
+
+            // The background pass (StartBackground) waits on App.MediaBusy, a WPF type that can't load
+            // here; its per-file step is run directly: extract, then store the content.
+            foreach (var f in S.ScanPending(24).Where(f => f.Path.StartsWith(root)))
+                S.ScanSetContent(f.Id, f.Name, await ScanIndex.ExtractTextAsync(f.Path, f.Size), null);
+            Assert.DoesNotContain(S.ScanPending(24), f => f.Path.StartsWith(root));
+            var hit = Assert.Single(S.ScanSearchFts("almond", 10));
+            Assert.Equal("recipe.txt", hit.f.Name);
+        }
+        finally { IndexRules.Save(S, Array.Empty<string>(), Array.Empty<string>()); Directory.Delete(root, true); }
+    }
+}
