@@ -87,13 +87,10 @@ public partial class Store
         ReminderUpdate("UPDATE reminders SET due=$d, done=0 WHERE id=$id", id,
             c => c.Parameters.AddWithValue("$d", dueUtc.ToUniversalTime().ToFileTimeUtc()));
 
-    /// <summary>Ends a reminder's ringing but keeps its schedule: it stays pending until its due time.</summary>
+    /// <summary>Undo of a retire: the reminder is pending again, due at its old time.</summary>
     public void CancelledUntilUtc(long id, DateTime dueUtc) =>
-        ReminderUpdate("UPDATE reminders SET due=$d, mode=$m WHERE id=$id", id, c =>
-        {
-            c.Parameters.AddWithValue("$d", dueUtc.ToUniversalTime().ToFileTimeUtc());
-            c.Parameters.AddWithValue("$m", (int)ReminderMode.Subtle);
-        });
+        ReminderUpdate("UPDATE reminders SET due=$d, done=0 WHERE id=$id", id,
+            c => c.Parameters.AddWithValue("$d", dueUtc.ToUniversalTime().ToFileTimeUtc()));
 
     /// <summary>Ends every pending reminder of a block (done=1).</summary>
     public void RetireReminders(long blockId)

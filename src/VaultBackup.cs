@@ -157,6 +157,9 @@ public static class VaultBackup
     /// derives instead.</summary>
     private static void AdoptKey(string dataDir, string db, string key)
     {
+        // The key of the vault kept as vault.db.before-move is kept beside it.
+        var keyFile = Path.Combine(dataDir, "vault.key");
+        if (File.Exists(keyFile)) File.Copy(keyFile, keyFile + ".before-move", overwrite: true);
         try { VaultKey.StoreKey(dataDir, key); return; }
         catch (Exception ex) { Log.Write("[move] sealing the moved key failed (" + ex.Message + ") — re-keying the vault"); }
         var local = VaultKey.GetOrCreate(dataDir);

@@ -283,7 +283,7 @@ public class StoreTests(VaultFixture fx)
                 S.ScanSetContent(f.Id, f.Name, await ScanIndex.ExtractTextAsync(f.Path, f.Size), null);
             Assert.DoesNotContain(S.ScanPending(24), f => f.Path.StartsWith(root));
             var hit = Assert.Single(S.ScanSearchFts("almond", 10));
-            Assert.Equal("recipe.txt", hit.f.Name);
+            Assert.Equal("recipe.txt", hit.Item1.Name);
         }
         finally { IndexRules.Save(S, Array.Empty<string>(), Array.Empty<string>()); Directory.Delete(root, true); }
     }
