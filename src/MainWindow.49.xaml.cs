@@ -30,7 +30,7 @@ public partial class MainWindow : Window
             var set = new HashSet<long>(ids);
             var rems = _store.GetPendingReminders().Where(r => set.Contains(r.BlockId)).ToList();
             if (rems.Count == 0) return;
-            foreach (var b in rems.Select(r => r.BlockId).Distinct()) _store.RetireReminders(b);
+            foreach (var b in rems.Select(r => r.BlockId).Distinct()) _store.CancelRemindersFor(b);
             // The log names every id asked about in set, while the count covers only those that
             // had a pending reminder.
             Log.Write($"[reminders] {rems.Count} reminder(s) ended — blocks {string.Join(",", set)} left ⏰ Reminders");

@@ -387,7 +387,7 @@ namespace Recall
             // The pending row is read before retiring, since after that its mode, message and
             // repeat are gone. With no row, the visit defaults to Aggressive, the block title and
             // Once.
-            int discarded = _store.RetireReminders(b.Id);
+            int discarded = _store.CancelRemindersFor(b.Id);
             _store.AddReminder(b.Id, DateTime.UtcNow.AddDays(3), r?.Mode ?? ReminderMode.Aggressive,
                                r?.Message ?? b.Title, r?.Repeat ?? ReminderRepeat.Once);
             ApplyReminderData();
@@ -398,7 +398,7 @@ namespace Recall
 
         private void RetireReminder(Block b)
         {
-            int discarded = _store.RetireReminders(b.Id);
+            int discarded = _store.CancelRemindersFor(b.Id);
             Log.Write($"Reminder RETIRED: block {b.Id} \"{b.Title}\" — {discarded} pending occurrence(s) removed");
             Status.Text = "🗑 Retired — \"" + Trunc(b.Title, 40) + "\" won't come around again.";
             ApplyReminderData();

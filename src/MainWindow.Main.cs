@@ -154,7 +154,7 @@ public partial class MainWindow : Window
                     int unread;
                     // Counts the blocks still missing an embedding. The outer loop repeats until
                     // this reaches zero, which also picks up blocks added while a sweep ran.
-                    using (var s = new Store()) unread = s.GetBlocks(null).Count(b => !s.HasEmbedding(b.Id));
+                    using (var s = new Store()) unread = s.GetBlocks(null).Count(b => s.GetEmbedding(b.Id) == null);
                     if (unread == 0) break;        // every block's indexed — done
                     Log.Write($"Brain: indexing {unread} blocks");
                     int done = 0;
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
                         int did = 0;
                         foreach (var b in bs.GetBlocks(null))
                         {
-                            if (bs.HasEmbedding(b.Id)) continue;
+                            if (bs.GetEmbedding(b.Id) != null) continue;
                             var vec = _embed.Embed(b.Title + " " + b.AppName + " " + b.WindowTitle + "\n" + b.OcrText);
                             if (vec != null) bs.SetEmbedding(b.Id, vec);
                             did++;

@@ -137,7 +137,7 @@ public partial class MainWindow
             var fired = _waiting.FirstOrDefault(w => w.Id == id).Since;                     // when it came off the clock — the Undo puts back the exact clock
             // With no block found, only its reminders are retired by id.
             if (b is not null) RetireReminder(b);     // delete, not dismiss: the once/never follow-up lane work doesn't come either
-            else _store.RetireReminders(id);
+            else _store.CancelRemindersFor(id);
             Log.Write($"[waiting] 🗑 deleted for good — \"{Trunc(b?.Title ?? id.ToString(), 40)}\" ({rems.Count} pending)");
 
             _waiting.RemoveAll(w => w.Id == id);
@@ -162,7 +162,7 @@ public partial class MainWindow
             {
                 closeTimer.Stop();
                 // Each captured reminder is restored with the due time it had before deletion.
-                foreach (var r in rems) _store.CancelledUntilUtc(r.Id, r.DueUtc);   // ringing forever came off; the schedule it carried is still there
+                foreach (var r in rems) _store.SnoozeReminder(r.Id, r.DueUtc);   // ringing forever came off; the schedule it carried is still there
                 // Undo puts the row back only if it is missing, so pressing it twice cannot add a
                 // duplicate. It goes at the top, like a fresh arrival.
                 if (!_waiting.Any(w => w.Id == id)) _waiting.Insert(0, (id, fired.Year < 2000 ? DateTime.UtcNow : fired));

@@ -243,13 +243,13 @@ ORDER BY MIN(rem.due) ASC";
         return l;
     }
 
-    /// <summary>Cancel every pending reminder belonging to a block.</summary>
-    public void CancelRemindersFor(long blockId)
+    /// <summary>Cancel every pending reminder belonging to a block; returns how many.</summary>
+    public int CancelRemindersFor(long blockId)
     {
         using var c = _db.CreateCommand();
         c.CommandText = "UPDATE reminders SET done=1 WHERE block_id=$b AND done=0";
         c.Parameters.AddWithValue("$b", blockId);
-        c.ExecuteNonQuery();
+        return c.ExecuteNonQuery();
     }
 
     /// <summary>Which blocks belong to no other chain than this one —

@@ -527,7 +527,7 @@ WHERE b.proc IN ($prod,$asm,$dest,$live)
             // in this method leaves them retired.
             batch.Reminders = GetPendingReminders().Where(r => safeSet.Contains(r.BlockId)).ToList();
             foreach (var blockId in batch.Reminders.Select(r => r.BlockId).Distinct())
-                RetireReminders(blockId);
+                CancelRemindersFor(blockId);
             using var tx = BeginTx();
             foreach (var id in safeList)
             {

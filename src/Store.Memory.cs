@@ -8,14 +8,6 @@ public partial class Store
 {
     // ---- embeddings (blocks.embedding) ----
 
-    public bool HasEmbedding(long blockId)
-    {
-        using var c = _db.CreateCommand();
-        c.CommandText = "SELECT embedding IS NOT NULL FROM blocks WHERE id=$id";
-        c.Parameters.AddWithValue("$id", blockId);
-        return Convert.ToInt64(c.ExecuteScalar() ?? 0L) == 1;
-    }
-
     public void SetEmbedding(long blockId, float[] vec)
     {
         using var c = _db.CreateCommand();

@@ -82,24 +82,11 @@ public partial class Store
 
     public void MarkReminderDone(long id) => ReminderUpdate("UPDATE reminders SET done=1 WHERE id=$id", id);
 
-    /// <summary>Moves a reminder to a new due time (and makes it pending again).</summary>
+    /// <summary>Moves a reminder to a new due time and makes it pending again (also the undo of a
+    /// cancel: the reminder comes back at the time it carried).</summary>
     public void SnoozeReminder(long id, DateTime dueUtc) =>
         ReminderUpdate("UPDATE reminders SET due=$d, done=0 WHERE id=$id", id,
             c => c.Parameters.AddWithValue("$d", dueUtc.ToUniversalTime().ToFileTimeUtc()));
-
-    /// <summary>Undo of a retire: the reminder is pending again, due at its old time.</summary>
-    public void CancelledUntilUtc(long id, DateTime dueUtc) =>
-        ReminderUpdate("UPDATE reminders SET due=$d, done=0 WHERE id=$id", id,
-            c => c.Parameters.AddWithValue("$d", dueUtc.ToUniversalTime().ToFileTimeUtc()));
-
-    /// <summary>Ends every pending reminder of a block (done=1).</summary>
-    public void RetireReminders(long blockId)
-    {
-        using var c = _db.CreateCommand();
-        c.CommandText = "UPDATE reminders SET done=1 WHERE block_id=$b AND done=0";
-        c.Parameters.AddWithValue("$b", blockId);
-        c.ExecuteNonQuery();
-    }
 
     /// <summary>Puts reminder rows back exactly as they were (ids included), pending.</summary>
     public void RestoreReminders(IEnumerable<Reminder> rems)
