@@ -203,7 +203,7 @@ public sealed class ClipAsk : Window
 					var ws = Interop.GetWindowRectPx(h);
 					// The capture's centre picks the monitor, so the clamp uses that monitor's
 					// bounds rather than the primary's.
-					var wm = Interop.MonitorBoundsAt(px.Left + px.Width / 2, px.Top + px.Height / 2, workArea: true);
+					var wm = Interop.MonitorBoundsAt(px.Left + px.Width / 2, px.Top + px.Height / 2, interactiveScope: true);
 					// Clamped to the monitor's work area with an 8 px inset. Math.Max keeps max ≥
 					// min, since Math.Clamp throws when min exceeds max; a window wider than the
 					// work area then pins to the left edge. Example: work area 0–1920 and window

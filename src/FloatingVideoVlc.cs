@@ -346,6 +346,8 @@ public sealed class FloatingVideoVlc : Window
 
 internal static class NativeHotkey
 {
+    public const uint MOD_ALT = 0x0001, MOD_CONTROL = 0x0002, MOD_SHIFT = 0x0004, MOD_WIN = 0x0008;
+
     [DllImport("user32.dll", EntryPoint = "RegisterHotKey")]
     private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);
 
