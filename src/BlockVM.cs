@@ -14,6 +14,11 @@ namespace Recall;
 public class BlockVM : INotifyPropertyChanged
 {
     public BlockVM(Block b) { Source = b; }
+    /// <summary>A lane tile made by the window for a block, with the reason it is there.</summary>
+    public BlockVM(Block b, string matchWhy, MainWindow owner) : this(b) { MatchWhy = matchWhy; }
+
+    /// <summary>Tiles that have left their lane; holders of per-tile state drop them.</summary>
+    public static readonly HashSet<BlockVM> Gone = new();
 
     public Block Source { get; }
 
@@ -736,6 +741,10 @@ public class BlockVM : INotifyPropertyChanged
     public string ChainHitCount => IsChainHit ? Source.WindowTitle : "";
     public bool IsChainMore => IsChainHit && Source.Target == "chains:more";
     public bool IsFileListTile => IsChainHit && Source.Target == "files:list";
+    public bool IsFileChain => IsFileListTile;
+    /// <summary>Tiles that stand for a chain or a way out rather than a block of their own.</summary>
+    public bool IsStructural => IsChainHit || IsPortal;
+    public bool IsSeparator => IsStructural;
     public string ChainHitRibbon => IsChainMore ? "⛓  MORE CHAINS" : IsFileListTile ? "📊  MAKE A CHAIN" : "⛓  CHAIN";
     // The full size a card grows to when it opens.
     public double FullTileWidth => IsDiskFolder ? 111 : IsChainHit ? 196 : 158;

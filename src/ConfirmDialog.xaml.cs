@@ -21,12 +21,12 @@ public partial class ConfirmDialog : Window
     /// <summary>Destructive confirmation as a styled modal: a coloured icon badge, a title,
     /// a plain-language body, and the choice as buttons. Returns true when confirmed.</summary>
     public static bool Ask(Window? owner, string title, string message,
-                           string okText = "Delete", string icon = "🗑", bool danger = true)
+                           string okText = "Delete", string icon = "🗑", bool destructive = true)
     {
         var dlg = new ConfirmDialog { Owner = owner, TitleText = { Text = title }, MessageText = { Text = message } };
         dlg.OkBtn.Content = okText;
         dlg.IconText.Text = icon;
-        var accent = danger ? "#C0453F" : "#2A6BE0";
+        var accent = destructive ? "#C0453F" : "#2A6BE0";
         dlg.Accent.Background = Brush(accent);
         dlg.OkBtn.Background = Brush(accent);
         // Escape (IsCancel) and Enter (IsDefault) both resolve through these same handlers.

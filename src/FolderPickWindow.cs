@@ -42,7 +42,7 @@ public sealed class FolderPickWindow : Window
         // The first run with no saved rules starts from the scan roots as includes, so the tree
         // opens showing what is indexed now. Film mode always starts empty.
         if (!film && _inc.Count == 0 && _exc.Count == 0)
-            _inc.AddRange(ScanIndex.Roots().Select(r => IndexRules.Norm(r.dir)));
+            _inc.AddRange(ScanIndex.Roots().Select(r => IndexRules.Norm(r.Dir)));
 
         Title = "ZalveMex — Manage indexed folders";
         Width = 640;
@@ -292,8 +292,8 @@ public sealed class FolderPickWindow : Window
         Close();
         // Rescan roots are the scan roots plus any extra entry points the rules add. Distinct
         // removes paths that appear in both.
-        var roots = ScanIndex.Roots().Select(r => r.dir)
-            .Concat(IndexRules.ExtraEntryPoints(ScanIndex.Roots().Select(r => r.dir))).Distinct().ToList();
+        var roots = ScanIndex.Roots().Select(r => r.Dir)
+            .Concat(IndexRules.ExtraEntryPoints(ScanIndex.Roots().Select(r => r.Dir))).Distinct().ToList();
         int freshCount = 0;
         await ScanIndex.WithReaderVisible(async () => { (_, freshCount) = await ScanIndex.EnumerateAsync(roots); });
         // The background scan starts only when an embedding instance exists, and otherwise is

@@ -31,7 +31,7 @@ static class KiloGateway
 
     /// <summary>One free voice, with a system prompt of its own — the same line.
     /// Returns the answer, the model that gave it, and why none did.</summary>
-    public static async Task<(string Answer, string Model, string Why)> AskAsync(string system, string question, CancellationToken ct)
+    public static async Task<(string Answer, string Model, string Why)> AskAsync(string system, string question, CancellationToken ct = default)
     {
         string why = "";
         // The search is logged cut to 40 characters; other prompts log only a character count,

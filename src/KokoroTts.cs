@@ -180,6 +180,16 @@ public static class KokoroTts
         return System.Text.RegularExpressions.Regex.Replace(t, @"  +", " ");
     }
 
+    /// <summary>What a voice says when it is previewed.</summary>
+    public const string SampleText = "Hello! This is how I sound when I read your memories aloud.";
+
+    /// <summary><see cref="Speak"/> as a yes/no: true when audio was written; failures are logged.</summary>
+    public static bool Synthesize(string text, string outWav, string? voice = null)
+    {
+        try { return Speak(text, outWav, voice) > 0; }
+        catch (Exception ex) { Log.Write("Kokoro synthesize: " + ex.Message); return false; }
+    }
+
     /// <summary>Synthesize <paramref name="text"/> to a 24 kHz mono WAV at <paramref name="outWav"/>; returns duration in seconds.</summary>
     public static double Speak(string text, string outWav, string? voice = null, float speed = 1f)
     {

@@ -663,7 +663,7 @@ static readonly CoreWebView2EnvironmentOptions YtPlayerEnvOptions = new()
 
     static readonly Color[] PulseInk = { Color.FromRgb(255, 60, 172), Color.FromRgb(255, 122, 69), Color.FromRgb(255, 201, 74) };
 
-    static bool PeerSendEnabled = false;
+    internal static bool PeerSendEnabled = false;
 
     /// <summary>
     /// Formats tried when a day title is read as a date; "yyyy-MM-dd" is tried last.
@@ -864,7 +864,7 @@ static readonly CoreWebView2EnvironmentOptions YtPlayerEnvOptions = new()
     /// <summary>
     /// Common function words dropped when picking out search terms.
     /// </summary>
-    static readonly HashSet<string> GrammarWords = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly HashSet<string> GrammarWords = new(StringComparer.OrdinalIgnoreCase)
     {
         "a", "an", "the", "and", "or", "but", "if", "so", "of", "in", "on", "at", "to", "from", "with", "about", "into",
         "onto", "over", "under", "out", "off", "per", "via", "up", "down", "i", "me", "my", "mine", "you", "your", "yours",

@@ -192,7 +192,7 @@ public partial class MainWindow : Window
 
     /// <summary>Stops whatever capture is running (link capture, site watching, auto capture,
     /// screen recording) and saves a finished recording into the chain.</summary>
-    async void StopOngoingCapture()
+    internal async void StopOngoingCapture()
     {
         // Teardown errors here are only logged, so a screen recording still gets stopped and saved
         // below.

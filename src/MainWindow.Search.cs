@@ -285,7 +285,7 @@ public partial class MainWindow
         del.Click += (_, _) =>
         {
             if (ConfirmDialog.Ask(this, $"Delete \"{c.Title}\"?", "The chain is removed, but the blocks inside it are kept in your memory.",
-                                  "Delete chain", "🗑", danger: true))
+                                  "Delete chain", "🗑", destructive: true))
             {
                 Log.Write($"[chain] deleted from the chain bar: \"{c.Title}\" (chain {c.Id}), members " +
                           $"[{string.Join(",", _store.GetChainOrder(c.Id))}] — blocks kept");

@@ -338,7 +338,7 @@ public partial class RemindersHub : Window
     {
         // Nothing is cancelled unless the confirmation returns true.
         if (!ConfirmDialog.Ask(this, "Cancel all reminders?", "Every scheduled reminder will be cancelled. Your blocks are not affected.",
-                "Cancel all", "🔕", danger: true))
+                "Cancel all", "🔕", destructive: true))
             return;
         _store.CancelAllReminders();
         Changed();
