@@ -156,10 +156,10 @@ namespace Recall
             var spot = SystemParameters.WorkArea;   // open fallback — no clicked home
             new RouteToast(centerOn ?? new Rect(spot.Right - 470 - 30, spot.Bottom - 540 - 40, 470, 540),
                 curId, curTitle, curTitle, rec, topics,
-                onPick: (id, _, __) => go(id),
+                currentDefault: null, sendTo: (id, _, __) => go(id), clearDefault: () => { },
                 onCancel: () => { },
                 createChain: t => _store.GetOrCreateChainByTitle(t.Trim()),
-                centerOnPx: centerOnPx).Show();
+                centerOnScreenPx: centerOnPx).Show();
         }
 
         /// <summary>Grab a YouTube video (or a start–end clip of it) → a video

@@ -74,7 +74,7 @@ static readonly CoreWebView2EnvironmentOptions YtPlayerEnvOptions = new()
     /// <summary>
     /// These switches start off, so their features stay inactive unless they are set at run time.
     /// </summary>
-    static bool CallSignEnabled = false;
+    internal static bool CallSignEnabled = false;
 
     static readonly Color LandGold = (Color)ColorConverter.ConvertFromString("#F2B544");
 

@@ -95,3 +95,6 @@ public sealed class OneNoteImport : IDisposable
     /// </summary>
     public void Dispose() { try { Marshal.ReleaseComObject(_app); } catch { } }
 }
+
+/// <summary>One OneNote page as the hierarchy lists it: its notebook, section, name and page ID.</summary>
+public sealed record OnePage(string Notebook, string Section, string Name, string Id);

@@ -24,7 +24,9 @@ namespace Recall;
 /// </summary>
 public static class Parcel
 {
-    public const string RelayBase = "https://relay.zalvemex.app";
+    /// <summary>The relay: <c>ZALVEMEX_RELAY</c> when set (as for call signs), else the live one.</summary>
+    public static string RelayBase =>
+        Environment.GetEnvironmentVariable("ZALVEMEX_RELAY") is { Length: > 0 } r ? r.TrimEnd('/') : "https://relay.zalvemex.app";
     public const int    PartBytes = 8 * 1024 * 1024;
 
     /// <summary>One file over this is left behind with its name only.</summary>
@@ -370,7 +372,7 @@ public static class Parcel
     }
 
     /// <summary>Download, authenticate and reassemble. Returns the path of the reassembled zip.</summary>
-    public static async Task<string> DownloadAsync(Link link, Manifest man, Action<double, string>? progress, CancellationToken ct)
+    public static async Task<string> DownloadAsync(Link link, Manifest man, Action<double, string>? progress, CancellationToken ct = default)
     {
         var fk  = Hex(FetchKey(link.Secret));
         var enc = EncKey(link.Secret);
@@ -490,6 +492,86 @@ public static class Parcel
         public bool     TooBig       { get; set; }
         public bool     Unreadable   { get; set; }
         public DateTime CreatedUtc   { get; set; }
+    }
+
+    // ─── Whole sends without the send card ───
+
+    /// <summary>One block of a listed upload: did its file or picture read.</summary>
+    public sealed record ListedItem(long BlockId, string Title, bool ReadOk);
+
+    /// <summary>A finished listed upload: the link, the blocks carried, how many were left out
+    /// to stay under the cap, and the zip that went (plain, before sealing).</summary>
+    public sealed record ListedUpload(string Url, List<ListedItem> Items, int Dropped, byte[] Zip);
+
+    /// <summary>
+    /// Pack and upload the blocks as listed, with no email and no card. Files above
+    /// <see cref="FileCap"/> in all would not fit one parcel, so the newest blocks are kept up to it
+    /// (the newest one always) and the rest dropped; the kept ones go in their listed order.
+    /// </summary>
+    public static async Task<ListedUpload> UploadAsListedAsync(IReadOnlyList<Block?> blocks, string title, Store store, CancellationToken ct)
+    {
+        var all = blocks.Where(b => b is not null).Cast<Block>().ToList();
+        var keep = new HashSet<Block>();
+        long total = 0;
+        foreach (var b in all.OrderByDescending(b => b.CreatedUtc))
+        {
+            long size = SizeOf(b.Target) + SizeOf(b.ScreenshotPath);
+            if (keep.Count > 0 && total + size > FileCap) continue;
+            keep.Add(b); total += size;
+        }
+        var kept = all.Where(keep.Contains).ToList();
+        var (zipPath, count, _, _) = Pack(kept);
+        try
+        {
+            var man = new Manifest { From = CallSign.Email(store), FromEmail = CallSign.Email(store), Title = title, Count = count };
+            var link = await UploadAsync(zipPath, man, null, ct);
+            var zip = await File.ReadAllBytesAsync(zipPath, ct);
+            var items = new List<ListedItem>();
+            using (var za = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read))
+                foreach (var (it, _, _) in Unpack(za))
+                    items.Add(new ListedItem(kept[it.I].Id, it.Title, !it.Unreadable));
+            return new ListedUpload(link.Url, items, all.Count - kept.Count, zip);
+        }
+        finally { try { File.Delete(zipPath); } catch { } }
+
+        static long SizeOf(string? path)
+        {
+            try { return !string.IsNullOrEmpty(path) && SafeWebUrl(path) is null && File.Exists(path) ? Math.Min(new FileInfo(path).Length, FileCap) : 0; }
+            catch { return 0; }
+        }
+    }
+
+    /// <summary>
+    /// The relay round trip with real blocks, writing nothing into the vault: pack, seal and upload
+    /// them, peek at the manifest, download and open every part, unpack, then delete the parcel.
+    /// Each step goes to the log; true when the blocks came back whole.
+    /// </summary>
+    public static async Task<bool> SelfTestAsync(IReadOnlyList<Block> picks)
+    {
+        string? zipPath = null, back = null;
+        Link? link = null;
+        try
+        {
+            Log.Write($"[parcel] self-test: {picks.Count} block(s) via {RelayBase}");
+            var (path, count, _, unreadable) = Pack(picks);
+            zipPath = path;
+            link = await UploadAsync(path, new Manifest { Title = "self-test", Count = count }, null, CancellationToken.None);
+            Log.Write($"[parcel] self-test: uploaded {link.Id} ({unreadable} unreadable)");
+            var man = await PeekAsync(link);
+            back = await DownloadAsync(link, man, null);
+            using var za = ZipFile.OpenRead(back);
+            int n = Unpack(za).Count();
+            byte[] got = await File.ReadAllBytesAsync(back), sent = await File.ReadAllBytesAsync(path);
+            bool same = man.Count == count && n == count && got.AsSpan().SequenceEqual(sent);
+            Log.Write($"[parcel] self-test: {(same ? "OK" : "MISMATCH")} — manifest {man.Count}, unpacked {n} of {count}");
+            return same;
+        }
+        catch (Exception ex) { Log.Write("[parcel] self-test failed: " + ex.Message); return false; }
+        finally
+        {
+            if (link is not null) await DeleteAsync(link);
+            foreach (var f in new[] { zipPath, back }) if (f is not null) try { File.Delete(f); } catch { }
+        }
     }
 
     // ─── HTTP plumbing ───

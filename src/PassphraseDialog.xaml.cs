@@ -13,12 +13,12 @@ public partial class PassphraseDialog : Window
 
     private readonly bool _confirm;
 
-    public PassphraseDialog(string header, string blurb, bool confirm, string okLabel)
+    public PassphraseDialog(string header, string blurb, bool confirm, string okText)
     {
         InitializeComponent();
         HeaderText.Text     = header;
         BlurbText.Text      = blurb;
-        OkBtn.Content       = okLabel;
+        OkBtn.Content       = okText;
         _confirm            = confirm;
         ConfirmRow.Visibility = confirm ? Visibility.Visible : Visibility.Collapsed;
         Loaded += (_, _) => Pw1.Focus();

@@ -23,6 +23,8 @@ public partial class ReminderDialog : Window
     public bool RemoveRequested { get; private set; }
     /// <summary>True when the user chose to step back to the note instead.</summary>
     public bool BackRequested { get; private set; }
+    /// <summary>Set by the opener when the card's own rectangle is wanted as the clip's screen.</summary>
+    public bool ClipCard { get; set; }
     public void AllowBackToNote() => BackToNoteBtn.Visibility = Visibility.Visible;
     public ReminderMode Mode => ModeAggressive.IsChecked == true ? ReminderMode.Aggressive : ReminderMode.Subtle;
     public ReminderRepeat Repeat { get; private set; } = ReminderRepeat.Once;

@@ -79,7 +79,7 @@ public sealed class RouteToast : Window
 
     /// <summary>A button with the full 3D recipe already applied.</summary>
     internal static System.Windows.Controls.Button Btn3D(Brush face, Brush under, object content, Thickness pad,
-        HorizontalAlignment contentAlign = HorizontalAlignment.Center) => new()
+        HorizontalAlignment stretch = HorizontalAlignment.Center) => new()
     {
         Template = T3D(face, under),
         Content = content,
@@ -87,7 +87,7 @@ public sealed class RouteToast : Window
         Cursor = System.Windows.Input.Cursors.Hand,
         Focusable = false,
         HorizontalAlignment = HorizontalAlignment.Stretch,
-        HorizontalContentAlignment = contentAlign
+        HorizontalContentAlignment = stretch
     };
 
     /// <summary>

@@ -77,11 +77,11 @@ internal sealed class SlideCurtain
 
     public bool Alive => !_close.IsSet && !_done;
 
-    public static SlideCurtain Raise(IntPtr below, Rectangle screenPx, bool topmost = false)
+    public static SlideCurtain Raise(IntPtr below, Rectangle screenPx, bool photograph = false)
     {
         var c = new SlideCurtain { Screen = screenPx };
         c._below = below;
-        c._topmost = topmost;
+        c._topmost = photograph;
         // An STA thread with its own message loop lets the window keep fading while the caller's
         // thread is busy.
         c._thread = new Thread(() => c.Run(screenPx)) { IsBackground = true, Name = "ZalveMex curtain", Priority = ThreadPriority.AboveNormal };
@@ -98,7 +98,7 @@ internal sealed class SlideCurtain
     /// Both fields are written before the increment. The painter reads them only after it sees the
     /// new count, so it picks up the latest pair.
     /// </summary>
-    public void Reseat(IntPtr below, bool topmost) { _below = below; _topmost = topmost; Interlocked.Increment(ref _placeAsk); }
+    public void Reseat(IntPtr below, bool photograph) { _below = below; _topmost = photograph; Interlocked.Increment(ref _placeAsk); }
 
     public void Lower(bool fade)
     {

@@ -9,9 +9,12 @@ internal static class Vlc {
     /// <summary>
     /// These numbers are libvlc event type ids passed to libvlc_event_attach.
     /// </summary>
-    internal const int MediaPlayerPlaying = 260;
-    internal const int MediaPlayerEndReached = 265;
-    internal const int MediaPlayerEncounteredError = 266;
+    internal enum Event
+    {
+        MediaPlayerPlaying = 260,
+        MediaPlayerEndReached = 265,
+        MediaPlayerEncounteredError = 266,
+    }
 
     /// <summary>
     /// Native code keeps these delegate pointers, so callers must hold a reference to each delegate

@@ -326,6 +326,59 @@ public static class YouTubeAudio
         return (mp4, meta);
     }
 
+    /// <summary>The song of a YouTube link as an MP3 in destDir (the song path and its tags); progress goes to the log.</summary>
+    public static Task<(string Path, SongMeta Meta)> FetchAsync(string url, string destDir) =>
+        DownloadAsync(url, destDir, s => Log.Write("[song] " + s));
+
+    /// <summary>A YouTube video into destDir: the start–end clip when both times are given, else the whole video.</summary>
+    public static Task<(string Path, SongMeta Meta)> FetchVideo(string url, string start, string end, string destDir) =>
+        string.IsNullOrWhiteSpace(start) || string.IsNullOrWhiteSpace(end)
+            ? DownloadVideoAsync(url, destDir, s => Log.Write("[video] " + s))
+            : DownloadClipAsync(url, start, end, destDir, s => Log.Write("[video] " + s));
+
+    /// <summary>A video's title, channel and thumbnail from YouTube's oEmbed, without downloading
+    /// it; "Artist - Title" titles fill Artist and Track. Offline or refused: the link itself as title.</summary>
+    public static async Task<SongMeta> FetchMetaAsync(string url)
+    {
+        string title = url, channel = "", thumbUrl = "";
+        try
+        {
+            var json = await SearchHttp.GetStringAsync("https://www.youtube.com/oembed?format=json&url=" + Uri.EscapeDataString(NormalizeYouTube(url) ?? url));
+            using var doc = System.Text.Json.JsonDocument.Parse(json);
+            var r = doc.RootElement;
+            title = r.TryGetProperty("title", out var t) ? t.GetString() ?? title : title;
+            channel = r.TryGetProperty("author_name", out var a) ? a.GetString() ?? "" : "";
+            thumbUrl = r.TryGetProperty("thumbnail_url", out var th) ? th.GetString() ?? "" : "";
+        }
+        catch (Exception ex) { Log.Write("YouTubeAudio: oEmbed: " + ex.Message); }
+        string? artist = null, track = null;
+        var dash = title.IndexOf(" - ", StringComparison.Ordinal);
+        if (dash > 0) { artist = title[..dash].Trim(); track = title[(dash + 3)..].Trim(); }
+        byte[]? thumb = null;
+        if (thumbUrl.Length > 0)
+            try { thumb = await SearchHttp.GetByteArrayAsync(thumbUrl); }
+            catch (Exception ex) { Log.Write("YouTubeAudio: thumbnail fetch: " + ex.Message); }
+        return new SongMeta(title, artist, track, null, channel.Length > 0 ? channel : null, thumb);
+    }
+
+    static readonly System.Text.RegularExpressions.Regex IdRx = new(
+        @"(?:youtube\.com/(?:watch\?(?:.*&)?v=|shorts/|embed/|live/|v/)|youtu\.be/)([A-Za-z0-9_-]{11})(?![A-Za-z0-9_-])",
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
+    /// <summary>The 11-character video id of a YouTube link (watch, youtu.be, shorts, embed, live,
+    /// music.youtube.com); null for anything else, a channel or playlist page included.</summary>
+    public static string? VideoIdOf(string? url)
+    {
+        if (string.IsNullOrWhiteSpace(url)) return null;
+        var m = IdRx.Match(url);
+        return m.Success ? m.Groups[1].Value : null;
+    }
+
+    /// <summary>The one canonical link for a video (https://www.youtube.com/watch?v=ID), so the same
+    /// video picked through different links counts once; null when the link names no video.</summary>
+    public static string? NormalizeYouTube(string? url) =>
+        VideoIdOf(url) is { } id ? "https://www.youtube.com/watch?v=" + id : null;
+
     /// Accepts `seconds`, `m:ss`, or `h:mm:ss`. Returns false if unparseable.
     public static bool TryParseTime(string? s, out int seconds)
     {
