@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
+using Velopack;
 
 namespace Recall;
 
@@ -37,6 +38,9 @@ public partial class App
     internal static volatile bool ShuttingDown;
 
     private static EventWaitHandle? _captureEvent;
+
+    // Runs a piece of work on the UI thread from a worker.
+    internal static void UI(Action a) => Current?.Dispatcher.BeginInvoke(a);
 
     // True when this copy was started with --capture.
     public static bool WantsCaptureOnStart { get; private set; }
@@ -402,6 +406,7 @@ public partial class App
         // another copy holds the vault open.
         MirrorBackup.ApplyPendingRestore();
         base.OnStartup(e);
+        new MainWindow().Show();
     }
 
     /// <summary>True when an exception chain contains a SQLite error that means the vault could not be

@@ -58,7 +58,7 @@ public partial class MainWindow
     private readonly SemaphoreSlim _aiAskGate = new(1, 1);
 
     private bool _libShowOnFirstRead;
-    private string? _vlcPath;
+    private static string? _vlcPath;
     private bool _filming;
 
     // The help films are rendered at 1080p; the shipped folder-picking film runs 48 s.

@@ -1,0 +1,103 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace Recall;
+
+// The start: the window's objects, its layout (MainWindow.58.xaml.cs) and the work that runs in the
+// background from launch — once the window is up, on timers, and one-shot a minute in.
+public partial class MainWindow
+{
+    public MainWindow()
+    {
+        _store = new Store();
+        _embed = new EmbeddingService();
+        EmbeddingHolder.Instance = _embed;
+        _capture = new CaptureEngine(_store);
+        InitializeComponent();
+        Title = "ZalveMex";
+        ChainList.ItemsSource = _chains;
+        PreviewMouseWheel += Window_PreviewMouseWheel;
+        HoverOverlay.MouseEnter += HoverOverlay_MouseEnter;
+        HoverOverlay.MouseLeave += HoverOverlay_MouseLeave;
+        HoverOverlay.MouseLeftButtonUp += HoverOverlay_LeftClick;
+        HoverOverlay.MouseRightButtonUp += HoverOverlay_RightClick;
+
+        // Vault upkeep that needs no window: day chains named by date, the run-at-login default,
+        // the external-drive mirror and the automatic snapshots.
+        try { _store.RenameDayChainsToDates(); } catch (Exception ex) { Log.Write("day chains: " + ex.Message); }
+        StartupEntry.ApplyDefaultOnce(_store);
+        MirrorBackup.Start(_store);
+        AutoBackup.Start(_store);
+        Loaded += MainWindow_Loaded;
+    }
+
+    private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+    {
+        Loaded -= MainWindow_Loaded;
+        RebaseAfterRestoreIfNeeded();
+        CleanLeftoverMix();
+        SeedDemoChainsOnce();
+        SeedHistory();
+        Reload();
+        BuildCategoryBar();
+        BuildTrailKindChips();
+        WireChainDropTargets();
+
+        StartCaptureServer();
+        StartParcels();
+        StartInboxWatcher();
+        StartDriveWatcher();
+        ResumeDriveApi();
+        StartCallSign();
+        StartUiStallProbe();
+        StartSlowOpLog();
+        StartUpdateHeartbeat();
+        StartProSubCheck();
+
+        RunStartupIndexing();
+        _ = BackfillAsync();
+        SchedulePictures();
+        StartPdfFullBackfill();
+        RunPhotoJudgeSweep();
+        ShowOnThisDay();
+        MaybeOfferTeachUp();
+        MaybeAutoLoadWork();
+
+        var reminders = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        reminders.Tick += (_, _) => CheckReminders();
+        reminders.Start();
+        CheckReminders();
+        // One-shot repairs and sweeps, a minute in; each tick stops its own timer.
+        foreach (EventHandler tick in new EventHandler[] { StartupRepairsTick, CloudRescanTick, PictureSweepTick, GrabFaceRepairTick })
+        {
+            var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
+            t.Tick += tick;
+            t.Start();
+        }
+
+        // First run: the awakening window, then the walkthrough; later runs greet once.
+        if (_store.GetSetting("firstRunDone") != "1")
+        {
+            var aw = new AwakeningWindow(_store, _embed);
+            ArmFirstRunContinuation(aw);
+            aw.Show();
+        }
+        else if (_store.GetSetting("seenWelcome") != "1") ShowWelcome();
+        if (App.WantsCaptureOnStart) ArmCaptureFromShell();
+    }
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        App.ShuttingDown = true;
+        AbortTourForExit();
+        base.OnClosing(e);
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        base.OnClosed(e);
+        _store.Dispose();
+        Application.Current.Shutdown();
+    }
+}
