@@ -263,7 +263,7 @@ namespace Recall
             try
             {
                 progress(0.02, "Packing the blocks…");
-                var (path, count, big, unreadable) = await Task.Run(() => BuildParcelZip(blocks));
+                var (path, count, big, unreadable) = await Task.Run(() => Parcel.Pack(blocks));
                 zip = path;
 
                 var man = new Parcel.Manifest { From = from, FromEmail = cfg.From.Length > 0 ? cfg.From : CallSign.Email(_store), Title = name, Note = note, Count = count };

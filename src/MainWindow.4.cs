@@ -197,7 +197,7 @@ namespace Recall
                         string who = newest.Who.ToUpperInvariant();
                         // Names longer than 12 characters are cut to 11 plus an ellipsis, so
                         // "ABCDEFGHIJKLMN" shows as "ABCDEFGHIJK…".
-                        TabBurst("⚠ SENT TO " + (who.Length > 12 ? who.Substring(0, 11) + "…" : who), false, 0);
+                        ShowTabBeacon("⚠ SENT TO " + (who.Length > 12 ? who.Substring(0, 11) + "…" : who), false, 0);
                     }
                 }
             }

@@ -449,7 +449,7 @@ namespace Recall
                 // shown.
                 if (fresh.Count == 0) return;
                 TabToCaptureScreen(screenPx);
-                TabBurst("✓  C A P T U R E D", false, 3000);
+                ShowTabBeacon("✓  C A P T U R E D", false, 3000);
 
                 long curId = ActiveDropChainId();
                 // If the capture landed outside the active drop chain, the default becomes the

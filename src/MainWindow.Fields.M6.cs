@@ -210,3 +210,14 @@ public partial class MainWindow
     // ── Pro card preview ─────────────────────────────────────────
     (string, Pro.SubState)? _proPreview;
 }
+
+public partial class MainWindow
+{
+    // Named in parts 10, 12 and 17, declared nowhere and owned by no one.
+    readonly SemaphoreSlim _previewGate = new(2);
+    int _previewWrites;
+    DateTime _libBeaconAt;
+    bool _libFeedLive;
+    readonly ConcurrentQueue<LibThought> _libLiveQueue = new();
+    bool _mvPendingPlay;
+}
