@@ -268,6 +268,9 @@ public partial class MainWindow
     private OrbConstellation? _constellation;
     private readonly Dictionary<string, (long ChainId, string From, string Stack, int Got)> _shares = new();
 
+    /// <summary>The Google Drive API connection (dossiers search it).</summary>
+    public GoogleDriveApi Drive { get; } = new();
+
     // ── settings, tours, updates, probes, producer ──
     private bool _settingsInit;
     private List<Button>? _settingsPills;
