@@ -13,7 +13,7 @@ namespace Recall;
 
 public partial class MainWindow
 {
-    private sealed partial class auw
+    private sealed partial class EngageCardState
     {
         /// <summary>An AI's answer landed — turn it into blocks on its own chain, say what
 /// happened, offer Undo. <paramref name="auto"/> true when the app brought the answer in
@@ -30,9 +30,9 @@ return;
 }
 // Reuse a chain whose title matches. Otherwise create it as a Topic chain, so bringing in the same
 // answer twice lands in one chain.
-long chainId = this.mrn._store.FindChainByTitle(chain) ?? this.mrn._store.CreateChain(chain, ChainKind.Topic).Id;
+long chainId = this.owner._store.FindChainByTitle(chain) ?? this.owner._store.CreateChain(chain, ChainKind.Topic).Id;
 System.Collections.Generic.List<string> skipped = new();
-var res = this.mrn.AgentAdd(chainId, ai.Name, addIds, new string[0], addLinks, notes, skipped, imgOnly: false);
+var res = this.owner.AgentAdd(chainId, ai.Name, addIds, new string[0], addLinks, notes, skipped, unaimed: false);
 // Blocks that already existed count as added along with new ones, because both are put on the
 // chain.
 int addedN = res.Created.Count + res.Existing.Count;
@@ -47,7 +47,7 @@ string bid = res.BatchId;
 undo.MouseLeftButtonUp += (_, e) =>
 {
 e.Handled = true;
-this.mrn.UndoAgentBatch(bid);
+this.owner.UndoAgentBatch(bid);
 status.Text = "↩ Undone.";
 status.Foreground = this.soft;
 // The button removes itself, so each batch can be undone only once from here.
@@ -64,30 +64,30 @@ internal void Send()
 // again.
 if (this.sent)
 {
- this.mrn.CloseEngageCard(undone: false); return;
+ this.owner.CloseEngageCard(instant: false); return;
 }
 this.errText.Visibility = System.Windows.Visibility.Collapsed;
 string userAsk = this.ask.Text.Trim();
 if (userAsk.Length == 0 && !this.previewSent)
 {
-msd("Write what they should build first — or tap one of the ideas under the box.");
+ShowError("Write what they should build first — or tap one of the ideas under the box.");
  this.ask.Focus(); return;
 }
 var chosen = MainWindow.OutsideAis.Where(a => this.picks.Contains(a.Key)).ToList();
 if (chosen.Count == 0)
 {
-msd("Tick at least one AI to send to."); return;
+ShowError("Tick at least one AI to send to."); return;
 }
 // An empty name box falls back to a name derived from the request text.
 string chainTitle = this.nameBox.Text.Trim().Length > 0 ? this.nameBox.Text.Trim() : MainWindow.ChainNameFrom(userAsk);
  // Chain names the app keeps for itself are refused before anything is sent or saved.
  if (!MainWindow.RoutableChain(chainTitle))
 {
-msd("That name is ZalveMex's own — pick another chain name."); return;
+ShowError("That name is ZalveMex's own — pick another chain name."); return;
 }
 // Ticked AIs are saved as a comma-joined setting so they come back next time. A preview send
 // doesn't save them.
-if (!this.previewSent) this.mrn._store.SetSetting("engage:picks", string.Join(",", this.picks));
+if (!this.previewSent) this.owner._store.SetSetting("engage:picks", string.Join(",", this.picks));
 this.sent = true;
 if (!this.previewSent)
 Log.Write($"[engage] send to {string.Join(", ", chosen.Select(a => a.Name))} · {this.going.Count} block(s) · \"{chainTitle}\" · {userAsk.Length} chars");
@@ -105,10 +105,10 @@ foreach (var ai in chosen)
 // Each AI gets its own chain, named "<title> · <AI name>".
 string chain = chainTitle + " · " + ai.Name;
  // These AIs get the chosen blocks in their prompt. The others get an empty block list. Only the
- // first of them gets true as the last argument to mse; every later one gets false.
- bool gemini = !this.mrn.BuildsHere(ai) || ai.Connector;
+ // first of them gets true as the last argument to HandoffRow; every later one gets false.
+ bool gemini = !this.owner.BuildsHere(ai) || ai.Connector;
 var prompt = MainWindow.EngagePrompt(ai, userAsk, chain, gemini ? this.going : System.Array.Empty<Block>());
-this.handoffs.Children.Add(mse(ai, chain, prompt, gemini && first));
+this.handoffs.Children.Add(HandoffRow(ai, chain, prompt, gemini && first));
 if (gemini) first = false;
 }
 this.handoffs.Visibility = Visibility.Visible;
@@ -121,23 +121,20 @@ internal bool IsPicked(MainWindow.OutsideAi a)
 {
 return this.picks.Contains(a.Key);
 }
-internal void SendClicked(object _, System.Windows.Input.MouseButtonEventArgs e)
+internal void OnSendClick(object _, System.Windows.Input.MouseButtonEventArgs e)
 {
 e.Handled = true; Send();
 }
-internal void AskKeyDown(object _, System.Windows.Input.KeyEventArgs e)
+internal void OnAskKeyDown(object _, System.Windows.Input.KeyEventArgs e)
 {
 if (e.Key == System.Windows.Input.Key.Enter && System.Windows.Input.Keyboard.Modifiers == System.Windows.Input.ModifierKeys.Control)
 { e.Handled = true; Send(); }
 }
     }
 
-    private sealed class IdeaChip
+    private sealed partial class EngageQuickPrompt
     {
-        public string text;
-public MainWindow.auw card;
-
-        internal void Clicked(object _, System.Windows.Input.MouseButtonEventArgs e)
+        internal void OnClick(object _, System.Windows.Input.MouseButtonEventArgs e)
 {
 e.Handled = true; this.card.ask.Text = this.text; this.card.ask.CaretIndex = this.text.Length; this.card.ask.Focus();
 }
@@ -147,26 +144,20 @@ e.Handled = true; this.card.ask.Text = this.text; this.card.ask.CaretIndex = thi
     {
         public Block blk;
 public System.Windows.Controls.Border rb;
-public MainWindow.auw card;
+public MainWindow.EngageCardState card;
 
         internal void RemoveClicked(object _, System.Windows.Input.MouseButtonEventArgs e)
 {
-e.Handled = true; this.card.going.Remove(this.blk); this.card.goingList.Children.Remove(this.rb); this.card.mrv();
+e.Handled = true; this.card.going.Remove(this.blk); this.card.goingList.Children.Remove(this.rb); this.card.RefreshSendState();
 }
     }
 
-    private sealed class AiTile
+    private sealed partial class EngageAiTile
     {
-        public MainWindow.OutsideAi a;
-public System.Windows.Controls.Border tile;
-public System.Windows.Media.Color c1;
-public bool hover;
-public System.Windows.Controls.Border check;
-public MainWindow.auw card;
 
         internal void Paint()
 {
-bool on = this.card.picks.Contains(this.a.Key);
+bool on = this.card.picks.Contains(this.ai.Key);
 this.tile.BorderBrush = on ? new System.Windows.Media.SolidColorBrush(this.c1) : Ui.Brush(this.hover ? "#C3CAD8" : "#E1E5EE");
 // An alpha of 22 out of 255 gives a faint tint of the AI's colour behind a picked tile.
 this.tile.Background = on ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(22, this.c1.R, this.c1.G, this.c1.B)) : (this.hover ? Ui.Brush("#F7F8FC") : System.Windows.Media.Brushes.White);
@@ -174,20 +165,20 @@ this.check.Background = on ? new System.Windows.Media.SolidColorBrush(this.c1) :
 this.check.BorderBrush = on ? new System.Windows.Media.SolidColorBrush(this.c1) : Ui.Brush("#C9D0DE");
 this.check.Child.Opacity = on ? 1 : 0;
 }
-internal void MouseEntered(object b, System.Windows.Input.MouseEventArgs c)
+internal void OnEnter(object b, System.Windows.Input.MouseEventArgs c)
 {
 this.hover = true; this.Paint();
 }
-internal void MouseLeft(object b, System.Windows.Input.MouseEventArgs c)
+internal void OnLeave(object b, System.Windows.Input.MouseEventArgs c)
 {
 this.hover = false; this.Paint();
 }
-internal void Clicked(object _, System.Windows.Input.MouseButtonEventArgs e)
+internal void OnClick(object _, System.Windows.Input.MouseButtonEventArgs e)
 {
 e.Handled = true;
 // HashSet.Remove returns false when the key wasn't there, so one call toggles the pick either way.
-if (!this.card.picks.Remove(this.a.Key)) this.card.picks.Add(this.a.Key);
-this.Paint(); this.card.mrv();
+if (!this.card.picks.Remove(this.ai.Key)) this.card.picks.Add(this.ai.Key);
+this.Paint(); this.card.RefreshSendState();
 }
     }
 
@@ -199,13 +190,13 @@ public string chain;
 public System.Windows.Controls.TextBlock status;
 public System.Windows.Controls.StackPanel acts;
 public System.Windows.Controls.Border open;
-public MainWindow.auw card;
+public MainWindow.EngageCardState card;
 
         internal async System.Threading.Tasks.Task AskGeminiAsync()
 {
 try
 {
-string key = GeminiClient.KeyFrom(this.card.mrn._store);
+string key = GeminiClient.KeyFrom(this.card.owner._store);
 // Block ids are listed in the same order as the blocks, so a reply's [[id:…]] lines can point back
 // to them.
 string ask = this.card.going.Count == 0 ? this.prompt
@@ -214,7 +205,7 @@ string ask = this.card.going.Count == 0 ? this.prompt
 // bytes load, so later edits to the list by the UI can't reach that worker.
 var sendBlocks = this.card.going.ToList(); // snapshot on the UI thread — image bytes loaded off it below
 var parts = await System.Threading.Tasks.Task.Run(() => MainWindow.GeminiParts(sendBlocks, ask));
-string answer = await GeminiClient.AskAsync(key, this.card.mrn._store,
+string answer = await GeminiClient.AskAsync(key, this.card.owner._store,
 "You build chains for ZalveMex, someone's personal memory app. Format your WHOLE reply so ZalveMex can turn it into blocks of a chain:\n- Start each item with a line \"## <short title>\", then the item's text under it.\n- To include one of my blocks below, write [[id:<its ZalveMex id>]] on its own line.\n- To include a web page, put its full https:// link on its own line.\nNo other headings.",
 parts);
 this.card.BringIn(this.ai, this.chain, answer, this.status, this.acts, auto: true);
@@ -304,12 +295,12 @@ this.status.Foreground = this.card.redB; return;
 public System.Windows.Controls.TextBlock status;
 public System.Windows.Controls.StackPanel acts;
 public System.Windows.Controls.Border undo;
-public MainWindow.auw card;
+public MainWindow.EngageCardState card;
 
         internal void UndoClicked(object _, System.Windows.Input.MouseButtonEventArgs e)
 {
 e.Handled = true;
-this.card.mrn.UndoAgentBatch(this.bid);
+this.card.owner.UndoAgentBatch(this.bid);
 this.status.Text = "↩ Undone.";
 this.status.Foreground = this.card.soft;
 this.acts.Children.Remove(this.undo);
