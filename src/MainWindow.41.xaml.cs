@@ -101,7 +101,7 @@ namespace Recall
                 // A URL that YtId does not match still files the song, but nothing plays in the
                 // strip.
                 if (yt.Success)
-                    MountStream(null, title, new List<(string videoId, string title)> { (yt.Groups[1].Value, title) });
+                    PlayInStream(null, title, new List<(string videoId, string title)> { (yt.Groups[1].Value, title) });
                 AddYouTubeSongAsync(url);
                 return;
             }

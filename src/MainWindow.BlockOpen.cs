@@ -308,7 +308,7 @@ public partial class MainWindow
             {
                 string title = vm.Source.Title.TrimStart('▶', ' ');
                 Log.Write($"[stream] block {vm.Source.Id} → in-app player");
-                MountStream(vm.Source, title, new List<(string, string)> { (streamId, title) });
+                PlayInStream(vm.Source, title, new List<(string, string)> { (streamId, title) });
                 return;
             }
         }

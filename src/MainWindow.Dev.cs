@@ -486,7 +486,7 @@ public partial class MainWindow
             Status.Text = "▶ \"" + pl.Title + "\" has no YouTube tracks to stream — songs pulled from YouTube carry their link; local files don't.";
             return;
         }
-        MountStream(pl, pl.Title, ids);
+        PlayInStream(pl, pl.Title, ids);
     }
 
     async void StreamJs(string js)

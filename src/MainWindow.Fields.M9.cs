@@ -66,7 +66,6 @@ public partial class MainWindow
     private DateTime _lastVideoOpenAt;
     private int _prefetchGen;
     private readonly HashSet<long> _rethumbing = new();
-    private readonly DispatcherTimer _hover = new() { Interval = TimeSpan.FromMilliseconds(450) };
     private BlockVM? _dragVm;
     private Point _dragStart;
     private long _dragSourceChainId;

@@ -104,7 +104,7 @@ namespace Recall
                 // The camera aims at the first result card when it has been generated; until then
                 // it uses a fixed fallback point.
                 Point card = laneD.ItemContainerGenerator.ContainerFromIndex(0) is FrameworkElement first
-                    ? WorldPos(first, worldD)
+                    ? FilmMid(first, worldD)
                     : new Point(700, 560);
                 var centre = new Point(960, 520);
                 camD.Look(new Point(Lp(Lp(centre.X, card.X + 300, toCard), centre.X, back),
@@ -189,7 +189,7 @@ namespace Recall
                 // When the folder's checkbox does not exist yet, the cursor aims at the centre of
                 // the 1920×1080 stage.
                 if (box == null) return new Point(960, 540);
-                return rig.camB.ToScreen(WorldPos(box, rig.worldB));
+                return rig.camB.ToScreen(FilmMid(box, rig.worldB));
             }
         }
 
