@@ -16,8 +16,8 @@ namespace Recall;
 public partial class MainWindow
 {
     // ── constants ──
-    private const string PlaylistProc = "__playlist__";
-    private const string TourProc = "__tour__";
+    private const string PlaylistProc = "playlist";
+    private const string TourProc = "$tour";
     private const string MusicListsChain = "🎼 Created Music Lists";
     private const string PlaylistLibraryChain = "🎼 Playlist Library";
     private const string HelpChainTitle = "❓ Help Center";
