@@ -623,7 +623,7 @@ public partial class MainWindow
         if (vm.ExpandedFrom > 0) { TakeLaidSongsOff(new List<BlockVM> { vm }); return; }
         // A list opened on the chain leaves through the list door.
         if (_secondPlaylistId <= 0 && IsListOnRegistry(vm.Source, _secondChainId))
-        { DeleteMusicLists(new List<Block> { vm.Source }, confirmRows: true); return; }
+        { DeleteMusicLists(new List<Block> { vm.Source }, ask: true); return; }
         // A list's own card explains itself instead of shattering.
         if (_secondPlaylistId <= 0 && vm.IsPlaylist && ListOwningChain(_secondChainId)?.Id == vm.Source.Id)
         { Status.Text = "🎵 That's \"" + Trunc(ListName(vm.Source.Title), 40) + "\" itself — the chain IS it. ✕ on the chain's title deletes it."; return; }
