@@ -85,18 +85,18 @@ public partial class MainWindow : Window
     // One song on the phone, with its folder and this machine's art flag already worked out.
     // Everything the poll used to compute per row per call (folder slug, art check, match
     // words) is now done once per library change and reused by every later poll until then.
-    private sealed record PhoneSong(
+    private sealed partial record PhoneSong(
         long Id, string Song, string Artist, string Album, string Target, string Ext,
         bool HasArt, string SongFold, string ArtistFold, string AKey,
         string[] SongWords, string[] ArtistWords, string[] AlbumWords, int Copies);
 
     // An artist as the phone's home page lists it: one tile per artist, never one per copy.
-    private sealed record PhoneArtist(
+    private sealed partial record PhoneArtist(
         string Key, string Name, string[] Words, int Count, long ArtId);
 
     /// <summary>
     /// Words is an array, so record equality compares it by reference, not by its contents.
     /// </summary>
-    private sealed record PhoneAlbum(
+    private sealed partial record PhoneAlbum(
         string AKey, string Artist, string Name, string[] Words, int Count, long ArtId);
 }
