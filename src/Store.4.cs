@@ -75,7 +75,7 @@ LIMIT $l";
         return Convert.ToInt32(c.ExecuteScalar() ?? 0);
     }
 
-    public List<(ScanFile f, double score)> ScanSearchFts(string query, int limit)
+    public List<(ScanFile File, double Score)> ScanSearchFts(string query, int limit)
     {
         EnsureScanTables();
         var l = new List<(ScanFile, double)>();

@@ -450,4 +450,97 @@ public partial class Store
         while (r.Read()) list.Add((r.GetInt64(0), r.GetInt32(1)));
         return list;
     }
+
+    // ---- the digester's and the sweeps' work lists ----
+
+    private const string LiveNotMachinery = "b.id IN (SELECT rowid FROM blocks_fts) AND (b.proc IS NULL OR b.proc NOT LIKE '\\_\\_%' ESCAPE '\\')";
+
+    /// <summary>Live blocks with no digest yet, newest first.</summary>
+    public List<Block> BlocksMissingDigest(int limit)
+    {
+        EnsureDigestColumn();
+        return ReadBlocks($"SELECT {BlockCols} FROM blocks b WHERE (b.digest IS NULL OR b.digest='') AND {LiveNotMachinery} ORDER BY b.id DESC LIMIT $l",
+            c => c.Parameters.AddWithValue("$l", limit));
+    }
+
+    public int CountMissingDigests()
+    {
+        EnsureDigestColumn();
+        using var c = _db.CreateCommand();
+        c.CommandText = $"SELECT COUNT(*) FROM blocks b WHERE (b.digest IS NULL OR b.digest='') AND {LiveNotMachinery}";
+        return Convert.ToInt32(c.ExecuteScalar());
+    }
+
+    /// <summary>Live blocks with a screenshot that no vision caption (👁 digest, [seen:] tag) covers yet
+    /// and that are not marked unreadable (·), newest first.</summary>
+    public List<Block> BlocksNeedingVision(int limit)
+    {
+        EnsureDigestColumn();
+        return ReadBlocks($"SELECT {BlockCols} FROM blocks b WHERE b.shot IS NOT NULL AND b.shot <> '' AND COALESCE(b.digest,'') NOT LIKE '👁%' " +
+                          $"AND COALESCE(b.digest,'') <> '·' AND COALESCE(b.ocr,'') NOT LIKE '%[seen:%' AND {LiveNotMachinery} ORDER BY b.id DESC LIMIT $l",
+            c => c.Parameters.AddWithValue("$l", limit));
+    }
+
+    /// <summary>Receipts (by digest, title or text) with a screenshot whose total has not been read
+    /// yet (no [total: …] in the text), newest first.</summary>
+    public List<Block> BlocksNeedingTotalRead(int limit)
+    {
+        EnsureDigestColumn();
+        return ReadBlocks($"SELECT {BlockCols} FROM blocks b WHERE b.shot IS NOT NULL AND b.shot <> '' AND COALESCE(b.ocr,'') NOT LIKE '%[total:%' " +
+                          "AND (lower(COALESCE(b.digest,'')) LIKE '%receipt%' OR lower(b.title) LIKE '%receipt%' OR lower(COALESCE(b.ocr,'')) LIKE '%receipt%') " +
+                          $"AND {LiveNotMachinery} ORDER BY b.id DESC LIMIT $l",
+            c => c.Parameters.AddWithValue("$l", limit));
+    }
+
+
+    /// <summary>Music and video blocks whose cover is still to fetch (poster state unset or 0), below an
+    /// id cursor, highest id first.</summary>
+    public List<Block> PosterSweepCandidates(int limit, long belowId)
+    {
+        EnsurePosterCol();
+        return ReadBlocks($"SELECT {BlockCols} FROM blocks b WHERE b.app IN ('Music','Video') AND b.target IS NOT NULL AND b.target <> '' " +
+                          $"AND COALESCE(b.poster,0)=0 AND b.id < $below AND b.id IN (SELECT rowid FROM blocks_fts) ORDER BY b.id DESC LIMIT $l", c =>
+        {
+            c.Parameters.AddWithValue("$below", belowId);
+            c.Parameters.AddWithValue("$l", limit);
+        });
+    }
+
+    /// <summary>Every live block's face: (id, title, app, target, screenshot), "" for none.</summary>
+    public List<(long, string, string, string, string)> AllFaces()
+    {
+        var list = new List<(long, string, string, string, string)>();
+        using var c = _db.CreateCommand();
+        c.CommandText = "SELECT id, title, app, COALESCE(target,''), COALESCE(shot,'') FROM blocks WHERE id IN (SELECT rowid FROM blocks_fts) ORDER BY id";
+        using var r = c.ExecuteReader();
+        while (r.Read()) list.Add((r.GetInt64(0), r.GetString(1), r.GetString(2), r.GetString(3), r.GetString(4)));
+        return list;
+    }
+
+    /// <summary>Chains that got blocks in [fromUtc, toUtc), the most filled first.</summary>
+    public List<long> ChainsFilledBetween(DateTime fromUtc, DateTime toUtc, int limit)
+    {
+        var ids = new List<long>();
+        using var c = _db.CreateCommand();
+        c.CommandText = "SELECT cb.chain_id FROM chain_blocks cb JOIN blocks b ON b.id=cb.block_id " +
+                        "WHERE COALESCE(b.added,b.created) >= $f AND COALESCE(b.added,b.created) < $t GROUP BY cb.chain_id ORDER BY COUNT(*) DESC LIMIT $l";
+        c.Parameters.AddWithValue("$f", fromUtc.ToUniversalTime().ToFileTimeUtc());
+        c.Parameters.AddWithValue("$t", toUtc.ToUniversalTime().ToFileTimeUtc());
+        c.Parameters.AddWithValue("$l", limit);
+        using var r = c.ExecuteReader();
+        while (r.Read()) ids.Add(r.GetInt64(0));
+        return ids;
+    }
+
+    /// <summary>Every chain, newest first.</summary>
+    public List<Chain> GetChains()
+    {
+        var list = new List<Chain>();
+        using var c = _db.CreateCommand();
+        c.CommandText = "SELECT id,title,kind,created FROM chains ORDER BY created DESC";
+        using var r = c.ExecuteReader();
+        while (r.Read())
+            list.Add(new Chain { Id = r.GetInt64(0), Title = r.GetString(1), Kind = (ChainKind)r.GetInt32(2), CreatedUtc = DateTime.FromFileTimeUtc(r.GetInt64(3)) });
+        return list;
+    }
 }
