@@ -42,11 +42,11 @@ public partial class Store
 
     public sealed class TrashBatch
     {
-        public List<(long ChainId, List<(long BlockId, int Pos)> Snap)> Items = new();
+        public List<(long BlockId, List<(long ChainId, int Pos)> Snap)> Items = new();
         /// <summary>
         /// Builds a new list on every access.
         /// </summary>
-        public IReadOnlyCollection<long> Ids => Items.ConvertAll(i => i.ChainId);
+        public IReadOnlyCollection<long> Ids => Items.ConvertAll(i => i.BlockId);
         public int Count => Items.Count;
         public List<Reminder> Reminders = new();
     }

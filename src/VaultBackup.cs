@@ -98,6 +98,7 @@ public static class VaultBackup
                 var root = Path.GetFullPath(stage) + Path.DirectorySeparatorChar;
                 foreach (var e in zip.Entries)
                 {
+                    if (e.FullName.EndsWith('/')) { progress?.Invoke(++done, total); continue; }
                     var dest = Path.GetFullPath(Path.Combine(stage, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
                     if (!dest.StartsWith(root, StringComparison.Ordinal)) throw new InvalidDataException("The move file names a path outside its folder.");
                     Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
