@@ -277,12 +277,12 @@ public partial class Store
     /// <summary>A caption in personal words ("my", "our", "family"…) marks a picture someone meant to keep.</summary>
     public static bool IsIntent(string? caption) => !string.IsNullOrWhiteSpace(caption) && IntentWords.IsMatch(caption);
 
-    // ---- music covers (blocks.poster: 0 unknown, 1 cover found, 2 refused, 3 checked, -1 none) ----
+    // ---- music covers (blocks.media_poster_state: 0 unknown, 1 cover found, 2 refused, 3 checked, -1 none) ----
 
     private void EnsurePosterCol()
     {
         if (_posterColReady) return;
-        TryExec("ALTER TABLE blocks ADD COLUMN poster INTEGER");
+        TryExec("ALTER TABLE blocks ADD COLUMN media_poster_state INTEGER");
         _posterColReady = true;
     }
 
@@ -290,19 +290,28 @@ public partial class Store
     {
         EnsurePosterCol();
         using var c = _db.CreateCommand();
-        c.CommandText = "UPDATE blocks SET poster=$s WHERE id=$id";
+        c.CommandText = "UPDATE blocks SET media_poster_state=$s WHERE id=$id";
         c.Parameters.AddWithValue("$s", state);
         c.Parameters.AddWithValue("$id", blockId);
         c.ExecuteNonQuery();
     }
 
-    /// <summary>Records a cover found for a block, pending until it is confirmed (state 1 when it came
-    /// with bytes), and returns the log line.</summary>
-    public string PendingPoster(string source, long blockId, string kind, byte[]? bytes, string note)
+    /// <summary>A cover found for a block: with a tag (a fix run) it is written, encrypted, as the block's
+    /// picture — over its stored cover when that lives in the shots folder, else as a new file there —
+    /// and the poster state set to 1; with an empty tag (a dry run) nothing is written. Returns the log line.</summary>
+    public string PendingPoster(string source, long blockId, string kind, byte[]? bytes, string tag)
     {
-        SetPosterState(blockId, bytes is { Length: > 0 } ? 1 : 0);
-        SetSetting($"poster:{blockId}", $"{kind}|{source}|{note}|{DateTime.UtcNow:o}");
-        return $"[poster] {source}: #{blockId} {kind} {(bytes is { Length: > 0 } ? bytes.Length + " bytes" : "no bytes")}{(note.Length > 0 ? " · " + note : "")}";
+        var b = GetBlock(blockId);
+        if (b == null) return $"[{kind}] {source}: block {blockId} is gone";
+        if (bytes is not { Length: > 0 }) return $"[{kind}] {source}: #{blockId} \"{b.Title}\" — no picture";
+        if (string.IsNullOrEmpty(tag)) return $"[{kind}] {source}: #{blockId} \"{b.Title}\" — cover found ({bytes.Length:N0} bytes), dry run";
+        var shots = Path.GetFullPath(ShotsDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var path = !string.IsNullOrEmpty(b.ScreenshotPath) && Path.GetFullPath(b.ScreenshotPath).StartsWith(shots, StringComparison.OrdinalIgnoreCase)
+            ? b.ScreenshotPath : Path.Combine(ShotsDir, $"thumb_{Guid.NewGuid():N}.png");
+        ShotCrypto.EncryptToFile(bytes, path);
+        UpdateScreenshotPath(blockId, path);
+        SetPosterState(blockId, 1);
+        return $"[{kind}] {source}: #{blockId} \"{b.Title}\" — cover written ({tag})";
     }
 
     /// <summary>Music blocks: (id, title, song file, stored cover).</summary>
@@ -353,16 +362,16 @@ public partial class Store
         return c.ExecuteNonQuery();
     }
 
-    /// <summary>Blocks with a screenshot but no OCR text yet: (id, shot, created, app), newest first.</summary>
-    public List<(long Id, string Path, DateTime Start, string App)> BlocksNeedingOcr(int limit)
+    /// <summary>Blocks with a screenshot but no OCR text yet: (id, shot, title, app), newest first.</summary>
+    public List<(long Id, string Path, string Start, string App)> BlocksNeedingOcr(int limit)
     {
-        var list = new List<(long, string, DateTime, string)>();
+        var list = new List<(long, string, string, string)>();
         using var c = _db.CreateCommand();
-        c.CommandText = "SELECT id, shot, created, app FROM blocks WHERE shot IS NOT NULL AND shot <> '' AND (ocr IS NULL OR ocr='') " +
+        c.CommandText = "SELECT id, shot, title, app FROM blocks WHERE shot IS NOT NULL AND shot <> '' AND (ocr IS NULL OR ocr='') " +
                         "AND id IN (SELECT rowid FROM blocks_fts) ORDER BY id DESC LIMIT $l";
         c.Parameters.AddWithValue("$l", limit);
         using var r = c.ExecuteReader();
-        while (r.Read()) list.Add((r.GetInt64(0), r.GetString(1), DateTime.FromFileTimeUtc(r.GetInt64(2)), r.GetString(3)));
+        while (r.Read()) list.Add((r.GetInt64(0), r.GetString(1), r.GetString(2), r.GetString(3)));
         return list;
     }
 
@@ -499,7 +508,7 @@ public partial class Store
     {
         EnsurePosterCol();
         return ReadBlocks($"SELECT {BlockCols} FROM blocks b WHERE b.app IN ('Music','Video') AND b.target IS NOT NULL AND b.target <> '' " +
-                          $"AND COALESCE(b.poster,0)=0 AND b.id < $below AND b.id IN (SELECT rowid FROM blocks_fts) ORDER BY b.id DESC LIMIT $l", c =>
+                          $"AND COALESCE(b.media_poster_state,0)=0 AND b.id < $below AND b.id IN (SELECT rowid FROM blocks_fts) ORDER BY b.id DESC LIMIT $l", c =>
         {
             c.Parameters.AddWithValue("$below", belowId);
             c.Parameters.AddWithValue("$l", limit);
