@@ -282,10 +282,13 @@ public static class Interop
         bool attached = fgThread != 0 && fgThread != me && AttachThreadInput(me, fgThread, true);
         try
         {
-            // A lone ALT tap lifts the foreground lock that would otherwise only flash the taskbar.
-            keybd_event(0x12, 0, 0, 0); keybd_event(0x12, 0, 2, 0);
             BringWindowToTop(hwnd);
-            SetForegroundWindow(hwnd);
+            if (!SetForegroundWindow(hwnd))
+            {
+                // Refused by the foreground lock: a lone ALT tap counts as input and lifts it.
+                keybd_event(0x12, 0, 0, 0); keybd_event(0x12, 0, 2, 0);
+                SetForegroundWindow(hwnd);
+            }
         }
         finally { if (attached) AttachThreadInput(me, fgThread, false); }
     }
@@ -312,6 +315,8 @@ public static class Interop
     {
         long ex = GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64();
         SetWindowLongPtr(hwnd, GWL_EXSTYLE, (nint)(ex | WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_NOACTIVATE));
+        // A window that was not layered yet shows nothing until it is given an opacity.
+        if ((ex & WS_EX_LAYERED) == 0) SetLayeredWindowAttributes(hwnd, 0, 255, 0x2 /*LWA_ALPHA*/);
     }
 
     /// <summary>Hides (true) or shows (false) the window through DWM without changing its state.</summary>
@@ -478,6 +483,7 @@ public static class Interop
     [DllImport("user32.dll")] static extern nint GetWindow(nint hwnd, uint cmd);
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")] static extern nint GetWindowLongPtr(nint hwnd, int index);
     [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")] static extern nint SetWindowLongPtr(nint hwnd, int index, nint value);
+    [DllImport("user32.dll")] static extern bool SetLayeredWindowAttributes(nint hwnd, uint key, byte alpha, uint flags);
     [DllImport("user32.dll")] static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
     [DllImport("user32.dll")] static extern bool GetWindowDisplayAffinity(nint hwnd, out uint affinity);
     [DllImport("dwmapi.dll")] static extern int DwmGetWindowAttribute(nint hwnd, int attr, out RECT value, int size);

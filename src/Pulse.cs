@@ -27,10 +27,8 @@ public static class Pulse
     public static string Version =>
         System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "dev";
 
-    /// <summary>A developer's run: a debugger is attached or the exe runs from a build folder.</summary>
-    public static bool IsDev =>
-        System.Diagnostics.Debugger.IsAttached
-        || AppContext.BaseDirectory.Contains(Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+    /// <summary>A developer's build (the updater's own test).</summary>
+    public static bool IsDev => UpdateService.IsDevBuild;
 
     /// <summary>True when the daily check-in is switched off (no check-in, no usage summary, no uninstall note).</summary>
     public static bool Off(Store store) => store.GetSetting(OffKey) == "1";
