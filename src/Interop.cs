@@ -77,7 +77,7 @@ public static class Interop
     public static Rectangle VirtualBounds()
         => new(GetSystemMetrics(76), GetSystemMetrics(77), GetSystemMetrics(78), GetSystemMetrics(79));
 
-    public static List<(Rectangle bounds, bool primary)> AllMonitors()
+    public static List<(Rectangle Bounds, bool Primary)> AllMonitors()
     {
         var list = new List<(Rectangle, bool)>();
         EnumDisplayMonitors(0, 0, (mon, _, _, _) =>
