@@ -4,7 +4,7 @@ namespace Recall;
 
 /// <summary>
 /// Extractive summaries, all local: sentences are ranked by how many of the text's frequent words
-/// they carry, the best come back in reading order as key points, the most frequent words as key
+/// they carry, the best third (up to seven) come back in reading order as key points, the most frequent words as key
 /// terms.
 /// </summary>
 public static class Summarizer
@@ -40,7 +40,7 @@ public static class Summarizer
             var ws = WordRx.Matches(s).Select(m => m.Value.ToLowerInvariant()).ToList();
             double score = ws.Sum(w => freq.TryGetValue(w, out var f) ? f : 0) / Math.Sqrt(ws.Count);
             return (s, i, score);
-        }).OrderByDescending(x => x.score).Take(MaxPoints).OrderBy(x => x.i).Select(x => x.s).ToList();
+        }).OrderByDescending(x => x.score).Take(Math.Clamp((sentences.Count + 2) / 3, 1, MaxPoints)).OrderBy(x => x.i).Select(x => x.s).ToList();
 
         var terms = freq.Where(kv => kv.Value > 1).OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key)
                         .Take(MaxTerms).Select(kv => kv.Key).ToList();
