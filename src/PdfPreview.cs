@@ -21,6 +21,7 @@ public static class PdfPreview
         using var page = doc.GetPage((uint)index);
         using var ras = new InMemoryRandomAccessStream();
         await page.RenderToStreamAsync(ras, new PdfPageRenderOptions { DestinationWidth = width, BitmapEncoderId = Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId });
+        ras.Seek(0);
         using var ms = new MemoryStream();
         await ras.AsStreamForRead().CopyToAsync(ms);
         return ms.ToArray();
