@@ -22,6 +22,7 @@ public class ParcelTests : IDisposable
     {
         _relay.Dispose();
         Environment.SetEnvironmentVariable("ZALVEMEX_RELAY", null);
+        Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", null);
         try { Directory.Delete(_dir, true); } catch { }
     }
 

@@ -15,6 +15,7 @@ public class ProTests : IDisposable
     public void Dispose()
     {
         _server.Dispose();
+        Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", null);
         try { Directory.Delete(_dir, true); } catch { }
     }
 
