@@ -15,7 +15,7 @@ public static class OcrService
     /// (150) for a browser window, else nothing.</summary>
     public static int BrowserCrop(string? app) =>
         app is { Length: > 0 } && (UrlGrabber.IsBrowser(app)
-            || new[] { "chrome", "edge", "firefox", "brave", "opera", "vivaldi", "arc" }
+            || new[] { "chrome", "edge", "firefox", "brave", "opera", "vivaldi" }
                 .Any(b => app.Contains(b, StringComparison.OrdinalIgnoreCase))) ? 150 : 0;
 
     /// <summary>The text of a picture file, or "" when nothing could be read.</summary>
