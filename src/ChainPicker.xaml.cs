@@ -12,14 +12,35 @@ public partial class ChainPicker : Window
 	/// Only meaningful after ShowDialog returns true; on Cancel or Esc it keeps its default of 0.
 	/// </summary>
 	public long SelectedId { get; private set; }
+	readonly bool _modeless;
 
 	/// <summary>
 	/// One button per target, in the order given; an empty list leaves only Cancel.
 	/// </summary>
 	public ChainPicker(string sourceName, IReadOnlyList<(long Id, string Name)> targets)
+		: this(targets, $"Put a portal to \"{sourceName}\" inside which chain?") { }
+
+	/// <summary>
+	/// Modeless form: every chain a block can be filed into (newest first), under the given
+	/// header; a click hands the chain's id and title to <paramref name="picked"/> and closes.
+	/// </summary>
+	public ChainPicker(Store store, string header, nint owner, Action<long, string> picked)
+		: this(store.GetFileableChains().Select(c => (c.Id, c.Title)).ToList(), header)
+	{
+		_modeless = true;
+		if (owner != 0) new System.Windows.Interop.WindowInteropHelper(this).Owner = owner;
+		Closed += (_, _) =>
+		{
+			if (SelectedId == 0) return;
+			var title = List.Children.OfType<Button>().FirstOrDefault(b => (long)b.Tag == SelectedId)?.Content as string ?? "";
+			picked(SelectedId, title);
+		};
+	}
+
+	ChainPicker(IReadOnlyList<(long Id, string Name)> targets, string header)
 	{
 		InitializeComponent();
-		SubHeader.Text = $"Put a portal to \"{sourceName}\" inside which chain?";
+		SubHeader.Text = header;
 		foreach (var (id, name) in targets)
 		{
 			var b = new Button
@@ -41,7 +62,8 @@ public partial class ChainPicker : Window
 				// The id rides on the button's Tag, so the handler reads it back from the sender
 				// instead of a loop variable.
 				SelectedId = (long)((Button)s).Tag;
-				DialogResult = true;
+				// DialogResult can only be set on a window shown as a dialog.
+				if (!_modeless) DialogResult = true;
 				Close();
 			};
 			List.Children.Add(b);
@@ -50,7 +72,7 @@ public partial class ChainPicker : Window
 
 	private void Cancel_Click(object sender, RoutedEventArgs e)
 	{
-		DialogResult = false;
+		if (!_modeless) DialogResult = false;
 		Close();
 	}
 
