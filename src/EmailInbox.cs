@@ -97,25 +97,32 @@ public sealed class EmailInbox
         {
             if (ct.IsCancellationRequested) break;
             var msg = await folder.GetMessageAsync(uid, ct);
-            var atts = new List<(string name, byte[] data)>();
-            foreach (var att in msg.Attachments)
-            {
-                if (att is MimePart part)
-                {
-                    using var ms = new MemoryStream();
-                    await part.Content.DecodeToAsync(ms, ct);
-                    atts.Add((part.FileName ?? "attachment", ms.ToArray()));
-                }
-            }
-            var mail = new IncomingMail(
-                string.IsNullOrWhiteSpace(msg.Subject) ? "(no subject)" : msg.Subject,
-                msg.From.ToString(), msg.HtmlBody, msg.TextBody ?? "", atts,
-                msg.MessageId);
+            var mail = await ToIncomingAsync(msg, ct);
             await _import(mail);                       // throws → stays unread, retried
             if (cfg.MarkSeen)
                 await folder.AddFlagsAsync(uid, MessageFlags.Seen, true, ct);   // only after a clean import
         }
         await client.DisconnectAsync(true, ct);
+    }
+
+    /// <summary>One decoded message as the app imports it: subject (or "(no subject)"), sender,
+    /// both bodies and every attachment's bytes.</summary>
+    internal static async Task<IncomingMail> ToIncomingAsync(MimeMessage msg, CancellationToken ct)
+    {
+        var atts = new List<(string name, byte[] data)>();
+        foreach (var att in msg.Attachments)
+        {
+            if (att is MimePart part)
+            {
+                using var ms = new MemoryStream();
+                await part.Content.DecodeToAsync(ms, ct);
+                atts.Add((part.FileName ?? "attachment", ms.ToArray()));
+            }
+        }
+        return new IncomingMail(
+            string.IsNullOrWhiteSpace(msg.Subject) ? "(no subject)" : msg.Subject,
+            msg.From.ToString(), msg.HtmlBody, msg.TextBody ?? "", atts,
+            msg.MessageId);
     }
 
     /// <summary>Connection test for the settings page — a dry run that reports what

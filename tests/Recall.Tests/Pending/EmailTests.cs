@@ -31,4 +31,19 @@ public class EmailTests
         Assert.Equal("https://mail.google.com/mail/u/0/#search/in%3Asent%20to%3Ax%40y.z%20subject%3A%22Hi%22",
             EmailService.GmailSentLink(null, "x@y.z", "Hi"));
     }
+
+    [Fact]
+    public async Task IncomingMessageImportsWithBodiesAndAttachmentBytes()
+    {
+        var body = new BodyBuilder { TextBody = "see attached", HtmlBody = "<p>see attached</p>" };
+        body.Attachments.Add("list.csv", new byte[] { 1, 2, 3 });
+        var msg = new MimeMessage { Body = body.ToMessageBody() };
+        msg.From.Add(new MailboxAddress("Ann", "ann@example.org"));
+        var mail = await EmailInbox.ToIncomingAsync(msg, CancellationToken.None);
+        Assert.Equal("(no subject)", mail.Subject);
+        Assert.Equal("\"Ann\" <ann@example.org>", mail.From);
+        Assert.Equal(("see attached", "<p>see attached</p>"), (mail.Text, mail.Html));
+        Assert.Equal("list.csv", mail.Attachments.Single().name);
+        Assert.Equal(new byte[] { 1, 2, 3 }, mail.Attachments.Single().data);
+    }
 }
