@@ -89,6 +89,32 @@ static class TinyOnnx
     static byte[] ValueInfo(string name, int elemType, params object[] dims) =>
         Cat(F(1, name), F(2, F(1, Cat(F(1, (ulong)elemType), F(2, Cat(dims.Select(d => F(1, Dim(d))).ToArray()))))));
 
+    static byte[] IntAttr(string name, long v) => Cat(F(1, name), F(3, (ulong)v), F(20, 2UL));
+    static byte[] IntsAttr(string name, params long[] v) => Cat(F(1, name), Cat(v.Select(x => F(8, (ulong)x)).ToArray()), F(20, 7UL));
+    static byte[] Model(byte[] graph) => Cat(F(1, 8UL), F(8, Cat(F(1, ""), F(2, 13UL))), F(7, graph));
+    static byte[] Floats(string name, float[] data, params int[] dims)
+    {
+        var raw = new byte[data.Length * 4];
+        Buffer.BlockCopy(data, 0, raw, 0, raw.Length);
+        return Cat(Cat(dims.Select(d => F(1, (ulong)d)).ToArray()), F(2, 1UL), F(8, name), F(9, raw));
+    }
+
+    /// <summary>CLIP-shaped text model: text_embeds = float(input_ids) · W ([1,77] × [77,D]).</summary>
+    public static byte[] ClipTextModel(float[] w, int d)
+    {
+        var cast = Cat(F(1, "input_ids"), F(2, "ids_f"), F(4, "Cast"), F(5, IntAttr("to", 1)));
+        var mm = Cat(F(1, "ids_f"), F(1, "w"), F(2, "text_embeds"), F(4, "MatMul"));
+        return Model(Cat(F(1, cast), F(1, mm), F(2, "t"), F(5, Floats("w", w, 77, d)),
+            F(11, ValueInfo("input_ids", 7, 1, 77)), F(11, ValueInfo("attention_mask", 7, 1, 77)), F(12, ValueInfo("text_embeds", 1, 1, d))));
+    }
+
+    /// <summary>CLIP-shaped vision model: image_embeds = the mean of each colour plane ([1,3,224,224] → [1,3]).</summary>
+    public static byte[] ClipVisionModel()
+    {
+        var mean = Cat(F(1, "pixel_values"), F(2, "image_embeds"), F(4, "ReduceMean"), F(5, IntsAttr("axes", 2, 3)), F(5, IntAttr("keepdims", 0)));
+        return Model(Cat(F(1, mean), F(2, "v"), F(11, ValueInfo("pixel_values", 1, 1, 3, 224, 224)), F(12, ValueInfo("image_embeds", 1, 1, 3))));
+    }
+
     /// <summary>inputs input_ids, attention_mask (int64 [1,n]); output last_hidden_state = table[input_ids] ([1,n,D]).</summary>
     public static byte[] GatherModel(float[] table, int v, int d)
     {
