@@ -199,15 +199,19 @@ public partial class Store
 
     // ---- never again: what was deleted for good is refused when it comes back ----
 
+    // The set is shared by every Store of the process; it belongs to one data folder.
+    private static string? _neverAgainDir;
+
     private HashSet<string> NeverAgain()
     {
-        if (_neverAgain != null) return _neverAgain;
+        if (_neverAgain != null && _neverAgainDir == DataDir) return _neverAgain;
         Exec("CREATE TABLE IF NOT EXISTS never_again(k TEXT PRIMARY KEY, at INTEGER)");
         var set = new HashSet<string>(StringComparer.Ordinal);
         using var c = _db.CreateCommand();
         c.CommandText = "SELECT k FROM never_again";
         using var r = c.ExecuteReader();
         while (r.Read()) set.Add(r.GetString(0));
+        _neverAgainDir = DataDir;
         return _neverAgain = set;
     }
 

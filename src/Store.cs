@@ -7,8 +7,9 @@ public partial class Store : IDisposable
 {
     private readonly SqliteConnection _db;
     private readonly string? _password;
-    // Schema/migrations run ONCE per process, not once per open.
+    // Schema/migrations run ONCE per process (per vault file), not once per open.
     private static volatile bool _schemaApplied;
+    private static string? _schemaAppliedTo;
     // Pending-restore is checked ONCE per process.
     private static bool _pendingRestoreChecked;
     // Real daily chains carry this link so renaming them doesn't spawn duplicates.
@@ -139,7 +140,7 @@ public partial class Store : IDisposable
         long tConnect = swAll.ElapsedMilliseconds;
 
         ShotCrypto.Init(key);
-        if (_schemaApplied)
+        if (_schemaApplied && _schemaAppliedTo == dbPath)
         {
             // Schema/migrations already ran in this process. journal_mode is persistent,
             // but the other pragmas must be set again on every new connection.
@@ -343,6 +344,7 @@ WHERE origin IS NULL AND target IS NOT NULL AND window <> target
 
         // Set only after every step above has run; if the integrity check throws, the next Store
         // in this process retries the whole schema batch.
+        _schemaAppliedTo = dbPath;
         _schemaApplied = true;
         if (swAll.ElapsedMilliseconds > 1500)
             Log.Write($"[store] slow first open: {swAll.ElapsedMilliseconds}ms — key {tKey}ms, connect {tConnect - tKey}ms, " +

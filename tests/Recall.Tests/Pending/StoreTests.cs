@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Recall.Tests;
 
-/// <summary>One vault per test process: Store applies its schema once per process, so every test
-/// here shares the data folder the fixture opened first (ZALVEMEX_DATA_DIR at a temp folder).</summary>
+/// <summary>The vault these tests share: ZALVEMEX_DATA_DIR at a temp folder, set for the whole
+/// collection (the variable is process-wide, so the collection runs apart from the others).</summary>
 public sealed class VaultFixture : IDisposable
 {
     public string Dir { get; } = Path.Combine(Path.GetTempPath(), "zmx-vault-" + Guid.NewGuid().ToString("N"));
@@ -29,10 +29,14 @@ public sealed class VaultFixture : IDisposable
         S = new Store();
     }
 
-    public void Dispose() { try { S.Dispose(); SqliteConnection.ClearAllPools(); Directory.Delete(Dir, true); } catch { } }
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", null);
+        try { S.Dispose(); SqliteConnection.ClearAllPools(); Directory.Delete(Dir, true); } catch { }
+    }
 }
 
-[CollectionDefinition("vault")] public sealed class VaultCollection : ICollectionFixture<VaultFixture> { }
+[CollectionDefinition("vault", DisableParallelization = true)] public sealed class VaultCollection : ICollectionFixture<VaultFixture> { }
 
 [Collection("vault")]
 public class StoreTests(VaultFixture fx)
@@ -107,7 +111,7 @@ public class StoreTests(VaultFixture fx)
             Assert.True(File.Exists(db + ".plainbak"));
             Assert.Throws<SqliteException>(() => Count(db, null, "settings"));
         }
-        finally { Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", fx.Dir); }
+        finally { Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", fx.Dir); try { Directory.Delete(dir, true); } catch { } }
     }
 
     [Fact]
