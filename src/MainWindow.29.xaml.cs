@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     {
         // A date query always takes the name-matching path even with the nominator on; the
         // evidence argument is used only by the nominator path.
-        if (!Store.UseChainNominator || Store.IsDateQuery(query))
+        if (!Store.UseChainNominator || ParseRange(query) != null)
             return _store.ChainsMatchingName(query)
                 .Where(c => RoutableChain(c.Title)).ToList();
         return NominatedChains(query, evidence);

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
@@ -186,23 +185,10 @@ public partial class Store
         "chain", "chains", "day", "days", "daily", "topic", "topics", "search", "searches", "mail", "mails", "email", "emails",
         "music", "song", "songs", "saved", "session", "sessions", "reminder", "reminders", "style", "styles",
         "photo", "photos", "picture", "pictures", "image", "images", "video", "videos", "doc", "docs", "document", "documents",
-        "pdf", "pdfs", "note", "notes", "file", "files",
+        "pdf", "pdfs", "note", "notes", "file", "files", "screenshot", "screenshots", "link", "links",
     };
 
     public static bool IsChainKindWord(string w) => ChainKindWords.Contains(w ?? "");
-
-    /// <summary>True when the whole query names a date or a day ("yesterday", "march 5", "2024-03-05").</summary>
-    public static bool IsDateQuery(string query)
-    {
-        var q = (query ?? "").Trim().ToLowerInvariant();
-        if (q.Length == 0) return false;
-        if (q is "today" or "yesterday" or "last week" or "this week" or "last month" or "this month") return true;
-        if (Regex.IsMatch(q, @"^(19|20)\d\d$")) return true;
-        var ci = CultureInfo.InvariantCulture;
-        string[] fmts = { "yyyy-MM-dd", "MMMM d yyyy", "MMMM d, yyyy", "MMMM d", "MMM d", "MMMM yyyy", "MMMM", "d MMMM", "d MMMM yyyy", "M/d/yyyy", "M/d" };
-        return DateTime.TryParseExact(q, fmts, ci, DateTimeStyles.AllowWhiteSpaces, out _)
-            || ci.DateTimeFormat.DayNames.Any(d => d.Equals(q, StringComparison.OrdinalIgnoreCase));
-    }
 
     /// <summary>Chains whose name holds every subject word of the query (kind words aside while the
     /// kind-word gate is on); exact names first.</summary>
