@@ -92,7 +92,7 @@ public class StoreTests(VaultFixture fx)
     }
 
     [Fact]
-    public void PlaintextVaultIsEncryptedOnceOnOpen()
+    public void PlaintextVaultIsEncryptedOnceAndItsOldIndexRebuilt()
     {
         var dir = Path.Combine(Path.GetTempPath(), "zmx-legacy-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -100,7 +100,11 @@ public class StoreTests(VaultFixture fx)
         using (var c = Open(db, null))
         using (var cmd = c.CreateCommand())
         {
-            cmd.CommandText = "CREATE TABLE settings(key TEXT PRIMARY KEY, value TEXT); INSERT INTO settings VALUES('legacy','yes');";
+            // An early vault: plaintext, and a search index still carrying chain names instead of the label.
+            cmd.CommandText = "CREATE TABLE settings(key TEXT PRIMARY KEY, value TEXT); INSERT INTO settings VALUES('legacy','yes');" +
+                "CREATE TABLE blocks(id INTEGER PRIMARY KEY, title TEXT NOT NULL, app TEXT NOT NULL, window TEXT NOT NULL, target TEXT, shot TEXT, ocr TEXT NOT NULL, created INTEGER NOT NULL);" +
+                $"INSERT INTO blocks(id,title,app,window,ocr,created) VALUES(7,'Tax folder','Explorer','','scan 🏷 receipts',{DateTime.UtcNow.ToFileTimeUtc()});" +
+                "CREATE VIRTUAL TABLE blocks_fts USING fts5(title, app, window, ocr, chain_names);";
             cmd.ExecuteNonQuery();
         }
         try
@@ -110,6 +114,7 @@ public class StoreTests(VaultFixture fx)
             Assert.Equal("yes", legacy.GetSetting("legacy"));
             Assert.True(File.Exists(db + ".plainbak"));
             Assert.Throws<SqliteException>(() => Count(db, null, "settings"));
+            Assert.Equal(7, Assert.Single(legacy.Search("receipts", 10)).Id);   // rebuilt with the 🏷 label
         }
         finally { Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", fx.Dir); try { Directory.Delete(dir, true); } catch { } }
     }
