@@ -22,11 +22,13 @@ public partial class MainWindow
         HoverOverlay.MouseLeave += HoverOverlay_MouseLeave;
         HoverOverlay.MouseLeftButtonUp += HoverOverlay_LeftClick;
         HoverOverlay.MouseRightButtonUp += HoverOverlay_RightClick;
+        _debounce.Tick += RecallDebounce_Tick;
 
         // Vault upkeep that needs no window: day chains named by date, the run-at-login default,
         // the external-drive mirror and the automatic snapshots.
         try { _store.RenameDayChainsToDates(); } catch (Exception ex) { Log.Write("day chains: " + ex.Message); }
         StartupEntry.ApplyDefaultOnce(_store);
+        ShellMenu.ApplyDefaultOnce(_store);
         MirrorBackup.Start(_store);
         AutoBackup.Start(_store);
         Loaded += MainWindow_Loaded;
@@ -36,6 +38,8 @@ public partial class MainWindow
     {
         Loaded -= MainWindow_Loaded;
         RebaseAfterRestoreIfNeeded();
+        LoadSettingsCard();
+        ApplyCloudRoots(false);
         CleanLeftoverMix();
         SeedDemoChainsOnce();
         SeedHistory();
