@@ -471,7 +471,6 @@ public partial class MainWindow
         UnclearMoviesOnce();
         RestoreListedClearsOnce();
         RecreatePrinceMusicOnce();
-        RepairJellyRollOnce();
         if (_beacon == null) ShowTabBeacon();
     }
 }

@@ -58,6 +58,7 @@ public partial class MainWindow
         StartSlowOpLog();
         StartUpdateHeartbeat();
         StartProSubCheck();
+        StartEdgeWatch();
 
         RunStartupIndexing();
         _ = BackfillAsync();

@@ -97,7 +97,7 @@ public partial class MainWindow
         BuildScoutCard(run);
         Log.Write($"[scout] start — concept {string.Join(",", concept.Select(b => b.Id))} \"{Trunc(concept[0].Title ?? "", 60)}\", up to {sites} site(s)");
         // Fire-and-forget: ScoutAsync runs on its own and the caller returns at once.
-        _ = ScoutAsync(run, key, sites);
+        _ = RunScoutAsync(run, key, sites);
     }
 
     /// <summary>One result window + Gemini's pick of the part worth keeping: frame it at its own size, shoot it, and land

@@ -488,6 +488,7 @@ namespace Recall
             // the whole chain's arrows wash on — the spine only
             After(ShelfSize, gen, () => SetChainPulses(realVm, true, spine: true));
             // Every timed step shares gen, so a newer show cancels all of them at once.
+            void Act() => ShowChainNamePlate(vm, chainId, srcTile, accentColor, chainName, gen, realVm);
             After(1650, gen, Act);
         }
         private void HideLegendChip(bool hide, bool instant = false)
