@@ -18,6 +18,7 @@ public partial class MainWindow
         Title = "ZalveMex";
         ChainList.ItemsSource = _chains;
         PreviewMouseWheel += Window_PreviewMouseWheel;
+        WireBlockCards();
         HoverOverlay.MouseEnter += HoverOverlay_MouseEnter;
         HoverOverlay.MouseLeave += HoverOverlay_MouseLeave;
         HoverOverlay.MouseLeftButtonUp += HoverOverlay_LeftClick;
