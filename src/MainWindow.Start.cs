@@ -10,6 +10,7 @@ public partial class MainWindow
 {
     public MainWindow()
     {
+        BootMark("window: opening the vault");
         _store = new Store();
         _embed = new EmbeddingService();
         EmbeddingHolder.Instance = _embed;
@@ -38,16 +39,29 @@ public partial class MainWindow
     private void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
         Loaded -= MainWindow_Loaded;
+        BootMark("window: loaded");
+        _edgeHwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
         RebaseAfterRestoreIfNeeded();
         LoadSettingsCard();
         ApplyCloudRoots(false);
+        RenameMusicRegistries();
         CleanLeftoverMix();
         SeedDemoChainsOnce();
+        LinkOldReceipts();
+        MigrateEmailReceipts();
+        LoadStage();
+        RestoreStageDraft();
         SeedHistory();
         Reload();
         BuildCategoryBar();
         BuildTrailKindChips();
         WireChainDropTargets();
+        WireClearedStageDrop();
+        WireChainPick();
+        WireBenchDrop();
+        WireKiloSearch();
+        PrewarmCurtain();
+        BootMark("window: first screen built");
 
         StartCaptureServer();
         StartParcels();
@@ -69,6 +83,9 @@ public partial class MainWindow
         ShowOnThisDay();
         MaybeOfferTeachUp();
         MaybeAutoLoadWork();
+        ScheduleLibrarian();
+        StartLibBeacon();
+        ScheduleMusicFiler();
 
         var reminders = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
         reminders.Tick += (_, _) => CheckReminders();
@@ -82,14 +99,20 @@ public partial class MainWindow
             t.Start();
         }
 
-        // First run: the awakening window, then the walkthrough; later runs greet once.
+        // First run: the awakening window, then the walkthrough slides the panel out; later runs
+        // slide it out at once and greet once.
         if (_store.GetSetting("firstRunDone") != "1")
         {
+            Hide();
             var aw = new AwakeningWindow(_store, _embed);
             ArmFirstRunContinuation(aw);
             aw.Show();
         }
-        else if (_store.GetSetting("seenWelcome") != "1") ShowWelcome();
+        else
+        {
+            SlideOut();
+            if (_store.GetSetting("seenWelcome") != "1") ShowWelcome();
+        }
         if (App.WantsCaptureOnStart) ArmCaptureFromShell();
     }
 
