@@ -102,6 +102,11 @@ public partial class MainWindow
         _settingsInit = true;
         try
         {
+            Fill(StylePackBox, ("documentary", "Documentary"), ("news-explainer", "News explainer"), ("tech", "Tech"));
+            Fill(EmailProviderBox, ("gmail", "Gmail (in the browser)"), ("system", "My mail app"));
+            Fill(CaptureIntervalUnit, ("s", "seconds"), ("m", "minutes"), ("h", "hours"));
+            if (CaptureIntervalUnit.SelectedIndex < 0) CaptureIntervalUnit.SelectedIndex = 0;
+            CaptureIntervalBox.Text = _store.GetSetting("orbIntervalSecs") ?? "3";
             CaptureBarToggle.IsChecked = _store.GetSetting("ui:captureBar") != "0";
             ToolsBarToggle.IsChecked = _store.GetSetting("ui:toolsBar") != "0";
             EffectsBtnToggle.IsChecked = _store.GetSetting("ui:effectsBtn") != "0";
@@ -125,6 +130,13 @@ public partial class MainWindow
         }
         catch (Exception ex) { Log.Write("[settings] load: " + ex.Message); }
         finally { _settingsInit = false; }
+    }
+
+    /// <summary>A choice box's items, put in once.</summary>
+    private static void Fill(ItemsControl box, params (string Tag, string Text)[] items)
+    {
+        if (box.Items.Count > 0) return;
+        foreach (var (tag, text) in items) box.Items.Add(new ComboBoxItem { Tag = tag, Content = text });
     }
 
     private static void SelectByTag(Selector box, string tag)
@@ -377,8 +389,8 @@ public partial class MainWindow
     private void SaveCaptureInterval()
     {
         if (_settingsInit || !double.TryParse(CaptureIntervalBox.Text.Trim(), out var n) || n <= 0) return;
-        string unit = (CaptureIntervalUnit.SelectedItem as ComboBoxItem)?.Content as string ?? CaptureIntervalUnit.SelectedItem as string ?? "";
-        int mult = unit.StartsWith("h", StringComparison.OrdinalIgnoreCase) ? 3600 : unit.StartsWith("m", StringComparison.OrdinalIgnoreCase) ? 60 : 1;
+        string unit = (CaptureIntervalUnit.SelectedItem as ComboBoxItem)?.Tag as string ?? "s";
+        int mult = unit == "h" ? 3600 : unit == "m" ? 60 : 1;
         _store.SetSetting("orbIntervalSecs", Math.Max(1, (int)Math.Round(n * mult)).ToString());
     }
 

@@ -370,7 +370,7 @@ public partial class MainWindow
         // Only routable chains count, and the rail id set is rebuilt from scratch each time so
         // earlier search hits never linger.
         var affected = _store.ChainsForBlocks(sources.Select(b => b.Id).ToList())
-            .Where(t => RoutableChain(t.Chain.Title)).ToList();
+            .Where(t => RoutableChain(t.chain.Title)).ToList();
         _searchRailIds.Clear();
         foreach (var (chain, _) in affected)
         {

@@ -361,7 +361,7 @@ public partial class MainWindow
     /// A pick is pending only while its block still exists and it is still among the chain's
     /// suggestions, so a second keep is refused.
     /// </summary>
-    private bool ScoutPickPending(long chainId, long blockId) => _store.GetBlock(blockId) is not null && _store.GetDossierSuggestions(chainId).Any(s => s.Block.Id == blockId);
+    private bool ScoutPickPending(long chainId, long blockId) => _store.GetBlock(blockId) is not null && _store.GetDossierSuggestions(chainId).Any(s => s.block.Id == blockId);
 
     public bool KeepScoutPick(long chainId, long blockId) {
         if (_store.GetChain(chainId) is null || !ScoutPickPending(chainId, blockId)) { Log.Write($"[scout] keep {blockId}: not waiting any more"); return false; }
