@@ -92,7 +92,7 @@ public partial class MainWindow
         }
         // An earlier, finished run's card is closed, keeping its blocks, so only one scout card is
         // ever on screen.
-        if (_scout?.Card is not null) CloseScoutCard(_scout, keep: true);   // never two of them
+        if (_scout?.Card is not null) CloseScoutCard(_scout, instant: true);   // never two of them
         var run = _scout = new ScoutRun { Concept = concept, WatchOnce = watchOnce };
         BuildScoutCard(run);
         Log.Write($"[scout] start — concept {string.Join(",", concept.Select(b => b.Id))} \"{Trunc(concept[0].Title ?? "", 60)}\", up to {sites} site(s)");
