@@ -92,12 +92,12 @@ public partial class MainWindow
         }
         // An earlier, finished run's card is closed, keeping its blocks, so only one scout card is
         // ever on screen.
-        if (_scout?.Card is not null) CloseScoutCard(_scout, keep: true);   // never two of them
+        if (_scout?.Card is not null) CloseScoutCard(_scout, instant: true);   // never two of them
         var run = _scout = new ScoutRun { Concept = concept, WatchOnce = watchOnce };
         BuildScoutCard(run);
         Log.Write($"[scout] start — concept {string.Join(",", concept.Select(b => b.Id))} \"{Trunc(concept[0].Title ?? "", 60)}\", up to {sites} site(s)");
         // Fire-and-forget: ScoutAsync runs on its own and the caller returns at once.
-        _ = ScoutAsync(run, key, sites);
+        _ = RunScoutAsync(run, key, sites);
     }
 
     /// <summary>One result window + Gemini's pick of the part worth keeping: frame it at its own size, shoot it, and land
@@ -361,7 +361,7 @@ public partial class MainWindow
     /// A pick is pending only while its block still exists and it is still among the chain's
     /// suggestions, so a second keep is refused.
     /// </summary>
-    private bool ScoutPickPending(long chainId, long blockId) => _store.GetBlock(blockId) is not null && _store.GetDossierSuggestions(chainId).Any(s => s.Block.Id == blockId);
+    private bool ScoutPickPending(long chainId, long blockId) => _store.GetBlock(blockId) is not null && _store.GetDossierSuggestions(chainId).Any(s => s.block.Id == blockId);
 
     public bool KeepScoutPick(long chainId, long blockId) {
         if (_store.GetChain(chainId) is null || !ScoutPickPending(chainId, blockId)) { Log.Write($"[scout] keep {blockId}: not waiting any more"); return false; }
