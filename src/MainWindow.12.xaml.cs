@@ -81,7 +81,7 @@ public partial class MainWindow : Window
             using (var f = File.Create(pngPath)) enc.Save(f);
             return $"{pngPath} ({w}×{h})";
         }
-        finally { CloseGeminiCard(skip: true); }
+        finally { CloseGeminiCard(instant: true); }
     }
 
     // --- the Gemini handoff: the card → AI's kitchen ---

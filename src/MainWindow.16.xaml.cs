@@ -66,7 +66,7 @@ public partial class MainWindow
             // This is the bubbling KeyDown and checks e.Handled, so an Esc that something open
             // already consumed does not also end picking. That matches the bar's "Esc with nothing
             // open" wording.
-            if (_picking && e.Key == Key.Escape && !e.Handled) { EndPicking(toTour: true); e.Handled = true; }
+            if (_picking && e.Key == Key.Escape && !e.Handled) { EndPicking(reopen: true); e.Handled = true; }
         };
         // Releasing either Ctrl key disarms, so a plain click does not add a step.
         PreviewKeyUp += (_, e) => { if (_picking && (e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl)) SetPickArmed(false); };
@@ -92,7 +92,7 @@ public partial class MainWindow
         var badge = new Border { CornerRadius = new CornerRadius(11), Padding = new Thickness(10, 3, 10, 4), Background = PickGold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(HandoffMargin, 0, 8, 0), Child = _pickBarCount };
         var done = LearnPill("✓  Back to script", "#FFFFFF", "#1B2235", "Back to your script with the steps you picked");
         done.VerticalAlignment = VerticalAlignment.Center;
-        done.MouseLeftButtonUp += (_, e) => { e.Handled = true; EndPicking(toTour: true); };
+        done.MouseLeftButtonUp += (_, e) => { e.Handled = true; EndPicking(reopen: true); };
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(handle);
         row.Children.Add(_pickDot);
@@ -223,7 +223,7 @@ public partial class MainWindow
         var badge = new Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(11, 4, 11, 5), Background = PickGold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0), Child = _pickBarCount };
         var done = LearnPill("✓  Done", "#FFFFFF", "#1B2235", "Back to your script (Esc)");
         done.VerticalAlignment = VerticalAlignment.Center;
-        done.MouseLeftButtonUp += (_, e) => { e.Handled = true; EndPicking(toTour: true); };
+        done.MouseLeftButtonUp += (_, e) => { e.Handled = true; EndPicking(reopen: true); };
 
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(dot);

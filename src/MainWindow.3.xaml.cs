@@ -424,7 +424,7 @@ public partial class MainWindow
                 if (_peekDst != null) { _peekDst.TwinBrush = brush; _peekDst.IsStageTwin = true; }
                 // Linking waits for Loaded priority so the rail's tiles exist before they are
                 // linked.
-                Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => LinkPeek(fresh, tries: 0));
+                Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => LinkPeek(fresh, attempt: 0));
                 if (fresh) FoldTrailForPeek();
                 if (fresh) Log.Write($"[peek] ⛓ \"{c.Title}\" (chain {cid}) opened on the 1st's sub-chain rail for block {src.Source.Id} — {_peekTiles.Count} tile(s); the 2nd untouched");
         }
@@ -444,7 +444,7 @@ public partial class MainWindow
                 // If the Working History is already folded, the peek doesn't take ownership of
                 // that fold, so it won't unfold it later.
                 if (_trailFolded) return;
-                SetTrailFolded(true, remember: false, transient: false);
+                SetTrailFolded(true, false, false);
                 _peekFoldedTrail = true;
                 RefreshTrailPill();
                 Log.Write("[peek] Working History folded to its title bar while the rail is out");
@@ -458,7 +458,7 @@ public partial class MainWindow
                 // only when it is still folded.
                 if (!_trailFolded) return;
                 bool helpWasOpen = _helpOpen;
-                SetTrailFolded(false, remember: false, transient: false);
+                SetTrailFolded(false, false, false);
                 Log.Write("[peek] Working History back — the rail went" + (helpWasOpen ? " (the Help Center stepped away with the fold)" : ""));
         }
 

@@ -71,7 +71,7 @@ private bool TryDevPicFill(string question)
     if (!question.Trim().Equals("dev:picfill", StringComparison.OrdinalIgnoreCase)) return false;
     _suppressRecall = true; RecallBox.Clear(); _suppressRecall = false;
     Status.Text = "🖼 Drawing pictures for every file block that has none…";
-    EveryPictureSweepAsync(force: true);
+    EveryPictureSweepAsync(retryAll: true);
     return true;
 }
 private bool TryDevPictureAudit(string question)
@@ -90,12 +90,12 @@ private bool TryDevPictureAudit(string question)
 private void MoveSave_Click(object sender, RoutedEventArgs e)
 {
     SettingsPopup.IsOpen = false;
-    BackupVault(window: this);
+    BackupVault(owner: this);
 }
 private void MoveRestore_Click(object sender, RoutedEventArgs e)
 {
     SettingsPopup.IsOpen = false;
-    RestoreVault(window: this);
+    RestoreVault(owner: this);
 }
 // A move file records every file path as it stood on the machine that made it. The paths about the OLD PC's
 // own files are missing here, and a path ALREADY in the vault on this PC is never replaced, so a file such

@@ -443,7 +443,7 @@ public partial class MainWindow : Window
         // Calling this a second time does nothing.
         if (_alertSlot != null) return;
         if (BigGear.Parent is not Panel bar) { Log.Write("[alert] Settings isn't on a bar — no ALERT button"); return; }
-        _alertSlot = BuildAlertButton(multiBar: true, compact: false);
+        _alertSlot = BuildAlertButton(true);
         // Inserting at the gear's own index puts the button just before Settings.
         int i = bar.Children.IndexOf(BigGear);
         bar.Children.Insert(i, _alertSlot);

@@ -430,3 +430,109 @@ public partial class MainWindow
 
     List<long> TookFrom() => _tookFrom.OrderBy(x => x).ToList();
 }
+
+// The learn editor (user-written tours): the panel OpenLearnEditor builds around the LearnEditor
+// state that TutorialSpeech.cs and 72 hold, and the tour block it saves into the help chain.
+public partial class MainWindow
+{
+    void OpenLearnEditor(Block? edit)
+    {
+        if (_learnEditor != null) CloseLearnEditor(false, true);
+        var d = edit != null ? (edit.Title ?? "", edit.OcrText ?? "", edit.Id) : _learnDraft ?? ("", "", 0L);
+        var ed = new LearnEditor
+        {
+            owner = this, editId = d.Item3,
+            nameBox = new TextBox { Text = d.Item1, FontSize = 15, FontWeight = FontWeights.SemiBold, MaxLength = 60 },
+            scriptBox = new TextBox { Text = d.Item2, FontSize = 13.5, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MinHeight = 220, MaxHeight = 320, FontFamily = new FontFamily("Consolas") },
+            namePh = new TextBlock { Text = "Name your tour…", IsHitTestVisible = false, Foreground = Ui.Brush("#7D8BA6"), Margin = new Thickness(6, 3, 0, 0), FontSize = 15 },
+            scriptPh = new TextBlock { Text = "One step per line — say …, point at …, click …, type \"…\" into …", IsHitTestVisible = false,
+                Foreground = Ui.Brush("#7D8BA6"), Margin = new Thickness(6, 3, 0, 0), TextWrapping = TextWrapping.Wrap },
+            rows = new StackPanel(),
+            verdict = new TextBlock { FontSize = 13, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 8), TextWrapping = TextWrapping.Wrap },
+            reread = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) },
+        };
+        Border Act(string text, string bg, MouseButtonEventHandler click)
+        {
+            var b = new Border { CornerRadius = new CornerRadius(10), Background = Ui.Brush(bg), Padding = new Thickness(14, 6, 14, 7),
+                Margin = new Thickness(0, 0, 8, 0), Cursor = Cursors.Hand,
+                Child = new TextBlock { Text = text, FontSize = 13, FontWeight = FontWeights.Bold, Foreground = Brushes.White } };
+            b.MouseLeftButtonUp += click;
+            return b;
+        }
+        ed.saveBtn = Act("💾 Save", "#2D6CDF", ed.OnSave);
+        ed.tryBtn = Act("▶ Try it", "#43B02A", ed.OnTryIt);
+        ed.nameBox.TextChanged += ed.OnNameChanged;
+        ed.scriptBox.TextChanged += ed.OnScriptChanged;
+        ed.reread.Tick += ed.OnRereadTick;
+
+        var left = new StackPanel { Width = 420, Margin = new Thickness(0, 0, 16, 0) };
+        left.Children.Add(new TextBlock { Text = "✏ Write a tour", FontSize = 18, FontWeight = FontWeights.Bold, Foreground = Brushes.White, Margin = new Thickness(0, 0, 0, 8) });
+        left.Children.Add(new Grid { Children = { ed.nameBox, ed.namePh } });
+        left.Children.Add(new Border { Height = 8 });
+        left.Children.Add(new Grid { Children = { ed.scriptBox, ed.scriptPh } });
+        var acts = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+        acts.Children.Add(ed.saveBtn);
+        acts.Children.Add(ed.tryBtn);
+        acts.Children.Add(Act("🎯 Pick", "#8A5CF6", ed.OnPick));
+        acts.Children.Add(Act("Example", "#3A4660", ed.OnExample));
+        acts.Children.Add(Act("Cancel", "#3A4660", ed.OnCancel));
+        left.Children.Add(acts);
+        var right = new StackPanel { Width = 380 };
+        right.Children.Add(new TextBlock { Text = "HOW ZALVEMEX READS IT", FontSize = 11.5, FontWeight = FontWeights.Bold, Foreground = Ui.Brush("#8391AE") });
+        right.Children.Add(ed.verdict);
+        right.Children.Add(new ScrollViewer { Content = ed.rows, MaxHeight = 330, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        var panel = new Border
+        {
+            CornerRadius = new CornerRadius(18), Background = Ui.Brush("#F0141A2A"), Padding = new Thickness(22, 18, 22, 18),
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Opacity = 0,
+            Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 30, ShadowDepth = 6, Opacity = 0.45 },
+            Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { left, right } },
+        };
+        panel.KeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; CloseLearnEditor(true, true); } };
+        Panel.SetZIndex(panel, 4980);
+        _learnEditor = panel;
+        RootGrid.Children.Add(panel);
+        panel.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
+        ed.Reread();
+        Dispatcher.BeginInvoke(ed.FocusFirstEmpty, DispatcherPriority.Input);
+        Log.Write($"[learn] editor open{(d.Item3 > 0 ? " on tour " + d.Item3 : "")}");
+    }
+
+    /// <summary>Takes the editor away; the draft stays for the next open unless keepDraft is false.</summary>
+    void CloseLearnEditor(bool animate, bool keepDraft)
+    {
+        var panel = _learnEditor;
+        _learnEditor = null;
+        if (!keepDraft) _learnDraft = null;
+        if (panel == null) return;
+        if (!animate) { RootGrid.Children.Remove(panel); return; }
+        var fade = new DoubleAnimation(0, TimeSpan.FromMilliseconds(150));
+        fade.Completed += (_, _) => RootGrid.Children.Remove(panel);
+        panel.BeginAnimation(OpacityProperty, fade);
+    }
+
+    /// <summary>A written tour is a block in the help chain: its name the title, its script the text.</summary>
+    void SaveLearnBlock(string name, string script, long editId)
+    {
+        long chain = HelpChainId();
+        if (chain <= 0) { Status.Text = "📖 The Help Center's chain isn't there — the tour can't be kept."; return; }
+        if (editId > 0 && _store.GetBlock(editId) != null)
+        {
+            _store.UpdateTitle(editId, name);
+            _store.UpdateOcr(editId, script);
+        }
+        else
+        {
+            var b = _store.AddBlock(new Block
+            {
+                Title = name, OcrText = script, Proc = LearnProc, AppName = "Tour", WindowTitle = name, CreatedUtc = DateTime.UtcNow,
+            }, chain);
+            editId = b.Id;
+        }
+        Log.Write($"[learn] tour \"{name}\" saved (block {editId})");
+        CloseLearnEditor(true, false);
+        RefreshHelpCenter();
+        Status.Text = $"📖 “{Trunc(name, 40)}” is on the SHOW ME shelf.";
+    }
+}
