@@ -387,11 +387,36 @@ public partial class MainWindow
     string TwinLanded(Block twin, bool one) =>
         $"→ \"{Trunc(ChainDisplayName(twin.Title), 40)}\"" + (one ? "" : " · its own list");
 
-    string TwinSaid(Block home, Block twin, int asked, int stayed, string landed)
+    string TwinSaid(ArtistHome home, Block twin, int asked, int stayed, string landed)
     {
         int moved = asked - stayed;
-        return $"🎵 {moved} song{(moved == 1 ? "" : "s")} by {ChainDisplayName(home.Title)} {landed}"
-            + (stayed > 0 ? $" · {stayed} stayed here" : "");
+        return $"🎵 {moved} song{(moved == 1 ? "" : "s")} by other artists left \"{Trunc(home.Name, 30)}\" {landed}"
+            + (stayed > 0 ? $" · {stayed} by {home.Artist} stayed" : "");
+    }
+
+    /// <summary>Songs by other artists dropped on an artist's list go to its mixed twin; the
+    /// artist's own stay. True when any went to the twin.</summary>
+    bool RouteToTwin(ArtistHome home, List<Block> songs, string how, out List<Block> stay, out Block twin)
+    {
+        stay = songs.Where(s => !ByOtherArtist(s, home.Artist)).ToList();
+        var others = songs.Where(s => ByOtherArtist(s, home.Artist)).ToList();
+        twin = null;
+        if (others.Count == 0) return false;
+        twin = TwinOf(home) ?? MakeTwin(home, others);
+        if (twin == null) { stay = songs; return false; }
+        AddSongsToPlayer(others, "split off", twin, false);
+        RefreshTwinName(twin);
+        twin = _store.GetBlock(twin.Id) ?? twin;
+        Log.Write($"[music] {others.Count} song(s) {how} → \"{home.Name}\"'s mixed twin {twin.Id}");
+        return true;
+    }
+
+    /// <summary>Unticked songs leave the current list's mixed twin too.</summary>
+    void UntickFromTwins(List<long> outIds)
+    {
+        if (CurrentMusicList() is not { } pl || ArtistHomeOfList(pl) is not { } home || TwinOf(home) is not { } twin) return;
+        var ids = PlaylistTrackIds(twin.Id);
+        foreach (var id in outIds.Where(ids.Contains).Distinct().ToList()) TakeSongFromList(twin, id);
     }
 
     // ── the second lane: lists laid on a lane ────────────────────
@@ -534,5 +559,145 @@ public partial class MainWindow
         CloseLearnEditor(true, false);
         RefreshHelpCenter();
         Status.Text = $"📖 “{Trunc(name, 40)}” is on the SHOW ME shelf.";
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>A chain on the Working History trail: its name and size in its accent; a click
+    /// loads it into the 1st, the ✕ hides it from the trail.</summary>
+    FrameworkElement MakeChainTrailTile(long cid, Chain chain, double height)
+    {
+        var accent = Ui.Brush(ChainAccentHex(cid));
+        int n = _store.CountBlocksIn(new[] { cid }).TryGetValue(cid, out var c) ? c : 0;
+        var stack = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 14, 0) };
+        stack.Children.Add(new TextBlock { Text = "⛓", FontSize = Math.Max(24, height * 0.2), Foreground = accent, HorizontalAlignment = HorizontalAlignment.Center });
+        stack.Children.Add(new TextBlock
+        {
+            Text = ChainDisplayName(chain.Title), FontSize = 13.5, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("#E8EDF4"),
+            TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, MaxHeight = 54, TextTrimming = TextTrimming.CharacterEllipsis,
+            Margin = new Thickness(0, 8, 0, 0),
+        });
+        stack.Children.Add(new TextBlock { Text = $"{n:N0} block{(n == 1 ? "" : "s")} · click to open", FontSize = 11, Foreground = Ui.Brush("#F5B285"),
+            HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 6, 0, 0) });
+        var inner = new Grid { Height = height };
+        inner.Children.Add(stack);
+        var tile = new Border
+        {
+            Width = height * 16.0 / 9.0, Margin = new Thickness(0, 0, 10, 0), CornerRadius = new CornerRadius(12), Background = Ui.Brush("#14161C"),
+            BorderBrush = accent, BorderThickness = new Thickness(1.2), Padding = new Thickness(2), Cursor = Cursors.Hand,
+            ToolTip = chain.Title + " — click to open it in the 1st", Child = inner, Uid = "chain:" + cid,
+        };
+        var xBtn = new Border
+        {
+            Width = 24, Height = 24, CornerRadius = new CornerRadius(12), Background = Ui.Brush("#CC1A1F29"), BorderBrush = Ui.Brush("#55FFFFFF"),
+            BorderThickness = new Thickness(1), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(0, 6, 6, 0), Cursor = Cursors.Hand, Visibility = Visibility.Collapsed, ToolTip = "Hide this chain from Working History",
+            Child = new TextBlock { Text = "✕", FontSize = 12, FontWeight = FontWeights.Bold, Foreground = Ui.Brush("#E8EDF4"),
+                HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+        };
+        xBtn.MouseLeftButtonUp += (_, ev) => { ev.Handled = true; _trailChainsDismissed.Add(cid); ViewedStrip.Children.Remove(tile); UpdateViewedArrows(); };
+        inner.Children.Add(xBtn);
+        tile.MouseEnter += (_, _) => { tile.BorderThickness = new Thickness(2); xBtn.Visibility = Visibility.Visible; };
+        tile.MouseLeave += (_, _) => { tile.BorderThickness = new Thickness(1.2); xBtn.Visibility = Visibility.Collapsed; };
+        tile.MouseLeftButtonUp += (_, ev) => { ev.Handled = true; ActivateChainById(cid); };
+        return tile;
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>Draws a picture for a freshly imported block off the UI thread; the block gets it when it's done.</summary>
+    void ThumbnailInBackground(Block block, string path)
+    {
+        long id = block.Id;
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                string? thumb = await ThumbGen.GenerateAsync(path, _store.ShotsDir, 640);
+                if (thumb == null) return;
+                await Dispatcher.InvokeAsync(() => { block.ScreenshotPath = thumb; _store.UpdateScreenshotPath(id, thumb); });
+            }
+            catch (Exception ex) { Log.Write("[thumb] " + ex.Message); }
+        });
+    }
+
+    /// <summary>A help video plays in its own floating window.</summary>
+    void PlayHelpVideo(Block b)
+    {
+        var path = HelpVideoPath(b);
+        if (path == null) { Status.Text = $"📖 “{Trunc(b.Title ?? "", 40)}” — its video file isn't here."; return; }
+        var fv = new FloatingVideo(path, TimeSpan.Zero, true, b.Title ?? Path.GetFileNameWithoutExtension(path));
+        fv.Show();
+        Log.Write("[help] ▶ " + path);
+    }
+
+    /// <summary>The music face's top bar: back/forward through the chains played, the list's
+    /// name (click to rename) and the way to every list.</summary>
+    FrameworkElement BuildListBar(double k, double bar)
+    {
+        var dock = new DockPanel { LastChildFill = true, Height = bar, VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(6 * k, 4 * k, 6 * k, 0) };
+        Grid.SetColumnSpan(dock, 4);
+        _musicBackBtn = CornerBtn("‹", "Back to the chain before", "#F0F0F4", "#33FFFFFF", () => MusicTrailStep(-1));
+        _musicFwdBtn = CornerBtn("›", "Forward to the next chain", "#F0F0F4", "#33FFFFFF", () => MusicTrailStep(1));
+        dock.Children.Add(_musicBackBtn);
+        dock.Children.Add(_musicFwdBtn);
+        var lists = HeaderPill("☰ LISTS", "Every music list", k, () => ShowAllMusicLists());
+        DockPanel.SetDock(lists, Dock.Right);
+        dock.Children.Add(lists);
+        var nameText = new TextBlock
+        {
+            FontSize = FontK(16, k), FontWeight = FontWeights.Bold, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(10 * k, 0, 0, 0), Cursor = Cursors.IBeam,
+            ToolTip = "Click to rename the list",
+        };
+        var nameBox = new TextBox { FontSize = FontK(15, k), Visibility = Visibility.Hidden, VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(10 * k, 0, 0, 0), MaxLength = 60 };
+        void Commit()
+        {
+            if (nameBox.Visibility != Visibility.Visible) return;
+            nameBox.Visibility = Visibility.Hidden; nameText.Visibility = Visibility.Visible;
+            if (_musicBlock is { } pl && nameBox.Text.Trim() != ListName(pl.Title)) RenameListFrom(pl, nameBox.Text.Trim());
+            PaintMusicName();
+        }
+        nameText.MouseLeftButtonUp += (_, e) =>
+        {
+            e.Handled = true;
+            if (_musicBlock == null) return;
+            nameBox.Text = ListName(_musicBlock.Title);
+            nameText.Visibility = Visibility.Hidden; nameBox.Visibility = Visibility.Visible;
+            nameBox.Focus(); nameBox.SelectAll();
+        };
+        nameBox.KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Enter) { e.Handled = true; Commit(); }
+            else if (e.Key == Key.Escape) { e.Handled = true; nameBox.Visibility = Visibility.Hidden; nameText.Visibility = Visibility.Visible; }
+        };
+        nameBox.LostKeyboardFocus += (_, _) => Commit();
+        _musicNameText = nameText; _musicNameBox = nameBox;
+        dock.Children.Add(new Grid { Children = { nameText, nameBox } });
+        var barBorder = new Border { Child = dock, VerticalAlignment = VerticalAlignment.Top };
+        Grid.SetColumnSpan(barBorder, 4);
+        _musicListBar = barBorder;
+        PaintMusicTrailBtns();
+        return barBorder;
+    }
+
+    /// <summary>The player's list name and song count, as the list now stands.</summary>
+    void PaintMusicName()
+    {
+        if (_musicBlock is not { } pl) return;
+        if (_musicNameText != null && _musicNameBox?.Visibility != Visibility.Visible)
+        {
+            _musicNameText.Text = ListName(pl.Title);
+            _musicNameText.Visibility = Visibility.Visible;
+        }
+        if (_musicCountText != null)
+        {
+            int n = PlaylistTrackIds(pl.Id).Count;
+            _musicCountText.Text = $"{n} song{(n == 1 ? "" : "s")}";
+        }
     }
 }
