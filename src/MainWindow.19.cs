@@ -64,6 +64,8 @@ namespace Recall
             var baseUrl = (parts.ElementAtOrDefault(1) ?? Pro.LicenceBase(_store)).TrimEnd('/');
 
             var now = DateTime.UtcNow;
+            // Each line goes to the log and to the status bar.
+            void dfw(string line) { Log.Write("[dev] prosub " + line); Status.Text = line; }
             // The checksum is only reported as ok when the key both formats to something and
             // normalises to 15 characters.
             dfw($"key {Pro.Format(key)} · checksum ok={Pro.Format(key).Length > 0 && Pro.Normalize(key).Length == 15} · subscription key={Pro.IsSubscriptionKey(key)}");

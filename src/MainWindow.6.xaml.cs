@@ -101,6 +101,8 @@ namespace Recall
         private async Task<string> MakeSixtySecondsFilm()
         {
             var tiles = await FilmDemoTiles();
+            // A demo chain's title by its folder.
+            static string cyo(string folder) => DemoChains.First(c => c.Folder == folder).Title;
             var cabin = tiles["cabin-build"];
             var fish = tiles["fishing-trip"];
             var lasagna = tiles["lasagna-night"];

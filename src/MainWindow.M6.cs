@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -699,5 +701,104 @@ public partial class MainWindow
             int n = PlaylistTrackIds(pl.Id).Count;
             _musicCountText.Text = $"{n} song{(n == 1 ? "" : "s")}";
         }
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>Marks runs of tiles from the same chain on a lane, so a run shares one underline
+    /// and its first tile carries the chain's label.</summary>
+    static void MarkChainRuns(ChainVM vm)
+    {
+        var tiles = vm.FilteredBlocks;
+        static long Key(BlockVM b) => b.ChainAccent == null ? 0 : b.HomeChainId;
+        for (int i = 0; i < tiles.Count; i++)
+        {
+            var b = tiles[i];
+            long k = Key(b);
+            b.LanePos = i;
+            b.LaneFirst = i == 0;
+            b.ChainRunStart = k != 0 && (i == 0 || Key(tiles[i - 1]) != k);
+            b.ChainRunEnd = k != 0 && (i == tiles.Count - 1 || Key(tiles[i + 1]) != k);
+        }
+    }
+
+    /// <summary>dev:twins — lists old blocks whose file moved to where a newer block already
+    /// points (twins.html in the data folder); nothing is changed.</summary>
+    private async Task<(int Pairs, int WithMachine)> TwinReportAsync()
+    {
+        var moves = (await FindMovedFilesAsync()).Moved;
+        var holders = moves.Count == 0
+            ? new Dictionary<string, List<long>>(StringComparer.OrdinalIgnoreCase)
+            : await OffUi(s => s.BlockIdsForTargets(moves.Select(m => m.NewPath)));
+        var pairs = moves.Where(m => holders.TryGetValue(m.NewPath, out var held) && held.Any(i => i != m.Id))
+            .Select(m => (OldId: m.Id, m.OldPath, m.NewPath, NewId: holders[m.NewPath].First(i => i != m.Id))).ToList();
+        var reminders = _store.GetPendingReminders().Select(r => r.BlockId).ToHashSet();
+        var sb = new StringBuilder("<!doctype html><meta charset=utf-8><title>ZalveMex twins</title><h1>Old blocks whose photo moved</h1><table border=1 cellpadding=4>"
+            + "<tr><th>old block</th><th>old path</th><th>newer block</th><th>new path</th><th>carries</th></tr>");
+        int withMachine = 0;
+        foreach (var p in pairs)
+        {
+            var chains = _store.ChainSpotsOf(p.OldId);
+            var carries = new List<string>();
+            if (chains.Count > 0) carries.Add($"{chains.Count} chain spot(s)");
+            if (reminders.Contains(p.OldId)) carries.Add("reminder");
+            if (carries.Count > 0) withMachine++;
+            sb.Append($"<tr><td>{p.OldId}</td><td>{WebUtility.HtmlEncode(p.OldPath)}</td><td>{p.NewId}</td><td>{WebUtility.HtmlEncode(p.NewPath)}</td><td>{string.Join(", ", carries)}</td></tr>");
+        }
+        sb.Append("</table>");
+        await File.WriteAllTextAsync(Path.Combine(_store.DataDir, "twins.html"), sb.ToString());
+        Log.Write($"[twins] {pairs.Count} old duplicate block(s), {withMachine} carry something — twins.html");
+        return (pairs.Count, withMachine);
+    }
+
+    /// <summary>dev:picaudit — which blocks show a picture, by kind of target; the full table goes to picaudit.txt.</summary>
+    private async Task<string> PictureAuditCoreAsync()
+    {
+        var rows = await OffUi(s => s.AllFaces());
+        var byKind = await Task.Run(() => rows.GroupBy(r => FaceKind(r.Item4)).Select(g =>
+        {
+            int shown = g.Count(r => (!string.IsNullOrWhiteSpace(r.Item5) && SafeExists(r.Item5))
+                                     || (ReadablePhoto(r.Item4 ?? "") && SafeExists(r.Item4)));
+            return (Kind: g.Key, All: g.Count(), Shown: shown);
+        }).OrderByDescending(x => x.All).ToList());
+        int all = byKind.Sum(x => x.All), shownAll = byKind.Sum(x => x.Shown);
+        var sb = new StringBuilder($"{shownAll:N0} of {all:N0} blocks show their picture ({all - shownAll:N0} without)\n");
+        foreach (var (kind, n, shown) in byKind) sb.AppendLine($"  {kind,-12} {shown,7:N0} / {n,7:N0}");
+        var text = sb.ToString();
+        await File.WriteAllTextAsync(Path.Combine(_store.DataDir, "picaudit.txt"), text);
+        Log.Write("[picaudit] " + text.Replace("\n", " · "));
+        return text;
+    }
+
+    /// <summary>The reminder's words. Returns the text and whether to save it with no time;
+    /// empty text when the user backed out.</summary>
+    (string typed, bool noTime) AskReminderText(string prefill)
+    {
+        var box = new TextBox { Text = prefill, FontSize = 15, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90, MaxLength = 2000 };
+        var w = new Window
+        {
+            Title = "Reminder", Width = 460, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, Topmost = true,
+            WindowStartupLocation = IsVisible ? WindowStartupLocation.CenterOwner : WindowStartupLocation.Manual,
+        };
+        if (IsVisible) w.Owner = this; else w.Loaded += (_, _) => CenterOnCursorMonitor(w);
+        bool noTime = false;
+        Button B(string text, bool ok, bool bare)
+        {
+            var b = new Button { Content = text, Padding = new Thickness(14, 5, 14, 6), Margin = new Thickness(8, 0, 0, 0), IsDefault = ok && !bare, IsCancel = !ok };
+            b.Click += (_, _) => { noTime = bare; w.DialogResult = ok; };
+            return b;
+        }
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+        buttons.Children.Add(B("Cancel", false, false));
+        buttons.Children.Add(B("Save with no time", true, true));
+        buttons.Children.Add(B("Pick a time →", true, false));
+        w.Content = new StackPanel
+        {
+            Margin = new Thickness(18),
+            Children = { new TextBlock { Text = "⏰ What should I remind you about?", FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) }, box, buttons },
+        };
+        w.Loaded += (_, _) => { box.Focus(); box.CaretIndex = box.Text.Length; };
+        return w.ShowDialog() == true ? (box.Text.Trim(), noTime) : ("", false);
     }
 }
