@@ -59,6 +59,18 @@ public partial class MainWindow
             if (await ThumbGen.GenerateAsync(path, thumbDir, 640) is { } t) thumbs[key] = t;
 
         var stage = new Grid { Width = W, Height = H, Background = Ui.Brush("#F1EFE8"), ClipToBounds = true };
+        // What the film rig (MovieClock's FilmRig) poses on every frame.
+        System.Windows.Controls.ItemsControl laneC1, laneC2, laneD;
+        System.Windows.Controls.TextBlock typed, placeholder, capText;
+        Border caption;
+        System.Windows.Media.Imaging.BitmapImage? cursorUp, cursorDown;
+        System.Windows.Controls.Image cursor;
+        Ellipse ripple;
+        (double, string, bool)[] ticks;
+        (double, double, string)[] captions;
+        List<CursorKey> keys;
+        int tickDone; bool applied;
+        System.Text.StringBuilder errTail;
 
         // ---- scene A: title card ----
         // The mark up top, the name, then the line that earns the whole film.
@@ -114,6 +126,7 @@ public partial class MainWindow
         pickerUi.RenderTransform = pickerFx;
         worldB.Children.Add(pickerUi);
         FrameworkElement Row(string path) => picker.FilmItem(path);
+        var apply = picker.FilmApply;
 
         // The "how many items does this scan save?" toast.
         var toast = new Border
@@ -323,8 +336,8 @@ public partial class MainWindow
             new(30.5, () => searchBtn.TranslatePoint(new Point(50, 24), worldD), false),
             new(30.7, () => searchBtn.TranslatePoint(new Point(50, 24), worldD), true),
             new(32.8, () => new Point(1640, 960)),            // cards showing: away again
-            new(36.2, CardAt(laneD, 0, camD, worldD), false),  // the NAMED lasagna card
-            new(41.4, CardAt(laneD, 0, camD, worldD), false),
+            new(36.2, FilmTileAt(laneD, 0, camD, worldD), false),  // the NAMED lasagna card
+            new(41.4, FilmTileAt(laneD, 0, camD, worldD), false),
         };
         // Tick and apply state is reset so a second render starts from the same beat as the first.
         tickDone = 0; applied = false;
@@ -344,6 +357,18 @@ public partial class MainWindow
         ff.ErrorDataReceived += (_, a) => { if (a.Data != null) errTail.AppendLine(a.Data); };
         ff.BeginErrorReadLine();
 
+        // Each frame is posed by the rig, which holds every prop the film built above.
+        var rig = new FilmRig
+        {
+            sceneA = sceneA, sceneB = sceneB, sceneC = sceneC, sceneD = sceneD, sceneE = sceneE,
+            logoA = logoA, titleA = titleA, subA = subA, pickerUi = pickerUi, pickerFx = pickerFx, crumb = crumb,
+            picker = picker, worldB = worldB, camB = camB, ticks = ticks, tickDone = tickDone, applied = applied,
+            toast = toast, toastText = toastText, barFill = barFill, camC = camC, kindsHead = kindsHead,
+            laneC1 = laneC1, laneC2 = laneC2, capsule = capsule, typed = typed, placeholder = placeholder,
+            laneD = laneD, worldD = worldD, camD = camD, captions = captions, caption = caption, capText = capText,
+            cursor = cursor, cursorUp = cursorUp, cursorDown = cursorDown, ripple = ripple, keys = keys, errTail = errTail,
+        };
+        void Scene(double t) => rig.Frame(t);
         var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(FilmW, FilmH, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         // 4 bytes per pixel: 1920 × 1080 × 4 = 8,294,400 bytes per frame.
         var buf = new byte[W * H * 4];

@@ -207,6 +207,8 @@ public partial class MainWindow
     readonly HashSet<long> _tookFrom = new();
     readonly Dictionary<BlockVM, List<Gathered>> _gathered = new();
 
+    readonly Random _rng = new();
+
     // ── Pro card preview ─────────────────────────────────────────
     (string, Pro.SubState)? _proPreview;
 }

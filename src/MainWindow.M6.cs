@@ -802,3 +802,102 @@ public partial class MainWindow
         return w.ShowDialog() == true ? (box.Text.Trim(), noTime) : ("", false);
     }
 }
+
+// The intro film's props (MakeIndexFilm in 15.xaml.cs and the promo films in xaml.Film.cs).
+public partial class MainWindow
+{
+    /// <summary>The app's header as the films show it: the mark and the name on a white bar.</summary>
+    static FrameworkElement FilmHeaderBar()
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(28, 0, 0, 0) };
+        row.Children.Add(new Image { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/zalvemex-256.png")), Width = 44, Height = 44 });
+        row.Children.Add(new TextBlock { Text = "ZalveMex", FontFamily = new FontFamily("Bahnschrift"), FontSize = 30, FontWeight = FontWeights.SemiBold,
+            Foreground = Ui.Brush("#2C2C2A"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) });
+        return new Border
+        {
+            Width = 1920, Height = 72, Background = Brushes.White, BorderBrush = Ui.Brush("#E2DED3"), BorderThickness = new Thickness(0, 0, 0, 1.5),
+            Child = row,
+        };
+    }
+
+    static Border FilmChip(string text, string bg, string fg) => new()
+    {
+        CornerRadius = new CornerRadius(14), Background = Ui.Brush(bg), Padding = new Thickness(18, 8, 18, 9),
+        BorderBrush = Ui.Brush("#D6DAE2"), BorderThickness = new Thickness(1.5),
+        Child = new TextBlock { Text = text, FontFamily = new FontFamily("Segoe UI"), FontSize = 24, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush(fg) },
+    };
+
+    /// <summary>A lane of real block cards (the app's own BlockTemplate), side by side, scaled for 1080p.</summary>
+    ItemsControl FilmLane(IEnumerable<BlockVM> tiles, double scale)
+    {
+        var panel = new FrameworkElementFactory(typeof(StackPanel));
+        panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        var container = new Style(typeof(ContentPresenter));
+        container.Setters.Add(new Setter(Panel.ZIndexProperty, new System.Windows.Data.Binding("LaneZ")));
+        return new ItemsControl
+        {
+            ItemTemplate = (DataTemplate)FindResource("BlockTemplate"),
+            ItemsPanel = new ItemsPanelTemplate(panel),
+            ItemContainerStyle = container,
+            ItemsSource = tiles.ToList(),
+            LayoutTransform = new ScaleTransform(scale, scale),
+        };
+    }
+
+    /// <summary>A file of the disk run a search finds, with why it was found.</summary>
+    static BlockVM FilmRunCard(string path, string why) => new(new Block
+    {
+        Id = -951000 - Math.Abs(path.GetHashCode() % 999), Title = Path.GetFileName(path), AppName = "File", Proc = DiskFileProc,
+        Target = path, WindowTitle = path, OcrText = "", CreatedUtc = DateTime.UtcNow.AddMonths(-7),
+    })
+    { HomeChainTitle = DiskRunCaption, HomeChainId = -1, ChainAccent = DiskRunBrush, MatchWhy = "📁 on your disk — " + why };
+
+    static string NameOf(string path) => Path.GetFileNameWithoutExtension(path);
+
+    /// <summary>The demo folder the intro film browses: real files under real folder names, keyed
+    /// by a short name. PDFs carry their words; pictures come from the demo chains beside the
+    /// build, or are blank when there are none.</summary>
+    static Dictionary<string, string> MakeFilmDemo(string demo)
+    {
+        var files = new Dictionary<string, string>();
+        string Put(string key, string folder, string name, Action<string> make)
+        {
+            var dir = Path.Combine(demo, folder);
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, name);
+            if (!File.Exists(path)) make(path);
+            return files[key] = path;
+        }
+        Action<string> Pdf(string text) => p => TextPdf.Create(text, p);
+        Action<string> Pic(string demoFolder) => p =>
+        {
+            var from = DemoPictures(demoFolder).FirstOrDefault();
+            if (from != null) File.Copy(from, p); else File.WriteAllBytes(p, BlankPicture());
+        };
+        Action<string> Plain(string text) => p => File.WriteAllText(p, text);
+        Put("recipe", "Documents", "Grandma's lasagna recipe.pdf", Pdf("Grandma's lasagna\n\nLasagna noodles, ricotta, mozzarella, parmesan, tomato sauce, minced beef.\nLayer, bake 45 minutes at 190 °C."));
+        Put("budget", "Documents", "Family budget.xlsx", Plain("budget"));
+        Put("speech", "Documents", "Wedding speech.docx", Plain("speech"));
+        Put("manual", "Documents", "Dishwasher manual.pdf", Pdf("Dishwasher manual\n\nLoading, programmes, cleaning the filter."));
+        Put("tax", "Documents", "Tax return.pdf", Pdf("Tax return\n\nIncome, deductions, refund."));
+        Put("lasagnaPic", "Pictures", "Lasagna night.jpg", Pic("lasagna-night"));
+        Put("lakePic", "Pictures", "Lake at sunset.jpg", Pic("fishing-trip"));
+        Put("soccerPic", "Pictures", "Soccer final.jpg", Pic("cabin-build"));
+        Put("song", "Music", "Summer song.mp3", Plain(""));
+        Put("video", "Videos", "Birthday party.mp4", Plain(""));
+        Put("receipt", "Downloads", "Grocery receipt.pdf", Pdf("Grocery receipt\n\nLasagna noodles 2.49\nRicotta 3.10\nTomatoes 1.80\nTotal 7.39"));
+        Directory.CreateDirectory(Path.Combine(demo, "My Passport"));
+        return files;
+    }
+
+    /// <summary>A blank 640×480 picture (missing art).</summary>
+    static byte[] BlankPicture()
+    {
+        var bmp = System.Windows.Media.Imaging.BitmapSource.Create(640, 480, 96, 96, PixelFormats.Gray8, null, Enumerable.Repeat((byte)0xE8, 640 * 480).ToArray(), 640);
+        var enc = new System.Windows.Media.Imaging.JpegBitmapEncoder();
+        enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
+        using var ms = new MemoryStream();
+        enc.Save(ms);
+        return ms.ToArray();
+    }
+}
