@@ -31,6 +31,8 @@ namespace Recall
             var pick = FilmPickFish(fish);
 
             var kit = new FilmKit();
+            // A scene's opacity: fades in over fade seconds from a, out over the fade before b.
+            static double Window(double t, double a, double b, double fade) => Sm(Sg(t, a, a + fade)) * (1 - Sm(Sg(t, b - fade, b)));
 
             // Scene 1: the title card.
             var (titleScene, titleFrame) = FilmTitle("Find that trophy fish photo",
@@ -38,7 +40,7 @@ namespace Recall
             kit.Add(titleScene);
 
             // Scene 2. Search "fish", rest the cursor on the tile, look at it full size.
-            var search = FilmSearchWorld("fish", fish, zoom: 1.9);
+            var search = FilmSearchWorld("fish", fish, laneScale: 1.9);
             var searchScene = kit.Add(FilmScene(search.World));
 
             // Scene 3. The real photo opens.
@@ -85,7 +87,7 @@ namespace Recall
                 // Everything below is only seen inside the world, so it runs on its own clock.
                 double s = t - 3;
                 search.Frame(s, 1.3, 2.3);
-                search.Cam.Look(new Point(960, 520));
+                search.Cam.Look(new Point(960, 520), 1);
 
                 // The glance pops on the tile, then zooms into the detail.
                 double shown = Sm(Sg(s, 4.2, 5.0));
@@ -108,6 +110,8 @@ namespace Recall
             var lasagna = tiles["lasagna-night"];
 
             var kit = new FilmKit();
+            // A scene's opacity: fades in over fade seconds from a, out over the fade before b.
+            static double Window(double t, double a, double b, double fade) => Sm(Sg(t, a, a + fade)) * (1 - Sm(Sg(t, b - fade, b)));
 
             var (aScene, aFrame) = FilmTitle("Your computer's photographic memory",
                 "Everything you see, kept as chains you can search, hover and play.");
@@ -115,7 +119,7 @@ namespace Recall
 
             var (bWorld, bCam, bRows) = FilmChainWorld(
                 new List<(string, string, IList<BlockVM>)> { (cyo("cabin-build"), "#C9792B", (IList<BlockVM>)cabin) },
-                zoom: 1.45, sway: 220);
+                laneScale: 1.45, top: 220, rowGap: 0);
             var bScene = kit.Add(FilmScene(bWorld));
 
             // The same cabin chain, shown as demo tiles.
@@ -123,7 +127,7 @@ namespace Recall
                 v.HomeChainTitle ?? "", v.ChainAccent ?? Brushes.Gray, v.HomeChainId)).ToList();
             var (cWorld, cCam, cRows) = FilmChainWorld(
                 new List<(string, string, IList<BlockVM>)> { (cyo("cabin-build"), "#C9792B", (IList<BlockVM>)cFrames) },
-                zoom: 1.45, sway: 220);
+                laneScale: 1.45, top: 220, rowGap: 0);
             var cScene = kit.Add(FilmScene(cWorld));
 
             // The glance opens on the picture just before the chain's last image.
@@ -143,7 +147,7 @@ namespace Recall
                  (IList<BlockVM>)lasagna.Select(v => FilmDemoTile(v.Source.Target, v.Source.ScreenshotPath,
                      v.HomeChainTitle ?? "", v.ChainAccent ?? Brushes.Gray, v.HomeChainId)).Take(8).ToList())
             };
-            var (dWorld, dCam, dRows) = FilmChainWorld(dChains, zoom: 0.95, sway: 110, swayOffset: 300);
+            var (dWorld, dCam, dRows) = FilmChainWorld(dChains, laneScale: 0.95, top: 110, rowGap: 300);
             var dScene = kit.Add(FilmScene(dWorld));
 
             // The receipt tiles go after the others, so Take(7) keeps the recipe and photos first
@@ -153,7 +157,7 @@ namespace Recall
                 .Concat(lasagna.Where(v => v.Source.Title.Contains("receipt", StringComparison.OrdinalIgnoreCase)))
                 .Select(v => FilmDemoTile(v.Source.Target, v.Source.ScreenshotPath,
                     v.HomeChainTitle ?? "", v.ChainAccent ?? Brushes.Gray, v.HomeChainId)).Take(7).ToList();
-            var search = FilmSearchWorld("lasagna", eThumbs, zoom: 1.6);
+            var search = FilmSearchWorld("lasagna", eThumbs, laneScale: 1.6);
             var eScene = kit.Add(FilmScene(search.World));
 
             // Privacy, then the end card.
@@ -243,7 +247,7 @@ namespace Recall
                 // pans by what sticks out past the screen. Example: a 2300-wide lane gives 70 +
                 // 2300 + 70 - 1920 = 520, and the view centre moves from 960 to 1480.
                 double overflow = Math.Max(0, 70 + laneW + 70 - 1920);
-                bCam.Look(new Point(960 + overflow * Sm(Sg(b, 2.5, 11.5)), 560));
+                bCam.Look(new Point(960 + overflow * Sm(Sg(b, 2.5, 11.5)), 560), 1);
 
                 // The whole lane is shown at once while the cursor goes to the picked block
                 // and the glance opens and zooms.
@@ -260,7 +264,7 @@ namespace Recall
                 // previous scene, so the lane's end stays where the earlier camera left it and
                 // nothing jumps when the scene cross-fades.
                 double cx = 960 + Math.Min(nx, overflow);
-                cCam.Look(new Point(cx, 560));
+                cCam.Look(new Point(cx, 560), 1);
                 double pop = Sm(Sg(c, 3.0, 3.8));
                 glance.Place(gTile(), pop, pop * Window(t, 18.2, 26.8, ScoutFloor),
                              Lp(1, 1.7, Sm(Sg(c, 6.6, 9.6))));
