@@ -489,7 +489,7 @@ public partial class MainWindow
                 break;
             }
             case CaptureKind.Element:
-                await LaunchWebElementGrab();
+                await PageGrab();
                 break;
             case CaptureKind.Interval:
                 StartIntervalShots(secs);
@@ -541,7 +541,7 @@ public partial class MainWindow
                 StartZalveMexCapture();
                 break;
             case CaptureKind.Url:
-                await GrabWebsiteBlock();
+                await GetTheUrl();
                 break;
             case CaptureKind.Voice:
                 await CaptureVoiceNote();

@@ -112,7 +112,7 @@ public partial class MainWindow : Window
                         break;
                     case "element":
                         _llBadge.Hide();
-                        try { await LaunchWebElementGrab(); }
+                        try { await PageGrab(); }
                         finally { _llBadge?.Show(); }
                         // The element pick arrives later, so new-block detection is handed off
                         // with the same snapshot. The return skips the "Send to…" check below, but

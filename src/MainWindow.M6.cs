@@ -901,3 +901,182 @@ public partial class MainWindow
         return ms.ToArray();
     }
 }
+
+// The capture kinds the CAPTURE menu, the gutter chips and the ring start (RunCaptureKind).
+public partial class MainWindow
+{
+    /// <summary>Program: click a window and it is photographed with its address or file.
+    /// File: click a file in Explorer or on the desktop and it becomes a block.</summary>
+    private async Task PointGrab(string kind)
+    {
+        bool file = kind == "file";
+        var what = file ? "FILE" : "PROGRAM";
+        var step = StepAsideForCapture(what);
+        try
+        {
+            var tag = new CursorTag(file ? "Click the File " : "Click the Program ", "you want Captured", "right-click cancels");
+            tag.Show();
+            int x, y;
+            try { (x, y) = await GlobalMouseHook.NextClickAsync(OverHideCorner); }
+            finally { tag.Close(); }
+            if (x == int.MinValue) { Status.Text = file ? "File capture cancelled." : "Program capture cancelled."; return; }
+            await Task.Delay(80);
+            var root = Interop.RootWindowFromPoint(x, y);
+            if (root != IntPtr.Zero && Interop.GetWindowPid(root) == _ourPid) root = Interop.TopOtherAppWindowAt(x, y);
+            if (root == IntPtr.Zero) { Status.Text = "Nothing there to capture."; return; }
+            _lastClipScreenPx = Interop.MonitorBoundsAt(x, y, false);
+            long chain = ActiveDropChainId();
+            if (file && ShellFile.PathAtPoint(root, x, y) is { } path && (File.Exists(path) || Directory.Exists(path)))
+            {
+                var name = Path.GetFileName(path.TrimEnd('\\'));
+                var b = _store.AddBlock(BuildImportedBlock(name, path, name), chain);
+                CaptureSound.Play();
+                Reload(false);
+                Status.Text = $"✓ \"{Trunc(name, 40)}\" → \"{_store.GetChain(chain)?.Title ?? "chain"}\"";
+                if (!Directory.Exists(path)) ThumbnailInBackground(b, path);
+                IndexOcrInBackground(b);
+                return;
+            }
+            // A program (or a click that found no file): its window is photographed as it stands.
+            Interop.ForceForeground(root);
+            await Task.Delay(250);
+            var cur = Interop.Describe(root);
+            var block = cur == null ? null : _capture.CaptureForeground(chain, cur, null);
+            if (block == null) { Status.Text = "Couldn't photograph that window."; return; }
+            CaptureSound.Play();
+            Reload(false);
+            Status.Text = $"✓ {cur!.WindowTitle} → \"{_store.GetChain(chain)?.Title ?? "chain"}\"";
+            IndexOcrInBackground(block);
+            ResolveTargetInBackground(block);
+        }
+        catch (Exception ex) { Log.Write($"PointGrab {kind}: " + ex.Message); }
+        finally { AfterCaptureStep(step, what); }
+    }
+
+    static readonly Regex EmailAddress = new(@"[A-Za-z0-9._%+\-]+@[A-Za-z0-9.\-]+\.[A-Za-z]{2,}");
+
+    /// <summary>Click on an e-mail address anywhere on screen: the text around the click is read
+    /// and the address kept as a note block (and copied).</summary>
+    private async Task GrabEmailAddressAsync()
+    {
+        var step = StepAsideForCapture("ADDRESS");
+        try
+        {
+            var tag = new CursorTag("Click the Address ", "you want Kept", "right-click cancels");
+            tag.Show();
+            int x, y;
+            try { (x, y) = await GlobalMouseHook.NextClickAsync(OverHideCorner); }
+            finally { tag.Close(); }
+            if (x == int.MinValue) { Status.Text = "Address grab cancelled."; return; }
+            await Task.Delay(80);
+            var area = System.Drawing.Rectangle.Intersect(new System.Drawing.Rectangle(x - 320, y - 40, 640, 80), Interop.MonitorBoundsAt(x, y, false));
+            using var bmp = Interop.CaptureBounds(area);
+            using var ms = new MemoryStream();
+            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            var (text, _) = await OcrService.ReadBytesAsync(ms.ToArray(), 0);
+            // The address nearest the click's column wins when the strip holds several.
+            var addr = EmailAddress.Matches(text ?? "").Select(m => m.Value.TrimEnd('.')).FirstOrDefault();
+            if (addr == null) { Status.Text = "📇 No e-mail address there — click right on it."; return; }
+            try { Clipboard.SetText(addr); } catch { }
+            var id = SaveIdeaNote(addr, "📇");
+            Status.Text = id > 0 ? $"📇 {addr} kept (and copied)." : $"📇 {addr} copied.";
+            Log.Write($"[grab] address {addr} → block {id}");
+        }
+        catch (Exception ex) { Log.Write("GrabEmailAddress: " + ex.Message); }
+        finally { AfterCaptureStep(step, "ADDRESS"); }
+    }
+
+    /// <summary>Interval: a shot every secs seconds into the chain being built, until ⏹.</summary>
+    private void StartIntervalShots(int secs)
+    {
+        secs = Math.Max(1, secs);
+        _store.SetSetting("orbIntervalSecs", secs.ToString());
+        _autoCapture = true;
+        _store.SetSetting("autoCapture", "1");
+        if (_chains.Count > 0) _chains[0].IsRecording = true;
+        ApplyCaptureInterval();
+        UpdateRecordButton();
+        SetGutterStop(true);
+        Status.Text = $"⏺ A shot every {secs} s into \"{_store.GetChain(ActiveDropChainId())?.Title ?? "chain"}\" — ⏹ Stop ends it.";
+        Log.Write($"[capture] interval shots every {secs} s");
+    }
+
+    /// <summary>Site watching: every website opened from now on is captured with its link, until ⏹.</summary>
+    private void StartSiteWatch()
+    {
+        _siteWatchChainId = ActiveDropChainId();
+        _siteSeen.Clear();
+        _sitePendingUrl = null;
+        _siteWatch = true;
+        UpdateRecordButton();
+        SetGutterStop(true);
+        Status.Text = $"🌐 Site watching — each site you open lands in \"{_store.GetChain(_siteWatchChainId)?.Title ?? "chain"}\". ⏹ Stop ends it.";
+        Log.Write("SiteWatch: ON");
+    }
+
+    /// <summary>Video: records a screen (asked when there are several) with its sound until ⏹;
+    /// StopOngoingCapture saves it into the chain.</summary>
+    private void StartScreenRecording()
+    {
+        if (_screenRec != null) { StopOngoingCapture(); return; }
+        if (!VideoKit.Available) { Status.Text = "🎥 Screen recording needs ffmpeg — it isn't on this PC."; return; }
+        var mons = Interop.AllMonitors();
+        var here = Interop.MonitorBoundsFor(new System.Windows.Interop.WindowInteropHelper(this).Handle);
+        System.Drawing.Rectangle r = mons.Count > 0 ? mons[0].Item1 : here;
+        if (mons.Count > 1)
+        {
+            var pick = new ScreenPickDialog(mons.Select(m => (m.Item1, m.Item2)).ToList(), here);
+            pick.ShowDialog();
+            if (pick.Picked is not { } picked) { Status.Text = "🎥 Recording cancelled."; return; }
+            r = picked;
+        }
+        var dir = Path.Combine(Path.GetTempPath(), "zalvemex-rec-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+        Directory.CreateDirectory(dir);
+        var file = Path.Combine(dir, "screen.mp4");
+        var psi = new System.Diagnostics.ProcessStartInfo(VideoKit.FfmpegPath,
+            $"-y -f gdigrab -framerate 30 -offset_x {r.X} -offset_y {r.Y} -video_size {r.Width}x{r.Height} -draw_mouse 1 -i desktop " +
+            $"-vf \"scale=trunc(iw/2)*2:trunc(ih/2)*2\" -c:v libx264 -preset veryfast -pix_fmt yuv420p \"{file}\"")
+        { UseShellExecute = false, RedirectStandardInput = true, CreateNoWindow = true };
+        try
+        {
+            _screenRec = System.Diagnostics.Process.Start(psi);
+            _screenRecFile = file;
+            _audioTap = new AudioTap();
+            _audioTap.Start(dir);
+            _recBorder = new RecordBorder(r);
+            _recBorder.Show();
+            UpdateRecordButton();
+            SetGutterStop(true);
+            Status.Text = "🎥 Recording the screen with its sound — ⏹ Stop saves it into the chain.";
+            Log.Write($"[rec] recording {r.Width}x{r.Height} at {r.X},{r.Y} → {file}");
+        }
+        catch (Exception ex) { Log.Write("[rec] start: " + ex.Message); Status.Text = "🎥 The recording couldn't start."; }
+    }
+
+    /// <summary>ZalveMex Capture: the badge rides the pointer; right-click anywhere for the ring
+    /// of capture kinds (the right-click claim is installed on the badge's own thread).</summary>
+    private void StartZalveMexCapture()
+    {
+        if (_llBadge != null) { StopZalveMexCapture("pointer chip"); return; }
+        _llBadge = ZalveMexBadge.Spawn(false, hwnd => RightClickClaim.Install(hwnd, (x, y) => Dispatcher.BeginInvoke(() => OpenZalveMexRing(x, y))));
+        _llBadge.Says("ZalveMex Capture", " — right-click anywhere for the ring");
+        UpdateRecordButton();
+        Status.Text = "🎯 ZalveMex Capture is riding your pointer — right-click anywhere for the ring.";
+        Log.Write("[badge] ZalveMex Capture on");
+    }
+
+    ZalveMexRing? _llRing;
+
+    void OpenZalveMexRing(int x, int y)
+    {
+        if (_llBadge == null || _llCapturing) return;
+        _llRing?.Dismiss();
+        _llBadge.Freeze(true);
+        var set = _store.GetSetting("ring:lastKind") ?? "screen";
+        _llRing = new ZalveMexRing(x, y, set,
+            kind => { _llRing = null; _llBadge?.Freeze(false); _store.SetSetting("ring:lastKind", kind); _ = RingCaptureAsync(x, y, kind); },
+            () => { _llRing = null; _llBadge?.Freeze(false); },
+            () => { _llRing = null; StopZalveMexCapture("ring → Exit"); });
+        _llRing.Show();
+    }
+}
