@@ -131,7 +131,7 @@ namespace Recall
                 int s = ListColorSlot(pl.Id);
                 // At most one pass over the palette. If every colour is already worn by another
                 // group, the loop ends back on the list's own slot and that colour is shared.
-                for (int g = 0; g < ListRibbonColors.Length && guests.Contains(ListRibbon(s).edge); g++, s = (s + 1) % ListRibbonColors.Length) { }
+                for (int g = 0; g < ListRibbonColors.Length && guests.Contains(ListRibbon(s).Stripe); g++, s = (s + 1) % ListRibbonColors.Length) { }
                 (tile.GroupCore, tile.GroupHalo, tile.GroupEdge) = ListRibbon(s);
                 tile.GroupId = pl.Id;
             }
