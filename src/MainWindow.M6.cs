@@ -1093,3 +1093,101 @@ public partial class MainWindow
         return ((title ?? "").Trim(), "");
     }
 }
+
+public partial class MainWindow
+{
+    /// <summary>🗑 on a Librarian suggestion: it leaves the page and is never suggested again;
+    /// the blocks are untouched. Undo brings it back.</summary>
+    void DismissSuggestion(ChainSuggestion s, FrameworkElement card)
+    {
+        _libSuggestions.Remove(s);
+        _libCards.Remove(s.Key);
+        var no = DismissedKeys(); no.Add(s.Key);
+        _store.SetSetting(LibNoKey, string.Join(",", no));
+        _store.SetSetting(LibCacheKey, System.Text.Json.JsonSerializer.Serialize(_libSuggestions));
+        Log.Write($"[librarian] dismissed \"{s.Name}\" ({s.BlockIds.Count} blocks) — won't be suggested again");
+        RetireSuggestionRow(s, card, () =>
+        {
+            PaintSuggestBar();
+            if (_libSuggestions.Count == 0) PaintLibrarianPage();
+        });
+        Status.Text = $"📚 “{Squash(s.Name, 40)}” won't be suggested again — your blocks are untouched.";
+        ShowUndoFor($"“{Squash(s.Name, 22)}” dismissed", () =>
+        {
+            var back = DismissedKeys(); back.Remove(s.Key);
+            _store.SetSetting(LibNoKey, string.Join(",", back));
+            if (!_libSuggestions.Any(x => x.Key == s.Key)) _libSuggestions.Add(s);
+            _store.SetSetting(LibCacheKey, System.Text.Json.JsonSerializer.Serialize(_libSuggestions));
+            PaintSuggestBar();
+            PaintLibrarianPage();
+        });
+    }
+
+    /// <summary>The bullseye's hover menu opens under the CAPTURE head: its tiles are built fresh
+    /// (Pro can change) and fly in one after another.</summary>
+    void OpenCaptureMenu()
+    {
+        _captureMenuOverBtn = true;
+        var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
+        if (!CaptureMenu.IsOpen)
+        {
+            CaptureMenuList.Children.Clear();
+            _captureTiles.Clear();
+            BuildCaptureMenuRows();
+            CaptureMenu.PlacementTarget = CaptureHeadBtn;
+            CaptureMenu.Placement = PlacementMode.Bottom;
+            CaptureMenu.IsOpen = true;
+            for (int i = 0; i < _captureTiles.Count; i++)
+            {
+                var tile = _captureTiles[i];
+                var at = TimeSpan.FromMilliseconds(40 + i * 22);
+                tile.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(160)) { BeginTime = at });
+                if (tile.RenderTransform is TransformGroup g && g.Children.OfType<TranslateTransform>().FirstOrDefault() is { } slide)
+                    slide.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(14, 0, TimeSpan.FromMilliseconds(220)) { BeginTime = at, EasingFunction = ease });
+            }
+            CaptureMenuRule.BeginAnimation(WidthProperty, new DoubleAnimation(0, 44, TimeSpan.FromMilliseconds(260)) { EasingFunction = ease });
+            PulseBullseye(true);
+        }
+        CaptureArrowSpin.BeginAnimation(RotateTransform.AngleProperty, new DoubleAnimation(180, TimeSpan.FromMilliseconds(200)) { EasingFunction = ease });
+        CaptureMenuCard.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(140)));
+        CaptureMenuSlide.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(0, TimeSpan.FromMilliseconds(160)) { EasingFunction = ease });
+    }
+
+    /// <summary>The capture launcher: hovering the CAPTURE head opens the bullseye menu, leaving
+    /// head and card closes it; the gutter's chips are built.</summary>
+    void WireCaptureLauncher()
+    {
+        CaptureHeadBtn.MouseEnter += (_, _) => OpenCaptureMenu();
+        CaptureHeadBtn.MouseLeave += (_, _) =>
+        {
+            _captureMenuOverBtn = false;
+            // A short grace lets the pointer travel from the head onto the card.
+            var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
+            t.Tick += (_, _) => { t.Stop(); if (!_captureMenuOverBtn && !_captureMenuOverCard) CloseCaptureMenu(); };
+            t.Start();
+        };
+        CaptureHeadBtn.MouseLeftButtonUp += (_, e) => { e.Handled = true; if (CaptureMenu.IsOpen) CloseCaptureMenu(); else OpenCaptureMenu(); };
+        BuildCaptureGutter();
+    }
+
+    /// <summary>What parts 2–20 start once the window is built (the constructor calls this after
+    /// InitializeComponent): the lane arrows, the chain chooser's chip, the cleared second lane's
+    /// drop and the peek's redraws, the capture launcher, the Librarian's first run and beacon,
+    /// and the music filer.</summary>
+    void StartParts2To20()
+    {
+        void Try(string what, Action a) { try { a(); } catch (Exception ex) { Log.Write($"[start] {what}: " + ex.Message); } }
+        Try("lane arrows", WireLaneArrows);
+        Try("chain pick", () => { WireChainPick(); ActiveHost.LayoutUpdated += (_, _) => SlotChainPickIfDetached(); });
+        Try("cleared stage", () =>
+        {
+            WireClearedStageDrop();
+            // Sub-chain rails scrolling sideways move the peek's line with them.
+            ActiveHost.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => SubChainScroll_Changed(e.OriginalSource, e)));
+        });
+        Try("capture launcher", WireCaptureLauncher);
+        Try("librarian", ScheduleLibrarian);
+        Try("librarian beacon", StartLibBeacon);
+        Try("music filer", ScheduleMusicFiler);
+    }
+}
