@@ -99,6 +99,17 @@ public sealed class LibrarianFeed : Window
     }
     bool _thenLive;
 
+    /// <summary>The look-alikes that followed a lesson are shown next, then the card goes on
+    /// where it was.</summary>
+    public void PlayFollowers(List<LibThought> followers)
+    {
+        if (followers.Count == 0) return;
+        bool wasLive = _replay == null;
+        var rest = !wasLive && _at + 1 < _replay!.Count ? _replay.Skip(_at + 1).ToList() : new List<LibThought>();
+        PlayReplay(followers.Concat(rest).ToList(), wasLive ? _working() : _thenLive);
+        Foot($"{followers.Count} look-alike{(followers.Count == 1 ? "" : "s")} followed your lesson.");
+    }
+
     public void ShowSummary(int newN, int done, List<string> pieces, DateTime at, string? extra, Action replay, Action close)
     {
         _tick.Stop(); _body.Children.Clear();
