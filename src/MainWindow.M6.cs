@@ -1191,3 +1191,30 @@ public partial class MainWindow
         Try("music filer", ScheduleMusicFiler);
     }
 }
+
+public partial class MainWindow
+{
+    /// <summary>The music face's volume slider moved: the player (and a music video) follow, the
+    /// glyph and percentage repaint, the level is kept; a level above mute is remembered for unmute.</summary>
+    void MusicVolumeChanged(double v, TextBlock volGlyph, TextBlock volPct, ref double lastVol)
+    {
+        if (_music is not null) _music.Volume = v;
+        MvVolume(v);
+        volPct.Text = $"{(int)(v * 100)}";
+        volGlyph.Text = v <= 0.001 ? "🔇" : v < 0.45 ? "🔉" : "🔊";
+        if (v > 0.001) lastVol = v;
+        try { _store.SetSetting("musicVolume", v.ToString("0.##")); } catch { }
+    }
+
+    /// <summary>Where Chrome is installed (link blocks open in it); "chrome.exe" for the shell to
+    /// find when it is in none of the usual places.</summary>
+    static string ChromePath()
+    {
+        foreach (var root in new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.LocalApplicationData })
+        {
+            var p = Path.Combine(Environment.GetFolderPath(root), "Google", "Chrome", "Application", "chrome.exe");
+            if (File.Exists(p)) return p;
+        }
+        return "chrome.exe";
+    }
+}
