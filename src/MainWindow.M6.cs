@@ -1205,16 +1205,4 @@ public partial class MainWindow
         if (v > 0.001) lastVol = v;
         try { _store.SetSetting("musicVolume", v.ToString("0.##")); } catch { }
     }
-
-    /// <summary>Where Chrome is installed (link blocks open in it); "chrome.exe" for the shell to
-    /// find when it is in none of the usual places.</summary>
-    static string ChromePath()
-    {
-        foreach (var root in new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.LocalApplicationData })
-        {
-            var p = Path.Combine(Environment.GetFolderPath(root), "Google", "Chrome", "Application", "chrome.exe");
-            if (File.Exists(p)) return p;
-        }
-        return "chrome.exe";
-    }
 }
