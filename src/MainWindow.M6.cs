@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -387,11 +389,36 @@ public partial class MainWindow
     string TwinLanded(Block twin, bool one) =>
         $"→ \"{Trunc(ChainDisplayName(twin.Title), 40)}\"" + (one ? "" : " · its own list");
 
-    string TwinSaid(Block home, Block twin, int asked, int stayed, string landed)
+    string TwinSaid(ArtistHome home, Block twin, int asked, int stayed, string landed)
     {
         int moved = asked - stayed;
-        return $"🎵 {moved} song{(moved == 1 ? "" : "s")} by {ChainDisplayName(home.Title)} {landed}"
-            + (stayed > 0 ? $" · {stayed} stayed here" : "");
+        return $"🎵 {moved} song{(moved == 1 ? "" : "s")} by other artists left \"{Trunc(home.Name, 30)}\" {landed}"
+            + (stayed > 0 ? $" · {stayed} by {home.Artist} stayed" : "");
+    }
+
+    /// <summary>Songs by other artists dropped on an artist's list go to its mixed twin; the
+    /// artist's own stay. True when any went to the twin.</summary>
+    bool RouteToTwin(ArtistHome home, List<Block> songs, string how, out List<Block> stay, out Block twin)
+    {
+        stay = songs.Where(s => !ByOtherArtist(s, home.Artist)).ToList();
+        var others = songs.Where(s => ByOtherArtist(s, home.Artist)).ToList();
+        twin = null;
+        if (others.Count == 0) return false;
+        twin = TwinOf(home) ?? MakeTwin(home, others);
+        if (twin == null) { stay = songs; return false; }
+        AddSongsToPlayer(others, "split off", twin, false);
+        RefreshTwinName(twin);
+        twin = _store.GetBlock(twin.Id) ?? twin;
+        Log.Write($"[music] {others.Count} song(s) {how} → \"{home.Name}\"'s mixed twin {twin.Id}");
+        return true;
+    }
+
+    /// <summary>Unticked songs leave the current list's mixed twin too.</summary>
+    void UntickFromTwins(List<long> outIds)
+    {
+        if (CurrentMusicList() is not { } pl || ArtistHomeOfList(pl) is not { } home || TwinOf(home) is not { } twin) return;
+        var ids = PlaylistTrackIds(twin.Id);
+        foreach (var id in outIds.Where(ids.Contains).Distinct().ToList()) TakeSongFromList(twin, id);
     }
 
     // ── the second lane: lists laid on a lane ────────────────────
@@ -429,4 +456,753 @@ public partial class MainWindow
     }
 
     List<long> TookFrom() => _tookFrom.OrderBy(x => x).ToList();
+}
+
+// The learn editor (user-written tours): the panel OpenLearnEditor builds around the LearnEditor
+// state that TutorialSpeech.cs and 72 hold, and the tour block it saves into the help chain.
+public partial class MainWindow
+{
+    void OpenLearnEditor(Block? edit)
+    {
+        if (_learnEditor != null) CloseLearnEditor(false, true);
+        var d = edit != null ? (edit.Title ?? "", edit.OcrText ?? "", edit.Id) : _learnDraft ?? ("", "", 0L);
+        var ed = new LearnEditor
+        {
+            owner = this, editId = d.Item3,
+            nameBox = new TextBox { Text = d.Item1, FontSize = 15, FontWeight = FontWeights.SemiBold, MaxLength = 60 },
+            scriptBox = new TextBox { Text = d.Item2, FontSize = 13.5, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MinHeight = 220, MaxHeight = 320, FontFamily = new FontFamily("Consolas") },
+            namePh = new TextBlock { Text = "Name your tour…", IsHitTestVisible = false, Foreground = Ui.Brush("#7D8BA6"), Margin = new Thickness(6, 3, 0, 0), FontSize = 15 },
+            scriptPh = new TextBlock { Text = "One step per line — say …, point at …, click …, type \"…\" into …", IsHitTestVisible = false,
+                Foreground = Ui.Brush("#7D8BA6"), Margin = new Thickness(6, 3, 0, 0), TextWrapping = TextWrapping.Wrap },
+            rows = new StackPanel(),
+            verdict = new TextBlock { FontSize = 13, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 8), TextWrapping = TextWrapping.Wrap },
+            reread = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) },
+        };
+        Border Act(string text, string bg, MouseButtonEventHandler click)
+        {
+            var b = new Border { CornerRadius = new CornerRadius(10), Background = Ui.Brush(bg), Padding = new Thickness(14, 6, 14, 7),
+                Margin = new Thickness(0, 0, 8, 0), Cursor = Cursors.Hand,
+                Child = new TextBlock { Text = text, FontSize = 13, FontWeight = FontWeights.Bold, Foreground = Brushes.White } };
+            b.MouseLeftButtonUp += click;
+            return b;
+        }
+        ed.saveBtn = Act("💾 Save", "#2D6CDF", ed.OnSave);
+        ed.tryBtn = Act("▶ Try it", "#43B02A", ed.OnTryIt);
+        ed.nameBox.TextChanged += ed.OnNameChanged;
+        ed.scriptBox.TextChanged += ed.OnScriptChanged;
+        ed.reread.Tick += ed.OnRereadTick;
+
+        var left = new StackPanel { Width = 420, Margin = new Thickness(0, 0, 16, 0) };
+        left.Children.Add(new TextBlock { Text = "✏ Write a tour", FontSize = 18, FontWeight = FontWeights.Bold, Foreground = Brushes.White, Margin = new Thickness(0, 0, 0, 8) });
+        left.Children.Add(new Grid { Children = { ed.nameBox, ed.namePh } });
+        left.Children.Add(new Border { Height = 8 });
+        left.Children.Add(new Grid { Children = { ed.scriptBox, ed.scriptPh } });
+        var acts = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+        acts.Children.Add(ed.saveBtn);
+        acts.Children.Add(ed.tryBtn);
+        acts.Children.Add(Act("🎯 Pick", "#8A5CF6", ed.OnPick));
+        acts.Children.Add(Act("Example", "#3A4660", ed.OnExample));
+        acts.Children.Add(Act("Cancel", "#3A4660", ed.OnCancel));
+        left.Children.Add(acts);
+        var right = new StackPanel { Width = 380 };
+        right.Children.Add(new TextBlock { Text = "HOW ZALVEMEX READS IT", FontSize = 11.5, FontWeight = FontWeights.Bold, Foreground = Ui.Brush("#8391AE") });
+        right.Children.Add(ed.verdict);
+        right.Children.Add(new ScrollViewer { Content = ed.rows, MaxHeight = 330, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        var panel = new Border
+        {
+            CornerRadius = new CornerRadius(18), Background = Ui.Brush("#F0141A2A"), Padding = new Thickness(22, 18, 22, 18),
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Opacity = 0,
+            Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 30, ShadowDepth = 6, Opacity = 0.45 },
+            Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { left, right } },
+        };
+        panel.KeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; CloseLearnEditor(true, true); } };
+        Panel.SetZIndex(panel, 4980);
+        _learnEditor = panel;
+        RootGrid.Children.Add(panel);
+        panel.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
+        ed.Reread();
+        Dispatcher.BeginInvoke(ed.FocusFirstEmpty, DispatcherPriority.Input);
+        Log.Write($"[learn] editor open{(d.Item3 > 0 ? " on tour " + d.Item3 : "")}");
+    }
+
+    /// <summary>Takes the editor away; the draft stays for the next open unless keepDraft is false.</summary>
+    void CloseLearnEditor(bool animate, bool keepDraft)
+    {
+        var panel = _learnEditor;
+        _learnEditor = null;
+        if (!keepDraft) _learnDraft = null;
+        if (panel == null) return;
+        if (!animate) { RootGrid.Children.Remove(panel); return; }
+        var fade = new DoubleAnimation(0, TimeSpan.FromMilliseconds(150));
+        fade.Completed += (_, _) => RootGrid.Children.Remove(panel);
+        panel.BeginAnimation(OpacityProperty, fade);
+    }
+
+    /// <summary>A written tour is a block in the help chain: its name the title, its script the text.</summary>
+    void SaveLearnBlock(string name, string script, long editId)
+    {
+        long chain = HelpChainId();
+        if (chain <= 0) { Status.Text = "📖 The Help Center's chain isn't there — the tour can't be kept."; return; }
+        if (editId > 0 && _store.GetBlock(editId) != null)
+        {
+            _store.UpdateTitle(editId, name);
+            _store.UpdateOcr(editId, script);
+        }
+        else
+        {
+            var b = _store.AddBlock(new Block
+            {
+                Title = name, OcrText = script, Proc = LearnProc, AppName = "Tour", WindowTitle = name, CreatedUtc = DateTime.UtcNow,
+            }, chain);
+            editId = b.Id;
+        }
+        Log.Write($"[learn] tour \"{name}\" saved (block {editId})");
+        CloseLearnEditor(true, false);
+        RefreshHelpCenter();
+        Status.Text = $"📖 “{Trunc(name, 40)}” is on the SHOW ME shelf.";
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>A chain on the Working History trail: its name and size in its accent; a click
+    /// loads it into the 1st, the ✕ hides it from the trail.</summary>
+    FrameworkElement MakeChainTrailTile(long cid, Chain chain, double height)
+    {
+        var accent = Ui.Brush(ChainAccentHex(cid));
+        int n = _store.CountBlocksIn(new[] { cid }).TryGetValue(cid, out var c) ? c : 0;
+        var stack = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 14, 0) };
+        stack.Children.Add(new TextBlock { Text = "⛓", FontSize = Math.Max(24, height * 0.2), Foreground = accent, HorizontalAlignment = HorizontalAlignment.Center });
+        stack.Children.Add(new TextBlock
+        {
+            Text = ChainDisplayName(chain.Title), FontSize = 13.5, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("#E8EDF4"),
+            TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, MaxHeight = 54, TextTrimming = TextTrimming.CharacterEllipsis,
+            Margin = new Thickness(0, 8, 0, 0),
+        });
+        stack.Children.Add(new TextBlock { Text = $"{n:N0} block{(n == 1 ? "" : "s")} · click to open", FontSize = 11, Foreground = Ui.Brush("#F5B285"),
+            HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 6, 0, 0) });
+        var inner = new Grid { Height = height };
+        inner.Children.Add(stack);
+        var tile = new Border
+        {
+            Width = height * 16.0 / 9.0, Margin = new Thickness(0, 0, 10, 0), CornerRadius = new CornerRadius(12), Background = Ui.Brush("#14161C"),
+            BorderBrush = accent, BorderThickness = new Thickness(1.2), Padding = new Thickness(2), Cursor = Cursors.Hand,
+            ToolTip = chain.Title + " — click to open it in the 1st", Child = inner, Uid = "chain:" + cid,
+        };
+        var xBtn = new Border
+        {
+            Width = 24, Height = 24, CornerRadius = new CornerRadius(12), Background = Ui.Brush("#CC1A1F29"), BorderBrush = Ui.Brush("#55FFFFFF"),
+            BorderThickness = new Thickness(1), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(0, 6, 6, 0), Cursor = Cursors.Hand, Visibility = Visibility.Collapsed, ToolTip = "Hide this chain from Working History",
+            Child = new TextBlock { Text = "✕", FontSize = 12, FontWeight = FontWeights.Bold, Foreground = Ui.Brush("#E8EDF4"),
+                HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+        };
+        xBtn.MouseLeftButtonUp += (_, ev) => { ev.Handled = true; _trailChainsDismissed.Add(cid); ViewedStrip.Children.Remove(tile); UpdateViewedArrows(); };
+        inner.Children.Add(xBtn);
+        tile.MouseEnter += (_, _) => { tile.BorderThickness = new Thickness(2); xBtn.Visibility = Visibility.Visible; };
+        tile.MouseLeave += (_, _) => { tile.BorderThickness = new Thickness(1.2); xBtn.Visibility = Visibility.Collapsed; };
+        tile.MouseLeftButtonUp += (_, ev) => { ev.Handled = true; ActivateChainById(cid); };
+        return tile;
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>Draws a picture for a freshly imported block off the UI thread; the block gets it when it's done.</summary>
+    void ThumbnailInBackground(Block block, string path)
+    {
+        long id = block.Id;
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                string? thumb = await ThumbGen.GenerateAsync(path, _store.ShotsDir, 640);
+                if (thumb == null) return;
+                await Dispatcher.InvokeAsync(() => { block.ScreenshotPath = thumb; _store.UpdateScreenshotPath(id, thumb); });
+            }
+            catch (Exception ex) { Log.Write("[thumb] " + ex.Message); }
+        });
+    }
+
+    /// <summary>A help video plays in its own floating window.</summary>
+    void PlayHelpVideo(Block b)
+    {
+        var path = HelpVideoPath(b);
+        if (path == null) { Status.Text = $"📖 “{Trunc(b.Title ?? "", 40)}” — its video file isn't here."; return; }
+        var fv = new FloatingVideo(path, TimeSpan.Zero, true, b.Title ?? Path.GetFileNameWithoutExtension(path));
+        fv.Show();
+        Log.Write("[help] ▶ " + path);
+    }
+
+    /// <summary>The music face's top bar: back/forward through the chains played, the list's
+    /// name (click to rename) and the way to every list.</summary>
+    FrameworkElement BuildListBar(double k, double bar)
+    {
+        var dock = new DockPanel { LastChildFill = true, Height = bar, VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(6 * k, 4 * k, 6 * k, 0) };
+        Grid.SetColumnSpan(dock, 4);
+        _musicBackBtn = CornerBtn("‹", "Back to the chain before", "#F0F0F4", "#33FFFFFF", () => MusicTrailStep(-1));
+        _musicFwdBtn = CornerBtn("›", "Forward to the next chain", "#F0F0F4", "#33FFFFFF", () => MusicTrailStep(1));
+        dock.Children.Add(_musicBackBtn);
+        dock.Children.Add(_musicFwdBtn);
+        var lists = HeaderPill("☰ LISTS", "Every music list", k, () => ShowAllMusicLists());
+        DockPanel.SetDock(lists, Dock.Right);
+        dock.Children.Add(lists);
+        var nameText = new TextBlock
+        {
+            FontSize = FontK(16, k), FontWeight = FontWeights.Bold, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(10 * k, 0, 0, 0), Cursor = Cursors.IBeam,
+            ToolTip = "Click to rename the list",
+        };
+        var nameBox = new TextBox { FontSize = FontK(15, k), Visibility = Visibility.Hidden, VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(10 * k, 0, 0, 0), MaxLength = 60 };
+        void Commit()
+        {
+            if (nameBox.Visibility != Visibility.Visible) return;
+            nameBox.Visibility = Visibility.Hidden; nameText.Visibility = Visibility.Visible;
+            if (_musicBlock is { } pl && nameBox.Text.Trim() != ListName(pl.Title)) RenameListFrom(pl, nameBox.Text.Trim());
+            PaintMusicName();
+        }
+        nameText.MouseLeftButtonUp += (_, e) =>
+        {
+            e.Handled = true;
+            if (_musicBlock == null) return;
+            nameBox.Text = ListName(_musicBlock.Title);
+            nameText.Visibility = Visibility.Hidden; nameBox.Visibility = Visibility.Visible;
+            nameBox.Focus(); nameBox.SelectAll();
+        };
+        nameBox.KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Enter) { e.Handled = true; Commit(); }
+            else if (e.Key == Key.Escape) { e.Handled = true; nameBox.Visibility = Visibility.Hidden; nameText.Visibility = Visibility.Visible; }
+        };
+        nameBox.LostKeyboardFocus += (_, _) => Commit();
+        _musicNameText = nameText; _musicNameBox = nameBox;
+        dock.Children.Add(new Grid { Children = { nameText, nameBox } });
+        var barBorder = new Border { Child = dock, VerticalAlignment = VerticalAlignment.Top };
+        Grid.SetColumnSpan(barBorder, 4);
+        _musicListBar = barBorder;
+        PaintMusicTrailBtns();
+        return barBorder;
+    }
+
+    /// <summary>The player's list name and song count, as the list now stands.</summary>
+    void PaintMusicName()
+    {
+        if (_musicBlock is not { } pl) return;
+        if (_musicNameText != null && _musicNameBox?.Visibility != Visibility.Visible)
+        {
+            _musicNameText.Text = ListName(pl.Title);
+            _musicNameText.Visibility = Visibility.Visible;
+        }
+        if (_musicCountText != null)
+        {
+            int n = PlaylistTrackIds(pl.Id).Count;
+            _musicCountText.Text = $"{n} song{(n == 1 ? "" : "s")}";
+        }
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>Marks runs of tiles from the same chain on a lane, so a run shares one underline
+    /// and its first tile carries the chain's label.</summary>
+    static void MarkChainRuns(ChainVM vm)
+    {
+        var tiles = vm.FilteredBlocks;
+        static long Key(BlockVM b) => b.ChainAccent == null ? 0 : b.HomeChainId;
+        for (int i = 0; i < tiles.Count; i++)
+        {
+            var b = tiles[i];
+            long k = Key(b);
+            b.LanePos = i;
+            b.LaneFirst = i == 0;
+            b.ChainRunStart = k != 0 && (i == 0 || Key(tiles[i - 1]) != k);
+            b.ChainRunEnd = k != 0 && (i == tiles.Count - 1 || Key(tiles[i + 1]) != k);
+        }
+    }
+
+    /// <summary>dev:twins — lists old blocks whose file moved to where a newer block already
+    /// points (twins.html in the data folder); nothing is changed.</summary>
+    private async Task<(int Pairs, int WithMachine)> TwinReportAsync()
+    {
+        var moves = (await FindMovedFilesAsync()).Moved;
+        var holders = moves.Count == 0
+            ? new Dictionary<string, List<long>>(StringComparer.OrdinalIgnoreCase)
+            : await OffUi(s => s.BlockIdsForTargets(moves.Select(m => m.NewPath)));
+        var pairs = moves.Where(m => holders.TryGetValue(m.NewPath, out var held) && held.Any(i => i != m.Id))
+            .Select(m => (OldId: m.Id, m.OldPath, m.NewPath, NewId: holders[m.NewPath].First(i => i != m.Id))).ToList();
+        var reminders = _store.GetPendingReminders().Select(r => r.BlockId).ToHashSet();
+        var sb = new StringBuilder("<!doctype html><meta charset=utf-8><title>ZalveMex twins</title><h1>Old blocks whose photo moved</h1><table border=1 cellpadding=4>"
+            + "<tr><th>old block</th><th>old path</th><th>newer block</th><th>new path</th><th>carries</th></tr>");
+        int withMachine = 0;
+        foreach (var p in pairs)
+        {
+            var chains = _store.ChainSpotsOf(p.OldId);
+            var carries = new List<string>();
+            if (chains.Count > 0) carries.Add($"{chains.Count} chain spot(s)");
+            if (reminders.Contains(p.OldId)) carries.Add("reminder");
+            if (carries.Count > 0) withMachine++;
+            sb.Append($"<tr><td>{p.OldId}</td><td>{WebUtility.HtmlEncode(p.OldPath)}</td><td>{p.NewId}</td><td>{WebUtility.HtmlEncode(p.NewPath)}</td><td>{string.Join(", ", carries)}</td></tr>");
+        }
+        sb.Append("</table>");
+        await File.WriteAllTextAsync(Path.Combine(_store.DataDir, "twins.html"), sb.ToString());
+        Log.Write($"[twins] {pairs.Count} old duplicate block(s), {withMachine} carry something — twins.html");
+        return (pairs.Count, withMachine);
+    }
+
+    /// <summary>dev:picaudit — which blocks show a picture, by kind of target; the full table goes to picaudit.txt.</summary>
+    private async Task<string> PictureAuditCoreAsync()
+    {
+        var rows = await OffUi(s => s.AllFaces());
+        var byKind = await Task.Run(() => rows.GroupBy(r => FaceKind(r.Item4)).Select(g =>
+        {
+            int shown = g.Count(r => (!string.IsNullOrWhiteSpace(r.Item5) && SafeExists(r.Item5))
+                                     || (ReadablePhoto(r.Item4 ?? "") && SafeExists(r.Item4)));
+            return (Kind: g.Key, All: g.Count(), Shown: shown);
+        }).OrderByDescending(x => x.All).ToList());
+        int all = byKind.Sum(x => x.All), shownAll = byKind.Sum(x => x.Shown);
+        var sb = new StringBuilder($"{shownAll:N0} of {all:N0} blocks show their picture ({all - shownAll:N0} without)\n");
+        foreach (var (kind, n, shown) in byKind) sb.AppendLine($"  {kind,-12} {shown,7:N0} / {n,7:N0}");
+        var text = sb.ToString();
+        await File.WriteAllTextAsync(Path.Combine(_store.DataDir, "picaudit.txt"), text);
+        Log.Write("[picaudit] " + text.Replace("\n", " · "));
+        return text;
+    }
+
+    /// <summary>The reminder's words. Returns the text and whether to save it with no time;
+    /// empty text when the user backed out.</summary>
+    (string typed, bool noTime) AskReminderText(string prefill)
+    {
+        var box = new TextBox { Text = prefill, FontSize = 15, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90, MaxLength = 2000 };
+        var w = new Window
+        {
+            Title = "Reminder", Width = 460, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, Topmost = true,
+            WindowStartupLocation = IsVisible ? WindowStartupLocation.CenterOwner : WindowStartupLocation.Manual,
+        };
+        if (IsVisible) w.Owner = this; else w.Loaded += (_, _) => CenterOnCursorMonitor(w);
+        bool noTime = false;
+        Button B(string text, bool ok, bool bare)
+        {
+            var b = new Button { Content = text, Padding = new Thickness(14, 5, 14, 6), Margin = new Thickness(8, 0, 0, 0), IsDefault = ok && !bare, IsCancel = !ok };
+            b.Click += (_, _) => { noTime = bare; w.DialogResult = ok; };
+            return b;
+        }
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+        buttons.Children.Add(B("Cancel", false, false));
+        buttons.Children.Add(B("Save with no time", true, true));
+        buttons.Children.Add(B("Pick a time →", true, false));
+        w.Content = new StackPanel
+        {
+            Margin = new Thickness(18),
+            Children = { new TextBlock { Text = "⏰ What should I remind you about?", FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) }, box, buttons },
+        };
+        w.Loaded += (_, _) => { box.Focus(); box.CaretIndex = box.Text.Length; };
+        return w.ShowDialog() == true ? (box.Text.Trim(), noTime) : ("", false);
+    }
+}
+
+// The intro film's props (MakeIndexFilm in 15.xaml.cs and the promo films in xaml.Film.cs).
+public partial class MainWindow
+{
+    /// <summary>The app's header as the films show it: the mark and the name on a white bar.</summary>
+    static FrameworkElement FilmHeaderBar()
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(28, 0, 0, 0) };
+        row.Children.Add(new Image { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/zalvemex-256.png")), Width = 44, Height = 44 });
+        row.Children.Add(new TextBlock { Text = "ZalveMex", FontFamily = new FontFamily("Bahnschrift"), FontSize = 30, FontWeight = FontWeights.SemiBold,
+            Foreground = Ui.Brush("#2C2C2A"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) });
+        return new Border
+        {
+            Width = 1920, Height = 72, Background = Brushes.White, BorderBrush = Ui.Brush("#E2DED3"), BorderThickness = new Thickness(0, 0, 0, 1.5),
+            Child = row,
+        };
+    }
+
+    static Border FilmChip(string text, string bg, string fg) => new()
+    {
+        CornerRadius = new CornerRadius(14), Background = Ui.Brush(bg), Padding = new Thickness(18, 8, 18, 9),
+        BorderBrush = Ui.Brush("#D6DAE2"), BorderThickness = new Thickness(1.5),
+        Child = new TextBlock { Text = text, FontFamily = new FontFamily("Segoe UI"), FontSize = 24, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush(fg) },
+    };
+
+    /// <summary>A lane of real block cards (the app's own BlockTemplate), side by side, scaled for 1080p.</summary>
+    ItemsControl FilmLane(IEnumerable<BlockVM> tiles, double scale)
+    {
+        var panel = new FrameworkElementFactory(typeof(StackPanel));
+        panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        var container = new Style(typeof(ContentPresenter));
+        container.Setters.Add(new Setter(Panel.ZIndexProperty, new System.Windows.Data.Binding("LaneZ")));
+        return new ItemsControl
+        {
+            ItemTemplate = (DataTemplate)FindResource("BlockTemplate"),
+            ItemsPanel = new ItemsPanelTemplate(panel),
+            ItemContainerStyle = container,
+            ItemsSource = tiles.ToList(),
+            LayoutTransform = new ScaleTransform(scale, scale),
+        };
+    }
+
+    /// <summary>A file of the disk run a search finds, with why it was found.</summary>
+    static BlockVM FilmRunCard(string path, string why) => new(new Block
+    {
+        Id = -951000 - Math.Abs(path.GetHashCode() % 999), Title = Path.GetFileName(path), AppName = "File", Proc = DiskFileProc,
+        Target = path, WindowTitle = path, OcrText = "", CreatedUtc = DateTime.UtcNow.AddMonths(-7),
+    })
+    { HomeChainTitle = DiskRunCaption, HomeChainId = -1, ChainAccent = DiskRunBrush, MatchWhy = "📁 on your disk — " + why };
+
+    static string NameOf(string path) => Path.GetFileNameWithoutExtension(path);
+
+    /// <summary>The demo folder the intro film browses: real files under real folder names, keyed
+    /// by a short name. PDFs carry their words; pictures come from the demo chains beside the
+    /// build, or are blank when there are none.</summary>
+    static Dictionary<string, string> MakeFilmDemo(string demo)
+    {
+        var files = new Dictionary<string, string>();
+        string Put(string key, string folder, string name, Action<string> make)
+        {
+            var dir = Path.Combine(demo, folder);
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, name);
+            if (!File.Exists(path)) make(path);
+            return files[key] = path;
+        }
+        Action<string> Pdf(string text) => p => TextPdf.Create(text, p);
+        Action<string> Pic(string demoFolder) => p =>
+        {
+            var from = DemoPictures(demoFolder).FirstOrDefault();
+            if (from != null) File.Copy(from, p); else File.WriteAllBytes(p, BlankPicture());
+        };
+        Action<string> Plain(string text) => p => File.WriteAllText(p, text);
+        Put("recipe", "Documents", "Grandma's lasagna recipe.pdf", Pdf("Grandma's lasagna\n\nLasagna noodles, ricotta, mozzarella, parmesan, tomato sauce, minced beef.\nLayer, bake 45 minutes at 190 °C."));
+        Put("budget", "Documents", "Family budget.xlsx", Plain("budget"));
+        Put("speech", "Documents", "Wedding speech.docx", Plain("speech"));
+        Put("manual", "Documents", "Dishwasher manual.pdf", Pdf("Dishwasher manual\n\nLoading, programmes, cleaning the filter."));
+        Put("tax", "Documents", "Tax return.pdf", Pdf("Tax return\n\nIncome, deductions, refund."));
+        Put("lasagnaPic", "Pictures", "Lasagna night.jpg", Pic("lasagna-night"));
+        Put("lakePic", "Pictures", "Lake at sunset.jpg", Pic("fishing-trip"));
+        Put("soccerPic", "Pictures", "Soccer final.jpg", Pic("cabin-build"));
+        Put("song", "Music", "Summer song.mp3", Plain(""));
+        Put("video", "Videos", "Birthday party.mp4", Plain(""));
+        Put("receipt", "Downloads", "Grocery receipt.pdf", Pdf("Grocery receipt\n\nLasagna noodles 2.49\nRicotta 3.10\nTomatoes 1.80\nTotal 7.39"));
+        Directory.CreateDirectory(Path.Combine(demo, "My Passport"));
+        return files;
+    }
+
+    /// <summary>A blank 640×480 picture (missing art).</summary>
+    static byte[] BlankPicture()
+    {
+        var bmp = System.Windows.Media.Imaging.BitmapSource.Create(640, 480, 96, 96, PixelFormats.Gray8, null, Enumerable.Repeat((byte)0xE8, 640 * 480).ToArray(), 640);
+        var enc = new System.Windows.Media.Imaging.JpegBitmapEncoder();
+        enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
+        using var ms = new MemoryStream();
+        enc.Save(ms);
+        return ms.ToArray();
+    }
+}
+
+// The capture kinds the CAPTURE menu, the gutter chips and the ring start (RunCaptureKind).
+public partial class MainWindow
+{
+    /// <summary>Program: click a window and it is photographed with its address or file.
+    /// File: click a file in Explorer or on the desktop and it becomes a block.</summary>
+    private async Task PointGrab(string kind)
+    {
+        bool file = kind == "file";
+        var what = file ? "FILE" : "PROGRAM";
+        var step = StepAsideForCapture(what);
+        try
+        {
+            var tag = new CursorTag(file ? "Click the File " : "Click the Program ", "you want Captured", "right-click cancels");
+            tag.Show();
+            int x, y;
+            try { (x, y) = await GlobalMouseHook.NextClickAsync(OverHideCorner); }
+            finally { tag.Close(); }
+            if (x == int.MinValue) { Status.Text = file ? "File capture cancelled." : "Program capture cancelled."; return; }
+            await Task.Delay(80);
+            var root = Interop.RootWindowFromPoint(x, y);
+            if (root != IntPtr.Zero && Interop.GetWindowPid(root) == _ourPid) root = Interop.TopOtherAppWindowAt(x, y);
+            if (root == IntPtr.Zero) { Status.Text = "Nothing there to capture."; return; }
+            _lastClipScreenPx = Interop.MonitorBoundsAt(x, y, false);
+            long chain = ActiveDropChainId();
+            if (file && ShellFile.PathAtPoint(root, x, y) is { } path && (File.Exists(path) || Directory.Exists(path)))
+            {
+                var name = Path.GetFileName(path.TrimEnd('\\'));
+                var b = _store.AddBlock(BuildImportedBlock(name, path, name), chain);
+                CaptureSound.Play();
+                Reload(false);
+                Status.Text = $"✓ \"{Trunc(name, 40)}\" → \"{_store.GetChain(chain)?.Title ?? "chain"}\"";
+                if (!Directory.Exists(path)) ThumbnailInBackground(b, path);
+                IndexOcrInBackground(b);
+                return;
+            }
+            // A program (or a click that found no file): its window is photographed as it stands.
+            Interop.ForceForeground(root);
+            await Task.Delay(250);
+            var cur = Interop.Describe(root);
+            var block = cur == null ? null : _capture.CaptureForeground(chain, cur, null);
+            if (block == null) { Status.Text = "Couldn't photograph that window."; return; }
+            CaptureSound.Play();
+            Reload(false);
+            Status.Text = $"✓ {cur!.WindowTitle} → \"{_store.GetChain(chain)?.Title ?? "chain"}\"";
+            IndexOcrInBackground(block);
+            ResolveTargetInBackground(block);
+        }
+        catch (Exception ex) { Log.Write($"PointGrab {kind}: " + ex.Message); }
+        finally { AfterCaptureStep(step, what); }
+    }
+
+    static readonly Regex EmailAddress = new(@"[A-Za-z0-9._%+\-]+@[A-Za-z0-9.\-]+\.[A-Za-z]{2,}");
+
+    /// <summary>Click on an e-mail address anywhere on screen: the text around the click is read
+    /// and the address kept as a note block (and copied).</summary>
+    private async Task GrabEmailAddressAsync()
+    {
+        var step = StepAsideForCapture("ADDRESS");
+        try
+        {
+            var tag = new CursorTag("Click the Address ", "you want Kept", "right-click cancels");
+            tag.Show();
+            int x, y;
+            try { (x, y) = await GlobalMouseHook.NextClickAsync(OverHideCorner); }
+            finally { tag.Close(); }
+            if (x == int.MinValue) { Status.Text = "Address grab cancelled."; return; }
+            await Task.Delay(80);
+            var area = System.Drawing.Rectangle.Intersect(new System.Drawing.Rectangle(x - 320, y - 40, 640, 80), Interop.MonitorBoundsAt(x, y, false));
+            using var bmp = Interop.CaptureBounds(area);
+            using var ms = new MemoryStream();
+            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            var (text, _) = await OcrService.ReadBytesAsync(ms.ToArray(), 0);
+            // The address nearest the click's column wins when the strip holds several.
+            var addr = EmailAddress.Matches(text ?? "").Select(m => m.Value.TrimEnd('.')).FirstOrDefault();
+            if (addr == null) { Status.Text = "📇 No e-mail address there — click right on it."; return; }
+            try { Clipboard.SetText(addr); } catch { }
+            var id = SaveIdeaNote(addr, "📇");
+            Status.Text = id > 0 ? $"📇 {addr} kept (and copied)." : $"📇 {addr} copied.";
+            Log.Write($"[grab] address {addr} → block {id}");
+        }
+        catch (Exception ex) { Log.Write("GrabEmailAddress: " + ex.Message); }
+        finally { AfterCaptureStep(step, "ADDRESS"); }
+    }
+
+    /// <summary>Interval: a shot every secs seconds into the chain being built, until ⏹.</summary>
+    private void StartIntervalShots(int secs)
+    {
+        secs = Math.Max(1, secs);
+        _store.SetSetting("orbIntervalSecs", secs.ToString());
+        _autoCapture = true;
+        _store.SetSetting("autoCapture", "1");
+        if (_chains.Count > 0) _chains[0].IsRecording = true;
+        ApplyCaptureInterval();
+        UpdateRecordButton();
+        SetGutterStop(true);
+        Status.Text = $"⏺ A shot every {secs} s into \"{_store.GetChain(ActiveDropChainId())?.Title ?? "chain"}\" — ⏹ Stop ends it.";
+        Log.Write($"[capture] interval shots every {secs} s");
+    }
+
+    /// <summary>Site watching: every website opened from now on is captured with its link, until ⏹.</summary>
+    private void StartSiteWatch()
+    {
+        _siteWatchChainId = ActiveDropChainId();
+        _siteSeen.Clear();
+        _sitePendingUrl = null;
+        _siteWatch = true;
+        UpdateRecordButton();
+        SetGutterStop(true);
+        Status.Text = $"🌐 Site watching — each site you open lands in \"{_store.GetChain(_siteWatchChainId)?.Title ?? "chain"}\". ⏹ Stop ends it.";
+        Log.Write("SiteWatch: ON");
+    }
+
+    /// <summary>Video: records a screen (asked when there are several) with its sound until ⏹;
+    /// StopOngoingCapture saves it into the chain.</summary>
+    private void StartScreenRecording()
+    {
+        if (_screenRec != null) { StopOngoingCapture(); return; }
+        if (!VideoKit.Available) { Status.Text = "🎥 Screen recording needs ffmpeg — it isn't on this PC."; return; }
+        var mons = Interop.AllMonitors();
+        var here = Interop.MonitorBoundsFor(new System.Windows.Interop.WindowInteropHelper(this).Handle);
+        System.Drawing.Rectangle r = mons.Count > 0 ? mons[0].Item1 : here;
+        if (mons.Count > 1)
+        {
+            var pick = new ScreenPickDialog(mons.Select(m => (m.Item1, m.Item2)).ToList(), here);
+            pick.ShowDialog();
+            if (pick.Picked is not { } picked) { Status.Text = "🎥 Recording cancelled."; return; }
+            r = picked;
+        }
+        var dir = Path.Combine(Path.GetTempPath(), "zalvemex-rec-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+        Directory.CreateDirectory(dir);
+        var file = Path.Combine(dir, "screen.mp4");
+        var psi = new System.Diagnostics.ProcessStartInfo(VideoKit.FfmpegPath,
+            $"-y -f gdigrab -framerate 30 -offset_x {r.X} -offset_y {r.Y} -video_size {r.Width}x{r.Height} -draw_mouse 1 -i desktop " +
+            $"-vf \"scale=trunc(iw/2)*2:trunc(ih/2)*2\" -c:v libx264 -preset veryfast -pix_fmt yuv420p \"{file}\"")
+        { UseShellExecute = false, RedirectStandardInput = true, CreateNoWindow = true };
+        try
+        {
+            _screenRec = System.Diagnostics.Process.Start(psi);
+            _screenRecFile = file;
+            _audioTap = new AudioTap();
+            _audioTap.Start(dir);
+            _recBorder = new RecordBorder(r);
+            _recBorder.Show();
+            UpdateRecordButton();
+            SetGutterStop(true);
+            Status.Text = "🎥 Recording the screen with its sound — ⏹ Stop saves it into the chain.";
+            Log.Write($"[rec] recording {r.Width}x{r.Height} at {r.X},{r.Y} → {file}");
+        }
+        catch (Exception ex) { Log.Write("[rec] start: " + ex.Message); Status.Text = "🎥 The recording couldn't start."; }
+    }
+
+    /// <summary>ZalveMex Capture: the badge rides the pointer; right-click anywhere for the ring
+    /// of capture kinds (the right-click claim is installed on the badge's own thread).</summary>
+    private void StartZalveMexCapture()
+    {
+        if (_llBadge != null) { StopZalveMexCapture("pointer chip"); return; }
+        _llBadge = ZalveMexBadge.Spawn(false, hwnd => RightClickClaim.Install(hwnd, (x, y) => Dispatcher.BeginInvoke(() => OpenZalveMexRing(x, y))));
+        _llBadge.Says("ZalveMex Capture", " — right-click anywhere for the ring");
+        UpdateRecordButton();
+        Status.Text = "🎯 ZalveMex Capture is riding your pointer — right-click anywhere for the ring.";
+        Log.Write("[badge] ZalveMex Capture on");
+    }
+
+    ZalveMexRing? _llRing;
+
+    void OpenZalveMexRing(int x, int y)
+    {
+        if (_llBadge == null || _llCapturing) return;
+        _llRing?.Dismiss();
+        _llBadge.Freeze(true);
+        var set = _store.GetSetting("ring:lastKind") ?? "screen";
+        _llRing = new ZalveMexRing(x, y, set,
+            kind => { _llRing = null; _llBadge?.Freeze(false); _store.SetSetting("ring:lastKind", kind); _ = RingCaptureAsync(x, y, kind); },
+            () => { _llRing = null; _llBadge?.Freeze(false); },
+            () => { _llRing = null; StopZalveMexCapture("ring → Exit"); });
+        _llRing.Show();
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>A song title's two halves by the "Artist - Song" convention: (song, artist);
+    /// a title without the dash is all song and no artist.</summary>
+    static (string Song, string Artist) SongParts(string title)
+    {
+        var m = ArtistDashSong.Match(title ?? "");
+        if (m.Success && Regex.IsMatch(m.Groups["a"].Value, @"\p{L}{2}") && !Regex.IsMatch(m.Groups["a"].Value, @"^\s*[\[(]"))
+            return (m.Groups["s"].Value.Trim(), m.Groups["a"].Value.Trim());
+        return ((title ?? "").Trim(), "");
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>🗑 on a Librarian suggestion: it leaves the page and is never suggested again;
+    /// the blocks are untouched. Undo brings it back.</summary>
+    void DismissSuggestion(ChainSuggestion s, FrameworkElement card)
+    {
+        _libSuggestions.Remove(s);
+        _libCards.Remove(s.Key);
+        var no = DismissedKeys(); no.Add(s.Key);
+        _store.SetSetting(LibNoKey, string.Join(",", no));
+        _store.SetSetting(LibCacheKey, System.Text.Json.JsonSerializer.Serialize(_libSuggestions));
+        Log.Write($"[librarian] dismissed \"{s.Name}\" ({s.BlockIds.Count} blocks) — won't be suggested again");
+        RetireSuggestionRow(s, card, () =>
+        {
+            PaintSuggestBar();
+            if (_libSuggestions.Count == 0) PaintLibrarianPage();
+        });
+        Status.Text = $"📚 “{Squash(s.Name, 40)}” won't be suggested again — your blocks are untouched.";
+        ShowUndoFor($"“{Squash(s.Name, 22)}” dismissed", () =>
+        {
+            var back = DismissedKeys(); back.Remove(s.Key);
+            _store.SetSetting(LibNoKey, string.Join(",", back));
+            if (!_libSuggestions.Any(x => x.Key == s.Key)) _libSuggestions.Add(s);
+            _store.SetSetting(LibCacheKey, System.Text.Json.JsonSerializer.Serialize(_libSuggestions));
+            PaintSuggestBar();
+            PaintLibrarianPage();
+        });
+    }
+
+    /// <summary>The bullseye's hover menu opens under the CAPTURE head: its tiles are built fresh
+    /// (Pro can change) and fly in one after another.</summary>
+    void OpenCaptureMenu()
+    {
+        _captureMenuOverBtn = true;
+        var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
+        if (!CaptureMenu.IsOpen)
+        {
+            CaptureMenuList.Children.Clear();
+            _captureTiles.Clear();
+            BuildCaptureMenuRows();
+            CaptureMenu.PlacementTarget = CaptureHeadBtn;
+            CaptureMenu.Placement = PlacementMode.Bottom;
+            CaptureMenu.IsOpen = true;
+            for (int i = 0; i < _captureTiles.Count; i++)
+            {
+                var tile = _captureTiles[i];
+                var at = TimeSpan.FromMilliseconds(40 + i * 22);
+                tile.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(160)) { BeginTime = at });
+                if (tile.RenderTransform is TransformGroup g && g.Children.OfType<TranslateTransform>().FirstOrDefault() is { } slide)
+                    slide.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(14, 0, TimeSpan.FromMilliseconds(220)) { BeginTime = at, EasingFunction = ease });
+            }
+            CaptureMenuRule.BeginAnimation(WidthProperty, new DoubleAnimation(0, 44, TimeSpan.FromMilliseconds(260)) { EasingFunction = ease });
+            PulseBullseye(true);
+        }
+        CaptureArrowSpin.BeginAnimation(RotateTransform.AngleProperty, new DoubleAnimation(180, TimeSpan.FromMilliseconds(200)) { EasingFunction = ease });
+        CaptureMenuCard.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(140)));
+        CaptureMenuSlide.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(0, TimeSpan.FromMilliseconds(160)) { EasingFunction = ease });
+    }
+
+    /// <summary>The capture launcher: hovering the CAPTURE head opens the bullseye menu, leaving
+    /// head and card closes it; the gutter's chips are built.</summary>
+    void WireCaptureLauncher()
+    {
+        CaptureHeadBtn.MouseEnter += (_, _) => OpenCaptureMenu();
+        CaptureHeadBtn.MouseLeave += (_, _) =>
+        {
+            _captureMenuOverBtn = false;
+            // A short grace lets the pointer travel from the head onto the card.
+            var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
+            t.Tick += (_, _) => { t.Stop(); if (!_captureMenuOverBtn && !_captureMenuOverCard) CloseCaptureMenu(); };
+            t.Start();
+        };
+        CaptureHeadBtn.MouseLeftButtonUp += (_, e) => { e.Handled = true; if (CaptureMenu.IsOpen) CloseCaptureMenu(); else OpenCaptureMenu(); };
+        BuildCaptureGutter();
+    }
+
+    /// <summary>What parts 2–20 start once the window is built (the constructor calls this after
+    /// InitializeComponent): the lane arrows, the chain chooser's chip, the cleared second lane's
+    /// drop and the peek's redraws, the capture launcher, the Librarian's first run and beacon,
+    /// and the music filer.</summary>
+    void StartParts2To20()
+    {
+        void Try(string what, Action a) { try { a(); } catch (Exception ex) { Log.Write($"[start] {what}: " + ex.Message); } }
+        Try("lane arrows", WireLaneArrows);
+        Try("chain pick", () => { WireChainPick(); ActiveHost.LayoutUpdated += (_, _) => SlotChainPickIfDetached(); });
+        Try("cleared stage", () =>
+        {
+            WireClearedStageDrop();
+            // Sub-chain rails scrolling sideways move the peek's line with them.
+            ActiveHost.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => SubChainScroll_Changed(e.OriginalSource, e)));
+        });
+        Try("capture launcher", WireCaptureLauncher);
+        Try("librarian", ScheduleLibrarian);
+        Try("librarian beacon", StartLibBeacon);
+        Try("music filer", ScheduleMusicFiler);
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>The music face's volume slider moved: the player (and a music video) follow, the
+    /// glyph and percentage repaint, the level is kept; a level above mute is remembered for unmute.</summary>
+    void MusicVolumeChanged(double v, TextBlock volGlyph, TextBlock volPct, ref double lastVol)
+    {
+        if (_music is not null) _music.Volume = v;
+        MvVolume(v);
+        volPct.Text = $"{(int)(v * 100)}";
+        volGlyph.Text = v <= 0.001 ? "🔇" : v < 0.45 ? "🔉" : "🔊";
+        if (v > 0.001) lastVol = v;
+        try { _store.SetSetting("musicVolume", v.ToString("0.##")); } catch { }
+    }
 }
