@@ -309,7 +309,7 @@ public partial class MainWindow : Window
         new("make",     "Make a chain, fill it",      "a new chain on the 2nd rail, tiles dragged in",            "\uE710", "#0EA5A4", "#2D6CDF", 5, 45, TourMakeChain),
         new("blockmenu","Tick a tile: the Block Menu","remind, keywords, send, delete — on what you tick",        "\uE73A", "#8B5CF6", "#4F46E5", 7, 40, TourBlockMenu),
         new("history",  "Your Working History",       "everything you opened, newest first — and its filters",    "\uE81C", "#2B3F6B", "#151C33", 6, 35, TourHistory),
-        new("capture",  "Capture anything",           "keep a program, a box, a page, a video — in one click",    "\uE722", "#C2410C", "#9F1239", 6, 35, TourCapture),
+        new("capture",  "Capture anything",           "keep a program, a box, a page, a video — in one click",    "\uE722", "#C2410C", "#9F1239", 6, 35, TourCaptureAsync),
         new("music",    "Your music chains",          "expand a chain, collapse it, make a new one from two",     "\uE8D6", "#43B02A", "#0E8A6A", 10, 70, TourMusic),
         new("ask",      "Ask your memory",            "type a whole question — it answers from your own things",  "\uE8F2", "#0891B2", "#6D28D9", 4, 25, TourAsk),
     });

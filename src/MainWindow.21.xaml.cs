@@ -245,14 +245,14 @@ public partial class MainWindow : Window
     private void MountMusicPlayer(Block pl, List<Block> tracks, int startIdx, TimeSpan startAt, bool autoplay = true)
     {
         var mountSw = System.Diagnostics.Stopwatch.StartNew();
-        StopMusic(silent: true);   // only one player owns the speakers
+        StopMusic(true);   // only one player owns the speakers
         long tStop = mountSw.ElapsedMilliseconds;
         try { _store.SetSetting(MusicCurrentKey, pl.Id.ToString()); } catch { }
         _musicTouchedAt = DateTime.Now;
         MusicTrailRecord(pl.Id);
         _constellation?.DismissFast();
-        StopInlineVideo(silent: true);
-        StopVlcVideo(silent: true);
+        StopInlineVideo(true);
+        StopVlcVideo(true);
         StopStream();
         _musicBlock = pl;
         _musicTracks = tracks;

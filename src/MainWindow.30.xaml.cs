@@ -395,7 +395,7 @@ List<Block> list2 = this.TracksOfLists(list);
 int num2 = list2.Count;
 Block? block = this.CurrentMusicList();
 string text = ((block != null) ? ("into \"" + MainWindow.Trunc(MainWindow.ListName(block.Title), 26) + "\" on the player") : "into a new chain on the player");
-stackPanel.Children.Add(MainWindow.SendCard("🎵", "#FFE6F3", "#F5A9CF", "#D6246E", "Add tracks to current Music chain", string.Format("{0} track{1} {2}", num2, (num2 == 1) ? "" : "s", text), null, new Action(AddTickedListsToCurrent), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("🎵", "#FFE6F3", "#F5A9CF", "#D6246E", "Add tracks to current Music chain", string.Format("{0} track{1} {2}", num2, (num2 == 1) ? "" : "s", text), null, new Action(AddTickedListsToCurrent), ref num));
 }
 List<Block> list3 = this.TickedSongs();
 if (list3.Count > 0)
@@ -417,24 +417,24 @@ else
 text3 = string.Format("{0} song{1} into {2} on the player", num3, (num3 == 1) ? "" : "s", text2);
 }
 string text4 = text3;
-stackPanel.Children.Add(MainWindow.SendCard("🎵", "#FFE6F3", "#F5A9CF", "#D6246E", (count == 1) ? "Add music track to current Music chain" : "Add music tracks to current Music chain", text4, null, new Action(AddTickedSongsToCurrent), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("🎵", "#FFE6F3", "#F5A9CF", "#D6246E", (count == 1) ? "Add music track to current Music chain" : "Add music tracks to current Music chain", text4, null, new Action(AddTickedSongsToCurrent), ref num));
 }
 if (MainWindow.PeerSendEnabled)
 {
-stackPanel.Children.Add(MainWindow.SendCard("📤", "#FFF0E6", "#F2B48E", "#E1662B", "Another ZalveMex user", "By their email — encrypted, opens in their ZalveMex", flag3 ? null : "PRO", new Action(SendToLoreFriend), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("📤", "#FFF0E6", "#F2B48E", "#E1662B", "Another ZalveMex user", "By their email — encrypted, opens in their ZalveMex", flag3 ? null : "PRO", new Action(SendToLoreFriend), ref num));
 }
-stackPanel.Children.Add(MainWindow.SendCard("🌐", "#FFECEC", "#F5B5B5", "#D4161E", "Engage External AI", (ticked == 1) ? "Claude, ChatGPT, Gemini… build a chain from it — it leaves this PC" : string.Format("Claude, ChatGPT, Gemini… build a chain from these {0} — they leave this PC", ticked), "OUTSIDE", new Action(EngageExternalAi), ref num));
-stackPanel.Children.Add(MainWindow.SendCard("✦", "#F1EEFF", "#C9BDF7", "#6B4FE0", "Ask Gemini", (ticked == 1) ? "Ask about it — the answer comes back as a block" : string.Format("Ask about all {0} — the answer comes back as a block", ticked), "☁ FREE", new Action(this.AskGeminiAboutTicked), ref num));
-stackPanel.Children.Add(MainWindow.SendCard("✦", "#F6EAFE", "#DDB4F5", "#9D23B8", "Ask a free AI", (ticked == 1) ? "No account, no key — its words go, the answer comes back as a block" : "No account, no key — their words go, the answer comes back as a block", "NO KEY", new Action(this.AskFreeAiAboutTicked), ref num));
-stackPanel.Children.Add(MainWindow.SendCard("✦", "#FBEDE6", "#EDBFA9", "#C15F3C", "Ask Claude", "Opens your Claude app with these blocks — on your own Claude plan", "YOUR PLAN", new Action(this.AskClaudeAboutTicked), ref num));
-stackPanel.Children.Add(MainWindow.SendCard("🔭", "#E3F4F1", "#9FD8CB", "#0F8A6E", "Scout the web", (ticked == 1) ? "Agents find the best sites for it — a chain of real grabs" : string.Format("Agents find the best sites for these {0} — a chain of real grabs", ticked), flag3 ? null : "PRO", new Action(this.ScoutTicked), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("🌐", "#FFECEC", "#F5B5B5", "#D4161E", "Engage External AI", (ticked == 1) ? "Claude, ChatGPT, Gemini… build a chain from it — it leaves this PC" : string.Format("Claude, ChatGPT, Gemini… build a chain from these {0} — they leave this PC", ticked), "OUTSIDE", new Action(EngageExternalAi), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("✦", "#F1EEFF", "#C9BDF7", "#6B4FE0", "Ask Gemini", (ticked == 1) ? "Ask about it — the answer comes back as a block" : string.Format("Ask about all {0} — the answer comes back as a block", ticked), "☁ FREE", new Action(this.AskGeminiAboutTicked), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("✦", "#F6EAFE", "#DDB4F5", "#9D23B8", "Ask a free AI", (ticked == 1) ? "No account, no key — its words go, the answer comes back as a block" : "No account, no key — their words go, the answer comes back as a block", "NO KEY", new Action(this.AskFreeAiAboutTicked), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("✦", "#FBEDE6", "#EDBFA9", "#C15F3C", "Ask Claude", "Opens your Claude app with these blocks — on your own Claude plan", "YOUR PLAN", new Action(this.AskClaudeAboutTicked), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("🔭", "#E3F4F1", "#9FD8CB", "#0F8A6E", "Scout the web", (ticked == 1) ? "Agents find the best sites for it — a chain of real grabs" : string.Format("Agents find the best sites for these {0} — a chain of real grabs", ticked), flag3 ? null : "PRO", new Action(this.ScoutTicked), ref num));
 // Only blocks that carry a file go to the phone: entries, screenshots or file chains. The subtitle
 // splits on none, all or some.
 int num4 = Enumerable.Count<BlockVM>(this.TickedBlocksAllRails(), (BlockVM b) => b.Source.IsEntry || b.Source.ScreenshotPath != null || b.IsFileChain);
-stackPanel.Children.Add(MainWindow.SendCard("📱", "#E8F4FF", "#A9CDF2", "#1F6FC5", "Phone", (num4 == 0) ? "None of these has a file — pictures, PDFs, songs and videos go" : ((num4 == ticked) ? ((ticked == 1) ? "Into ZalveMex on your phone — it lands when the phone checks in" : string.Format("All {0} into ZalveMex on your phone — they land when it checks in", ticked)) : string.Format("The {0} with a file go to ZalveMex on your phone ({1} without one stay here)", num4, ticked - num4)), null, new Action(this.SendTickedToPhone), ref num));
-stackPanel.Children.Add(MainWindow.SendCard("✉", "#EAF1FB", "#B9CCE8", "#2D6CDF", "Email", (ticked == 1) ? "As an email, pictures inside" : "One email with all of them, pictures inside", null, new Action(SendTickedAsMail), ref num));
-stackPanel.Children.Add(MainWindow.SendCard("⇢", "#F2EEFF", "#C4B5F5", "#5B3FE0", "Move", "Into the chain you pick — out of this one", null, new Action(PickTarget), ref num));
-stackPanel.Children.Add(MainWindow.SendCard("⧉", "#E6F6EF", "#A8DCC4", "#0F9D7A", "Move Copy", "Into the chain you pick — stays here too", null, new Action(PickCopyTarget), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("📱", "#E8F4FF", "#A9CDF2", "#1F6FC5", "Phone", (num4 == 0) ? "None of these has a file — pictures, PDFs, songs and videos go" : ((num4 == ticked) ? ((ticked == 1) ? "Into ZalveMex on your phone — it lands when the phone checks in" : string.Format("All {0} into ZalveMex on your phone — they land when it checks in", ticked)) : string.Format("The {0} with a file go to ZalveMex on your phone ({1} without one stay here)", num4, ticked - num4)), null, new Action(this.SendTickedToPhone), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("✉", "#EAF1FB", "#B9CCE8", "#2D6CDF", "Email", (ticked == 1) ? "As an email, pictures inside" : "One email with all of them, pictures inside", null, new Action(SendTickedAsMail), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("⇢", "#F2EEFF", "#C4B5F5", "#5B3FE0", "Move", "Into the chain you pick — out of this one", null, new Action(PickTarget), ref num));
+stackPanel.Children.Add(this.BuildSendToRow("⧉", "#E6F6EF", "#A8DCC4", "#0F9D7A", "Move Copy", "Into the chain you pick — stays here too", null, new Action(PickCopyTarget), ref num));
 StackPanel stackPanel2 = new StackPanel
 {
 Width = 300

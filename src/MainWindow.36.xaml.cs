@@ -286,6 +286,8 @@ public partial class MainWindow
         HashSet<long> audio;
         try { audio = _store.ChainsWithAudio(); } catch { audio = new(); }
         var counts = _store.CountBlocksPerChain();
+        // A tour chain is one with a few blocks that isn't the one showing or a music chain.
+        bool Good(Chain c) => c.Id != current && counts.GetValueOrDefault(c.Id) >= 3 && !audio.Contains(c.Id) && RoutableChain(c.Title);
         // Chains from the navigation history win over the fullest topic chain.
         foreach (var h in _history.OfType<ChainHist>()) { var c = _store.GetChain(h.Id); if (c != null && Good(c)) return c; }
         return _store.GetTopicChains().Where(Good).OrderByDescending(c => counts.GetValueOrDefault(c.Id)).FirstOrDefault();

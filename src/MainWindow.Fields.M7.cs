@@ -33,7 +33,10 @@ public partial class MainWindow
     private const string IncomingChainTitle = "📥 Incoming";
     private const string PosterKindMusicArt = "musicart";
     private const string TourChainTitle = "🧭 Tour chain";
-    private string InboxDir => Path.Combine(_store.DataDir, "Inbox");
+    private const string PrivacyPolicyUrl = "https://zalvemex.app/privacy";
+    private const double TrailSwSeg = 84;
+    private const string WeakGateProc = "__weakgate__";
+    private static string InboxDir => App.InboxPath();
 
     // ── search box and results ──
     private bool _suppressRecall;
@@ -100,7 +103,7 @@ public partial class MainWindow
     private bool _primaryOpen;
     private ChainVM? _openSection;
     private bool _pendingOpenSection;
-    private HashSet<long> _favs = new();
+    private List<long> _favs = new();
     private (long, string) _nameDraft;
     private bool _namingUnsaved;
     private ChainVM? _dragLaidLane;
