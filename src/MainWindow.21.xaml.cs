@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using FileInfo = System.IO.FileInfo;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -262,13 +263,13 @@ public partial class MainWindow : Window
         double faceH = ViewedTileHeight();
         _music = new MediaElement { LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Stop,
             Volume = (double.TryParse(_store.GetSetting("musicVolume"), out var mv)) ? Math.Clamp(mv, 0, 1) : 0.85, Width = 0, Height = 0 };
-        _music.MediaEnded += (_, _) => NextTrack(autoplay: true);
+        _music.MediaEnded += (_, _) => NextTrack(true);
         _music.MediaFailed += (_, ev) =>
         {
             Log.Write($"Music failed on '{Current()?.Title}': {ev.ErrorException?.Message}");
             _musicFailed++;
             Status.Text = $"🎵 Skipped \"{Current()?.Title}\" — Windows can't decode it.";
-            NextTrack(autoplay: true);
+            NextTrack(true);
         };
         _music.MediaOpened += (_, _) =>
         {
@@ -286,7 +287,7 @@ public partial class MainWindow : Window
         _musicTile = new Border { Child = _musicFace, Tag = pl, Width = MusicTileWidth(faceH), Margin = new Thickness(0, 0, LaneArrowGap, 0), CornerRadius = new System.Windows.CornerRadius(14),
             Background = Ui.Brush("#140A2C"), BorderBrush = Ui.Brush("#FF3CAC"), BorderThickness = new Thickness(2), Padding = new Thickness(2), ClipToBounds = true,
             ToolTip = $"{pl.Title} — tick songs on either rail or drag them here · click a song to jump to it" };
-        WireSongDrop(_musicTile, () => pl, playIfCurrent: true);
+        WireSongDrop(_musicTile, () => pl, true);
         // Any existing tile for the same playlist is removed first, so the strip never shows it
         // twice next to the player.
         foreach (var e in ViewedStrip.Children.OfType<FrameworkElement>().Where(f => f.Tag is Block tb && tb.Id == pl.Id).ToList()) ViewedStrip.Children.Remove(e);

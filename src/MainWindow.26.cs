@@ -30,11 +30,11 @@ namespace Recall
             var ids = _store.PrimaryChainsForBlocks(searchVm.Blocks.Select(b => b.Source.Id).ToList());
             foreach (var vm in searchVm.Blocks)
             {
-                if (ids.TryGetValue(vm.Source.Id, out var info) && !string.IsNullOrWhiteSpace(info.Title))
+                if (ids.TryGetValue(vm.Source.Id, out var info) && !string.IsNullOrWhiteSpace(info.title))
                 {
-                    vm.HomeChainTitle = ChainDisplayName(info.Title);
-                    vm.HomeChainId = info.Id;
-                    vm.ChainAccent = ChainAccentFor(info.Id);
+                    vm.HomeChainTitle = ChainDisplayName(info.title);
+                    vm.HomeChainId = info.chainId;
+                    vm.ChainAccent = ChainAccentFor(info.chainId);
                 }
             }
         }
@@ -243,7 +243,7 @@ namespace Recall
                 }
                 List<Store.ScanFile> scanHits;
                 using (var st = new Store())
-                    scanHits = st.ScanSearchFts(query, 120).Select(h => h.File).ToList();
+                    scanHits = st.ScanSearchFts(query, 120).Select(h => h.f).ToList();
                 var files = scanHits.Where(f => MeaningfulKinds.Contains(f.Kind)).Take(5).ToList();
                 if (files.Count == 0)
                 {

@@ -35,7 +35,7 @@ public partial class MainWindow : Window
             // drops out instead of being put back.
             var concept = run.Concept.Select(b => b.Id).Where(all.Contains).ToList();
             // Blocks kept in this run come best match first, by descending Sim.
-            var fresh = run.Kept.OrderByDescending(k => k.Sim).Select(k => k.Id).Where(all.Contains).ToList();
+            var fresh = run.Kept.OrderByDescending(k => k.Item2).Select(k => k.Item1).Where(all.Contains).ToList();
             // After this run's pages come older scout blocks (Proc "scout"), oldest first, each
             // listed once. No id lands in two bands, because rest excludes both concept and web.
             var web = fresh.Concat(oldestFirst.Where(id => byId.GetValueOrDefault(id)?.Proc == "scout" && !fresh.Contains(id))).ToList();

@@ -294,7 +294,7 @@ public partial class MainWindow
             }
             else if (destinationOn) uploadNote = "  📤 Not connected — use ＋ ADD BLOCK → Connect YouTube first.";
 
-            Reload(restoreActive: false);
+            Reload(false);
             CaptureSound.Play();
             return $"🎞️ Final video assembled — {total:0}s from {segments.Count} segments.{reuseWarn}{uploadNote}";
         }
@@ -390,7 +390,7 @@ public partial class MainWindow
             }
             catch (Exception ex) { Log.Write("voice card failed for " + voice + ": " + ex.Message); }
         }
-        Reload(restoreActive: false);
+        Reload(false);
         Activate(new ChainHist(libId));
         Status.Text = added > 0 ? $"🗣 Voice library ready — {added} voices. Drag one in front of a producer."
                                 : "🗣 Voice library is already built.";
@@ -420,7 +420,7 @@ public partial class MainWindow
             }
             catch (Exception ex) { Log.Write("model card failed for " + m.Id + ": " + ex.Message); }
         }
-        Reload(restoreActive: false);
+        Reload(false);
         Activate(new ChainHist(libId));
         Status.Text = added > 0 ? "🤖 AI Models ready — drag one in front of a block, then right-click ▶ Research."
                                 : "🤖 AI Models library is already built.";
@@ -483,7 +483,7 @@ public partial class MainWindow
             _store.AddBlock(new Block { Title = ("🔎 Research (" + label + ") — " + src[0].Title).Trim(), AppName = "PDF", Proc = "",
                 WindowTitle = file, Target = file, OcrText = "research " + label + " " + result }, chainId);
 
-            Reload(restoreActive: false);
+            Reload(false);
             CaptureSound.Play();
             Status.Text = $"🔎 {label} research added to the chain — {result.Length} chars.";
         }
@@ -589,7 +589,7 @@ public partial class MainWindow
             // input.
             _store.SetMeta(block.Id, "chaintask");   // an artifact — never re-read as input by itself or the peek
 
-            Reload(restoreActive: false);             // re-date → lands on the chain graph NOW
+            Reload(false);             // re-date → lands on the chain graph NOW
             CaptureSound.Play();
             Status.Text = task.What + " \"" + task.Name + "\" added to the chain — open it to read.";
         }

@@ -80,7 +80,7 @@ public partial class MainWindow
             // cleared-stage handler takes as a whole.
             if (vm.ChainId <= 0 && e.Data.GetData("blockId") is not long)
             {
-                Log.Write("[stage] drop on the cleared 2nd: " + DropOnClearedStage(e.Data, announce: false));
+                Log.Write("[stage] drop on the cleared 2nd: " + DropOnClearedStage(e.Data));
                 return;
             }
             if (e.Data.GetData("blockId") is not long stageDropId) return;
@@ -99,7 +99,7 @@ public partial class MainWindow
             if (stageDropId <= 0)
             {
                 if (!musicOnList && stageDropId < 0)
-                    Log.Write("[stage] drop on the cleared 2nd: " + DropOnClearedStage(e.Data, announce: false));
+                    Log.Write("[stage] drop on the cleared 2nd: " + DropOnClearedStage(e.Data));
                 return;
             }
             // A multi-block drag carries the whole selection.
@@ -114,7 +114,7 @@ public partial class MainWindow
                 // branch is reached only when vm is not a bare list.
                 if (!musicOnList)
                 {
-                    Log.Write("[stage] drop on the cleared 2nd: " + DropOnClearedStage(e.Data, announce: false));
+                    Log.Write("[stage] drop on the cleared 2nd: " + DropOnClearedStage(e.Data));
                     return;
                 }
                 Status.Text = "⛓ The 2nd is empty — ⛓ Load a chain onto it first, then drop blocks in. (Songs or a music chain dropped here start a new chain.)";

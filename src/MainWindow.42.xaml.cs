@@ -217,7 +217,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex) { Log.Write("ImportVirtualFile failed: " + ex.Message); }
         }
-        if (n > 0) { Reload(preserveSelection: false); CaptureSound.Play(); }
+        if (n > 0) { Reload(false); CaptureSound.Play(); }
         // A failure on every file still leaves n at 0 and shows the error text, while partial
         // success reports only the count added.
         Status.Text = n > 0 ? $"📎 Added {n} file{(n == 1 ? "" : "s")} to the chain." : "Couldn't read the copied file(s).";
@@ -270,12 +270,12 @@ public partial class MainWindow : Window
             {
                 path = Path.Combine(folder, SanitizeFileName(title) + ".html");
                 File.WriteAllText(path, WrapEmailHtml(title, html!));
-                if (msg.Name != null) { try { File.WriteAllBytes(Path.Combine(folder, SanitizeFileName(msg.Name)), msg.Data); } catch { } }
+                if (msg.Name != null) { try { File.WriteAllBytes(Path.Combine(folder, SanitizeFileName(msg.Name)), msg.Item2); } catch { } }
             }
             else if (msg.Name != null)
             {
                 path = Path.Combine(folder, SanitizeFileName(msg.Name));           // only the .msg survived
-                File.WriteAllBytes(path, msg.Data);
+                File.WriteAllBytes(path, msg.Item2);
             }
             else if (!string.IsNullOrWhiteSpace(text))
             {
@@ -534,7 +534,7 @@ public partial class MainWindow : Window
                 OcrText = dlg.NoteTitle + " " + DocFlow.PlainText(dlg.Document),
                 Hwnd = IntPtr.Zero, CreatedUtc = DateTime.UtcNow
             }, chain);
-            Reload(preserveSelection: false); CaptureSound.Play();
+            Reload(false); CaptureSound.Play();
             Status.Text = "Added document \"" + dlg.NoteTitle + "\" to the chain.";
         }
         catch (Exception ex) { Log.Write("AddTextNote failed: " + ex.Message); Status.Text = "Couldn't save the document."; }
@@ -560,7 +560,7 @@ public partial class MainWindow : Window
             _store.UpdateTitle(vm.Source.Id, dlg.NoteTitle);
             if (!string.Equals(pdf, target, StringComparison.OrdinalIgnoreCase)) _store.UpdateTarget(vm.Source.Id, pdf);
             _store.UpdateOcr(vm.Source.Id, dlg.NoteTitle + " " + DocFlow.PlainText(dlg.Document));
-            Reload(preserveSelection: false); CaptureSound.Play();
+            Reload(false); CaptureSound.Play();
             Status.Text = "Updated \"" + dlg.NoteTitle + "\".";
         }
         catch (Exception ex) { Log.Write("EditDocument failed: " + ex.Message); Status.Text = "Couldn't edit the document."; }
@@ -599,7 +599,7 @@ public partial class MainWindow : Window
             if (shot == null) { Status.Text = "Couldn't read the clipboard image."; return; }
             var block = new Block { Title = $"Pasted image · {DateTime.Now:h:mm tt}", AppName = "Image", Proc = "", ExePath = null, WindowTitle = "", Target = null, ScreenshotPath = shot, OcrText = "pasted image", Hwnd = IntPtr.Zero, CreatedUtc = DateTime.UtcNow };
             _store.AddBlock(block, chainId);
-            Reload(preserveSelection: false); CaptureSound.Play();
+            Reload(false); CaptureSound.Play();
             IndexOcrInBackground(block);
             Status.Text = "📋 Pasted image added to the chain.";
             return;
@@ -642,7 +642,7 @@ public partial class MainWindow : Window
                     WindowTitle = path, Target = path, ScreenshotPath = null,
                     OcrText = t.Length > 0 ? t : text, Hwnd = IntPtr.Zero, CreatedUtc = DateTime.UtcNow
                 }, chainId);
-                Reload(preserveSelection: false); CaptureSound.Play();
+                Reload(false); CaptureSound.Play();
                 Status.Text = "📄 Pasted content saved as an editable PDF in the chain.";
             }
             catch (Exception ex) { Log.Write("Paste→doc failed: " + ex.Message); Status.Text = "Couldn't save the pasted content."; }

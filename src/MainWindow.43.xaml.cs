@@ -287,7 +287,7 @@ public partial class MainWindow
         }
 
         TouchChain(chainId);                 // make it the current focus
-        Reload(carryscroll: false);
+        Reload(false);
         return (chainId, added, suggested);
     }
 
@@ -340,7 +340,7 @@ public partial class MainWindow
             }
             _store.SetSetting("fix:radar-tempjunk-2026-10-08", "1");
             InvalidateDossierCache();
-            if (total > 0) Reload(carryscroll: false);
+            if (total > 0) Reload(false);
         }
         catch (Exception ex) { Log.Write("UnfileTempJunkOnce: " + ex.Message); }
     }
@@ -484,12 +484,12 @@ public partial class MainWindow
             catch (Exception ex) { Log.Write("OneNote page '" + pg.Name + "': " + ex.Message); }
             done++;
             // Reloads every 5 pages and yields once so the window repaints during a long import.
-            if (done % 5 == 0) { Reload(carryscroll: false); await Task.Delay(1); }
+            if (done % 5 == 0) { Reload(false); await Task.Delay(1); }
         }
         // Touching each chain afterwards keeps the imported notebooks from ranking as the current
         // focus.
         foreach (var chainId in chains.Values) TouchChain(chainId);   // an old archive must not swallow every new moment
-        Reload(carryscroll: false);
+        Reload(false);
         return $"✓ Imported {blocks} page{(blocks == 1 ? "" : "s")}" + (images > 0 ? $" + {images} image{(images == 1 ? "" : "s")}" : "") + $" into {chains.Count} notebook chain{(chains.Count == 1 ? "" : "s")}.";
     }
 
@@ -662,7 +662,7 @@ public partial class MainWindow
         // The block is saved and shown first. The preview fetch then fills in against a block that
         // already exists.
         _store.AddBlock(b, chainId);
-        Reload(carryscroll: false);
+        Reload(false);
         FetchLinkPreviewAsync(b, chainId, url);      // its ⓘ fills in a moment later
     }
 }

@@ -129,7 +129,7 @@ namespace Recall
                     var chainId = ActiveDropChainId();
                     var chainTitle = _store.GetChain(chainId)?.Title ?? "chain";
                     _routeCard.Prepare(chainId, chainTitle, (_, _) => { }, _ => 0, () => { }, () => { },
-                        0, notify: false, always: false);   // the BIG bar — pulls show, no gate
+                        0);   // the BIG bar — pulls show, no gate
                     // A null block passes null to Describe, so a missing id still draws an empty
                     // card rather than throwing here.
                     _routeCard.Describe(b != null ? DescribeCapture(new List<Block> { b }) : null);
@@ -439,7 +439,7 @@ namespace Recall
                 _suppressRecall = true; RecallBox.Clear(); _suppressRecall = false;
                 Block? gb = null;
                 if (long.TryParse(q.Trim().Substring("dev:grabpdf".Length).Trim(), out var gbId))
-                    gb = _store.GetBlocksByIds(new() { gbId }).FirstOrDefault();
+                    gb = _store.GetBlocksByIds(gbId).FirstOrDefault();
                 // Only blocks whose app is "Web grab" and which carry a target are accepted.
                 if (gb == null || gb.AppName != "Web grab" || string.IsNullOrEmpty(gb.Target))
                 { Log.Write("[dev] grabpdf: say a web grab's block id"); return; }
@@ -538,7 +538,7 @@ namespace Recall
                         DropListsOnClearSecond(new List<Block> { dl });   // the PLANT rule
                     }
                     else if (IsUnsavedMusicChain(_secondChainId) && SecondHost.Content is ChainVM dclVm &&
-                             TryDropListsOnStage(dclVm, dl.Id) is { } dcl)
+                             TryDropListsOnStage(dclVm, dl.Id, null, null) is { } dcl)
                         Log.Write($"[dev] dropchain via TryDropListsOnStage → {dcl}"); // MIXED: append
                     else Log.Write($"[dev] dropchain via JoinChainOnStage → {JoinChainOnStage(ChainOfList(dl))}");
                     Log.Write($"[dev] dropchain {dropChainId} → the 2nd: chain {_secondChainId} " +
@@ -567,12 +567,12 @@ namespace Recall
                         .OfType<Block>()
                         .Where(b => b.Proc == Block.PlaylistProc)
                         .ToList();
-                    var lib = _store.FindChainByTitle(MusicLists.MusicListsChain);
+                    var lib = _store.FindChainByTitle(MusicListsChain);
                     foreach (var b in lists)
                         Log.Write($"[dev] dellists {(dry ? "would delete" : "deleting")} {b.Id} " +
                                   $"\"{b.Title}\" — chain {ChainOfList(b)} " +
                                   $"\"{_store.GetChain(ChainOfList(b))?.Title}\", {PlaylistTrackIds(b.Id).Count} song(s), " +
-                                  $"{(lib is { } libId && _store.IsInChain(libId, b.Id) ? "on" : "NOT on")} {MusicLists.MusicListsChain}");
+                                  $"{(lib is { } libId && _store.IsInChain(libId, b.Id) ? "on" : "NOT on")} {MusicListsChain}");
                     // The dry form, or an empty list, only logs. The delete skips its confirmation
                     // prompt.
                     if (!dry && lists.Count > 0)
@@ -940,7 +940,7 @@ namespace Recall
                 Dispatcher.BeginInvoke(() =>
                 {
                     _devOrb = Math.Max(0, devMail);
-                    ShowPullTab(null, deferBalloon: true);
+                    ShowPullTab(null);
                     if (devMail > 0) ShowTabBeacon($"⏰  {devMail} waiting", true);
                 }, DispatcherPriority.ContextIdle);
                 Log.Write($"[dev] orb {devMail}");
@@ -967,13 +967,13 @@ namespace Recall
                     // Only cancelled future reminders on that block are reopened. The counts are
                     // refreshed right after.
                     var cancelled = _store.CancelledFutureReminders(blockId);
-                    _store.ReopenReminders(cancelled.Select(c => c.Id));
+                    _store.ReopenReminders(cancelled.Select(c => c.id));
                     RefreshReminderCount();
                     ApplyReminderData();
                     Status.Text = cancelled.Count == 0
                         ? $"dev:unremind — block {blockId} has no cancelled future reminders."
                         : $"⏰ Reopened {cancelled.Count} reminder(s) on block {blockId}: " +
-                          string.Join(", ", cancelled.Select(c => c.DueUtc.ToLocalTime().ToString("MMM d h:mm tt")));
+                          string.Join(", ", cancelled.Select(c => c.due.ToLocalTime().ToString("MMM d h:mm tt")));
                     Log.Write("[unremind] " + Status.Text);
                 }
                 catch (Exception ex) { Status.Text = "dev:unremind failed: " + ex.Message; }
@@ -1198,7 +1198,7 @@ namespace Recall
                 foreach (var entry in _workToday.Values.OrderByDescending(x => x.Secs).Take(10))
                     Log.Write($"[dev] work: today {Span(entry.Secs),8} {entry.Kind,-4} {entry.Program,-14} \"{Trunc(entry.Doc, 50)}\" {Trunc(entry.Target, 60)}");
                 if (q.Trim().EndsWith("show", StringComparison.OrdinalIgnoreCase))
-                    ShowYesterdaysWork(fromDay: false);
+                    ShowYesterdaysWork(false);
                 return;
             }
             if (q.Trim().Equals("dev:favshot", StringComparison.OrdinalIgnoreCase))
@@ -1269,9 +1269,9 @@ namespace Recall
                         // The visit PAUSES, not ends: fold the trail (no reload, no
                         // switches, no greetings) and the same felt open answers,
                         // then un-fold straight back to the road.
-                        if (_helpOpen) SetTrailFolded(false);         // through the BUS, no double-close
-                        else if (_trailFolded) ShowHelpCenter();
-                        else SetTrailFolded(true, reveal: true);
+                        if (_helpOpen) SetTrailFolded(false, false);         // through the BUS, no double-close
+                        else if (_trailFolded) ShowHelpCenter(true);
+                        else SetTrailFolded(true, false, help: true);
                         Log.Write("[dev] help center " + (_helpOpen ? "open" : "closed"));
                     }
                     else if (busHelp.StartsWith("dev:helpshot", StringComparison.OrdinalIgnoreCase))
@@ -1489,7 +1489,7 @@ namespace Recall
                 Block? pl = null;
                 if (want.Length > 0)
                 {
-                    var lid = _store.GetOrCreateChainByTitle(MusicLists.MusicListsChain);
+                    var lid = _store.GetOrCreateChainByTitle(MusicListsChain);
                     pl = _store.GetBlocks(lid).FirstOrDefault(b =>
                         b.Proc == Block.PlaylistProc && b.Title.Contains(want, StringComparison.OrdinalIgnoreCase));
                 }
@@ -1737,7 +1737,7 @@ namespace Recall
                 // Re-arm the favourite banner as if this chain had just been
                 // laid down untouched — for checking the PIN-clears-it rule.
                 RecallBox.Text = "";
-                ScheduleFavNudge(ActiveChainId(), resetShown: true);
+                ScheduleFavNudge(ActiveChainId(), force: true);
                 return;
             }
             // This text is also taken by the earlier "dev:orb" prefix branch.
@@ -1835,7 +1835,7 @@ namespace Recall
                 // queued search must not land on the freshly-opened chain
                 _debounce.Stop();
                 _suppressRecall = true; RecallBox.Clear(); _suppressRecall = false;
-                long libId = _store.GetOrCreateChainByTitle(MusicLists.MusicListsChain);
+                long libId = _store.GetOrCreateChainByTitle(MusicListsChain);
                 Activate(new ChainHist(libId));   // the one door every chain opens through
                 ShowUpperInstructions("🎼 Every music chain you've made — ", "drag one onto a workbench to pour its songs in.");
                 return;
@@ -1869,7 +1869,7 @@ namespace Recall
                 // usage is shown.
                 if (sp > 0 && long.TryParse(rest[..sp], out var tagId))
                 {
-                    var tagB = _store.GetBlocksByIds(new() { tagId }).FirstOrDefault();
+                    var tagB = _store.GetBlocksByIds(tagId).FirstOrDefault();
                     if (tagB != null)
                     {
                         var raw = rest[(sp + 1)..].Trim();
@@ -1926,7 +1926,7 @@ namespace Recall
             _transientSearch = q;
             _related = null;   // an active search is not ambient recall
             _debounce.Stop();  // drive the blocks directly; don't let an old query re-run later
-            Reload(search: true);
+            Reload(true);
             Status.Text = $"🔎 Everything matching “{q}” — hover any block to see why it's here.";
         }
 

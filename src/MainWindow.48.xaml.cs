@@ -461,7 +461,7 @@ public partial class MainWindow : Window
             }
             _secondPlaylistId = 0;
         }
-        OpenSecondChain(chainId, insertAfterId: 0, addToHistory: true);
+        OpenSecondChain(chainId, 0, true);
         if (SecondHost.Content is ChainVM vm)
             foreach (var b in vm.Blocks.Where(b => arrived.Contains(b.Source.Id)))
                 b.IsNewGlow = true;

@@ -301,7 +301,7 @@ public partial class MainWindow : Window
             if (IsFresh(id))
             {
                 if (!KeepFreshIfFilled("cleared off the 2nd"))
-                { DiscardMixState(_fresh, "cleared before anything was added", logical: true); Status.Text = "Cleared the rail."; return; }
+                { DiscardMixState(_fresh, "cleared before anything was added", explicitDelete: true); Status.Text = "Cleared the rail."; return; }
                 // If the lookup finds nothing, the draft's own record is kept for the names shown
                 // below.
                 ch = _store.GetChain(id) ?? ch;   // materialized: the real chain replaces the draft
@@ -317,14 +317,14 @@ public partial class MainWindow : Window
                 // not taken back by it.
                 StartFreshList(listBlock);
                 ShowUndoFor($"Cleared the rail ({ChainDisplayName(ch.Title)})", () =>
-                { OpenSecondChain(id, 0, fromDraft: false); Log.Write($"[stage] CLEAR undone — chain {id} back on the rail"); Status.Text = $"\"{ChainDisplayName(ch.Title)}\" is back on the rail."; });
+                { OpenSecondChain(id, 0, false); Log.Write($"[stage] CLEAR undone — chain {id} back on the rail"); Status.Text = $"\"{ChainDisplayName(ch.Title)}\" is back on the rail."; });
                 return;
             }
             Log.Write($"[stage] CLEAR — rail cleared, chain {id} \"{ch.Title}\" unloaded (its blocks untouched)");
             ShowClearedRail(id, ChainDisplayName(ch.Title));
             Status.Text = $"Cleared the rail — \"{ChainDisplayName(ch.Title)}\" keeps all its blocks.";
             ShowUndoFor($"Cleared the rail ({ChainDisplayName(ch.Title)})", () =>
-            { OpenSecondChain(id, 0, fromDraft: false); Log.Write($"[stage] CLEAR undone — chain {id} back on the rail"); Status.Text = $"\"{ChainDisplayName(ch.Title)}\" is back on the rail."; });
+            { OpenSecondChain(id, 0, false); Log.Write($"[stage] CLEAR undone — chain {id} back on the rail"); Status.Text = $"\"{ChainDisplayName(ch.Title)}\" is back on the rail."; });
             }
         }
         catch (Exception ex) { Log.Write("StageClear: " + ex.Message); }

@@ -269,7 +269,7 @@ public partial class MainWindow
     private bool _moveBusy;
     private List<(long chainId, string title, string query, float[] qvec, int suggestions)>? _dossierCache;
     private OrbConstellation? _constellation;
-    private readonly Dictionary<string, (long ChainId, string From, string Stack, int Got)> _shares = new();
+    private readonly Dictionary<string, (long Sid, string From, string Stack, int Got)> _shares = new();
 
     /// <summary>The Google Drive API connection (dossiers search it).</summary>
     public GoogleDriveApi Drive { get; } = new();

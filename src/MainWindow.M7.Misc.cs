@@ -129,3 +129,15 @@ public partial class MainWindow
         StageHeadCluster.ToolTip = plusActive ? "A new chain — type its name, then Enter" : ChainDisplayName(vm.Name);
     }
 }
+
+public partial class MainWindow
+{
+    /// <summary>A caption's visibility at time <paramref name="t"/>: 0 outside [from, to], rising over
+    /// <paramref name="fade"/> seconds after from and falling over the last <paramref name="fade"/> before to.</summary>
+    internal static double Window(double t, double from, double to, double fade)
+    {
+        if (t <= from || t >= to) return 0;
+        double f = Math.Max(1e-6, Math.Min(fade, (to - from) / 2));
+        return Math.Clamp(Math.Min((t - from) / f, (to - t) / f), 0, 1);
+    }
+}
