@@ -33,7 +33,10 @@ public partial class MainWindow
     private const string IncomingChainTitle = "📥 Incoming";
     private const string PosterKindMusicArt = "musicart";
     private const string TourChainTitle = "🧭 Tour chain";
-    private string InboxDir => Path.Combine(_store.DataDir, "Inbox");
+    private const string PrivacyPolicyUrl = "https://zalvemex.app/privacy";
+    private const double TrailSwSeg = 84;
+    private const string WeakGateProc = "__weakgate__";
+    private static string InboxDir => App.InboxPath();
 
     // ── search box and results ──
     private bool _suppressRecall;
@@ -100,7 +103,7 @@ public partial class MainWindow
     private bool _primaryOpen;
     private ChainVM? _openSection;
     private bool _pendingOpenSection;
-    private HashSet<long> _favs = new();
+    private List<long> _favs = new();
     private (long, string) _nameDraft;
     private bool _namingUnsaved;
     private ChainVM? _dragLaidLane;
@@ -266,7 +269,7 @@ public partial class MainWindow
     private bool _moveBusy;
     private List<(long chainId, string title, string query, float[] qvec, int suggestions)>? _dossierCache;
     private OrbConstellation? _constellation;
-    private readonly Dictionary<string, (long ChainId, string From, string Stack, int Got)> _shares = new();
+    private readonly Dictionary<string, (long Sid, string From, string Stack, int Got)> _shares = new();
 
     /// <summary>The Google Drive API connection (dossiers search it).</summary>
     public GoogleDriveApi Drive { get; } = new();
