@@ -22,14 +22,14 @@ public partial class MainWindow
         {
             if (words.Length < 2) { Log.Write("[dev] peek: which words?"); return; }
             RecallBox.Text = words;
-            // Polls for up to 6 s until the search matches these words and cxc yields a block.
+            // Polls for up to 6 s until the search matches these words and PeekableResult yields a block.
             for (int i = 0; i < 40; i++)
             {
                 await Task.Delay(150);
                 if (string.Equals(_transientSearch?.Trim(), words, StringComparison.OrdinalIgnoreCase)
-                    && cxc() != null) break;
+                    && PeekableResult() != null) break;
             }
-            var vm = cxc();
+            var vm = PeekableResult();
             var lane = ActiveLane();
             if (vm == null || lane == null)
             { Log.Write($"[dev] peek: \"{words}\" shows no result with a home chain"); return; }
@@ -101,30 +101,41 @@ public partial class MainWindow
             var pill = new RoutedEventArgs(ButtonBase.ClickEvent);
             // The pill label before the first click, logged with whether the rail had folded the
             // history.
-            string hist = cxd();
+            string hist = TrailPillLabel();
             bool foldedOut = _peekFoldedTrail && _trailFolded;
             TrailFold.RaiseEvent(pill);                        // IDEA folded into its history pill
             await Task.Delay(SeamDwellMs);
             // Read after the dwell: the first click should bring the history back while leaving
             // the rail open.
             bool back = !_trailFolded, railLeft = lane2?.SubChainVis == Visibility.Visible;
-            string idea = cxd();
+            string idea = TrailPillLabel();
             // A second click on the same pill; the log then checks whether it opened the Help
             // Center.
             TrailFold.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));   // and out again
             await Task.Delay(SeamDwellMs);
             Log.Write($"[dev] peek · the pill: \"{hist}\" (history folded by the rail {foldedOut}) → its click: " +
                       $"history back {back}, rail still out {railLeft} · then \"{idea}\" → its click: " +
-                      $"Help Center up {_helpOpen}, pill \"{cxd()}\"");
+                      $"Help Center up {_helpOpen}, pill \"{TrailPillLabel()}\"");
 
             // Closing via the rebuilt block so the final checks cover the state after the rebuild.
             if (vm2 != null) TogglePeek(vm2);                 // close it again — the IDEA row holds what the measure wanted
             await Task.Delay(SeamDwellMs);
             Log.Write($"[dev] peek · clicked again: folded {lane2?.SubChainVis != Visibility.Visible} · rings off {vm2?.IsStageTwin == false && _peekDst == null} · " +
                       $"state cleared {_peekChain == 0} · history back {!_trailFolded} · Help Center gone {!_helpOpen} · " +
-                      $"pill \"{cxd()}\" · the 2nd unchanged: {_secondChainId == second}");
+                      $"pill \"{TrailPillLabel()}\" · the 2nd unchanged: {_secondChainId == second}");
         }
         catch (Exception ex) { Log.Write($"dev:peek: {ex.Message}"); }
         finally { RecallBox.Text = saved ?? ""; Log.Write("[dev] peek: the search box put back"); }
     }
+}
+
+public partial class MainWindow
+{
+    /// <summary>The first search result on the active lane that has a home chain to peek at.</summary>
+    private BlockVM? PeekableResult()
+        => ActiveLane()?.Blocks.FirstOrDefault(b => !b.IsStructural && b.HomeChainId > 0 && !string.IsNullOrEmpty(b.HomeChainTitle));
+
+    /// <summary>What the trail's fold pill reads now.</summary>
+    private string TrailPillLabel()
+        => TrailFold.Content as string ?? (TrailFold.Content as System.Windows.Controls.TextBlock)?.Text ?? TrailFold.Content?.ToString() ?? "";
 }

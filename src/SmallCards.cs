@@ -142,5 +142,7 @@ public static class PlaylistPick
 public class BlockCard : ContentControl
 {
     public Block Block { get; }
+    /// <summary>This card's stagger in a reflow: how long it holds its old place before gliding.</summary>
+    public int AnimDelayMs { get; set; }
     public BlockCard(Block block) { Block = block; }
 }
