@@ -74,7 +74,7 @@ public partial class MainWindow
     // ── chain rail, picker, stage walk ──
     private bool _galleryOpen;
     private bool _galleryWarm;
-    private readonly List<FrameworkElement> _pickCards = new();
+    private readonly List<Border> _pickCards = new();
     private Dictionary<long, int> _pickCounts = new();
     private Dictionary<long, DateTime> _pickNewest = new();
     private bool _pickToStage;
