@@ -482,9 +482,9 @@ namespace Recall
                 {
                     // A chain can sit in several categories. Claimed only collects them, so Other
                     // receives only chains no category matched.
-                    var col = rows.Where(r => MatchesCategory(r.Name, cat.rows)).OrderBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+                    var col = rows.Where(r => MatchesCategory(r.Name, cat.Words)).OrderBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
                     foreach (var r in col) claimed.Add(r.Chain.Id);
-                    columns.Add((cat.icon, cat.name, col));
+                    columns.Add((cat.Glyph, cat.Name, col));
                 }
                 var other = rows.Where(r => !claimed.Contains(r.Chain.Id)).OrderBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
                 columns.Add(("⛓", "Other", other));

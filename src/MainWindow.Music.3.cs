@@ -155,7 +155,7 @@ public partial class MainWindow
             if (!toStage)
                 _railDesc = new RailDesc("", musicLists,
                     () => { int m = MusicLists(0).Count; return $"🎼 Your music chains — {m} chain{(m == 1 ? "" : "s")} · click one to expand it: its tracks follow right after it"; },
-                    glyph: "🎼");
+                    Glyph: "🎼");
             LoadIntoRail(musicLists, MusicListsChain, toStage);
             Log.Write($"[music] 🎼 all {n} list(s) → the {(toStage ? "2nd" : "1st")} rail");
             Status.Text = n == 0

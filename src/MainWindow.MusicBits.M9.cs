@@ -12,6 +12,16 @@ namespace Recall;
 // MainWindow.MusicList.cs and the phone music API.
 public partial class MainWindow
 {
+    /// <summary>A song block's title read as (track, artist): "🎵 Artist — Track" or "Artist - Track";
+    /// the tag/filename reading of <see cref="SongParts(string, string, string)"/> does the work
+    /// (the ".mp3" keeps a dot in the title from being taken for an extension).</summary>
+    internal static (string Track, string Artist) SongParts(string title)
+    {
+        var t = (title ?? "").Replace("🎵", "").Replace("🎶", "").Trim();
+        var (artist, song, _) = SongParts("🎵 " + t, t + ".mp3", "");
+        return (song, artist);
+    }
+
     // ── now playing ──
     /// <summary>The player's title and artist lines follow the loaded song.</summary>
     private void PaintNowPlaying(Block track)

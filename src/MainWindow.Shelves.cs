@@ -16,9 +16,9 @@ public partial class MainWindow
         public Point PressAt, Grab;            // press point; grab offset inside the card
         public Transform? Own;
         /// <summary>
-        /// Each gliding sibling's transform pair, so it can be restored or removed after the drop.
+        /// Each gliding sibling's own transform and the flip laid over it, so the own one can be put back after the drop.
         /// </summary>
-        public readonly Dictionary<FrameworkElement, (Transform flip, TranslateTransform backY)> Flips = new();
+        public readonly Dictionary<FrameworkElement, (Transform? Own, TranslateTransform Flip)> Flips = new();
 
         /// <summary>That shelf's setting key.</summary>
         public required string Setting;

@@ -108,8 +108,9 @@ public partial class MainWindow
         FitLiveTile(h);
     }
 
-    private void StopMusic(bool save)
+    private void StopMusic(bool save = true, bool silent = false, bool handedOff = false)
     {
+        if (!silent) Log.Write($"[music] ■ stopped{(handedOff ? " — the chain stays on the strip" : "")}");
         MusicOverlayOnStop();
         MixOnStop();
         // The spot is saved before the player is closed, while its position and track can still be
