@@ -17,7 +17,7 @@ public partial class MainWindow
 {
     /// <summary>Drag payload for a block: a YouTube hit carries its URL, title and channel;
     /// any other block carries its id, and a group drag also carries every selected block id.</summary>
-    private DataObject DragDataFor(BlockVM vm, bool group, long[]? groupIds = null)
+    private DataObject DragDataFor(BlockVM vm, bool group = false, long[]? groupIds = null)
     {
         if (vm.IsYouTubeHit)
         {

@@ -316,8 +316,11 @@ public partial class MainWindow
         PaintBenchTransport();
     }
 
-    private void NextTrack(bool auto)
+    private void NextTrack(bool auto = false, bool autoplay = false, bool userStep = true)
     {
+        // Callers name the same thing three ways: the song ended by itself (auto, autoplay), or
+        // it is not a user's step.
+        auto |= autoplay || !userStep;
         if (_musicTracks.Count == 0) return;
         // Shuffle needs at least two songs; a single song falls through to the normal end-of-chain
         // handling.
