@@ -237,7 +237,7 @@ public partial class MainWindow
                 if (fask is not null) MakeFileListChain(fask, _transientSearch!);
                 return;
             }
-            int chainId = vm.ChainHitId;
+            long chainId = vm.ChainHitId;
             // ToggleChainOpen returning false means it did not handle the tile, so the chain goes
             // to the second stage instead.
             if (chainId > 0 && !ToggleChainOpen(vm))

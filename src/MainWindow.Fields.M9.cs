@@ -154,7 +154,7 @@ public partial class MainWindow
     private Slider? _musicSeek;
     private Slider? _musicVol;
     private StackPanel? _musicList;
-    private FrameworkElement? _musicPopBtn;
+    private Border? _musicPopBtn;
     private FrameworkElement? _musicQHead;
     private Storyboard? _discSpin;
     private readonly List<Border> _eqBars = new();
@@ -176,7 +176,8 @@ public partial class MainWindow
     private string? _musicOverlayKind;
     private FrameworkElement? _musicOverlay;
     private Func<double, FrameworkElement>? _musicOverlayBuild;
-    private Brush? _neutralPx;
+    /// <summary>The marker background of a pill that neither grows on hover nor answers a click.</summary>
+    private static readonly Brush _neutralPx = MakeFrozen(Color.FromArgb(20, 255, 255, 255));
     private List<long>? _musicTrail;
     private int _musicTrailAt = -1;
     private bool _musicTrailNav;

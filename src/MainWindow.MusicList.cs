@@ -489,7 +489,7 @@ public partial class MainWindow
         { if (_musicPlayGlyph?.Text != "⏸") ToggleMusic(); }
         else if (_musicBlock?.Id != m.List.Id)
         {
-            var (songs, _) = ReadPlaylist(m.List);
+            var (songs, _, _) = ReadPlaylist(m.List);
             if (songs.Count > 0) MountMusicPlayer(m.List, songs, 0, TimeSpan.Zero, true);
         }
         string subject = m.Fresh ? "the new chain"

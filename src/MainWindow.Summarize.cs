@@ -296,11 +296,11 @@ public partial class MainWindow
         list.Children.Add(new TextBlock { Text = "✦  SMART CHAINS — BUILT FOR YOU", FontSize = 10.5, FontWeight = FontWeights.Black, Foreground = Ui.Brush("#7D8BA6"),
             Margin = new Thickness(12, 4, 0, 6) });
         var (sentLine, laterLine, listsLine) = FavoriteLines(); // what each list holds — as this build computes it
-        list.AddLine("sent", FavRow("\uE715", "#2D6CDF", "#5B3FE0", "Sent", "every email you sent, newest first", sentLine, () => Fav_OpenSent()));
-        list.AddLine("reminders", FavRow("\uE823", "#FFB43C", "#F2683A", "Reminders", "what's coming, soonest first", laterLine, () => Fav_OpenReminders()));
-        list.AddLine("musiclists", FavRow("\uE8D6", "#43B02A", "#0E9F6E", "Music Chains", "all your music chains, on the 1st", listsLine, () => Fav_OpenMusicLists()));
+        list.AddLine("sent", FavRow("\uE715", "#2D6CDF", "#5B3FE0", "Sent", "every email you sent, newest first", sentLine, ShowSentOnFirst));
+        list.AddLine("reminders", FavRow("\uE823", "#FFB43C", "#F2683A", "Reminders", "what's coming, soonest first", laterLine, () => ShowReminders_Click(this, new RoutedEventArgs())));
+        list.AddLine("musiclists", FavRow("\uE8D6", "#43B02A", "#0E9F6E", "Music Chains", "all your music chains, on the 1st", listsLine, () => ShowAllMusicLists()));
         list.AddLine("howto", FavRow("\uE714", "#7C3AED", "#DB2777", "How-to videos",
-            "short clips of ZalveMex at work", HowToLine(), () => Fav_OpenHowTos()));
+            "short clips of ZalveMex at work", HowToLine(), () => ShowHelpCenter(true)));
         // Cream card, blue-grey hairline edge, soft navy shadow
         var border = new Border
         {
@@ -346,5 +346,15 @@ public partial class MainWindow
         try { var pend = _store.GetPendingReminders().OrderBy(r => r.DueUtc).ToList(); int howMany = pend.Select(r => r.BlockId).Distinct().Count(); later = howMany > 0 ? $"{howMany} · next {pend[0].DueUtc.ToLocalTime():ddd h:mm tt}" : "none set"; } catch { }
         try { int n = MusicLists(0).Count; lists = $"{n} chain{(n == 1 ? "" : "s")}"; } catch { }
         return (sent, later, lists);
+    }
+
+    /// <summary>Whether the screen pixel (x, y) is on the element or within <paramref name="px"/> of it.</summary>
+    private static bool IsNear(FrameworkElement? el, int x, int y, int px)
+    {
+        if (el is null || !el.IsVisible || PresentationSource.FromVisual(el) is null) return false;
+        var tl = el.PointToScreen(new Point(0, 0));
+        var br = el.PointToScreen(new Point(el.ActualWidth, el.ActualHeight));
+        return x >= Math.Min(tl.X, br.X) - px && x <= Math.Max(tl.X, br.X) + px
+            && y >= Math.Min(tl.Y, br.Y) - px && y <= Math.Max(tl.Y, br.Y) + px;
     }
 }
