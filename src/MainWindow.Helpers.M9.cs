@@ -109,24 +109,12 @@ public partial class MainWindow
     /// <summary>The widest a zoomed source is rendered: twice the shown width, never past PageMaxPx.</summary>
     private static int ZoomStep(int widthPx) => Math.Min(PageMaxPx, Math.Max(widthPx, widthPx * 2));
 
-    /// <summary>A PDF's first page as a PNG <paramref name="widthPx"/> wide (cached beside the
-    /// page renders); null when it can't be drawn.</summary>
-    private string? PageImageFor(string pdf, int widthPx, bool thumb)
+    /// <summary>A PDF's first page as a PNG <paramref name="widthPx"/> wide, from the page cache
+    /// (DocPages renders it once per PDF version and width); null when it can't be drawn. The
+    /// render runs on the pool so a UI-thread caller can wait for it.</summary>
+    private static string? PageImageFor(string pdf, int widthPx, bool thumb)
     {
-        try
-        {
-            var dir = Path.Combine(_store.DataDir, thumb ? "pagethumbs" : "pages");
-            Directory.CreateDirectory(dir);
-            var key = $"{Path.GetFileNameWithoutExtension(pdf)}_{(uint)pdf.ToLowerInvariant().GetHashCode():x8}_{File.GetLastWriteTimeUtc(pdf).Ticks:x}_{widthPx}.png";
-            var png = Path.Combine(dir, key);
-            if (File.Exists(png)) return png;
-            var page = PdfPreview.RenderFirstPageAsync(pdf, (uint)widthPx).GetAwaiter().GetResult();
-            if (page == null) return null;
-            var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
-            enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(page));
-            using (var fs = File.Create(png)) enc.Save(fs);
-            return png;
-        }
+        try { return Task.Run(() => DocPages.PersistThumbnailAsync(pdf, widthPx)).GetAwaiter().GetResult(); }
         catch (Exception ex) { Log.Write("[waiting] page image: " + ex.Message); return null; }
     }
 
