@@ -36,3 +36,50 @@ public partial class MainWindow
         CaptureFromTab();
     }
 }
+
+public partial class MainWindow
+{
+    private System.Windows.Threading.DispatcherTimer? _coverWatch;
+
+    /// <summary>While the panel is out, another app covering it for over a second hands over to
+    /// the pull tab (ShowTabForCoveredPanel); the panel clear again takes the tab back
+    /// (PanelUncovered). Started once at startup.</summary>
+    internal void StartCoverWatch()
+    {
+        if (_coverWatch != null) return;
+        _coverWatch = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
+        { Interval = TimeSpan.FromMilliseconds(500) };
+        _coverWatch.Tick += (_, _) =>
+        {
+            try
+            {
+                if (_pulling || !IsVisible) return;
+                if (_slidOut && PanelBuried())
+                {
+                    if (_coveredSince == DateTime.MinValue) { _coveredSince = DateTime.UtcNow; return; }
+                    if (!_panelCovered && (DateTime.UtcNow - _coveredSince).TotalMilliseconds >= 1000) ShowTabForCoveredPanel();
+                }
+                else
+                {
+                    _coveredSince = DateTime.MinValue;
+                    if (_panelCovered && !PanelBuried()) PanelUncovered();
+                }
+            }
+            catch (Exception ex) { Log.Write("cover watch: " + ex.Message); }
+        };
+        _coverWatch.Start();
+    }
+
+    private System.Windows.Threading.DispatcherTimer? _digestTimer;
+
+    /// <summary>The Digester (captions, Deep Look, receipt totals, posters) runs every two
+    /// minutes in the background; each pass stands aside while you ask, media plays, or your
+    /// hands are on the keyboard. Started once at startup.</summary>
+    internal void StartDigester()
+    {
+        if (_digestTimer != null) return;
+        _digestTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(2) };
+        _digestTimer.Tick += async (_, _) => await DigestAuditAsync();
+        _digestTimer.Start();
+    }
+}

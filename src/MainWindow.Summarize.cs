@@ -300,7 +300,7 @@ public partial class MainWindow
         list.AddLine("reminders", FavRow("\uE823", "#FFB43C", "#F2683A", "Reminders", "what's coming, soonest first", laterLine, () => ShowReminders_Click(this, new RoutedEventArgs())));
         list.AddLine("musiclists", FavRow("\uE8D6", "#43B02A", "#0E9F6E", "Music Chains", "all your music chains, on the 1st", listsLine, () => ShowAllMusicLists()));
         list.AddLine("howto", FavRow("\uE714", "#7C3AED", "#DB2777", "How-to videos",
-            "short clips of ZalveMex at work", HowToLine(), () => ShowHelpCenter(true)));
+            "short clips of ZalveMex at work", HowToLine(), () => OpenHowToVideos()));
         // Cream card, blue-grey hairline edge, soft navy shadow
         var border = new Border
         {
