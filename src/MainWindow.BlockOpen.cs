@@ -17,7 +17,7 @@ public partial class MainWindow
 {
     /// <summary>Drag payload for a block: a YouTube hit carries its URL, title and channel;
     /// any other block carries its id, and a group drag also carries every selected block id.</summary>
-    private DataObject DragDataFor(BlockVM vm, bool group, long[]? groupIds = null)
+    private DataObject DragDataFor(BlockVM vm, bool group = false, long[]? groupIds = null)
     {
         if (vm.IsYouTubeHit)
         {
@@ -237,7 +237,7 @@ public partial class MainWindow
                 if (fask is not null) MakeFileListChain(fask, _transientSearch!);
                 return;
             }
-            int chainId = vm.ChainHitId;
+            long chainId = vm.ChainHitId;
             // ToggleChainOpen returning false means it did not handle the tile, so the chain goes
             // to the second stage instead.
             if (chainId > 0 && !ToggleChainOpen(vm))

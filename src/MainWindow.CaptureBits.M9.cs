@@ -1,0 +1,85 @@
+using System;
+
+namespace Recall;
+
+// The capture doors of MainWindow.Capture.cs: the global hotkey and the shell's --capture poke.
+public partial class MainWindow
+{
+    /// <summary>The hotkey's capture: the window you are in (or <paramref name="fg"/>) becomes a
+    /// block on <paramref name="chainId"/>, with the capture sound and a lane reload when asked.</summary>
+    private Block? DoCapture(ForegroundInfo? fg, long chainId, bool sound, bool reload)
+    {
+        try
+        {
+            fg ??= Interop.GetForeground();
+            // Our own window is never the thing captured: the last outside window stands in.
+            if (fg == null || Interop.GetWindowPid(fg.Hwnd) == _ourPid) fg = _lastExternal;
+            if (fg == null) { Status.Text = "Nothing to capture — click the window you want, then press the hotkey."; return null; }
+            var block = _capture.CaptureForeground(chainId, fg, null);
+            if (block == null) { Status.Text = "Couldn't capture that window."; return null; }
+            if (sound) CaptureSound.Play();
+            if (reload) Reload(false);
+            Status.Text = $"✓ Captured \"{Trunc(block.Title, 50)}\" to \"{_store.GetChain(chainId)?.Title ?? "chain"}\"";
+            IndexOcrInBackground(block);
+            ResolveTargetInBackground(block);
+            Log.Write($"[capture] hotkey → block {block.Id} \"{Trunc(block.Title, 40)}\" in chain {chainId}");
+            return block;
+        }
+        catch (Exception ex) { Log.Write("DoCapture: " + ex.Message); return null; }
+    }
+
+    /// <summary>The shell's capture door (a second copy started with --capture, or the tab's
+    /// CAPTURE button): arms this copy's capture chooser instead of running another one.</summary>
+    internal void ArmCaptureFromShell()
+    {
+        Log.Write("[capture] armed from the shell");
+        CaptureFromTab();
+    }
+}
+
+public partial class MainWindow
+{
+    private System.Windows.Threading.DispatcherTimer? _coverWatch;
+
+    /// <summary>While the panel is out, another app covering it for over a second hands over to
+    /// the pull tab (ShowTabForCoveredPanel); the panel clear again takes the tab back
+    /// (PanelUncovered). Started once at startup.</summary>
+    internal void StartCoverWatch()
+    {
+        if (_coverWatch != null) return;
+        _coverWatch = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
+        { Interval = TimeSpan.FromMilliseconds(500) };
+        _coverWatch.Tick += (_, _) =>
+        {
+            try
+            {
+                if (_pulling || !IsVisible) return;
+                if (_slidOut && PanelBuried())
+                {
+                    if (_coveredSince == DateTime.MinValue) { _coveredSince = DateTime.UtcNow; return; }
+                    if (!_panelCovered && (DateTime.UtcNow - _coveredSince).TotalMilliseconds >= 1000) ShowTabForCoveredPanel();
+                }
+                else
+                {
+                    _coveredSince = DateTime.MinValue;
+                    if (_panelCovered && !PanelBuried()) PanelUncovered();
+                }
+            }
+            catch (Exception ex) { Log.Write("cover watch: " + ex.Message); }
+        };
+        _coverWatch.Start();
+    }
+
+    private System.Windows.Threading.DispatcherTimer? _digestTimer;
+
+    /// <summary>The Digester (captions, Deep Look, receipt totals, posters) runs every two
+    /// minutes in the background; each pass stands aside while you ask, media plays, or your
+    /// hands are on the keyboard. Started once at startup.</summary>
+    internal void StartDigester()
+    {
+        if (_digestTimer != null) return;
+        _digestTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(2) };
+        _digestTimer.Tick += async (_, _) => await DigestAuditAsync();
+        _digestTimer.Start();
+    }
+}
