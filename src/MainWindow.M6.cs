@@ -1083,15 +1083,6 @@ public partial class MainWindow
 
 public partial class MainWindow
 {
-    /// <summary>A song title's two halves by the "Artist - Song" convention: (song, artist);
-    /// a title without the dash is all song and no artist.</summary>
-    static (string Song, string Artist) SongParts(string title)
-    {
-        var m = ArtistDashSong.Match(title ?? "");
-        if (m.Success && Regex.IsMatch(m.Groups["a"].Value, @"\p{L}{2}") && !Regex.IsMatch(m.Groups["a"].Value, @"^\s*[\[(]"))
-            return (m.Groups["s"].Value.Trim(), m.Groups["a"].Value.Trim());
-        return ((title ?? "").Trim(), "");
-    }
 }
 
 public partial class MainWindow
