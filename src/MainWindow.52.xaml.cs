@@ -551,7 +551,7 @@ public partial class MainWindow : Window
         if (_store.FindChainByTitle("✉ " + address.Trim()) is { } mailId) chainId = mailId;
         else
         {
-            ShowUpperInstructions("✉ Nothing sent to ", address + " yet.", upperBench: false);
+            ShowUpperInstructions("✉ Nothing sent to ", address + " yet.");
             return;
         }
         // An open playlist in the aside is torn down first, with its filters and audio-only rail,
@@ -562,8 +562,8 @@ public partial class MainWindow : Window
             if (_railAudioOnly != null) { _railAudioOnly = null; BuildTopicBar(); }
             _secondPlaylistId = 0;
         }
-        // forceMail lets a mail-kind chain open in the aside like any other chain.
-        OpenSecondChain(chainId, focusBlockId: 0, forceMail: true);
+        // A mail-kind chain opens in the aside like any other chain.
+        OpenSecondChain(chainId, focusBlockId: 0);
     }
 
     /// <summary>The envelope's own list: every name that has ever been emailed,

@@ -248,7 +248,7 @@ namespace Recall
             var vm = CtxVm(sender);
             if (vm == null || !vm.IsStyle) return;
             var old = ParseProducerMeta(_store.GetMeta(vm.Source.Id));
-            var tone = new NameDialog($"Tone for \"{vm.Source.Title}\"", old.snip) { Owner = this };
+            var tone = new NameDialog($"Tone for \"{vm.Source.Title}\"", old.topic) { Owner = this };
             if (tone.ShowDialog() != true || string.IsNullOrWhiteSpace(tone.Value)) return;
             var paceD = new NameDialog("Pace — fast, medium, slow, or cinematic", old.pace ?? "medium") { Owner = this };
             if (paceD.ShowDialog() != true) return;

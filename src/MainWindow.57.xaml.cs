@@ -244,7 +244,7 @@ public partial class MainWindow
     // else from YouTube's oEmbed answer, else from the page title.
     private async Task<Block> FileYouTubeVideoBlockAsync(string url, string pageTitle, long chainOverride = 0, string? knownTitle = null, string? knownChannel = null)
     {
-        var id = BrowserLink.YouTubeId(url);
+        var id = YouTubeAudio.VideoIdOf(url);
         // Any YouTube URL form is normalised to the watch address when an id can be read.
         // Otherwise the URL is kept as given.
         var link = id != null ? "https://www.youtube.com/watch?v=" + id : url;
@@ -556,7 +556,7 @@ public partial class MainWindow
         {
             var ch = _store.GetChain(chainId);
             if (ch == null) return;
-            var id = BrowserLink.YouTubeId(url);
+            var id = YouTubeAudio.VideoIdOf(url);
             // Duplicates are matched by video id. A URL with no readable id skips this check.
             if (id != null && _store.GetBlocks(chainId).Any(b => YouTubeIdOf(b) == id))
             {
@@ -634,7 +634,7 @@ public partial class MainWindow
         {
             // Without a music playlist on the bench there is nowhere to drop, so nothing is added.
             if (MusicBenchName() == null || _store.GetBlock(_secondPlaylistId) is not { } pl) return;
-            var id = BrowserLink.YouTubeId(url);
+            var id = YouTubeAudio.VideoIdOf(url);
             if (id != null && PlaylistTrackIds(pl.Id).Select(t => YouTubeIdOf(_store.GetBlock(t))).Contains(id))
             {
                 BenchSay("🎵 Already in this chain — ", Trunc(title, 40));

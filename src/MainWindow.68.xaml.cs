@@ -23,7 +23,7 @@ namespace Recall;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class zq
+    sealed partial class SendToChoice
     {
         /// <summary>
         /// Undoes the hover: the icon scales back to 1 and the chevron returns to x 0 over 160 ms
@@ -47,9 +47,9 @@ EasingFunction = (global::System.Windows.Media.Animation.IEasingFunction)ease
         /// menu before the action runs, so the menu is gone even if the action fails. Failures are
         /// logged with the row title.
         /// </summary>
-        internal void OnClick(object? sender, global::System.Windows.Input.MouseButtonEventArgs e) {
+        internal void OnRelease(object? sender, global::System.Windows.Input.MouseButtonEventArgs e) {
             ((global::System.Windows.RoutedEventArgs)e).Handled = true;
-            ksb.krq.CloseSendTo(true);
+            owner.CloseSendTo(true);
             try {
                 go();
             }
@@ -448,7 +448,7 @@ EasingFunction = (global::System.Windows.Media.Animation.IEasingFunction)ease
             // Re-folds the trail only if the editor was opened from help and help has since
             // closed.
             if (fromHelp && !owner._helpOpen) {
-                owner.SetTrailFolded(want: true, user: false, alsoFocus: true);
+                owner.SetTrailFolded(true, false, true);
             }
             if (reopen) {
                 owner.OpenLearnEditor(null);
@@ -538,7 +538,7 @@ EasingFunction = (global::System.Windows.Media.Animation.IEasingFunction)ease
 
         internal bool FindCard() {
             // Stores the found card for Drop. Only a visible card for the same chain counts.
-            return (card = global::System.Linq.Enumerable.FirstOrDefault(owner._pickCards, isTarget ?? (isTarget = IsChainCard))) != null;
+            return (card = global::System.Linq.Enumerable.FirstOrDefault(global::System.Linq.Enumerable.OfType<global::System.Windows.Controls.Border>(owner._pickCards), isTarget ?? (isTarget = IsChainCard))) != null;
         }
 
         internal bool IsChainCard(global::System.Windows.Controls.Border c) {

@@ -114,7 +114,7 @@ public partial class MainWindow : Window
                 _free ? $"a free AI ({model})" : "Google Gemini"));
             _lastPdf = pdfPath;
             long newId = SaveGeminiAnswer(q, answer, _blocks, out string topic,
-                geminiModel: _free ? model : null, pdfPath: _lastPdf);
+                freeModel: _free ? model : null, pdf: _lastPdf);
             string who = _free ? $"FREE AI · {model.ToUpperInvariant()}" : _who;
             // SaveGeminiAnswer returning 0 or less is shown without the saved-as-block part.
             _answerHead.Text = newId > 0

@@ -20,8 +20,8 @@ public partial class MainWindow : Window
             scriptPh.Visibility = scriptBox.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
             // The draft is stored on every reread so it survives the editor closing, holding the
             // raw, untrimmed name and script.
-            nhx._learnDraft = (nameBox.Text, scriptBox.Text, editId);
-            List<LearnStep> steps = nhx.ParseLearn(scriptBox.Text);
+            owner._learnDraft = (nameBox.Text, scriptBox.Text, editId);
+            List<LearnStep> steps = owner.ParseLearn(scriptBox.Text);
             rows.Children.Clear();
             foreach (LearnStep step in steps)
                 rows.Children.Add(LearnReadRow(step));
@@ -86,18 +86,18 @@ public partial class MainWindow : Window
             e.Handled = true;
             // The script is parsed again here rather than trusting the last reread, which may
             // still be waiting on the timer.
-            List<LearnStep> steps = nhx.ParseLearn(scriptBox.Text);
+            List<LearnStep> steps = owner.ParseLearn(scriptBox.Text);
             if (steps.Count == 0 || steps.Any(s => s.Problem != null))
             {
                 verdict.Text = "Fix the red lines first — then ▶ Try it";
                 return;
             }
-            nhx._learnDraft = (nameBox.Text, scriptBox.Text, editId);
+            owner._learnDraft = (nameBox.Text, scriptBox.Text, editId);
             // Set before the editor closes so the tour knows to bring the editor back with the
             // stored draft afterwards.
-            nhx._learnReopenAfterTour = true;
-            nhx.CloseLearnEditor(true, true);
-            nhx.StartTour(nhx.LearnTourDef(nameBox.Text, scriptBox.Text, editId));
+            owner._learnReopenAfterTour = true;
+            owner.CloseLearnEditor(true, true);
+            owner.StartTour(owner.LearnTourDef(nameBox.Text, scriptBox.Text, editId));
         }
 
         internal void OnSave(object sender, MouseButtonEventArgs e)
@@ -110,7 +110,7 @@ public partial class MainWindow : Window
             }
             // Carriage returns are dropped so a saved script holds bare newline line breaks; the
             // name is trimmed but the script is not.
-            nhx.SaveLearnBlock(nameBox.Text.Trim(), scriptBox.Text.Replace("\r", ""), editId);
+            owner.SaveLearnBlock(nameBox.Text.Trim(), scriptBox.Text.Replace("\r", ""), editId);
         }
 
         internal void FocusFirstEmpty()
@@ -124,9 +124,9 @@ public partial class MainWindow : Window
                 scriptBox.CaretIndex = scriptBox.Text.Length;
         }
 
-        internal Action InsertLineAction(string line, int back) => () => nia(line, back);
+        internal Action InsertLineAction(string line, int back) => () => InsertLine(line, back);
 
-        internal Action PointAtAction(string alias) => () => nia("point at " + alias + " — ", 0);
+        internal Action PointAtAction(string alias) => () => InsertLine("point at " + alias + " — ", 0);
     }
 
     // ── The strip shown once a chain is born from the library ──

@@ -207,7 +207,7 @@ public partial class MainWindow : Window
         // Fire-and-forget; errors are logged and never reach this method.
         _ = Task.Run(() =>
         {
-            try { _index.EmbedSpecific(block.Id); }
+            try { EmbedInBackground(block.Id, block.Title + " " + block.AppName + " " + block.WindowTitle + "\n" + block.OcrText); }
             catch (Exception ex) { Log.Write("URL embed: " + ex.Message); }
         });
         Reload();

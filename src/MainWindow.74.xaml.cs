@@ -275,7 +275,7 @@ public partial class MainWindow : Window
         try
         {
             var url = vm.Source.Target ?? "";
-            var videoId = BrowserLink.YouTubeId(url);
+            var videoId = YouTubeAudio.VideoIdOf(url);
             if (videoId == null) return;
 
             if (!on)

@@ -297,7 +297,7 @@ public partial class MainWindow : Window
                             var w = watching.Value;
                             SaveWatchingLink(w, chainId, now);
                             string host = new Uri(w.Item1).Host.Replace("www.", "");
-                            Status.Text = $"🎥 Saved — but {host} blocks screen recording, so its video is black in it. 📺 Saved where you were{(now != null && now.T > 0 ? " (" + Clock(now.T) + ")" : "")} — click it to pick up from there.";
+                            Status.Text = $"🎥 Saved — but {host} blocks screen recording, so its video is black in it. 📺 Saved where you were{(now != null && now.T > 0 ? " (" + Clock(TimeSpan.FromSeconds(now.T)) + ")" : "")} — click it to pick up from there.";
                         }
                         if (!_slidOut) SlideOut(null, false);
                         _ = RouteCapturedBlocksAsync(before, false, RouteSpotNearCursor(), CursorScreenPx(), null);
