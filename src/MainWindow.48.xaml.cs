@@ -375,7 +375,7 @@ public partial class MainWindow : Window
         return score;
     }
 
-    private void Delete_Click(object sender, RoutedEventArgs e) => DeleteSelected();
+    private void Delete_Click(object sender, RoutedEventArgs e) => DeleteTickedBlocks();
     private void CopyTo_Click(object sender, RoutedEventArgs e) => CopyOrMoveSelected(move: false);
     private void MoveTo_Click(object sender, RoutedEventArgs e) => CopyOrMoveSelected(move: true);
 

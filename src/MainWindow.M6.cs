@@ -67,7 +67,7 @@ public partial class MainWindow
         await Task.CompletedTask;
     }
 
-    Task YouTubeGrabAsync() => SongPickYouTubeAsync();
+    Task YouTubeGrabAsync() => CaptureYouTubeAsync();
 
     // ── ALERT lamp ───────────────────────────────────────────────
     /// <summary>Springy scale animations for the ALERT face.</summary>
