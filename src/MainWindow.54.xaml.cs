@@ -182,6 +182,7 @@ public partial class MainWindow : Window
         if (vm.IsVideo && VideoKit.Available && (string.IsNullOrEmpty(vm.Source.ScreenshotPath) || !File.Exists(vm.Source.ScreenshotPath)))
         { ShowVideoPoster(vm); return; }                                      // jump→moment poster frame; real thumb wins if one exists
         // The voice sample plays and then falls through to the normal preview.
+        _voiceWanted = vm.IsVoice;
         if (vm.IsVoice) PlayVoiceSample(vm);                                  // hover a voice result: speak its own sample
         // Own-image preview (Pictures / saved image) → show the real file at
         // readable size; no OCR thumb exists for it. Bug 2.8.22-42.

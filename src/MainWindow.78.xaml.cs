@@ -61,6 +61,9 @@ public partial class MainWindow
         Retry = 2,
         Unopenable = 3,
         Busy = 4,
+        // A network failure is held and offered again; any other failure to open is final.
+        Offline = Retry,
+        Hard = Unopenable,
     }
 
     static class PlKind
