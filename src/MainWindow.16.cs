@@ -22,7 +22,7 @@ public partial class MainWindow
         if (_musicTickMuted) return;
         if (vm.IsYouTubeHit)
         {
-            OnYouTubeTick(vm, on);
+            OnYtResultTicked(vm, on);
             return;
         }
         // Chain hits and unsaved blocks (id zero or below) never reach the list.
