@@ -100,7 +100,7 @@ public static class GlobalMouseHook
     /// <summary>A red ring flashed at a screen point: the click was seen but not taken.</summary>
     public static void FlashMissed(int x, int y)
     {
-        App.UI(() =>
+        System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
         {
             const int size = 44;
             var ring = new Ellipse { Width = size, Height = size, Stroke = Brushes.IndianRed, StrokeThickness = 4 };
