@@ -659,7 +659,7 @@ public partial class MainWindow
         var p = _helpPlayer;
         if (p == null) return;
         _helpPlayer = null;
-        foreach (var me in FindAll<MediaElement>(p)) { try { me.Stop(); me.Close(); } catch { } }
+        foreach (var me in VisualsOf<MediaElement>(p)) { try { me.Stop(); me.Close(); } catch { } }
         void Remove() { if (p.Parent is Panel host) host.Children.Remove(p); }
         if (instant) { Remove(); return; }
         var fade = new DoubleAnimation(0, TimeSpan.FromMilliseconds(180));
@@ -667,13 +667,13 @@ public partial class MainWindow
         p.BeginAnimation(OpacityProperty, fade);
     }
 
-    private static IEnumerable<T> FindAll<T>(DependencyObject d) where T : DependencyObject
+    private static IEnumerable<T> VisualsOf<T>(DependencyObject d) where T : DependencyObject
     {
         for (int i = 0, n = VisualTreeHelper.GetChildrenCount(d); i < n; i++)
         {
             var c = VisualTreeHelper.GetChild(d, i);
             if (c is T t) yield return t;
-            foreach (var x in FindAll<T>(c)) yield return x;
+            foreach (var x in VisualsOf<T>(c)) yield return x;
         }
     }
 
