@@ -447,13 +447,13 @@ public partial class MainWindow
     private void PictureSweepTick(object s, EventArgs _)
     {
         ((System.Windows.Threading.DispatcherTimer)s).Stop();
-        EveryPictureSweepAsync(silent: false);
+        EveryPictureSweepAsync();
     }
 
     private void GrabFaceRepairTick(object s, EventArgs _)
     {
         ((System.Windows.Threading.DispatcherTimer)s).Stop();
-        RepairGrabFacesAsync(silent: false);
+        RepairGrabFacesAsync();
     }
 
     private void ThumbnailLater(Block block, string path) => ThumbnailInBackground(block, path);

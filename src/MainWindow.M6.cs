@@ -933,7 +933,13 @@ public partial class MainWindow
                 CaptureSound.Play();
                 Reload(false);
                 Status.Text = $"✓ \"{Trunc(name, 40)}\" → \"{_store.GetChain(chain)?.Title ?? "chain"}\"";
-                if (!Directory.Exists(path)) ThumbnailInBackground(b, path);
+                if (!Directory.Exists(path))
+                    _ = Task.Run(async () =>
+                    {
+                        // The grabbed file's face: drawn from the file, else its type icon.
+                        if (await GrabFaceAsync(path) is { } face)
+                            await Dispatcher.InvokeAsync(() => { b.ScreenshotPath = face; _store.UpdateScreenshotPath(b.Id, face); Reload(false); });
+                    });
                 IndexOcrInBackground(b);
                 return;
             }
@@ -1189,6 +1195,8 @@ public partial class MainWindow
         Try("librarian", ScheduleLibrarian);
         Try("librarian beacon", StartLibBeacon);
         Try("music filer", ScheduleMusicFiler);
+        // Disk tiles that came with no picture get one drawn from the file.
+        BlockVM.DiskPreview = DiskPreviewAsync;
     }
 }
 
