@@ -181,7 +181,7 @@ public partial class MainWindow
         fade.Completed += (_, _) =>
         {
             if (el.Parent is Panel p) p.Children.Remove(el);
-            _rowByKey.Remove(s.Key);
+            ClearRail(s.Key);
             then();
         };
         el.BeginAnimation(OpacityProperty, fade);
@@ -487,8 +487,10 @@ public partial class MainWindow
             b.MouseLeftButtonUp += click;
             return b;
         }
-        ed.saveBtn = Act("💾 Save", "#2D6CDF", ed.OnSave);
-        ed.tryBtn = Act("▶ Try it", "#43B02A", ed.OnTryIt);
+        ed.saveBtn = LearnPill("💾 Save", "#2D6CDF", "#FFFFFF", "Keep it on the SHOW ME shelf");
+        ed.saveBtn.MouseLeftButtonUp += ed.OnSave;
+        ed.tryBtn = LearnPill("▶ Try it", "#43B02A", "#FFFFFF", "Play the tour now");
+        ed.tryBtn.MouseLeftButtonUp += ed.OnTryIt;
         ed.nameBox.TextChanged += ed.OnNameChanged;
         ed.scriptBox.TextChanged += ed.OnScriptChanged;
         ed.reread.Tick += ed.OnRereadTick;
@@ -498,6 +500,15 @@ public partial class MainWindow
         left.Children.Add(new Grid { Children = { ed.nameBox, ed.namePh } });
         left.Children.Add(new Border { Height = 8 });
         left.Children.Add(new Grid { Children = { ed.scriptBox, ed.scriptPh } });
+        // Fill-in chips: a step's words, then what ZalveMex can point at, put in at the caret.
+        var chips = new WrapPanel { Margin = new Thickness(0, 8, 0, 0), MaxWidth = 420 };
+        chips.Children.Add(LearnChip("💬 say …", "#24304A", "#E8EDF4", ed.InsertLineAction("say ", 0)));
+        chips.Children.Add(LearnChip("👉 point at …", "#24304A", "#E8EDF4", ed.InsertLineAction("point at  — ", 3)));
+        chips.Children.Add(LearnChip("🖱 click …", "#24304A", "#E8EDF4", ed.InsertLineAction("click  — ", 3)));
+        chips.Children.Add(LearnChip("⌨ type into search", "#24304A", "#E8EDF4", ed.InsertLineAction("type \"\" into search — ", 16)));
+        foreach (var t in LearnTargets().Where(t => t.Aliases.Length > 0).Take(12))
+            chips.Children.Add(LearnChip(t.Name, "#1B3A2A", "#D6F5E0", ed.PointAtAction(t.Aliases[0])));
+        left.Children.Add(chips);
         var acts = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
         acts.Children.Add(ed.saveBtn);
         acts.Children.Add(ed.tryBtn);
@@ -1195,6 +1206,7 @@ public partial class MainWindow
         Try("librarian", ScheduleLibrarian);
         Try("librarian beacon", StartLibBeacon);
         Try("music filer", ScheduleMusicFiler);
+        Try("music registries", RenameMusicRegistries);
         // Disk tiles that came with no picture get one drawn from the file.
         BlockVM.DiskPreview = DiskPreviewAsync;
     }
