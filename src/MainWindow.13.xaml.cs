@@ -169,6 +169,22 @@ public partial class MainWindow : Window
         MakeShelfArrangeable(tourWrap, TourOrderKey); // drag a tile to reorder the shelf
         stack.Children.Add(tourWrap);
 
+        // The help videos, on their own arrangeable shelf, ending with the add tile.
+        stack.Children.Add(ArrangeableShelfLabel("🎬  WATCH", "short films — play them right here · drag a tile to move it", VideoOrderKey));
+        var videoWrap = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
+        var videoTiles = new List<FrameworkElement>();
+        foreach (var b in HelpVideos())
+        {
+            var card = HelpVideoCard(b);
+            card.Uid = "video:" + b.Id;
+            videoTiles.Add(card);
+        }
+        foreach (var card in InSavedOrder(videoTiles, VideoOrderKey))
+            videoWrap.Children.Add(card);
+        videoWrap.Children.Add(AddHelpVideoCard());
+        MakeShelfArrangeable(videoWrap, VideoOrderKey);
+        stack.Children.Add(videoWrap);
+
         var scroll = new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
