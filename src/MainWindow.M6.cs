@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Net;
 using System.Text;
 using System.IO;
@@ -1207,6 +1208,7 @@ public partial class MainWindow
         Try("librarian beacon", StartLibBeacon);
         Try("music filer", ScheduleMusicFiler);
         Try("music registries", RenameMusicRegistries);
+        Try("rebase after restore", RebaseAfterRestoreIfNeeded);
         // Disk tiles that came with no picture get one drawn from the file.
         BlockVM.DiskPreview = DiskPreviewAsync;
     }
@@ -1224,5 +1226,43 @@ public partial class MainWindow
         volGlyph.Text = v <= 0.001 ? "🔇" : v < 0.45 ? "🔉" : "🔊";
         if (v > 0.001) lastVol = v;
         try { _store.SetSetting("musicVolume", v.ToString("0.##")); } catch { }
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>The live picture librarian: pictures the picture pass has just looked at are read
+    /// (LibRead), filed onto their shelf (LibFile), logged for the replay and handed to the open
+    /// card; the tab counts what you haven't seen. Runs on the picture worker's thread.</summary>
+    void LibLiveSee(IReadOnlyCollection<long> ids)
+    {
+        var clip = _clip;
+        if (ids.Count == 0 || clip == null) return;
+        var labels = LibLabelVectors(clip);
+        if (labels == null) return;
+        _libLiveWorking = true;
+        Dispatcher.BeginInvoke(PaintLibTab);
+        int read = 0;
+        try
+        {
+            foreach (var b in BgStore.Use(s => s.GetBlocksByIds(ids.ToList())))
+            {
+                LibThought t;
+                try { t = LibRead(b, labels); }
+                catch (Exception ex) { Log.Write($"[librarian-live] block {b.Id}: " + ex.Message); continue; }
+                if (t == null) continue;
+                LibFile(t);
+                try { BgStore.Use(s => s.AddLibLog(JsonSerializer.Serialize(t), LibEmbedBudget)); } catch { }
+                if (_libFeedLive) _libLiveQueue.Enqueue(t);
+                else _libUnseen++;
+                read++;
+            }
+        }
+        finally
+        {
+            _libLiveWorking = false;
+            if (read > 0) Log.Write($"[librarian-live] {read} picture(s) read");
+            Dispatcher.BeginInvoke(PaintLibTab);
+        }
     }
 }
