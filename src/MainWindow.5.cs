@@ -24,6 +24,21 @@ public partial class MainWindow
 {
 private bool TryDevPicFill(string question)
 {
+    // dev:indexfilm — renders the intro film "Choose what ZalveMex remembers" (MakeIndexFilm).
+    if (question.Trim().Equals("dev:indexfilm", StringComparison.OrdinalIgnoreCase))
+    {
+        _suppressRecall = true; RecallBox.Clear(); _suppressRecall = false;
+        if (_filming) { Status.Text = "🎬 A film is already rendering."; return true; }
+        _filming = true;
+        Status.Text = "🎬 Rendering the intro film…";
+        MakeIndexFilm().ContinueWith(t => Dispatcher.BeginInvoke(() =>
+        {
+            _filming = false;
+            Log.Write("[film] → " + (t.IsCompletedSuccessfully ? t.Result : "failed: " + t.Exception?.GetBaseException().Message));
+            Status.Text = t.IsCompletedSuccessfully ? "🎬 Intro film made — " + t.Result : "🎬 The intro film failed — see the log";
+        }), TaskScheduler.FromCurrentSynchronizationContext());
+        return true;
+    }
     if (question.Trim().Equals("dev:twins merge", StringComparison.OrdinalIgnoreCase))
     {
         // _suppressRecall is set while the box is cleared, so clearing it doesn't start a recall
