@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Net;
 using System.Text;
 using System.IO;
@@ -181,7 +182,7 @@ public partial class MainWindow
         fade.Completed += (_, _) =>
         {
             if (el.Parent is Panel p) p.Children.Remove(el);
-            _rowByKey.Remove(s.Key);
+            ClearRail(s.Key);
             then();
         };
         el.BeginAnimation(OpacityProperty, fade);
@@ -487,8 +488,10 @@ public partial class MainWindow
             b.MouseLeftButtonUp += click;
             return b;
         }
-        ed.saveBtn = Act("💾 Save", "#2D6CDF", ed.OnSave);
-        ed.tryBtn = Act("▶ Try it", "#43B02A", ed.OnTryIt);
+        ed.saveBtn = LearnPill("💾 Save", "#2D6CDF", "#FFFFFF", "Keep it on the SHOW ME shelf");
+        ed.saveBtn.MouseLeftButtonUp += ed.OnSave;
+        ed.tryBtn = LearnPill("▶ Try it", "#43B02A", "#FFFFFF", "Play the tour now");
+        ed.tryBtn.MouseLeftButtonUp += ed.OnTryIt;
         ed.nameBox.TextChanged += ed.OnNameChanged;
         ed.scriptBox.TextChanged += ed.OnScriptChanged;
         ed.reread.Tick += ed.OnRereadTick;
@@ -498,6 +501,15 @@ public partial class MainWindow
         left.Children.Add(new Grid { Children = { ed.nameBox, ed.namePh } });
         left.Children.Add(new Border { Height = 8 });
         left.Children.Add(new Grid { Children = { ed.scriptBox, ed.scriptPh } });
+        // Fill-in chips: a step's words, then what ZalveMex can point at, put in at the caret.
+        var chips = new WrapPanel { Margin = new Thickness(0, 8, 0, 0), MaxWidth = 420 };
+        chips.Children.Add(LearnChip("💬 say …", "#24304A", "#E8EDF4", ed.InsertLineAction("say ", 0)));
+        chips.Children.Add(LearnChip("👉 point at …", "#24304A", "#E8EDF4", ed.InsertLineAction("point at  — ", 3)));
+        chips.Children.Add(LearnChip("🖱 click …", "#24304A", "#E8EDF4", ed.InsertLineAction("click  — ", 3)));
+        chips.Children.Add(LearnChip("⌨ type into search", "#24304A", "#E8EDF4", ed.InsertLineAction("type \"\" into search — ", 16)));
+        foreach (var t in LearnTargets().Where(t => t.Aliases.Length > 0).Take(12))
+            chips.Children.Add(LearnChip(t.Name, "#1B3A2A", "#D6F5E0", ed.PointAtAction(t.Aliases[0])));
+        left.Children.Add(chips);
         var acts = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
         acts.Children.Add(ed.saveBtn);
         acts.Children.Add(ed.tryBtn);
@@ -933,7 +945,13 @@ public partial class MainWindow
                 CaptureSound.Play();
                 Reload(false);
                 Status.Text = $"✓ \"{Trunc(name, 40)}\" → \"{_store.GetChain(chain)?.Title ?? "chain"}\"";
-                if (!Directory.Exists(path)) ThumbnailInBackground(b, path);
+                if (!Directory.Exists(path))
+                    _ = Task.Run(async () =>
+                    {
+                        // The grabbed file's face: drawn from the file, else its type icon.
+                        if (await GrabFaceAsync(path) is { } face)
+                            await Dispatcher.InvokeAsync(() => { b.ScreenshotPath = face; _store.UpdateScreenshotPath(b.Id, face); Reload(false); });
+                    });
                 IndexOcrInBackground(b);
                 return;
             }
@@ -1180,6 +1198,10 @@ public partial class MainWindow
         Try("librarian", ScheduleLibrarian);
         Try("librarian beacon", StartLibBeacon);
         Try("music filer", ScheduleMusicFiler);
+        Try("music registries", RenameMusicRegistries);
+        Try("rebase after restore", RebaseAfterRestoreIfNeeded);
+        // Disk tiles that came with no picture get one drawn from the file.
+        BlockVM.DiskPreview = DiskPreviewAsync;
     }
 }
 
@@ -1195,5 +1217,43 @@ public partial class MainWindow
         volGlyph.Text = v <= 0.001 ? "🔇" : v < 0.45 ? "🔉" : "🔊";
         if (v > 0.001) lastVol = v;
         try { _store.SetSetting("musicVolume", v.ToString("0.##")); } catch { }
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>The live picture librarian: pictures the picture pass has just looked at are read
+    /// (LibRead), filed onto their shelf (LibFile), logged for the replay and handed to the open
+    /// card; the tab counts what you haven't seen. Runs on the picture worker's thread.</summary>
+    void LibLiveSee(IReadOnlyCollection<long> ids)
+    {
+        var clip = _clip;
+        if (ids.Count == 0 || clip == null) return;
+        var labels = LibLabelVectors(clip);
+        if (labels == null) return;
+        _libLiveWorking = true;
+        Dispatcher.BeginInvoke(PaintLibTab);
+        int read = 0;
+        try
+        {
+            foreach (var b in BgStore.Use(s => s.GetBlocksByIds(ids.ToList())))
+            {
+                LibThought t;
+                try { t = LibRead(b, labels); }
+                catch (Exception ex) { Log.Write($"[librarian-live] block {b.Id}: " + ex.Message); continue; }
+                if (t == null) continue;
+                LibFile(t);
+                try { BgStore.Use(s => s.AddLibLog(JsonSerializer.Serialize(t), LibEmbedBudget)); } catch { }
+                if (_libFeedLive) _libLiveQueue.Enqueue(t);
+                else _libUnseen++;
+                read++;
+            }
+        }
+        finally
+        {
+            _libLiveWorking = false;
+            if (read > 0) Log.Write($"[librarian-live] {read} picture(s) read");
+            Dispatcher.BeginInvoke(PaintLibTab);
+        }
     }
 }
