@@ -92,7 +92,7 @@ public partial class MainWindow : System.Windows.Window
             }
             // The progress callback may run off the UI thread, so the status text is set through
             // the Dispatcher.
-            zip = await Parcel.DownloadAsync(link, man, (f, s) => Dispatcher.BeginInvoke(() => Status.Text = $"📨 “{man.Title}” — {s}"));
+            zip = await Parcel.DownloadAsync(link, man, (f, s) => Dispatcher.BeginInvoke(() => Status.Text = $"📨 “{man.Title}” — {s}"), CancellationToken.None);
             var made = new List<Block>();
             int failed = 0;
             // The store paths and sender are copied into locals so the Task.Run body never reads

@@ -407,7 +407,7 @@ public partial class MainWindow : Window
             if (clean != null)
             {
                 var encThumb = Path.Combine(_store.ShotsDir, $"songthumb_{Guid.NewGuid():N}.png");
-                ShotCrypto.EncryptToFile(clean, encThumb);
+                ShotCrypto.EncryptToFile(File.ReadAllBytes(clean), encThumb);
                 var still = clean;
                 lock (songs)
                     if (songs.TryGetValue(u, out var was) && !ReferenceEquals(was.Meta, m)
