@@ -36,7 +36,7 @@ public static class Privacy
         var t = (typed ?? "").Trim().Trim('"', '\'').Trim();
         if (t.Length == 0) return "";
         if (t.Contains("://") && Uri.TryCreate(t, UriKind.Absolute, out var u) && u.Host.Length > 0) t = u.Host;
-        else if (t.Contains('\\') || t.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) t = Path.GetFileName(t.TrimEnd('\\'));
+        else if (t.Contains('\\') || t.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) { t = t.TrimEnd('\\', '/'); t = t[(t.LastIndexOfAny(new[] { '\\', '/' }) + 1)..]; }
         else if (t.Contains('/') && t.IndexOf('/') > 0) t = t[..t.IndexOf('/')];
         if (t.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) t = t[..^4];
         if (t.StartsWith("www.", StringComparison.OrdinalIgnoreCase)) t = t[4..];
