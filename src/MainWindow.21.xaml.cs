@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using File = System.IO.File;
 using FileInfo = System.IO.FileInfo;
 using System.Windows;
 using System.Windows.Controls;

@@ -56,7 +56,7 @@ public partial class MainWindow : System.Windows.Window
                 // Network errors and timeouts report Offline so the caller can try again. Anything
                 // else from PeekAsync is reported as Hard.
                 outcome?.Invoke(ex is HttpRequestException or TaskCanceledException
-                    ? ParcelOutcome.Offline : ParcelOutcome.Hard);
+                    ? ParcelOutcome.Retry : ParcelOutcome.Unopenable);
                 // This is the only false return. OpenParcelFromMailAsync takes false as "couldn't
                 // open", so the mail is offered as usual. Every other outcome, including decline
                 // or error, returns true.

@@ -243,7 +243,7 @@ namespace Recall
                 }
                 List<Store.ScanFile> scanHits;
                 using (var st = new Store())
-                    scanHits = st.ScanSearchFts(query, 120).Select(h => h.f).ToList();
+                    scanHits = st.ScanSearchFts(query, 120).Select(h => h.File).ToList();
                 var files = scanHits.Where(f => MeaningfulKinds.Contains(f.Kind)).Take(5).ToList();
                 if (files.Count == 0)
                 {

@@ -423,14 +423,14 @@ public partial class MainWindow
             if (c != null && c.Alive && c.Screen == wa)
             {
                 _curtainHover = false;
-                c.Reseat(_selfHwnd, topmost: false);
+                c.Reseat(_selfHwnd, photograph: false);
                 return;
             }
             LowerCurtain(fade: true);   // other screen: re-cover cleanly
             // Screens smaller than SeamDwellMs in either direction get no curtain, and any old one
             // has already been lowered.
             if (wa.Width >= SeamDwellMs && wa.Height >= SeamDwellMs)
-                _curtain = SlideCurtain.Raise(_selfHwnd, wa, topmost: false);
+                _curtain = SlideCurtain.Raise(_selfHwnd, wa, photograph: false);
         }
         catch (Exception ex) { Log.Write("[curtain] raise: " + ex.Message); }
     }
@@ -465,7 +465,7 @@ public partial class MainWindow
             if (CurtainLive(wa))
             {
                 _curtainUnderPanel = false;
-                _curtain!.Reseat(pullHwnd, topmost: true);
+                _curtain!.Reseat(pullHwnd, photograph: true);
                 Log.Write("[curtain] kept at " + why);
                 return true;
             }
@@ -476,7 +476,7 @@ public partial class MainWindow
             // unset; LowerCurtain already cleared it just before.
             var shot = Interop.ScreenSnapshot(wa);
             if (shot != null) _shotBeforeCurtain = (wa, shot);
-            _curtain = SlideCurtain.Raise(pullHwnd, wa, topmost: true);
+            _curtain = SlideCurtain.Raise(pullHwnd, wa, photograph: true);
             Log.Write($"[curtain] raised at {why} (screen photographed first, {sw.ElapsedMilliseconds}ms)");
             return true;
         }
@@ -517,7 +517,7 @@ public partial class MainWindow
         if (_curtainUnderPanel || _curtain == null) return;
         _curtainUnderPanel = true;
         if (ClipEntrance) { LowerCurtain(fade: true); return; }
-        _curtain.Reseat(_selfHwnd, topmost: false);
+        _curtain.Reseat(_selfHwnd, photograph: false);
     }
 
     /// <summary>Make every monitor's curtain ready up front, so the first raise on each screen

@@ -474,7 +474,7 @@ public partial class MainWindow : Window
                 var pick = new PickedSong(u, "♪ …", System.IO.Path.Combine(_store.FilesDir, Guid.NewGuid().ToString("N")));
                 songs[u] = pick;
                 order.Add(u);
-                App.UI(() => { tray.Add(pick); tray.ShowPreview(u, x - 26, y - 26, PreviewFrame.Compute(x, y)); });
+                App.UI(() => { tray.Add(pick); tray.ShowPreview(u, x - 26, y - 26); });
             }
             return true; // consumed the click — it never opens the link, just queues the song
         });

@@ -120,11 +120,11 @@ namespace Recall
             // Each action reuses the captured url and title, so closing the card and moving on
             // cannot change what gets fetched.
             _clipAsk = new ClipAsk(title, browserRect,
-                onCapture: (startText, endText) => PickChainForVideo(title, browserRect,
+                clip: (startText, endText) => PickChainForVideo(title, browserRect,
                     chainId => FetchVideoAsync(url, chainId, startText, endText), browserPx),
-                onBackground: () => PickChainForVideo(title, browserRect,
+                whole: () => PickChainForVideo(title, browserRect,
                     chainId => FetchVideoAsync(url, chainId, null, null), browserPx),
-                onMp3: () => AddYouTubeSongAsync(url),
+                mp3: () => AddYouTubeSongAsync(url),
                 centerOnPx: browserPx);
             _clipAura?.SetPhase(ClipAura.Phase.Locked);
             // Clearing _clipAsk on close lets the guard at the top of the tick admit the next

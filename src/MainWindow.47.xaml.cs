@@ -456,7 +456,7 @@ namespace Recall
                             var bmp = await PdfPreview.RenderFirstPageAsync(gb.Target);
                             if (bmp == null) return;
                             var jpg = NewPhotoCapture.JpegOf(bmp);
-                            XDispatcher.RunAsync(() =>
+                            App.UI(() =>
                             {
                                 Toast.Show($"📄 Page 1 of {Trunc(gb.Title, 40)} — grabbing…", 60000);
                                 _ = Task.Run(async () =>
@@ -470,9 +470,9 @@ namespace Recall
                                         // null result means the grab failed, and a non-new one
                                         // means the page was already there.
                                         if (r?.New == true)
-                                            XDispatcher.RunAsync(() => AfterPhotoDropped(
+                                            App.UI(() => AfterPhotoDropped(
                                                 r.BlockId, chainId, $"De dos: {gb.Title}"));
-                                        XDispatcher.RunAsync(() => Toast.Show(r?.New == true
+                                        App.UI(() => Toast.Show(r?.New == true
                                             ? "📄 The page is now a photo — the digging can start."
                                             : r == null ? "📄 Couldn't reach the book just now."
                                                        : "📄 That page is already in that chain."));
@@ -1822,7 +1822,7 @@ namespace Recall
                 // SAME RULE AS THE OPEN CHAIN: the forgotten 2nd button
                 // reopens the LAST chain OUT (Pin remembers in), whatever is
                 // laid down now — drops refresh the memory, never follow it
-                long next = _history.Select(h => h.Id).FirstOrDefault(id => id != activeId);
+                long next = _history.OfType<ChainHist>().Select(h => h.Id).FirstOrDefault(id => id != activeId);
                 if (next <= 0) { Status.Text = "⛓ No second chain to show yet — open another chain first."; return; }
                 OpenSecondChain(next);
                 return;

@@ -221,7 +221,7 @@ public partial class MainWindow
     private SlideCurtain? _curtain;
     private bool _curtainHover;
     private bool _curtainUnderPanel;
-    private (Rectangle, System.Drawing.Bitmap)? _shotBeforeCurtain;
+    private (Rectangle, System.Windows.Media.Imaging.BitmapSource)? _shotBeforeCurtain;
     private SlideGlide? _glide;
     private int _glideCutEdge = -1;
     private DateTime _glideCutAt;

@@ -141,3 +141,62 @@ public partial class MainWindow
         return Math.Clamp(Math.Min((t - from) / f, (to - t) / f), 0, 1);
     }
 }
+
+/// <summary>A picture as a JPEG, the form photos are filed in.</summary>
+internal static class NewPhotoCapture
+{
+    public static byte[] JpegOf(System.Windows.Media.Imaging.BitmapSource bmp, int quality = 88)
+    {
+        var enc = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = quality };
+        enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
+        using var ms = new System.IO.MemoryStream();
+        enc.Save(ms);
+        return ms.ToArray();
+    }
+}
+
+/// <summary>A frame of a grabbed page (a picture sent as base64) filed as a photo block in a
+/// chain; the same picture already in that chain is not filed twice.</summary>
+internal static class WebGrab
+{
+    public sealed record Result(bool New, long BlockId);
+
+    /// <param name="x">Left of the frame on the page, 0–1 (with y, w, h); t is the moment of a video frame in seconds.</param>
+    public static async Task<Result?> GrabFrameAsync(string url, string dataB64, string mime, double x, double y, double t,
+        double w, double h, string? title, long chainId)
+    {
+        try
+        {
+            var bytes = Convert.FromBase64String(dataB64);
+            return await Task.Run(() => BgStore.Use(s =>
+            {
+                string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
+                var have = s.GetBlocks(chainId).FirstOrDefault(b => b.OcrText != null && b.OcrText.Contains("frame:" + hash));
+                if (have != null) return new Result(false, have.Id);
+                string ext = mime.Contains("png") ? ".png" : ".jpg";
+                string shot = System.IO.Path.Combine(s.ShotsDir, Guid.NewGuid().ToString("N") + ext);
+                ShotCrypto.EncryptToFile(bytes, shot);
+                var b = s.AddBlock(new Block
+                {
+                    Title = title ?? "📷 " + (Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : "Photo"),
+                    AppName = "Image", Proc = "", WindowTitle = url, Target = url, ScreenshotPath = shot,
+                    OcrText = $"photo from {url} frame:{hash}", Hwnd = IntPtr.Zero, CreatedUtc = DateTime.UtcNow,
+                }, chainId);
+                return new Result(true, b.Id);
+            }));
+        }
+        catch (Exception ex) { Log.Write("[grab] frame: " + ex.Message); return null; }
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>A photo just filed: it gets its title, its words are read, and the chain shows it.</summary>
+    private void AfterPhotoDropped(long blockId, long chainId, string title)
+    {
+        _store.UpdateTitle(blockId, title);
+        if (_store.GetBlock(blockId) is { } b) IndexOcrInBackground(b);
+        Reload(false);
+        if (chainId > 0) OpenSecondChain(chainId, blockId, false);
+    }
+}
