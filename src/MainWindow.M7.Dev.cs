@@ -260,7 +260,7 @@ public partial class MainWindow
             OcrText = string.Join("\n", songs.Select(t => t.Title)), CreatedUtc = DateTime.UtcNow,
         }, chainId);
         WritePlaylistOrder(pl, songs.Select(s => s.Id).ToList());
-        _store.SetSetting("chainList:" + chainId, pl.Id.ToString());
+        _store.SetSetting(MusicChainKey(pl.Id), chainId.ToString());
         Log.Write($"[dev] adoptlist: chain {chainId} plays from list {pl.Id} ({songs.Count} songs)");
         return pl;
     }

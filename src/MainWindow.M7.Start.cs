@@ -3,11 +3,10 @@ namespace Recall;
 public partial class MainWindow
 {
     /// <summary>What parts 21–50 keep between runs, loaded once the vault is open: the never-record
-    /// list (captures and the work history check it), the favourites shelf and the stage's chains.</summary>
+    /// list (every capture and the work history check it) and the favourites shelf.</summary>
     private void RestoreSavedLists()
     {
         try { Privacy.Load(_store); } catch (Exception ex) { Log.Write("[start] never-record list: " + ex.Message); }
         try { LoadFavourites(); BuildFavShelf(); } catch (Exception ex) { Log.Write("[start] favourites: " + ex.Message); }
-        try { LoadStage(); } catch (Exception ex) { Log.Write("[start] stage chains: " + ex.Message); }
     }
 }

@@ -40,13 +40,11 @@ public partial class MainWindow
     private string _activeChainName() =>
         ChainDisplayName(_store.GetChain(ActiveDropChainId())?.Title ?? "ZalveMex");
 
-    /// <summary>The music list block that a chain plays from (the chain's own list), or null.</summary>
+    /// <summary>The music list that owns a chain (the list block in it whose home chain it is), or null.</summary>
     internal Block? ListOwningChain(long chainId)
     {
         if (chainId <= 0) return null;
-        if (!long.TryParse(_store.GetSetting("chainList:" + chainId), out var listId) || listId <= 0) return null;
-        var b = _store.GetBlock(listId);
-        return b != null && !_store.IsTrashed(b.Id) && b.Proc == PlaylistProc ? b : null;
+        return _store.GetBlocks(chainId).FirstOrDefault(b => b.Proc == PlaylistProc && !_store.IsTrashed(b.Id) && ChainOfList(b) == chainId);
     }
 
     private bool IsMusicListChain(long chainId) =>
