@@ -82,20 +82,21 @@ public sealed class CaptureServer : IDisposable
     public void Start()
     {
         if (_listener != null) return;
-        foreach (var prefix in new[] { $"http://+:{_port}/", $"http://127.0.0.1:{_port}/" })
+        // Every interface first (needs a URL reservation on Windows), then the loopback names.
+        foreach (var hosts in new[] { new[] { "+" }, new[] { "127.0.0.1", "localhost" }, new[] { "localhost" } })
         {
             var l = new HttpListener();
-            l.Prefixes.Add(prefix);
+            foreach (var h in hosts) l.Prefixes.Add($"http://{h}:{_port}/");
             try { l.Start(); }
             catch (Exception ex) when (ex is HttpListenerException or InvalidOperationException)
             {
-                Log.Write($"[server] {prefix} refused ({ex.Message})");
+                Log.Write($"[server] {string.Join(", ", hosts)}:{_port} refused ({ex.Message})");
                 l.Close();
                 continue;
             }
             _listener = l;
-            ListensOnAllInterfaces = prefix.Contains('+');
-            Log.Write($"[server] listening on {prefix}");
+            ListensOnAllInterfaces = hosts[0] == "+";
+            Log.Write($"[server] listening on {string.Join(", ", hosts)}:{_port}");
             _ = Task.Run(() => AcceptLoop(l));
             return;
         }
