@@ -216,7 +216,7 @@ public partial class MainWindow
     return (added, refused);
   }
 
-  private bool AddBlockToTypedPlaylist(Block pl, Block src, bool announceRefusal)
+  private bool AddBlockToTypedPlaylist(Block pl, Block src, bool announceRefusal = true)
   {
     var ids = PlaylistTrackIds(pl.Id);
     var libChain = _store.GetOrCreateChainByTitle(PlaylistLibraryChain);
