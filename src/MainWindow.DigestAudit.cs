@@ -157,7 +157,7 @@ public partial class MainWindow
             // with the caption for search. ──
             int libQuota = AskEngine.VisionReady ? (turbo ? 8 : 2) : 0;
             int libDone = 0, libTried = _visionTried.Count;
-            foreach (var pf in (await OffUi(s => s.BlocksNeedingTotalRead())).Where(f => !_visionTried.Contains(f.Id)).Take(libQuota))
+            foreach (var pf in (await OffUi(s => s.PhotosNeedingVision(libQuota + libTried))).Where(f => !_visionTried.Contains(f.Id)).Take(libQuota))
             {
                 if (_asking || AskCooldown() || App.MediaBusy)
                 {

@@ -89,7 +89,7 @@ public partial class MainWindow
             buttons.Children.Add(again);
             buttons.Children.Add(WaitBtn("✓ Done", "#1E2A3D", "#C9D6EA", () =>
             {
-                if (b != null) RetireReminder(b); else _store.RetireReminders(id);
+                if (b != null) RetireReminder(b); else _store.CancelRemindersFor(id);
                 LeaveWaitingKeepBig(id);
             }));
             buttons.Children.Add(WaitBtn("🗑 Delete", "#1E2A3D", "#FFB4AC", () => ConfirmWaitingDelete(id, buttons)));

@@ -277,12 +277,12 @@ public partial class Store
     /// <summary>A caption in personal words ("my", "our", "family"…) marks a picture someone meant to keep.</summary>
     public static bool IsIntent(string? caption) => !string.IsNullOrWhiteSpace(caption) && IntentWords.IsMatch(caption);
 
-    // ---- music covers (blocks.poster: 0 unknown, 1 cover found, 2 refused, 3 checked, -1 none) ----
+    // ---- music covers (blocks.media_poster_state: 0 unknown, 1 cover found, 2 refused, 3 checked, -1 none) ----
 
     private void EnsurePosterCol()
     {
         if (_posterColReady) return;
-        TryExec("ALTER TABLE blocks ADD COLUMN poster INTEGER");
+        TryExec("ALTER TABLE blocks ADD COLUMN media_poster_state INTEGER");
         _posterColReady = true;
     }
 
@@ -290,19 +290,28 @@ public partial class Store
     {
         EnsurePosterCol();
         using var c = _db.CreateCommand();
-        c.CommandText = "UPDATE blocks SET poster=$s WHERE id=$id";
+        c.CommandText = "UPDATE blocks SET media_poster_state=$s WHERE id=$id";
         c.Parameters.AddWithValue("$s", state);
         c.Parameters.AddWithValue("$id", blockId);
         c.ExecuteNonQuery();
     }
 
-    /// <summary>Records a cover found for a block, pending until it is confirmed (state 1 when it came
-    /// with bytes), and returns the log line.</summary>
-    public string PendingPoster(string source, long blockId, string kind, byte[]? bytes, string note)
+    /// <summary>A cover found for a block: with a tag (a fix run) it is written, encrypted, as the block's
+    /// picture — over its stored cover when that lives in the shots folder, else as a new file there —
+    /// and the poster state set to 1; with an empty tag (a dry run) nothing is written. Returns the log line.</summary>
+    public string PendingPoster(string source, long blockId, string kind, byte[]? bytes, string tag)
     {
-        SetPosterState(blockId, bytes is { Length: > 0 } ? 1 : 0);
-        SetSetting($"poster:{blockId}", $"{kind}|{source}|{note}|{DateTime.UtcNow:o}");
-        return $"[poster] {source}: #{blockId} {kind} {(bytes is { Length: > 0 } ? bytes.Length + " bytes" : "no bytes")}{(note.Length > 0 ? " · " + note : "")}";
+        var b = GetBlock(blockId);
+        if (b == null) return $"[{kind}] {source}: block {blockId} is gone";
+        if (bytes is not { Length: > 0 }) return $"[{kind}] {source}: #{blockId} \"{b.Title}\" — no picture";
+        if (string.IsNullOrEmpty(tag)) return $"[{kind}] {source}: #{blockId} \"{b.Title}\" — cover found ({bytes.Length:N0} bytes), dry run";
+        var shots = Path.GetFullPath(ShotsDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var path = !string.IsNullOrEmpty(b.ScreenshotPath) && Path.GetFullPath(b.ScreenshotPath).StartsWith(shots, StringComparison.OrdinalIgnoreCase)
+            ? b.ScreenshotPath : Path.Combine(ShotsDir, $"thumb_{Guid.NewGuid():N}.png");
+        ShotCrypto.EncryptToFile(bytes, path);
+        UpdateScreenshotPath(blockId, path);
+        SetPosterState(blockId, 1);
+        return $"[{kind}] {source}: #{blockId} \"{b.Title}\" — cover written ({tag})";
     }
 
     /// <summary>Music blocks: (id, title, song file, stored cover).</summary>
@@ -353,16 +362,16 @@ public partial class Store
         return c.ExecuteNonQuery();
     }
 
-    /// <summary>Blocks with a screenshot but no OCR text yet: (id, shot, created, app), newest first.</summary>
-    public List<(long Id, string Path, DateTime Start, string App)> BlocksNeedingOcr(int limit)
+    /// <summary>Blocks with a screenshot but no OCR text yet: (id, shot, title, app), newest first.</summary>
+    public List<(long Id, string Path, string Start, string App)> BlocksNeedingOcr(int limit)
     {
-        var list = new List<(long, string, DateTime, string)>();
+        var list = new List<(long, string, string, string)>();
         using var c = _db.CreateCommand();
-        c.CommandText = "SELECT id, shot, created, app FROM blocks WHERE shot IS NOT NULL AND shot <> '' AND (ocr IS NULL OR ocr='') " +
+        c.CommandText = "SELECT id, shot, title, app FROM blocks WHERE shot IS NOT NULL AND shot <> '' AND (ocr IS NULL OR ocr='') " +
                         "AND id IN (SELECT rowid FROM blocks_fts) ORDER BY id DESC LIMIT $l";
         c.Parameters.AddWithValue("$l", limit);
         using var r = c.ExecuteReader();
-        while (r.Read()) list.Add((r.GetInt64(0), r.GetString(1), DateTime.FromFileTimeUtc(r.GetInt64(2)), r.GetString(3)));
+        while (r.Read()) list.Add((r.GetInt64(0), r.GetString(1), r.GetString(2), r.GetString(3)));
         return list;
     }
 
@@ -448,6 +457,99 @@ public partial class Store
         c.Parameters.AddWithValue("$min", min);
         using var r = c.ExecuteReader();
         while (r.Read()) list.Add((r.GetInt64(0), r.GetInt32(1)));
+        return list;
+    }
+
+    // ---- the digester's and the sweeps' work lists ----
+
+    private const string LiveNotMachinery = "b.id IN (SELECT rowid FROM blocks_fts) AND (b.proc IS NULL OR b.proc NOT LIKE '\\_\\_%' ESCAPE '\\')";
+
+    /// <summary>Live blocks with no digest yet, newest first.</summary>
+    public List<Block> BlocksMissingDigest(int limit)
+    {
+        EnsureDigestColumn();
+        return ReadBlocks($"SELECT {BlockCols} FROM blocks b WHERE (b.digest IS NULL OR b.digest='') AND {LiveNotMachinery} ORDER BY b.id DESC LIMIT $l",
+            c => c.Parameters.AddWithValue("$l", limit));
+    }
+
+    public int CountMissingDigests()
+    {
+        EnsureDigestColumn();
+        using var c = _db.CreateCommand();
+        c.CommandText = $"SELECT COUNT(*) FROM blocks b WHERE (b.digest IS NULL OR b.digest='') AND {LiveNotMachinery}";
+        return Convert.ToInt32(c.ExecuteScalar());
+    }
+
+    /// <summary>Live blocks with a screenshot that no vision caption (👁 digest, [seen:] tag) covers yet
+    /// and that are not marked unreadable (·), newest first.</summary>
+    public List<Block> BlocksNeedingVision(int limit)
+    {
+        EnsureDigestColumn();
+        return ReadBlocks($"SELECT {BlockCols} FROM blocks b WHERE b.shot IS NOT NULL AND b.shot <> '' AND COALESCE(b.digest,'') NOT LIKE '👁%' " +
+                          $"AND COALESCE(b.digest,'') <> '·' AND COALESCE(b.ocr,'') NOT LIKE '%[seen:%' AND {LiveNotMachinery} ORDER BY b.id DESC LIMIT $l",
+            c => c.Parameters.AddWithValue("$l", limit));
+    }
+
+    /// <summary>Receipts (by digest, title or text) with a screenshot whose total has not been read
+    /// yet (no [total: …] in the text), newest first.</summary>
+    public List<Block> BlocksNeedingTotalRead(int limit)
+    {
+        EnsureDigestColumn();
+        return ReadBlocks($"SELECT {BlockCols} FROM blocks b WHERE b.shot IS NOT NULL AND b.shot <> '' AND COALESCE(b.ocr,'') NOT LIKE '%[total:%' " +
+                          "AND (lower(COALESCE(b.digest,'')) LIKE '%receipt%' OR lower(b.title) LIKE '%receipt%' OR lower(COALESCE(b.ocr,'')) LIKE '%receipt%') " +
+                          $"AND {LiveNotMachinery} ORDER BY b.id DESC LIMIT $l",
+            c => c.Parameters.AddWithValue("$l", limit));
+    }
+
+
+    /// <summary>Music and video blocks whose cover is still to fetch (poster state unset or 0), below an
+    /// id cursor, highest id first.</summary>
+    public List<Block> PosterSweepCandidates(int limit, long belowId)
+    {
+        EnsurePosterCol();
+        return ReadBlocks($"SELECT {BlockCols} FROM blocks b WHERE b.app IN ('Music','Video') AND b.target IS NOT NULL AND b.target <> '' " +
+                          $"AND COALESCE(b.media_poster_state,0)=0 AND b.id < $below AND b.id IN (SELECT rowid FROM blocks_fts) ORDER BY b.id DESC LIMIT $l", c =>
+        {
+            c.Parameters.AddWithValue("$below", belowId);
+            c.Parameters.AddWithValue("$l", limit);
+        });
+    }
+
+    /// <summary>Every live block's face: (id, title, app, target, screenshot), "" for none.</summary>
+    public List<(long, string, string, string, string)> AllFaces()
+    {
+        var list = new List<(long, string, string, string, string)>();
+        using var c = _db.CreateCommand();
+        c.CommandText = "SELECT id, title, app, COALESCE(target,''), COALESCE(shot,'') FROM blocks WHERE id IN (SELECT rowid FROM blocks_fts) ORDER BY id";
+        using var r = c.ExecuteReader();
+        while (r.Read()) list.Add((r.GetInt64(0), r.GetString(1), r.GetString(2), r.GetString(3), r.GetString(4)));
+        return list;
+    }
+
+    /// <summary>Chains that got blocks in [fromUtc, toUtc), the most filled first.</summary>
+    public List<long> ChainsFilledBetween(DateTime fromUtc, DateTime toUtc, int limit)
+    {
+        var ids = new List<long>();
+        using var c = _db.CreateCommand();
+        c.CommandText = "SELECT cb.chain_id FROM chain_blocks cb JOIN blocks b ON b.id=cb.block_id " +
+                        "WHERE COALESCE(b.added,b.created) >= $f AND COALESCE(b.added,b.created) < $t GROUP BY cb.chain_id ORDER BY COUNT(*) DESC LIMIT $l";
+        c.Parameters.AddWithValue("$f", fromUtc.ToUniversalTime().ToFileTimeUtc());
+        c.Parameters.AddWithValue("$t", toUtc.ToUniversalTime().ToFileTimeUtc());
+        c.Parameters.AddWithValue("$l", limit);
+        using var r = c.ExecuteReader();
+        while (r.Read()) ids.Add(r.GetInt64(0));
+        return ids;
+    }
+
+    /// <summary>Every chain, newest first.</summary>
+    public List<Chain> GetChains()
+    {
+        var list = new List<Chain>();
+        using var c = _db.CreateCommand();
+        c.CommandText = "SELECT id,title,kind,created FROM chains ORDER BY created DESC";
+        using var r = c.ExecuteReader();
+        while (r.Read())
+            list.Add(new Chain { Id = r.GetInt64(0), Title = r.GetString(1), Kind = (ChainKind)r.GetInt32(2), CreatedUtc = DateTime.FromFileTimeUtc(r.GetInt64(3)) });
         return list;
     }
 }

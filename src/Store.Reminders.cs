@@ -82,27 +82,11 @@ public partial class Store
 
     public void MarkReminderDone(long id) => ReminderUpdate("UPDATE reminders SET done=1 WHERE id=$id", id);
 
-    /// <summary>Moves a reminder to a new due time (and makes it pending again).</summary>
+    /// <summary>Moves a reminder to a new due time and makes it pending again (also the undo of a
+    /// cancel: the reminder comes back at the time it carried).</summary>
     public void SnoozeReminder(long id, DateTime dueUtc) =>
         ReminderUpdate("UPDATE reminders SET due=$d, done=0 WHERE id=$id", id,
             c => c.Parameters.AddWithValue("$d", dueUtc.ToUniversalTime().ToFileTimeUtc()));
-
-    /// <summary>Ends a reminder's ringing but keeps its schedule: it stays pending until its due time.</summary>
-    public void CancelledUntilUtc(long id, DateTime dueUtc) =>
-        ReminderUpdate("UPDATE reminders SET due=$d, mode=$m WHERE id=$id", id, c =>
-        {
-            c.Parameters.AddWithValue("$d", dueUtc.ToUniversalTime().ToFileTimeUtc());
-            c.Parameters.AddWithValue("$m", (int)ReminderMode.Subtle);
-        });
-
-    /// <summary>Ends every pending reminder of a block (done=1).</summary>
-    public void RetireReminders(long blockId)
-    {
-        using var c = _db.CreateCommand();
-        c.CommandText = "UPDATE reminders SET done=1 WHERE block_id=$b AND done=0";
-        c.Parameters.AddWithValue("$b", blockId);
-        c.ExecuteNonQuery();
-    }
 
     /// <summary>Puts reminder rows back exactly as they were (ids included), pending.</summary>
     public void RestoreReminders(IEnumerable<Reminder> rems)
@@ -215,15 +199,19 @@ public partial class Store
 
     // ---- never again: what was deleted for good is refused when it comes back ----
 
+    // The set is shared by every Store of the process; it belongs to one data folder.
+    private static string? _neverAgainDir;
+
     private HashSet<string> NeverAgain()
     {
-        if (_neverAgain != null) return _neverAgain;
+        if (_neverAgain != null && _neverAgainDir == DataDir) return _neverAgain;
         Exec("CREATE TABLE IF NOT EXISTS never_again(k TEXT PRIMARY KEY, at INTEGER)");
         var set = new HashSet<string>(StringComparer.Ordinal);
         using var c = _db.CreateCommand();
         c.CommandText = "SELECT k FROM never_again";
         using var r = c.ExecuteReader();
         while (r.Read()) set.Add(r.GetString(0));
+        _neverAgainDir = DataDir;
         return _neverAgain = set;
     }
 

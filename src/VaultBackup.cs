@@ -98,6 +98,7 @@ public static class VaultBackup
                 var root = Path.GetFullPath(stage) + Path.DirectorySeparatorChar;
                 foreach (var e in zip.Entries)
                 {
+                    if (e.FullName.EndsWith('/')) { progress?.Invoke(++done, total); continue; }
                     var dest = Path.GetFullPath(Path.Combine(stage, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
                     if (!dest.StartsWith(root, StringComparison.Ordinal)) throw new InvalidDataException("The move file names a path outside its folder.");
                     Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
@@ -157,6 +158,9 @@ public static class VaultBackup
     /// derives instead.</summary>
     private static void AdoptKey(string dataDir, string db, string key)
     {
+        // The key of the vault kept as vault.db.before-move is kept beside it.
+        var keyFile = Path.Combine(dataDir, "vault.key");
+        if (File.Exists(keyFile)) File.Copy(keyFile, keyFile + ".before-move", overwrite: true);
         try { VaultKey.StoreKey(dataDir, key); return; }
         catch (Exception ex) { Log.Write("[move] sealing the moved key failed (" + ex.Message + ") — re-keying the vault"); }
         var local = VaultKey.GetOrCreate(dataDir);
