@@ -426,7 +426,7 @@ public partial class MainWindow
                 // it.
                 foreach (var m in _chains.SelectMany(c => c.FilteredBlocks)) m.IsSelected = false;
                 UpdateSelectionBar();
-                if (hits > 0) Reload(announceMissing: false);
+                if (hits > 0) Reload(false);
                 string what2 = kind0 == "movie" ? "videos" : kind0 == "any" ? "blocks" : "songs";
                 Status.Text = $"☑ Added {hits} to \"{Trunc(p0.Title, 40)}\""
                     + (missed > 0 ? $" — {missed} left out (this chain takes {what2})." : ".");
@@ -446,7 +446,7 @@ public partial class MainWindow
                     return;
                 }
                 var (added, missed) = PourPlaylistInto(dest, src);
-                if (added > 0) Reload(announceMissing: false);
+                if (added > 0) Reload(false);
                 string whatM = PlaylistKind(dest.Id) == "movie" ? "videos" : PlaylistKind(dest.Id) == "any" ? "blocks" : "songs";
                 if (added > 0)
                 {
@@ -472,7 +472,7 @@ public partial class MainWindow
                 return;
             }
             if (!AddBlockToTypedPlaylist(dest, src)) return;
-            Reload(announceMissing: false);
+            Reload(false);
             Status.Text = $"🎛 Added \"{Trunc(src.Title, 40)}\" to \"{Trunc(dest.Title, 40)}\".";
         };
     }
@@ -674,6 +674,6 @@ public partial class MainWindow
         WritePlaylistOrder(pl, order);
         BenchSay("🎛 Taken off the chain — ", "\"" + Trunc(vm.Source.Title, 40) + "\" is still in your vault.");
         Status.Text = $"🎛 Removed \"{Trunc(vm.Source.Title, 40)}\" from \"{Trunc(pl.Title, 40)}\".";
-        Reload(announceMissing: false);
+        Reload(false);
     }
 }

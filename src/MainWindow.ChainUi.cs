@@ -266,7 +266,7 @@ namespace Recall
         {
             // The walk falls back to the logical parent when the visual parent is null, and stops
             // at the Window, so a collapsed ancestor anywhere below it counts as hidden.
-            for (var n = el; n != null && n is not Window; n = VisualTreeHelper.GetParent(n) ?? LogicalTreeHelper.GetParent(n))
+            for (var n = el; n != null && n is not System.Windows.Window; n = VisualTreeHelper.GetParent(n) ?? LogicalTreeHelper.GetParent(n))
                 if (n is UIElement u && u.Visibility != Visibility.Visible) return false;
             return true;
         }

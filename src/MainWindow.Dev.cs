@@ -388,7 +388,7 @@ public partial class MainWindow
     {
         AskEngine.FullThrottle = DigestTurbo();
         AskEngine.TameServer();
-        byte[]? png = await Task.Run(() => ShotCrypto.ReadAllBytes(pf.Path));
+        byte[]? png = await Task.Run(() => ShotCrypto.DecryptFile(pf.Path));
         if (png == null) { Log.Write("Deep Look 📐: \"" + pf.Name + "\" unreadable — its old caption stays"); return false; }
         var cap = await AskEngine.SeeAsync(png, AskEngine.LibVisionModel);
         if (string.IsNullOrWhiteSpace(cap))

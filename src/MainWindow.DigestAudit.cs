@@ -85,7 +85,7 @@ public partial class MainWindow
                 Log.Write($"Digester: {done} block(s) understood, {await OffUi(s => s.CountMissingDigests())} to go");
                 if (_slidOut)
                 {
-                    Reload(reset: false);
+                    Reload(false);
                 }
             }
 
@@ -149,7 +149,7 @@ public partial class MainWindow
             }
             if (seenDone > 0 && _slidOut)
             {
-                Reload(reset: false);
+                Reload(false);
             }
 
             // ── Library Deep Look: library photos get described by the library
@@ -314,7 +314,7 @@ public partial class MainWindow
                     Log.Write($"Poster stragglers: {repaired} recovered overnight");
                     if (_slidOut)
                     {
-                        Reload(reset: false);
+                        Reload(false);
                     }
                 }
             }

@@ -294,7 +294,7 @@ public partial class MainWindow
                 _store.DeletePortalsTo(c.Id);
                 _store.DeleteChain(c.Id);
                 BuildTopicBar();
-                Reload(withDemo: false);
+                Reload(false);
             }
         };
         menu.Items.Add(rename); menu.Items.Add(emailItem); menu.Items.Add(del);
