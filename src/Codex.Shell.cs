@@ -170,7 +170,7 @@ public partial class MainWindow
         var svm = BuildChainVM(chainId, ChainAccentHex(chainId), focusBlockId);
         // Queued at Loaded priority so the legend chip hides after layout, and only when the chain
         // exists.
-        if (svm != null) Dispatcher.BeginInvoke(new Action(() => HideLegendChip(announce: false, toBrass: true)), System.Windows.Threading.DispatcherPriority.Loaded);
+        if (svm != null) Dispatcher.BeginInvoke(new Action(() => HideLegendChip(true)), System.Windows.Threading.DispatcherPriority.Loaded);
         if (svm == null) { Status.Text = "⛓ That chain isn't here anymore."; return; }
         foreach (var bvm in svm.Blocks) bvm.OnSecondStage = true;
         svm.IsStage = true;

@@ -91,7 +91,7 @@ public partial class MainWindow
                 return $"open {id} → {(bv.IsPlaylist ? ToggleListOpen(bv) : ToggleChainOpen(bv))}";
             }
             case "save":
-                return _draft != null ? $"save → chain {SaveStageDraft(rest.Length > 0 ? rest : DraftSuggestedName(), resume: true)}" : "save: no draft on the 2nd";
+                return _draft != null ? $"save → chain {SaveStageDraft(rest.Length > 0 ? rest : DraftSuggestedName(), open: true)}" : "save: no draft on the 2nd";
 
             // docs/the-2nd-stage.md — SAVE INTO, dispatchable the way every gesture is (PIL-004).
             case "saveinto":

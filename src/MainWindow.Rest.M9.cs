@@ -60,27 +60,19 @@ public partial class MainWindow
     }
 
     /// <summary>Songs dropped on an artist's home: another artist's songs go to the home's mixed
-    /// twin, the artist's own stay; false when the chain is no artist's home or all are its own.</summary>
+    /// twin (RouteToTwin), the artist's own stay; false when the chain is no artist's home or
+    /// every song is its own, so the ordinary drop takes them.</summary>
     private bool TryDropOnArtist(ChainVM vm, List<Block> incoming, DragEventArgs e)
     {
         if (ArtistHomeOfChain(vm) is not { } home) return false;
         var songs = incoming.Where(IsPlayableSong).ToList();
-        var others = songs.Where(s => ByOtherArtist(s, home.Artist)).ToList();
-        if (others.Count == 0) return false;
-        var twin = TwinOf(home) ?? MakeTwin(home, others);
-        if (twin == null) return false;
-        AddSongsToPlayer(others, "split off", twin, false);
-        RefreshTwinName(twin);
-        twin = _store.GetBlock(twin.Id) ?? twin;
-        var own = songs.Except(others).ToList();
-        if (own.Count > 0)
+        if (songs.Count == 0 || !RouteToTwin(home, songs, "dropped", out var stay, out var twin)) return false;
+        if (stay.Count > 0)
         {
-            if (home.List != null) AddSongsToPlayer(own, "dropped", home.List, false);
-            else foreach (var s in own) _store.AddExistingToChain(home.Chain, s.Id);
+            if (home.List != null) AddSongsToPlayer(stay, "dropped", home.List, false);
+            else foreach (var s in stay) _store.AddExistingToChain(home.Chain, s.Id);
         }
-        var land = TwinLanded(twin, true);
-        Status.Text = TwinSaid(home, twin, others.Count, own.Count, land);
-        Log.Write($"[music] drop on artist \"{home.Name}\": {others.Count} → twin {twin.Id}, {own.Count} stay");
+        if (twin != null) Status.Text = TwinSaid(home, twin, songs.Count, stay.Count, TwinLanded(twin, true));
         Reload(false);
         e.Handled = true;
         return true;

@@ -243,7 +243,7 @@ public partial class MainWindow
             if (live && _musicBlock?.Id == target.Id && _music != null)
             {
                 // Same door as ticking songs: they go into the live player.
-                AddSongsToPlayer(songs, "dropped", null, addCurrent: true);
+                AddSongsToPlayer(songs, "dropped");
                 return;
             }
             var added = MergeSongsIntoPlaylist(target, songs);
