@@ -400,7 +400,9 @@ public partial class MainWindow
             { JumpToOwningChain(vm); return; }
             _lastVideoOpenId = vm.Source.Id; _lastVideoOpenAt = nowT;
             HideHover();
-            OpenMovieExternally(vm);
+            // It plays in a tile at the front of the strip; with no file to play there, the
+            // outside player says why.
+            if (!PlayInBlock(vm)) OpenMovieExternally(vm);
             JumpToOwningChain(vm);
             return;
         }
