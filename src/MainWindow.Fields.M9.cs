@@ -34,7 +34,8 @@ public partial class MainWindow
     private const string GeminiKeyPage = "https://aistudio.google.com/app/apikey";
     private const string AskHeaderMine = "💬 From your memory";
     private const string ReplyFormat = "Reply in plain text: a short answer first, then up to five bullet points. No preamble.";
-    private const string LearnExample = "Say: Welcome to ZalveMex.\nClick: the search box\nType: lasagna\nSay: Every file with that word shows up at once.";
+    /// <summary>The learn editor's "show me an example" script, one step a line in the words ParseLearn reads.</summary>
+    private const string LearnExample = "say Finding anything — one word is enough\npoint at the search box — type any word you remember\nsearch for \"lasagna\"\nwait 2\nsay There it is — every file with that word";
     private const int WM_HOTKEY = 0x0312;
     internal const long WeakGateId = -7_000_001L;
     private const double HandoffMargin = 14;
