@@ -18,10 +18,10 @@ public partial class MainWindow
     // ── constants ──
     private const string PlaylistProc = "playlist";
     private const string TourProc = "$tour";
-    private const string MusicListsChain = "🎼 Created Music Lists";
-    private const string PlaylistLibraryChain = "🎼 Playlist Library";
-    private const string HelpChainTitle = "❓ Help Center";
-    private const string LegacyHelpChainTitle = "❓ Help";
+    private const string MusicListsChain = "🎼 Music Chains";
+    private const string PlaylistLibraryChain = "🎼 Chain Library";
+    private const string HelpChainTitle = "🎬 How-to videos";
+    private const string LegacyHelpChainTitle = "❓ Help Center";
     private const string TourOrderKey = "help:tourOrder";
     private const string VideoOrderKey = "help:videoOrder";
     private const string LikedKey = "music:likedList";
