@@ -25,7 +25,7 @@ public partial class MainWindow
     private const string TourOrderKey = "help:tourOrder";
     private const string VideoOrderKey = "help:videoOrder";
     private const string LikedKey = "music:likedList";
-    private const string LikedTitle = "❤ Liked songs";
+    private const string LikedTitle = "🎵 Liked Songs";
     private const string MusicTrailKey = "music:trail";
     private const string StandUpCursorKey = "dev:standup:cursor";
     private const string StandUpDoneKey = "dev:standup:done";
