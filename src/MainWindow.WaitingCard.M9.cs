@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -93,6 +94,7 @@ public partial class MainWindow
                 LeaveWaitingKeepBig(id);
             }));
             buttons.Children.Add(WaitBtn("🗑 Delete", "#1E2A3D", "#FFB4AC", () => ConfirmWaitingDelete(id, buttons)));
+            if (b != null) buttons.Children.Add(WaitBtn("🔍 Look", "#1E2A3D", "#C9D6EA", () => ShowWaitingBig(b)));
             row.Children.Add(buttons);
             _waitRows.Children.Add(new Border
             {
@@ -100,6 +102,54 @@ public partial class MainWindow
                 Background = Ui.Brush("#1A2433"), BorderBrush = Ui.Brush("#2B3A52"), BorderThickness = new Thickness(1)
             });
         }
+    }
+
+    /// <summary>The big clock's picture of one waiting block: its screenshot, PDF page or
+    /// image at the capture's own size, with the − % + zoom (LoadWaitingBigBody).</summary>
+    void ShowWaitingBig(Block b)
+    {
+        if (_waitBig is { } open)
+        {
+            if (_waitBig.Tag as long? == b.Id) { ClockCard.WakeUp(open); return; }
+            SlamClose(open);
+        }
+        var loading = new TextBlock { Text = "Opening the picture…", FontSize = 13, Foreground = Ui.Brush("#8FA3BF"), TextWrapping = TextWrapping.Wrap,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(20) };
+        var stage = new Grid();
+        var head = new TextBlock { Text = "⏰  " + Trunc(b.Title, 90), FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("#E8EDF4"),
+            TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(16, 12, 16, 8), LayoutTransform = _waitBigScale };
+        var body = new Grid { Children = { stage, loading } };
+        var dock = new DockPanel();
+        DockPanel.SetDock(head, Dock.Top);
+        dock.Children.Add(head);
+        dock.Children.Add(body);
+        var win = new Window
+        {
+            Title = Trunc(b.Title, 60) + " — ZalveMex", Width = 960, Height = 720, Topmost = true, ShowInTaskbar = false, Tag = b.Id,
+            Background = Ui.Brush("#121A28"), Content = dock, WindowStartupLocation = WindowStartupLocation.CenterScreen
+        };
+        win.Closed += (_, _) => { if (ReferenceEquals(_waitBig, win)) _waitBig = null; };
+        _waitBig = win; _waitBigId = b.Id;
+        win.Show();
+        (int cx, int cy) = Interop.CursorPos();
+        double monScale = Interop.MonitorScaleAt(cx, cy);
+        var shot = !string.IsNullOrEmpty(b.ScreenshotPath) && File.Exists(b.ScreenshotPath) ? b.ScreenshotPath : null;
+        int widthPx = shot != null ? ShotCrypto.LoadBitmap(shot, 0)?.PixelWidth ?? 1600
+            : (b.Target ?? "").EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? 1536 : ImageWidthOf(b.Target) ?? 1600;
+        LoadWaitingBigBody(b, loading, stage, widthPx, monScale);
+        Log.Write($"[waiting] 🔍 big clock for block {b.Id} ({widthPx}px)");
+    }
+
+    /// <summary>An image file's pixel width from its header; null when it can't be read.</summary>
+    static int? ImageWidthOf(string? path)
+    {
+        try
+        {
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
+            using var fs = File.OpenRead(path);
+            return System.Windows.Media.Imaging.BitmapFrame.Create(fs, System.Windows.Media.Imaging.BitmapCreateOptions.DelayCreation, System.Windows.Media.Imaging.BitmapCacheOption.None).PixelWidth;
+        }
+        catch { return null; }
     }
 
     // ── Smart Chains rows ──
