@@ -155,7 +155,7 @@ public partial class MainWindow
     private Slider? _musicSeek;
     private Slider? _musicVol;
     private StackPanel? _musicList;
-    private Border? _musicPopBtn;
+    private FrameworkElement? _musicPopBtn;
     private FrameworkElement? _musicQHead;
     private Storyboard? _discSpin;
     private readonly List<Border> _eqBars = new();

@@ -242,7 +242,7 @@ public partial class MainWindow
         var sw = new StackPanel { Orientation = Orientation.Horizontal };
         sw.Children.Add(shellText);
         sw.Children.Add(shellLabel);
-        _musicPopBtn = new Border
+        var pop = new Border
         {
             Child = sw,
             CornerRadius = new CornerRadius(13), Padding = new Thickness(10, 5, 12, 5),
@@ -252,9 +252,10 @@ public partial class MainWindow
             Cursor = System.Windows.Input.Cursors.Hand,
             ToolTip = "Open this player in its own window — it keeps playing when the panel closes"
         };
+        _musicPopBtn = pop;
         // Hover highlight: warm fill and border, white text.
-        _musicPopBtn.MouseEnter += (_, _) => { _musicPopBtn.Background = Ui.Brush("#7A3E18"); _musicPopBtn.BorderBrush = Ui.Brush("#E1662B"); shellLabel.Foreground = shellText.Foreground = Brushes.White; };
-        _musicPopBtn.MouseLeave += (_, _) => { _musicPopBtn.Background = Ui.Brush("#CC1A1F29"); _musicPopBtn.BorderBrush = Ui.Brush("#5A3A22"); shellLabel.Foreground = shellText.Foreground = Ui.Brush("#F5B285"); };
+        pop.MouseEnter += (_, _) => { pop.Background = Ui.Brush("#7A3E18"); pop.BorderBrush = Ui.Brush("#E1662B"); shellLabel.Foreground = shellText.Foreground = Brushes.White; };
+        pop.MouseLeave += (_, _) => { pop.Background = Ui.Brush("#CC1A1F29"); pop.BorderBrush = Ui.Brush("#5A3A22"); shellLabel.Foreground = shellText.Foreground = Ui.Brush("#F5B285"); };
         // `e.Handled` keeps the press and release to the button itself.
         _musicPopBtn.PreviewMouseLeftButtonDown += (_, ev) => ev.Handled = true;
         _musicPopBtn.MouseLeftButtonUp += (_, ev) => { ev.Handled = true; PopOutMusic(); };
