@@ -281,7 +281,33 @@ public partial class MainWindow
         Log.Write($"[music] {(dir < 0 ? "◀" : "▶")} trail → \"{b.Title}\" ({i + 1}/{MusicTrail().Count})");
     }
 
-    void PaintMusicTrailBtns() { det(_musicBackBtn, -1, "Back to the chain before"); det(_musicFwdBtn, 1, "Forward to the next chain"); }
+    void PaintMusicTrailBtns() { EnsureMusicTrailBtns(); det(_musicBackBtn, -1, "Back to the chain before"); det(_musicFwdBtn, 1, "Forward to the next chain"); }
+
+    /// <summary>The player's ◀ ▶ along the list trail sit beside its pop-out pill, put back when
+    /// the player's head is rebuilt.</summary>
+    void EnsureMusicTrailBtns()
+    {
+        if (_musicPopBtn?.Parent is not System.Windows.Controls.DockPanel head) return;
+        if (_musicBackBtn?.Parent == head && _musicFwdBtn?.Parent == head) return;
+        System.Windows.Controls.Button Make(string glyph, int dir)
+        {
+            var b = new System.Windows.Controls.Button
+            {
+                Content = glyph, Focusable = false, Cursor = System.Windows.Input.Cursors.Hand, Padding = new Thickness(8, 2, 8, 3), Margin = new Thickness(4, 0, 0, 0),
+                Background = Ui.Brush("#33FFFFFF"), Foreground = Ui.Brush("#F0F0F4"), BorderThickness = new Thickness(0), FontWeight = FontWeights.Bold
+            };
+            b.Click += (_, e) => { e.Handled = true; MusicTrailStep(dir); };
+            System.Windows.Controls.DockPanel.SetDock(b, System.Windows.Controls.Dock.Right);
+            return b;
+        }
+        (_musicBackBtn?.Parent as System.Windows.Controls.Panel)?.Children.Remove(_musicBackBtn);
+        (_musicFwdBtn?.Parent as System.Windows.Controls.Panel)?.Children.Remove(_musicFwdBtn);
+        _musicFwdBtn = Make("▶", 1);
+        _musicBackBtn = Make("◀", -1);
+        int at = head.Children.IndexOf(_musicPopBtn) + 1;
+        head.Children.Insert(at, _musicFwdBtn);
+        head.Children.Insert(at + 1, _musicBackBtn);
+    }
 
     // — Mix-up of two lists on the player —
 
