@@ -91,7 +91,7 @@ public partial class MainWindow
                 return $"open {id} → {(bv.IsPlaylist ? ToggleListOpen(bv) : ToggleChainOpen(bv))}";
             }
             case "save":
-                return _draft != null ? $"save → chain {SaveStageDraft(rest.Length > 0 ? rest : DraftSuggestedName(), resume: true)}" : "save: no draft on the 2nd";
+                return _draft != null ? $"save → chain {SaveStageDraft(rest.Length > 0 ? rest : DraftSuggestedName(), open: true)}" : "save: no draft on the 2nd";
 
             // docs/the-2nd-stage.md — SAVE INTO, dispatchable the way every gesture is (PIL-004).
             case "saveinto":
@@ -388,7 +388,7 @@ public partial class MainWindow
     {
         AskEngine.FullThrottle = DigestTurbo();
         AskEngine.TameServer();
-        byte[]? png = await Task.Run(() => ShotCrypto.ReadAllBytes(pf.Path));
+        byte[]? png = await Task.Run(() => ShotCrypto.DecryptFile(pf.Path));
         if (png == null) { Log.Write("Deep Look 📐: \"" + pf.Name + "\" unreadable — its old caption stays"); return false; }
         var cap = await AskEngine.SeeAsync(png, AskEngine.LibVisionModel);
         if (string.IsNullOrWhiteSpace(cap))

@@ -18,14 +18,14 @@ public partial class MainWindow
     // ── constants ──
     private const string PlaylistProc = "playlist";
     private const string TourProc = "$tour";
-    private const string MusicListsChain = "🎼 Created Music Lists";
-    private const string PlaylistLibraryChain = "🎼 Playlist Library";
-    private const string HelpChainTitle = "❓ Help Center";
-    private const string LegacyHelpChainTitle = "❓ Help";
+    private const string MusicListsChain = "🎼 Music Chains";
+    private const string PlaylistLibraryChain = "🎼 Chain Library";
+    private const string HelpChainTitle = "🎬 How-to videos";
+    private const string LegacyHelpChainTitle = "❓ Help Center";
     private const string TourOrderKey = "help:tourOrder";
     private const string VideoOrderKey = "help:videoOrder";
     private const string LikedKey = "music:likedList";
-    private const string LikedTitle = "❤ Liked songs";
+    private const string LikedTitle = "🎵 Liked Songs";
     private const string MusicTrailKey = "music:trail";
     private const string StandUpCursorKey = "dev:standup:cursor";
     private const string StandUpDoneKey = "dev:standup:done";
@@ -34,7 +34,8 @@ public partial class MainWindow
     private const string GeminiKeyPage = "https://aistudio.google.com/app/apikey";
     private const string AskHeaderMine = "💬 From your memory";
     private const string ReplyFormat = "Reply in plain text: a short answer first, then up to five bullet points. No preamble.";
-    private const string LearnExample = "Say: Welcome to ZalveMex.\nClick: the search box\nType: lasagna\nSay: Every file with that word shows up at once.";
+    /// <summary>The learn editor's "show me an example" script, one step a line in the words ParseLearn reads.</summary>
+    private const string LearnExample = "say Finding anything — one word is enough\npoint at the search box — type any word you remember\nsearch for \"lasagna\"\nwait 2\nsay There it is — every file with that word";
     private const int WM_HOTKEY = 0x0312;
     internal const long WeakGateId = -7_000_001L;
     private const double HandoffMargin = 14;
@@ -154,7 +155,7 @@ public partial class MainWindow
     private Slider? _musicSeek;
     private Slider? _musicVol;
     private StackPanel? _musicList;
-    private Border? _musicPopBtn;
+    private FrameworkElement? _musicPopBtn;
     private FrameworkElement? _musicQHead;
     private Storyboard? _discSpin;
     private readonly List<Border> _eqBars = new();
