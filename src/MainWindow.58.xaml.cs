@@ -490,6 +490,7 @@ public partial class MainWindow : Window
     {
         Content = WindowRoot;
         WindowRoot.Children.Add(RootGrid);
+        LayOutWindow();
         InstructionsBanner.Inlines.Add(InstructionsLead);
         InstructionsBanner.Inlines.Add(InstructionsAccent);
 
