@@ -249,38 +249,6 @@ public partial class MainWindow
         Status.Text = "🎵 Music covers checked — the log has the details.";
     }
 
-    // ── the learn editor (72) ──
-    /// <summary>Saves a written tour as a block in the Help Center chain (or updates the one being
-    /// edited), closes the editor and forgets the draft.</summary>
-    private void SaveLearnBlock(string name, string script, long editId)
-    {
-        try
-        {
-            if (editId > 0 && _store.GetBlock(editId) is { Proc: LearnProc })
-            {
-                _store.UpdateTitle(editId, name);
-                _store.UpdateWindowTitle(editId, name);
-                _store.UpdateOcr(editId, script);
-            }
-            else
-            {
-                long help = HelpChainId();
-                if (help <= 0) { Status.Text = "✏ The Help Center's chain couldn't be made — the tour wasn't saved."; return; }
-                editId = _store.AddBlock(new Block
-                {
-                    Title = name, AppName = "ZalveMex Tour", Proc = LearnProc, WindowTitle = name,
-                    OcrText = script, CreatedUtc = DateTime.UtcNow
-                }, help).Id;
-            }
-            _learnDraft = null;
-            CloseLearnEditor(true, false);
-            Reload(false);
-            Status.Text = $"✏ Saved your tour “{Trunc(name, 40)}” — it's in the Help Center; click it to run it.";
-            Log.Write($"[learn] tour \"{name}\" saved as block {editId} ({script.Split('\n').Length} line(s))");
-        }
-        catch (Exception ex) { Log.Write("[learn] save: " + ex.Message); Status.Text = "✏ Couldn't save the tour — the log has the reason."; }
-    }
-
     // ── delete ticked blocks (72): what the dialog's answer does ──
     private sealed class ano
     {
