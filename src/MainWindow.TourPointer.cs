@@ -165,7 +165,7 @@ public partial class MainWindow
     {
         ClosePickFan();
         // With no draft yet, starts from an empty title and body and source chain id 0.
-        var d = _learnDraft ?? ("", "", 0L);
+        (string Title, string Body, long SourceChainId) d = _learnDraft ?? ("", "", 0L);
         // Trailing blank lines and spaces are dropped so each pick is joined with exactly one
         // newline and an empty body takes the line alone.
         var body = d.Body.TrimEnd('\n', '\r', ' ');
