@@ -131,7 +131,7 @@ public sealed class PullTab : Window
 
         _sleep.Tick += (_, _) => { _sleep.Stop(); if (!IsMouseOver && !_dragging) BeginAnimation(OpacityProperty, new DoubleAnimation(0.55, TimeSpan.FromMilliseconds(600))); };
         SourceInitialized += (_, _) => PlacePx();
-        Closing += (_, e) => { if (_persist) { e.Cancel = true; HideNow(); } };
+        Closing += (_, e) => { if (_persist && !App.ShuttingDown) { e.Cancel = true; HideNow(); } };
     }
 
     void PlacePx()
