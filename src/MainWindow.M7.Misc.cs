@@ -111,22 +111,22 @@ public partial class MainWindow
         if (first > 0 && _store.GetBlock(first) is { } b) OpenReminderDialogFor(new BlockVM(b));
     }
 
-    /// <summary>The legend chip sits on the title row's baseline, vertically centred on the title text.</summary>
+    /// <summary>Smart Chains docks beside the title chip: its slot is centred on the chip's height.</summary>
     private static void SeatTitleChip(Panel titlePanel, FrameworkElement chip)
     {
-        double rowH = titlePanel.ActualHeight;
-        if (rowH <= 0) return;
-        double top = Math.Max(0, (rowH - chip.ActualHeight) / 2);
-        chip.Margin = new Thickness(chip.Margin.Left, top - (titlePanel is StackPanel ? 0 : 0), chip.Margin.Right, 0);
-        chip.VerticalAlignment = VerticalAlignment.Top;
+        var dock = titlePanel.Children.OfType<Border>().FirstOrDefault(x => x.Tag as string == "SmartSlot");
+        if (dock == null || dock.ActualHeight <= 0) return;
+        double chipTop = chip.TranslatePoint(new Point(0, 0), titlePanel).Y;
+        dock.VerticalAlignment = VerticalAlignment.Top;
+        dock.Margin = new Thickness(dock.Margin.Left, Math.Max(0, chipTop + (chip.ActualHeight - dock.ActualHeight) / 2), dock.Margin.Right, 0);
     }
 
-    /// <summary>The stage title leads with ＋ while a fresh chain waits for its name, else with its name.</summary>
+    /// <summary>The stage title's lead: no inset while the stage head sits in the 2nd frame,
+    /// else the inset the capture column asks for.</summary>
     private void SlotStageTitleLead(bool plusActive)
     {
-        if (SecondHost.Content is not ChainVM vm) return;
-        StageHeadCluster.Opacity = plusActive ? 1 : 0.92;
-        StageHeadCluster.ToolTip = plusActive ? "A new chain — type its name, then Enter" : ChainDisplayName(vm.Name);
+        if (plusActive) StageHeadHome.Margin = new Thickness(0);
+        else RefreshStageTitleLead();
     }
 }
 
