@@ -183,14 +183,14 @@ public sealed class TeachUp : Window
         _words.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Next(true); } };
         root.Children.Add(DialogKit.Row(done, skip, teach));
         Content = root;
-        Show(0);
+        ShowItem(0);
         Loaded += (_, _) => _words.Focus();
     }
 
-    void Show(int i)
+    void ShowItem(int i)
     {
         _at = i;
-        if (i >= _blocks.Count) { Close(); return; }
+        if (i >= _blocks.Count) { if (IsLoaded) Close(); return; }
         var b = _blocks[i];
         _count.Text = $"{i + 1} of {_blocks.Count}";
         _what.Text = (b.AppName ?? "") + " · " + (b.Title ?? "");
@@ -202,6 +202,6 @@ public sealed class TeachUp : Window
         if (_at >= _blocks.Count) return;
         var kw = _words.Text.Trim();
         if (teach && kw.Length > 0) { _stamp(_blocks[_at].Id, kw); Taught++; }
-        Show(_at + 1);
+        ShowItem(_at + 1);
     }
 }
