@@ -234,7 +234,7 @@ public partial class MainWindow : Window
             // An answer saved to the second chain refreshes only that chain; any other chain
             // reloads the main view.
             if (chainId == _secondChainId) { RefreshSecondChain(); RevealNewestOnStage(blk.Id, 0); }
-            else Reload(reset: false);
+            else Reload(false);
             return blk.Id;
         }
         catch (Exception ex) { Log.Write("[gemini] save answer: " + ex.Message); return 0; }
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
             // never runs again for them.
             _store.SetSetting(GrabFacesDoneKey, "1");
             // if the user's roll is open right now, show the new faces without making them slide
-            if (fixedN > 0 && _slidOut) Reload(reset: false);
+            if (fixedN > 0 && _slidOut) Reload(false);
             if (force) Status.Text = $"🖼 {fixedN} picture(s) now show themselves ({iconFaced} wore the icon" +
                                      (offline > 0 ? $", {offline} not on disk" : "") + ").";
         }

@@ -63,7 +63,7 @@ private bool TryDevPicFill(string question)
         RefindMovedFilesAsync().ContinueWith(t => Dispatcher.BeginInvoke(() =>
         {
             Status.Text = $"🔗 {(t.IsCompletedSuccessfully ? t.Result : 0)} block(s) found their moved file (details in the log).";
-            if (_slidOut) Reload(expand: false);
+            if (_slidOut) Reload(false);
         }), TaskScheduler.FromCurrentSynchronizationContext());
         return true;
     }

@@ -458,7 +458,7 @@ public partial class MainWindow
 
     private void ThumbnailLater(Block block, string path) => ThumbnailInBackground(block, path);
 
-    private void ReloadIfSlidOut() => Dispatcher.BeginInvoke(() => { if (_slidOut) Reload(scroll: false); });   // a refresh must not yo-yo the shelf
+    private void ReloadIfSlidOut() => Dispatcher.BeginInvoke(() => { if (_slidOut) Reload(false); });   // a refresh must not yo-yo the shelf
 
     /// <summary>
     /// One-shot: the timer stops itself so these repairs run once per start.

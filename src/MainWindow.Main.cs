@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         // bar kept reading the (now stale) name. Renaming renames them together.
         if (vm.IsPlaylist && RenameListFrom(_store.GetBlock(vm.Source.Id), dlg.Value)) return;
         _store.UpdateTitle(vm.Source.Id, dlg.Value);
-        Reload(force: false);           // re-render so the corner label shows the new name
+        Reload(false);           // re-render so the corner label shows the new name
         Status.Text = $"Renamed to \"{dlg.Value}\".";
     }
 
@@ -118,7 +118,7 @@ public partial class MainWindow : Window
         var hits = await Task.Run(() => { using var s = new Store(); return s.FindRelated(srcId, _embed, 24, 0.35f); });
         _related = ($"✨  Related to \"{Trunc(title, 40)}\"", hits, title);
         _transientSearch = null;          // it replaces any lingering search ribbon
-        Reload(force: false);
+        Reload(false);
         Status.Text = hits.Count > 0
             ? $"✨ {hits.Count} blocks related to \"{Trunc(title, 40)}\"."
             : "No related blocks found yet (still learning your memory).";
@@ -255,7 +255,7 @@ public partial class MainWindow : Window
                     $"Factory blocks always stay in your memory — this only removes it from \"{cname}\".",
                     "Remove", "🗑", destructive: true)) return;
             _store.RemoveBlocksFromChain(cid, new[] { vm.Source.Id });
-            Reload(force: false);
+            Reload(false);
             Status.Text = $"Removed \"{vm.Source.Title}\" from \"{cname}\" (kept in memory).";
             return;
         }
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
                 "Delete", "🗑", destructive: true)) return;
         Log.Write($"[delete] right-click Delete: block {vm.Source.Id} \"{vm.Source.Title}\" deleted for good");
         _store.DeleteBlocks(new[] { vm.Source.Id });
-        Reload(force: false);
+        Reload(false);
     }
 
     #endregion
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
             OcrText = "producer video segment " + dlg.Value, Hwnd = IntPtr.Zero, CreatedUtc = DateTime.UtcNow
         }, chainId);
         _store.SetMeta(prod.Id, "Engaging, clear YouTube narration. Conversational but tight. No fluff.");
-        Reload(force: false);
+        Reload(false);
         Status.Text = $"🎬 Producer \"{dlg.Value}\" added — fill blocks above it, then right-click ▶ Produce.";
     }
 
@@ -578,7 +578,7 @@ public partial class MainWindow : Window
             var imported = ImportOneFile(SanitizeFileName(safe + " - video segment.mp4"), File.ReadAllBytes(outMp4), chainId);
             if (imported != null) _store.SetMeta(imported.Id, tag);
 
-            Reload(force: false);
+            Reload(false);
             CaptureSound.Play();                     // your production is ready to hear
             return $"🎬 \"{segTitle}\" produced — {total:0}s from {visualCount} visuals ({soundbites.Count} soundbites). " +
                    (old.Count > 0 ? "Replaced the previous version." : "Added to the chain.");

@@ -35,7 +35,7 @@ public partial class MainWindow
         ShowUndoFor("Took " + what, () =>
         {
             foreach (var t in (taken as IEnumerable<(Block List, Block Song, int At)>).Reverse()) AddSongToList(t.List, t.Song, t.At);
-            Reload(preserveView: false);
+            Reload(false);
             Log.Write($"[music] ↶ {taken.Count} song(s) back on their list");
         });
     }
