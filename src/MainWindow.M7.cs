@@ -122,10 +122,11 @@ public partial class MainWindow
         Hwnd = IntPtr.Zero, CreatedUtc = DateTime.UtcNow,
     };
 
-    /// <summary>Files dropped or pasted onto a chain: each is copied into the vault and becomes a block.</summary>
-    private void ImportFiles(IEnumerable<string> paths, long chainId)
+    /// <summary>Files dropped or pasted onto a chain: each is copied into the vault and becomes a
+    /// block; returns how many were added.</summary>
+    private int ImportFiles(IEnumerable<string> paths, long chainId)
     {
-        if (chainId <= 0) { Status.Text = "Pick a real chain for the files."; return; }
+        if (chainId <= 0) { Status.Text = "Pick a real chain for the files."; return 0; }
         int n = 0;
         foreach (var p in paths.Where(File.Exists))
         {
@@ -140,10 +141,11 @@ public partial class MainWindow
             }
             catch (Exception ex) { Log.Write("ImportFiles " + p + ": " + ex.Message); }
         }
-        if (n == 0) { Status.Text = "Nothing to import there."; return; }
+        if (n == 0) { Status.Text = "Nothing to import there."; return 0; }
         Reload(false);
         try { CaptureSound.Play(); } catch { }
         Status.Text = $"Added {n} file{(n == 1 ? "" : "s")} to the chain.";
+        return n;
     }
 
     /// <summary>Reads a new picture block's words off the UI thread, then gives it its embedding.</summary>
