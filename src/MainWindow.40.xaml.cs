@@ -409,10 +409,6 @@ public partial class MainWindow : Window
                 var encThumb = Path.Combine(_store.ShotsDir, $"songthumb_{Guid.NewGuid():N}.png");
                 ShotCrypto.EncryptToFile(File.ReadAllBytes(clean), encThumb);
                 var still = clean;
-                lock (songs)
-                    if (songs.TryGetValue(u, out var was) && !ReferenceEquals(was.Meta, m)
-                        && was.Meta?.ThumbPng != null && !ReferenceEquals(was.Meta.ThumbPng, m.ThumbPng))
-                    { try { File.Delete(was.Meta.ThumbPng); } catch { } }
                 App.UI(() => tray.ApplySongArt(u, still, encThumb));
             }
             lock (songs) songs[u] = (songs.TryGetValue(u, out var cur) && cur.Url == u) ? cur with { Meta = m } : cur with { Meta = m };

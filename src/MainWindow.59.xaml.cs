@@ -674,7 +674,7 @@ static readonly CoreWebView2EnvironmentOptions YtPlayerEnvOptions = new()
     /// The lowest score a best picture match may have to be accepted; a best score under 0.036 is
     /// treated as no match.
     /// </summary>
-    static readonly float PicBestFloor = 0.036f;
+    static float PicBestFloor = 0.036f;
 
     // Redirects are not followed, so the scout sees where a link points.
     static readonly HttpClient ScoutRedirectHttp = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })

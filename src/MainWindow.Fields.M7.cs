@@ -17,7 +17,7 @@ public partial class MainWindow
     // ── constants ──
     private const int LibMaxSuggestions = 12;
     private const int FileListMax = 200;
-    private const int SeamDwellMs = 400;
+    private const int SeamDwellMs = 240;   // also an alpha byte in 59: stays within 0-255
     private const int ShelfSize = 1000;
     private const long ChainHitIdBase = -1_000_000L;
     private const int UpdIdleSeconds = 600;

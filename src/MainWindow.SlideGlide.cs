@@ -25,6 +25,11 @@ public partial class MainWindow
         public int ThreadId { get; private set; }
         public readonly List<double> Times = new();
         public readonly List<int> Edges = new();
+        /// <summary>The slide meter's costs: time inside UpdateLayeredWindow (total, calls, worst) and the glide thread's CPU time.</summary>
+        public double UlwMs { get; private set; }
+        public int UlwN { get; private set; }
+        public double UlwMax { get; private set; }
+        public double CpuMs { get; private set; }
 
         private readonly IntPtr _dc, _bmp, _old;
         private readonly ManualResetEventSlim _end = new();
@@ -135,6 +140,7 @@ public partial class MainWindow
             catch (Exception ex) { Log.Write("[glide] " + ex.Message); }
             finally
             {
+                if (GetThreadTimes(GetCurrentThread(), out _, out _, out long kernel, out long user)) CpuMs = (kernel + user) / 10_000.0;
                 if (hwnd != IntPtr.Zero) DestroyWindow(hwnd);
                 Free();
             }
@@ -146,7 +152,10 @@ public partial class MainWindow
             var dst = new POINT { X = x, Y = y };
             var size = new SIZE { cx = W, cy = H };
             var zero = new POINT();
+            long t0 = Stopwatch.GetTimestamp();
             UpdateLayeredWindow(hwnd, IntPtr.Zero, ref dst, ref size, _dc, ref zero, 0, ref blend, ULW_ALPHA);
+            double took = Stopwatch.GetElapsedTime(t0).TotalMilliseconds;
+            UlwMs += took; UlwN++; UlwMax = Math.Max(UlwMax, took);
         }
 
         private void Free()
@@ -177,6 +186,10 @@ public partial class MainWindow
         [DllImport("user32.dll")] private static extern bool DestroyWindow(IntPtr h);
         [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr h, int cmd);
         [DllImport("user32.dll")] private static extern bool PrintWindow(IntPtr h, IntPtr dc, uint flags);
+        [DllImport("kernel32.dll")]
+        private static extern bool GetThreadTimes(IntPtr thread, out long created, out long exited, out long kernel, out long user);
+        [DllImport("kernel32.dll")]
+        private static extern IntPtr GetCurrentThread();
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool UpdateLayeredWindow(IntPtr hwnd, IntPtr dcDst, ref POINT dst, ref SIZE size, IntPtr dcSrc, ref POINT src, int key, ref BLENDFUNCTION blend, int flags);
         [DllImport("user32.dll")] private static extern bool PeekMessage(out MSG m, IntPtr h, uint min, uint max, uint remove);

@@ -314,16 +314,16 @@ public partial class Store
         return $"[{kind}] {source}: #{blockId} \"{b.Title}\" — cover written ({tag})";
     }
 
-    /// <summary>Music blocks: (id, title, song file, stored cover).</summary>
-    public List<(long, string, string, string)> SongRows()
+    /// <summary>Music blocks: (id, title, song file, stored cover, window title).</summary>
+    public List<(long, string, string, string, string)> SongRows()
     {
-        var list = new List<(long, string, string, string)>();
+        var list = new List<(long, string, string, string, string)>();
         using var c = _db.CreateCommand();
-        c.CommandText = "SELECT id, title, COALESCE(target,''), COALESCE(shot,'') FROM blocks WHERE target IS NOT NULL AND " +
+        c.CommandText = "SELECT id, title, COALESCE(target,''), COALESCE(shot,''), COALESCE(window,'') FROM blocks WHERE target IS NOT NULL AND " +
                         "(lower(target) GLOB '*.mp3' OR lower(target) GLOB '*.m4a' OR lower(target) GLOB '*.flac' OR lower(target) GLOB '*.wav' OR lower(target) GLOB '*.ogg') " +
                         "AND id IN (SELECT rowid FROM blocks_fts) ORDER BY id";
         using var r = c.ExecuteReader();
-        while (r.Read()) list.Add((r.GetInt64(0), r.GetString(1), r.GetString(2), r.GetString(3)));
+        while (r.Read()) list.Add((r.GetInt64(0), r.GetString(1), r.GetString(2), r.GetString(3), r.GetString(4)));
         return list;
     }
 
