@@ -123,6 +123,15 @@ public partial class MainWindow
         (string.IsNullOrWhiteSpace(b.Target) ? 0 : 2) + (string.IsNullOrWhiteSpace(b.ScreenshotPath) ? 0 : 1)
         + Math.Min(b.OcrText?.Length ?? 0, 2000) / 1000.0;
 
+    /// <summary>One block per thing to reopen: later blocks with the same target (or, without one,
+    /// the same title) as an earlier one are dropped.</summary>
+    internal static IEnumerable<Block> Distinct(IEnumerable<Block> blocks)
+    {
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var b in blocks)
+            if (seen.Add(string.IsNullOrWhiteSpace(b.Target) ? "title:" + b.Title : b.Target)) yield return b;
+    }
+
     /// <summary>Edit distance (insertions, deletions, substitutions) between two words; stops early
     /// once it is sure to pass <paramref name="max"/> and then returns max + 1.</summary>
     internal static int Edits(string a, string b, int max)
