@@ -18,6 +18,7 @@ public partial class MainWindow
     private PullTab? _pullTab;
     private MixState? _mix;
     private ScoutRun? _scout;
+    private DailyFeed? _feed;
 
     // The stage show (MainWindow.xaml.Stage.cs and MainWindow_patched.cs).
     private int _showGen;

@@ -15,8 +15,12 @@ public partial class MainWindow
         _embed = new EmbeddingService();
         EmbeddingHolder.Instance = _embed;
         _capture = new CaptureEngine(_store);
+        // A pointer left skinned or swapped by a run that died is put back before anything can swap it again.
+        SystemCursorSkin.RepairAfterCrash(_store);
+        SystemCursorSwap.RestoreIfLeftSwapped(_store);
         InitializeComponent();
         Title = "ZalveMex";
+        StartParts2To20();
         ChainList.ItemsSource = _chains;
         PreviewMouseWheel += Window_PreviewMouseWheel;
         WireBlockCards();
@@ -56,9 +60,9 @@ public partial class MainWindow
         BuildCategoryBar();
         BuildTrailKindChips();
         WireChainDropTargets();
-        WireClearedStageDrop();
-        WireChainPick();
         WireBenchDrop();
+        LoadFavourites();
+        BuildFavShelf();
         WireKiloSearch();
         PrewarmCurtain();
         BootMark("window: first screen built");
@@ -74,6 +78,22 @@ public partial class MainWindow
         StartUpdateHeartbeat();
         StartProSubCheck();
         StartEdgeWatch();
+        StartCoverWatch();
+        StartDigester();
+        StartEmailInbox();
+        // The daily check-in: once a day while the app runs (Pulse keeps the date), nothing when switched off.
+        Pulse.SendIfDue(_store, UsagePayload);
+        var pulse = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
+        pulse.Tick += (_, _) => Pulse.SendIfDue(_store, UsagePayload);
+        pulse.Start();
+        // The new-file sentry over the index roots (and the morning weather tile when a city is set).
+        _feed = new DailyFeed(_store, ThumbnailLater, ReloadIfSlidOut);
+        _feed.Start();
+        // The capture tab on the left edge of the home screen (click: capture chooser; drag: another screen).
+        _tab = new EdgeTab(this);
+        _tab.Show();
+        _tab.SetHotkeyText(HotkeyText());
+        if (_store.GetSetting("floatButton") == "1") ShowFloatingButton(true);
 
         RunStartupIndexing();
         _ = BackfillAsync();
@@ -83,9 +103,6 @@ public partial class MainWindow
         ShowOnThisDay();
         MaybeOfferTeachUp();
         MaybeAutoLoadWork();
-        ScheduleLibrarian();
-        StartLibBeacon();
-        ScheduleMusicFiler();
 
         var reminders = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
         reminders.Tick += (_, _) => CheckReminders();
@@ -126,6 +143,7 @@ public partial class MainWindow
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
+        _feed?.Dispose();
         _store.Dispose();
         Application.Current.Shutdown();
     }
