@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Threading;
 
 namespace Recall;
@@ -29,6 +30,11 @@ public partial class MainWindow
         HoverOverlay.MouseLeftButtonUp += HoverOverlay_LeftClick;
         HoverOverlay.MouseRightButtonUp += HoverOverlay_RightClick;
         _debounce.Tick += RecallDebounce_Tick;
+        // The free-AI answer (Kilo) arms as you type and stands down on Enter or when the ask panel goes.
+        RecallBox.TextChanged += KiloTextChanged;
+        RecallBox.AddHandler(KeyDownEvent, new KeyEventHandler(KiloKeyDown), true);
+        AskPanel.IsVisibleChanged += AskPanelVisibleChanged;
+        AskPanel.MouseDown += AskPanelMouseDown;
 
         // Vault upkeep that needs no window: day chains named by date, the run-at-login default,
         // the external-drive mirror and the automatic snapshots.
