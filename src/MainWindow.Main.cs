@@ -58,6 +58,8 @@ public partial class MainWindow : Window
     {
         if (CtxVm(sender) is not { } vm) return;
         var meta = _store.GetMeta(vm.Source.Id);
+        // What the OS knows about the block's window and program (BlockMeta), then what the app stored on it.
+        meta = string.Join("\n\n", new[] { BlockMeta.Gather(vm.Source).Trim(), meta?.Trim() }.Where(s => !string.IsNullOrWhiteSpace(s)));
         if (string.IsNullOrWhiteSpace(meta)) meta = "No metadata recorded for this block yet.";
         ConfirmDialog.Ask(this, "Block details", meta, "Close", "ℹ", destructive: false);
     }
