@@ -121,7 +121,7 @@ public sealed class EmailInbox
         }
         return new IncomingMail(
             string.IsNullOrWhiteSpace(msg.Subject) ? "(no subject)" : msg.Subject,
-            msg.From.ToString(), msg.HtmlBody, msg.TextBody ?? "", atts,
+            msg.From.ToString(), msg.HtmlBody, msg.TextBody ?? (msg.HtmlBody is { } html ? HtmlText.Convert(html) : ""), atts,
             msg.MessageId);
     }
 

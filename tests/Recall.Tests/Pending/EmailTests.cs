@@ -46,4 +46,12 @@ public class EmailTests
         Assert.Equal("list.csv", mail.Attachments.Single().name);
         Assert.Equal(new byte[] { 1, 2, 3 }, mail.Attachments.Single().data);
     }
+
+    [Fact]
+    public async Task HtmlOnlyMessageGetsItsPlainTextFromTheHtml()
+    {
+        var msg = new MimeMessage { Body = new BodyBuilder { HtmlBody = "<p>Cabin <b>booked</b> for May</p>" }.ToMessageBody() };
+        var mail = await EmailInbox.ToIncomingAsync(msg, CancellationToken.None);
+        Assert.Equal("Cabin booked for May", mail.Text.Trim());
+    }
 }
