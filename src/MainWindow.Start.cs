@@ -90,9 +90,9 @@ public partial class MainWindow
         // The daily check-in: once a day while the app runs (Pulse keeps the date), nothing when switched off.
         Pulse.SendIfDue(_store, UsagePayload);
         var pulse = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
-        pulse.Tick += (_, _) => Pulse.SendIfDue(_store, UsagePayload);
+        pulse.Tick += (_, _) => { if (!Pulse.Off(_store)) Pulse.SendIfDue(_store, UsagePayload); };
         pulse.Start();
-        // The new-file sentry over the index roots (and the morning weather tile when a city is set).
+        // The new-file sentry: files that appear under the index roots are indexed as they land.
         _feed = new DailyFeed(_store, ThumbnailLater, ReloadIfSlidOut);
         _feed.Start();
         // The capture tab on the left edge of the home screen (click: capture chooser; drag: another screen).
