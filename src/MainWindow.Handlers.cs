@@ -379,9 +379,12 @@ public partial class MainWindow
     {
         if (_screenRec != null) { StopOngoingCapture(); return; }
         // Where the recording lands: the active chain, or a new one named here (made active for the take).
-        var target = new RecordTargetDialog(_activeChainName()) { Owner = this };
-        if (target.ShowDialog() != true) return;
-        if (target.NewChainName is { } name) ActivateChainById(_store.CreateChain(name, ChainKind.Topic).Id);
+        if (VideoKit.Available)
+        {
+            var target = new RecordTargetDialog(_activeChainName()) { Owner = this };
+            if (target.ShowDialog() != true) return;
+            if (target.NewChainName is { } name) ActivateChainById(_store.CreateChain(name, ChainKind.Topic).Id);
+        }
         await QuickCapture(CaptureKind.Video);
     }
 
