@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Threading;
 
 namespace Recall;
@@ -15,8 +16,12 @@ public partial class MainWindow
         _embed = new EmbeddingService();
         EmbeddingHolder.Instance = _embed;
         _capture = new CaptureEngine(_store);
+        // A pointer left skinned or swapped by a run that died is put back before anything can swap it again.
+        SystemCursorSkin.RepairAfterCrash(_store);
+        SystemCursorSwap.RestoreIfLeftSwapped(_store);
         InitializeComponent();
         Title = "ZalveMex";
+        StartParts2To20();
         ChainList.ItemsSource = _chains;
         PreviewMouseWheel += Window_PreviewMouseWheel;
         WireBlockCards();
@@ -25,6 +30,11 @@ public partial class MainWindow
         HoverOverlay.MouseLeftButtonUp += HoverOverlay_LeftClick;
         HoverOverlay.MouseRightButtonUp += HoverOverlay_RightClick;
         _debounce.Tick += RecallDebounce_Tick;
+        // The free-AI answer (Kilo) arms as you type and stands down on Enter or when the ask panel goes.
+        RecallBox.TextChanged += KiloTextChanged;
+        RecallBox.AddHandler(KeyDownEvent, new KeyEventHandler(KiloKeyDown), true);
+        AskPanel.IsVisibleChanged += AskPanelVisibleChanged;
+        AskPanel.MouseDown += AskPanelMouseDown;
 
         // Vault upkeep that needs no window: day chains named by date, the run-at-login default,
         // the external-drive mirror and the automatic snapshots.
@@ -56,9 +66,9 @@ public partial class MainWindow
         BuildCategoryBar();
         BuildTrailKindChips();
         WireChainDropTargets();
-        WireClearedStageDrop();
-        WireChainPick();
         WireBenchDrop();
+        LoadFavourites();
+        BuildFavShelf();
         WireKiloSearch();
         PrewarmCurtain();
         BootMark("window: first screen built");
@@ -74,6 +84,22 @@ public partial class MainWindow
         StartUpdateHeartbeat();
         StartProSubCheck();
         StartEdgeWatch();
+        StartCoverWatch();
+        StartDigester();
+        StartEmailInbox();
+        // The daily check-in: once a day while the app runs (Pulse keeps the date), nothing when switched off.
+        Pulse.SendIfDue(_store, UsagePayload);
+        var pulse = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
+        pulse.Tick += (_, _) => { if (!Pulse.Off(_store)) Pulse.SendIfDue(_store, UsagePayload); };
+        pulse.Start();
+        // The new-file sentry: files that appear under the index roots are indexed as they land.
+        _feed = new DailyFeed(_store, ThumbnailLater, ReloadIfSlidOut);
+        _feed.Start();
+        // The capture tab on the left edge of the home screen (click: capture chooser; drag: another screen).
+        _tab = new EdgeTab(this);
+        _tab.Show();
+        _tab.SetHotkeyText(HotkeyText());
+        if (_store.GetSetting("floatButton") == "1") ShowFloatingButton(true);
 
         RunStartupIndexing();
         _ = BackfillAsync();
@@ -83,9 +109,6 @@ public partial class MainWindow
         ShowOnThisDay();
         MaybeOfferTeachUp();
         MaybeAutoLoadWork();
-        ScheduleLibrarian();
-        StartLibBeacon();
-        ScheduleMusicFiler();
 
         var reminders = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
         reminders.Tick += (_, _) => CheckReminders();
@@ -126,6 +149,7 @@ public partial class MainWindow
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
+        _feed?.Dispose();
         _store.Dispose();
         Application.Current.Shutdown();
     }
