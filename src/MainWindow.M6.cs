@@ -39,9 +39,13 @@ public partial class MainWindow
     /// <summary>The capture column shows unless the user switched it off (its toggle in 58).</summary>
     bool CaptureColumnShown => _store.GetSetting("ui:captureColumn") != "0";
 
+    /// <summary>Shows or hides the capture column, clear of the pull tab's room at the left edge;
+    /// the last choice is kept so a change of the tab's room re-places it the same way.</summary>
     void PlaceCaptureColumn(bool show)
     {
+        _lastFullList = show;
         CaptureGutterRows.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        CaptureGutterRows.Margin = CaptureHeadRow.Margin = new Thickness(_tabRoom, 0, 0, 0);
     }
 
     /// <summary>The stage title's lead room: with the capture column hidden the title starts at the edge.</summary>
