@@ -532,7 +532,7 @@ public partial class MainWindow
                 ArmYouTubeClipWatcher(true);
                 break;
             case CaptureKind.YouTube:
-                await YouTubeGrabAsync();
+                await CaptureYouTubeAsync();
                 break;
             case CaptureKind.SiteWatch:
                 StartSiteWatch();

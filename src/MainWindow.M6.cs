@@ -74,8 +74,6 @@ public partial class MainWindow
         await Task.CompletedTask;
     }
 
-    Task YouTubeGrabAsync() => SongPickYouTubeAsync();
-
     // ── ALERT lamp ───────────────────────────────────────────────
     /// <summary>Springy scale animations for the ALERT face.</summary>
     static class NullTickr
