@@ -67,11 +67,33 @@ public partial class MainWindow
         return Task.FromResult(ask.Picked);
     }
 
+    /// <summary>Voice: the microphone records while the recorder panel shows; Stop &amp; Save keeps
+    /// the recording as a block in the chain being built, Discard throws it away.</summary>
     async Task CaptureVoiceNote()
     {
-        var rec = new VoiceNoteRecorder { Owner = IsVisible ? this : null };
-        rec.ShowDialog();
-        await Task.CompletedTask;
+        var dir = Path.Combine(Path.GetTempPath(), "zalvemex-voice-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+        Directory.CreateDirectory(dir);
+        var tap = new AudioTap();
+        tap.Start(dir, micOnly: true);
+        var rec = new VoiceNoteRecorder();
+        if (IsVisible) rec.Owner = this;
+        bool keep = rec.ShowDialog() == true;
+        tap.Stop();
+        try
+        {
+            var wav = tap.MicWavPath;
+            if (!keep) { Status.Text = "🎙 Voice note discarded."; return; }
+            if (wav == null || !File.Exists(wav)) { Status.Text = "🎙 No microphone answered — nothing was recorded."; return; }
+            var name = $"Voice note {DateTime.Now:yyyy-MM-dd HH.mm}.wav";
+            var dest = await Task.Run(() => _store.ImportFileCopy(wav));
+            var b = _store.AddBlock(BuildImportedBlock(name, dest, name), ActiveDropChainId());
+            CaptureSound.Play();
+            Reload(false);
+            Status.Text = $"🎙 Voice note ({rec.Elapsed:m\\:ss}) kept.";
+            IndexOcrInBackground(b);
+        }
+        catch (Exception ex) { Log.Write("[voice] " + ex.Message); Status.Text = "🎙 The voice note couldn't be kept."; }
+        finally { try { Directory.Delete(dir, true); } catch { } }
     }
 
     // ── ALERT lamp ───────────────────────────────────────────────
