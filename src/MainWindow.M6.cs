@@ -97,11 +97,12 @@ public partial class MainWindow
     }
 
     // ── ALERT lamp ───────────────────────────────────────────────
-    /// <summary>Springy scale animations for the ALERT face.</summary>
+    /// <summary>Springy scale animations for the ALERT face: to a value, with a damping ratio
+    /// (below 1 it overshoots), over so many seconds.</summary>
     static class NullTickr
     {
-        internal static DoubleAnimation Spring(double to, double secs, double overshoot) =>
-            new(to, TimeSpan.FromSeconds(secs)) { EasingFunction = new BackEase { Amplitude = overshoot, EasingMode = EasingMode.EaseOut } };
+        internal static DoubleAnimation Spring(double to, double damping, double seconds) =>
+            new(to, TimeSpan.FromSeconds(seconds)) { EasingFunction = new BackEase { Amplitude = 1 - damping, EasingMode = EasingMode.EaseOut } };
     }
 
     // ── peek rail ────────────────────────────────────────────────
@@ -167,20 +168,21 @@ public partial class MainWindow
         return row;
     }
 
-    /// <summary>Runs a dev step once the panel has landed and laid out the host; its answer goes to the log.</summary>
+    /// <summary>Runs a dev step once the panel has landed (the slide's generation is the landed
+    /// one) and the host is laid out — or after five seconds; its answer goes to the log.</summary>
     void AfterLanding(FrameworkElement host, string what, Func<string> act)
     {
-        var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SlideInMs() + 200) };
+        var until = DateTime.UtcNow.AddSeconds(5);
+        var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
         t.Tick += (_, _) =>
         {
+            if ((_landedGen != _slideGen || !host.IsLoaded || host.ActualWidth < 1) && DateTime.UtcNow < until) return;
             t.Stop();
             host.UpdateLayout();
             try { Log.Write($"[dev] {what}: " + act()); } catch (Exception ex) { Log.Write($"[dev] {what}: " + ex.Message); }
         };
         t.Start();
     }
-
-    static int SlideInMs() => 450;
 
     // ── Librarian ────────────────────────────────────────────────
     /// <summary>A suggestion whose blocks an existing chain already mostly holds: that chain and how much it overlaps.</summary>
