@@ -106,10 +106,11 @@ public partial class MainWindow
     }
 
     // ── peek rail ────────────────────────────────────────────────
-    /// <summary>A remembered tile still stands on screen (and, when given, still shows that block).</summary>
+    /// <summary>A remembered tile still stands on screen (and, when given, is still that block's tile —
+    /// tiles are Borders tagged with their BlockVM).</summary>
     static bool StillLive(FrameworkElement? fe, BlockVM? vm) =>
         fe != null && fe.IsLoaded && PresentationSource.FromVisual(fe) != null
-        && (vm == null || ReferenceEquals(fe.DataContext, vm));
+        && (vm == null || ReferenceEquals(fe.Tag, vm) || ReferenceEquals(fe.DataContext, vm));
 
     static string Verdict(bool taken) => taken ? "takes it" : "refuses";
 
