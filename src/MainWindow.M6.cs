@@ -131,8 +131,21 @@ public partial class MainWindow
         t.Start();
     }
 
-    FrameworkElement? CaptureRowEl(string kind) =>
-        CaptureGutterRows.Children.OfType<FrameworkElement>().FirstOrDefault(r => (r.Tag as string) == kind || r.Uid == "cap-" + kind);
+    /// <summary>The capture column's chip a tour word names ("application" is the program chip),
+    /// found by the label it shows.</summary>
+    FrameworkElement? CaptureRowEl(string word)
+    {
+        var want = word == "application" ? "program" : word;
+        static IEnumerable<string> Texts(object o) => o switch
+        {
+            TextBlock t => new[] { t.Text },
+            Decorator d when d.Child != null => Texts(d.Child),
+            Panel p => p.Children.Cast<object>().SelectMany(Texts),
+            _ => Array.Empty<string>(),
+        };
+        return CaptureGutterRows.Children.OfType<FrameworkElement>()
+            .FirstOrDefault(c => Texts(c).Any(t => t.Contains(want, StringComparison.OrdinalIgnoreCase)));
+    }
 
     void ShowTileBig(FrameworkElement tile)
     {
