@@ -147,9 +147,13 @@ public partial class MainWindow
             .FirstOrDefault(c => Texts(c).Any(t => t.Contains(want, StringComparison.OrdinalIgnoreCase)));
     }
 
+    /// <summary>A tour's click on a tile shows it big: the hover preview, for that tile.</summary>
     void ShowTileBig(FrameworkElement tile)
     {
-        if (tile?.DataContext is BlockVM vm) OpenBlockTile(vm, tile);
+        if ((tile?.Tag ?? tile?.DataContext) is not BlockVM vm) return;
+        _hoverVm = vm;
+        _hoverTile = tile;
+        ShowHover();
     }
 
     bool SearchSettled(TourCtx t) => ActiveHost.Content is ChainVM { IsSearch: true };
