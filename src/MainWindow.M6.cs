@@ -151,12 +151,13 @@ public partial class MainWindow
     void ShowTileBig(FrameworkElement tile)
     {
         if ((tile?.Tag ?? tile?.DataContext) is not BlockVM vm) return;
-        _hoverVm = vm;
-        _hoverTile = tile;
-        ShowHover();
+        // The tour's hover gate is opened only for this one ShowHover call, as TourSearch does.
+        _hoverVm = vm; _hoverTile = tile; _tourHoverAllowed = true;
+        try { ShowHover(); } finally { _tourHoverAllowed = false; }
     }
 
-    bool SearchSettled(TourCtx t) => ActiveHost.Content is ChainVM { IsSearch: true };
+    /// <summary>The typed search has landed on the 1st rail (as TourSearch waits for it).</summary>
+    bool SearchSettled(TourCtx t) => FirstVm is { IsSearch: true, Blocks.Count: > 0 };
 
     async void DropTileOnRail(BlockVM vm, LearnTarget target)
     {
