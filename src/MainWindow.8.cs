@@ -448,7 +448,7 @@ public partial class MainWindow
                     if (bv == null || to == null)
                         await t.Say(s.Title, "(There's no tile there to drag right now.)", null);
                     else
-                        await t.Drag(from, to, s.Title, s.Words, () => DropTileOnRail(bv, target), 0.25, 0.55);
+                        await t.Drag(from, to, s.Title, s.Words, () => LearnDropTile(t, bv), 0.25, 0.55);
                     break;
                 }
             }

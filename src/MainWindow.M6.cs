@@ -159,15 +159,6 @@ public partial class MainWindow
     /// <summary>The typed search has landed on the 1st rail (as TourSearch waits for it).</summary>
     bool SearchSettled(TourCtx t) => FirstVm is { IsSearch: true, Blocks.Count: > 0 };
 
-    async void DropTileOnRail(BlockVM vm, LearnTarget target)
-    {
-        var chainId = (target.Find() as FrameworkElement)?.DataContext is ChainVM c ? c.ChainId : ActiveDropChainId();
-        if (chainId <= 0 || vm.Source.Id <= 0) return;
-        _store.AddBlocksToChain(chainId, new[] { vm.Source.Id });
-        RefreshChainIfShown(chainId);
-        await Task.CompletedTask;
-    }
-
     /// <summary>Someone is at the PC: the mouse or keyboard moved in the last minute.</summary>
     static bool HandsOn() => Interop.IdleSeconds() < 60;
 
