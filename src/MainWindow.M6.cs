@@ -115,20 +115,14 @@ public partial class MainWindow
     static string Verdict(bool taken) => taken ? "takes it" : "refuses";
 
     // ── lanes and tours ──────────────────────────────────────────
-    /// <summary>A lane arrow gives a small nudge once, so the user sees the lane scrolls.</summary>
+    /// <summary>The lane arrows' glyphs lean gently the way they scroll, so an arrow reads as
+    /// "more this way".</summary>
     void StartLaneNudge()
     {
-        if (_store.GetSetting("ui:laneNudged") == "1") return;
-        var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
-        t.Tick += (_, _) =>
-        {
-            t.Stop();
-            if (LaneRightNudge == null || LaneRight.Visibility != Visibility.Visible) return;
-            LaneRightNudge.BeginAnimation(TranslateTransform.XProperty,
-                new DoubleAnimation(0, 6, TimeSpan.FromMilliseconds(260)) { AutoReverse = true, RepeatBehavior = new RepeatBehavior(3) });
-            _store.SetSetting("ui:laneNudged", "1");
-        };
-        t.Start();
+        var ease = new SineEase { EasingMode = EasingMode.EaseInOut };
+        foreach (var (nudge, dir) in new[] { (LaneLeftNudge, -1.0), (LaneRightNudge, 1.0), (LaneLeft2Nudge, -1.0), (LaneRight2Nudge, 1.0) })
+            nudge.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(0, 3 * dir, TimeSpan.FromMilliseconds(900))
+            { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = ease });
     }
 
     /// <summary>The capture column's chip a tour word names ("application" is the program chip),
