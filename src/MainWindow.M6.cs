@@ -218,21 +218,10 @@ public partial class MainWindow
         el.BeginAnimation(OpacityProperty, fade);
     }
 
-    void BornLoadIntoPrimary(long chainId, string name)
-    {
-        RemoveBornStrip(); ShowLibrarianPage(false);
-        ActivateChainById(chainId);
-        Status.Text = $"⬆ “{Squash(name, 40)}” is in the 1st.";
-    }
-
-    void BornLoadIntoSecondary(long chainId, string name)
-    {
-        RemoveBornStrip(); ShowLibrarianPage(false);
-        OpenSecondChain(chainId, 0L, false);
-        Status.Text = $"⬇ “{Squash(name, 40)}” is on the 2nd.";
-    }
-
-    void BornBackToMain() { RemoveBornStrip(); ShowLibrarianPage(false); }
+    // The born strip's three ways on, as 72's BornStrip does them.
+    void BornLoadIntoPrimary(long chainId, string name) => new BornStrip { owner = this, chainId = chainId, name = name }.OpenInFirst();
+    void BornLoadIntoSecondary(long chainId, string name) => new BornStrip { owner = this, chainId = chainId, name = name }.OpenInSecond();
+    void BornBackToMain() => new BornStrip { owner = this }.Dismiss();
 
     /// <summary>The pull tab's width in device pixels, where the Librarian card docks beside it.</summary>
     int PullTab_TabWPx() => (int)Math.Round(PullTab.WindowW * (_pullTab?.MonScale ?? 1));
