@@ -192,16 +192,13 @@ public partial class MainWindow
     /// <summary>A suggestion whose blocks an existing chain already mostly holds: that chain and how much it overlaps.</summary>
     (Chain twin, string overlap)? FindTwinChain(ChainSuggestion s, string name)
     {
+        if (_store.FindChainByTitle(name) is long same && _store.GetChain(same) is { } named) return (named, "has the same name");
         if (s.BlockIds.Count == 0) return null;
-        var want = s.BlockIds.ToHashSet();
-        (Chain c, int n)? best = null;
-        foreach (var c in _store.GetChains())
-        {
-            if (c.Title.Equals(name, StringComparison.OrdinalIgnoreCase)) return (c, "has the same name");
-            int n = _store.GetBlocks(c.Id).Count(b => want.Contains(b.Id));
-            if (n * 2 >= want.Count && (best == null || n > best.Value.n)) best = (c, n);
-        }
-        return best is { } b ? (b.c, $"already holds {b.n} of these {want.Count} blocks") : null;
+        // The chain holding the most of these blocks is a twin once it holds at least half of them.
+        var best = s.BlockIds.Distinct().SelectMany(id => _store.ChainSpotsOf(id).Select(c => c.Item1).Distinct())
+            .GroupBy(c => c).Select(g => (Id: g.Key, N: g.Count())).OrderByDescending(x => x.N).FirstOrDefault();
+        if (best.N * 2 < s.BlockIds.Count || _store.GetChain(best.Id) is not { } twin) return null;
+        return (twin, $"already holds {best.N} of these {s.BlockIds.Count} blocks");
     }
 
     void RetireSuggestionRow(ChainSuggestion s, FrameworkElement card, Action then)
