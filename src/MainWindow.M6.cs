@@ -1046,6 +1046,48 @@ public partial class MainWindow
         SetGutterStop(true);
         Status.Text = $"🌐 Site watching — each site you open lands in \"{_store.GetChain(_siteWatchChainId)?.Title ?? "chain"}\". ⏹ Stop ends it.";
         Log.Write("SiteWatch: ON");
+        var watch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        watch.Tick += async (_, _) =>
+        {
+            if (!_siteWatch) { watch.Stop(); return; }
+            try { await SiteWatchTick(); } catch (Exception ex) { Log.Write("SiteWatch: " + ex.Message); }
+        };
+        watch.Start();
+    }
+
+    bool _siteWatchBusy;
+
+    /// <summary>One look at the browser in front: a site not yet kept is photographed (page only,
+    /// when its rect is known) with its link, once its address has held still for one tick.</summary>
+    async Task SiteWatchTick()
+    {
+        if (_siteWatchBusy) return;
+        var cur = Interop.GetForeground();
+        if (cur == null || Interop.GetWindowPid(cur.Hwnd) == _ourPid || !UrlGrabber.IsBrowser(cur.ProcessName)) return;
+        _siteWatchBusy = true;
+        try
+        {
+            var url = await Task.Run(() => UrlOf(cur));
+            if (string.IsNullOrEmpty(url) || !Uri.TryCreate(url, UriKind.Absolute, out var u) || !u.Scheme.StartsWith("http")) return;
+            var host = u.Host.Replace("www.", "");
+            if (_siteSeen.Contains(host)) return;
+            // The address must be the same on two ticks running, so a page still loading isn't kept.
+            if (_sitePendingUrl != url) { _sitePendingUrl = url; return; }
+            _sitePendingUrl = null;
+            var pageRect = await Task.Run(() => PageRectFor(cur, Interop.GetRect(cur.Hwnd)));
+            var block = _capture.CaptureForeground(_siteWatchChainId, cur, pageRect);
+            if (block == null) return;
+            _store.UpdateTarget(block.Id, url);
+            block.Target = url;
+            _store.UpdateOcr(block.Id, (block.OcrText + " " + url).Trim());
+            _siteSeen.Add(host);
+            CaptureSound.Play();
+            Reload(false);
+            Status.Text = $"🌐 {host} kept — {_siteSeen.Count} site(s) so far. ⏹ Stop ends watching.";
+            Log.Write($"SiteWatch: {url} → block {block.Id}");
+            IndexOcrInBackground(block);
+        }
+        finally { _siteWatchBusy = false; }
     }
 
     /// <summary>Video: records a screen (asked when there are several) with its sound until ⏹;
