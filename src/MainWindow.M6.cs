@@ -1249,7 +1249,7 @@ public partial class MainWindow
     /// <summary>What parts 2–20 start once the window is built (the constructor calls this after
     /// InitializeComponent): the lane arrows, the chain chooser's chip, the cleared second lane's
     /// drop and the peek's redraws, the capture launcher, the Librarian's first run and beacon,
-    /// and the music filer.</summary>
+    /// the music filer, the one-time repairs and the first-run demo chains.</summary>
     void StartParts2To20()
     {
         void Try(string what, Action a) { try { a(); } catch (Exception ex) { Log.Write($"[start] {what}: " + ex.Message); } }
@@ -1267,6 +1267,7 @@ public partial class MainWindow
         Try("music filer", ScheduleMusicFiler);
         Try("music registries", RenameMusicRegistries);
         Try("rebase after restore", RebaseAfterRestoreIfNeeded);
+        Try("demo chains", SeedDemoChainsOnce);
         // Disk tiles that came with no picture get one drawn from the file.
         BlockVM.DiskPreview = DiskPreviewAsync;
     }
