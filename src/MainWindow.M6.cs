@@ -1252,22 +1252,19 @@ public partial class MainWindow
     /// the music filer, the one-time repairs and the first-run demo chains.</summary>
     void StartParts2To20()
     {
-        void Try(string what, Action a) { try { a(); } catch (Exception ex) { Log.Write($"[start] {what}: " + ex.Message); } }
-        Try("lane arrows", WireLaneArrows);
-        Try("chain pick", () => { WireChainPick(); ActiveHost.LayoutUpdated += (_, _) => SlotChainPickIfDetached(); });
-        Try("cleared stage", () =>
-        {
-            WireClearedStageDrop();
-            // Sub-chain rails scrolling sideways move the peek's line with them.
-            ActiveHost.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => SubChainScroll_Changed(e.OriginalSource, e)));
-        });
-        Try("capture launcher", WireCaptureLauncher);
-        Try("librarian", ScheduleLibrarian);
-        Try("librarian beacon", StartLibBeacon);
-        Try("music filer", ScheduleMusicFiler);
-        Try("music registries", RenameMusicRegistries);
-        Try("rebase after restore", RebaseAfterRestoreIfNeeded);
-        Try("demo chains", SeedDemoChainsOnce);
+        WireLaneArrows();
+        WireChainPick();
+        ActiveHost.LayoutUpdated += (_, _) => SlotChainPickIfDetached();
+        WireClearedStageDrop();
+        // Sub-chain rails scrolling sideways move the peek's line with them.
+        ActiveHost.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => SubChainScroll_Changed(e.OriginalSource, e)));
+        WireCaptureLauncher();
+        ScheduleLibrarian();
+        StartLibBeacon();
+        ScheduleMusicFiler();
+        RenameMusicRegistries();
+        RebaseAfterRestoreIfNeeded();
+        SeedDemoChainsOnce();
         // Disk tiles that came with no picture get one drawn from the file.
         BlockVM.DiskPreview = DiskPreviewAsync;
     }
