@@ -286,15 +286,19 @@ public partial class MainWindow
         return b;
     }
 
-    Button HeaderPill(string text, string tip, double k, Action click)
+    /// <summary>A pill in the music face's head (a Border, like the classic face's pop-out).</summary>
+    Border HeaderPill(string text, string tip, double k, Action click)
     {
-        var b = new Button
+        var b = new Border
         {
-            Content = new TextBlock { Text = text, FontSize = FontK(11, k), FontWeight = FontWeights.Bold, Foreground = Ui.Brush("#F0F0F4") },
-            ToolTip = tip, Cursor = Cursors.Hand, Focusable = false, Padding = new Thickness(10 * k, 3 * k, 10 * k, 4 * k),
-            Background = Ui.Brush("#33FFFFFF"), BorderThickness = new Thickness(0), Margin = new Thickness(4 * k, 0, 0, 0),
+            Child = new TextBlock { Text = text, FontSize = FontK(11, k), FontWeight = FontWeights.Bold, Foreground = Ui.Brush("#F5B285") },
+            ToolTip = tip, Cursor = Cursors.Hand, Padding = new Thickness(10 * k, 3 * k, 10 * k, 4 * k), CornerRadius = new CornerRadius(10 * k),
+            Background = Ui.Brush("#CC1A1F29"), BorderBrush = Ui.Brush("#5A3A22"), BorderThickness = new Thickness(1), Margin = new Thickness(4 * k, 0, 0, 0),
         };
-        b.Click += (_, e) => { e.Handled = true; click(); };
+        b.MouseEnter += (_, _) => { b.Background = Ui.Brush("#7A3E18"); b.BorderBrush = Ui.Brush("#E1662B"); };
+        b.MouseLeave += (_, _) => { b.Background = Ui.Brush("#CC1A1F29"); b.BorderBrush = Ui.Brush("#5A3A22"); };
+        b.PreviewMouseLeftButtonDown += (_, e) => e.Handled = true;
+        b.MouseLeftButtonUp += (_, e) => { e.Handled = true; click(); };
         return b;
     }
 
