@@ -39,9 +39,13 @@ public partial class MainWindow
     /// <summary>The capture column shows unless the user switched it off (its toggle in 58).</summary>
     bool CaptureColumnShown => _store.GetSetting("ui:captureColumn") != "0";
 
+    /// <summary>Shows or hides the capture column, clear of the pull tab's room at the left edge;
+    /// the last choice is kept so a change of the tab's room re-places it the same way.</summary>
     void PlaceCaptureColumn(bool show)
     {
+        _lastFullList = show;
         CaptureGutterRows.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        CaptureGutterRows.Margin = CaptureHeadRow.Margin = new Thickness(_tabRoom, 0, 0, 0);
     }
 
     /// <summary>The stage title's lead room: with the capture column hidden the title starts at the edge.</summary>
@@ -63,66 +67,91 @@ public partial class MainWindow
         return Task.FromResult(ask.Picked);
     }
 
+    /// <summary>Voice: the microphone records while the recorder panel shows; Stop &amp; Save keeps
+    /// the recording as a block in the chain being built, Discard throws it away.</summary>
     async Task CaptureVoiceNote()
     {
-        var rec = new VoiceNoteRecorder { Owner = IsVisible ? this : null };
-        rec.ShowDialog();
-        await Task.CompletedTask;
+        var dir = Path.Combine(Path.GetTempPath(), "zalvemex-voice-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+        Directory.CreateDirectory(dir);
+        var tap = new AudioTap();
+        tap.Start(dir, micOnly: true);
+        var rec = new VoiceNoteRecorder();
+        if (IsVisible) rec.Owner = this;
+        bool keep = rec.ShowDialog() == true;
+        tap.Stop();
+        try
+        {
+            var wav = tap.MicWavPath;
+            if (!keep) { Status.Text = "🎙 Voice note discarded."; return; }
+            if (wav == null || !File.Exists(wav)) { Status.Text = "🎙 No microphone answered — nothing was recorded."; return; }
+            var name = $"Voice note {DateTime.Now:yyyy-MM-dd HH.mm}.wav";
+            var dest = await Task.Run(() => _store.ImportFileCopy(wav));
+            var b = _store.AddBlock(BuildImportedBlock(name, dest, name), ActiveDropChainId());
+            CaptureSound.Play();
+            Reload(false);
+            Status.Text = $"🎙 Voice note ({rec.Elapsed:m\\:ss}) kept.";
+            IndexOcrInBackground(b);
+        }
+        catch (Exception ex) { Log.Write("[voice] " + ex.Message); Status.Text = "🎙 The voice note couldn't be kept."; }
+        finally { try { Directory.Delete(dir, true); } catch { } }
     }
 
-    Task YouTubeGrabAsync() => CaptureYouTubeAsync();
-
     // ── ALERT lamp ───────────────────────────────────────────────
-    /// <summary>Springy scale animations for the ALERT face.</summary>
+    /// <summary>Springy scale animations for the ALERT face: to a value, with a damping ratio
+    /// (below 1 it overshoots), over so many seconds.</summary>
     static class NullTickr
     {
-        internal static DoubleAnimation Spring(double to, double secs, double overshoot) =>
-            new(to, TimeSpan.FromSeconds(secs)) { EasingFunction = new BackEase { Amplitude = overshoot, EasingMode = EasingMode.EaseOut } };
+        internal static DoubleAnimation Spring(double to, double damping, double seconds) =>
+            new(to, TimeSpan.FromSeconds(seconds)) { EasingFunction = new BackEase { Amplitude = 1 - damping, EasingMode = EasingMode.EaseOut } };
     }
 
     // ── peek rail ────────────────────────────────────────────────
-    /// <summary>A remembered tile still stands on screen (and, when given, still shows that block).</summary>
+    /// <summary>A remembered tile still stands on screen (and, when given, is still that block's tile —
+    /// tiles are Borders tagged with their BlockVM).</summary>
     static bool StillLive(FrameworkElement? fe, BlockVM? vm) =>
         fe != null && fe.IsLoaded && PresentationSource.FromVisual(fe) != null
-        && (vm == null || ReferenceEquals(fe.DataContext, vm));
+        && (vm == null || ReferenceEquals(fe.Tag, vm) || ReferenceEquals(fe.DataContext, vm));
 
     static string Verdict(bool taken) => taken ? "takes it" : "refuses";
 
     // ── lanes and tours ──────────────────────────────────────────
-    /// <summary>A lane arrow gives a small nudge once, so the user sees the lane scrolls.</summary>
+    /// <summary>The lane arrows' glyphs lean gently the way they scroll, so an arrow reads as
+    /// "more this way".</summary>
     void StartLaneNudge()
     {
-        if (_store.GetSetting("ui:laneNudged") == "1") return;
-        var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
-        t.Tick += (_, _) =>
-        {
-            t.Stop();
-            if (LaneRightNudge == null || LaneRight.Visibility != Visibility.Visible) return;
-            LaneRightNudge.BeginAnimation(TranslateTransform.XProperty,
-                new DoubleAnimation(0, 6, TimeSpan.FromMilliseconds(260)) { AutoReverse = true, RepeatBehavior = new RepeatBehavior(3) });
-            _store.SetSetting("ui:laneNudged", "1");
-        };
-        t.Start();
+        var ease = new SineEase { EasingMode = EasingMode.EaseInOut };
+        foreach (var (nudge, dir) in new[] { (LaneLeftNudge, -1.0), (LaneRightNudge, 1.0), (LaneLeft2Nudge, -1.0), (LaneRight2Nudge, 1.0) })
+            nudge.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(0, 3 * dir, TimeSpan.FromMilliseconds(900))
+            { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = ease });
     }
 
-    FrameworkElement? CaptureRowEl(string kind) =>
-        CaptureGutterRows.Children.OfType<FrameworkElement>().FirstOrDefault(r => (r.Tag as string) == kind || r.Uid == "cap-" + kind);
+    /// <summary>The capture column's chip a tour word names ("application" is the program chip),
+    /// found by the label it shows.</summary>
+    FrameworkElement? CaptureRowEl(string word)
+    {
+        var want = word == "application" ? "program" : word;
+        static IEnumerable<string> Texts(object o) => o switch
+        {
+            TextBlock t => new[] { t.Text },
+            Decorator d when d.Child != null => Texts(d.Child),
+            Panel p => p.Children.Cast<object>().SelectMany(Texts),
+            _ => Array.Empty<string>(),
+        };
+        return CaptureGutterRows.Children.OfType<FrameworkElement>()
+            .FirstOrDefault(c => Texts(c).Any(t => t.Contains(want, StringComparison.OrdinalIgnoreCase)));
+    }
 
+    /// <summary>A tour's click on a tile shows it big: the hover preview, for that tile.</summary>
     void ShowTileBig(FrameworkElement tile)
     {
-        if (tile?.DataContext is BlockVM vm) OpenBlockTile(vm, tile);
+        if ((tile?.Tag ?? tile?.DataContext) is not BlockVM vm) return;
+        // The tour's hover gate is opened only for this one ShowHover call, as TourSearch does.
+        _hoverVm = vm; _hoverTile = tile; _tourHoverAllowed = true;
+        try { ShowHover(); } finally { _tourHoverAllowed = false; }
     }
 
-    bool SearchSettled(TourCtx t) => ActiveHost.Content is ChainVM { IsSearch: true };
-
-    async void DropTileOnRail(BlockVM vm, LearnTarget target)
-    {
-        var chainId = (target.Find() as FrameworkElement)?.DataContext is ChainVM c ? c.ChainId : ActiveDropChainId();
-        if (chainId <= 0 || vm.Source.Id <= 0) return;
-        _store.AddExistingToChain(chainId, vm.Source.Id);
-        RefreshChainIfShown(chainId);
-        await Task.CompletedTask;
-    }
+    /// <summary>The typed search has landed on the 1st rail (as TourSearch waits for it).</summary>
+    bool SearchSettled(TourCtx t) => FirstVm is { IsSearch: true, Blocks.Count: > 0 };
 
     /// <summary>Someone is at the PC: the mouse or keyboard moved in the last minute.</summary>
     static bool HandsOn() => Interop.IdleSeconds() < 60;
@@ -143,12 +172,15 @@ public partial class MainWindow
         return row;
     }
 
-    /// <summary>Runs a dev step once the panel has landed and laid out the host; its answer goes to the log.</summary>
+    /// <summary>Runs a dev step once the panel has landed (the slide's generation is the landed
+    /// one) and the host is laid out — or after five seconds; its answer goes to the log.</summary>
     void AfterLanding(FrameworkElement host, string what, Func<string> act)
     {
-        var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SlideInMs() + 200) };
+        var until = DateTime.UtcNow.AddSeconds(5);
+        var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
         t.Tick += (_, _) =>
         {
+            if ((_landedGen != _slideGen || !host.IsLoaded || host.ActualWidth < 1) && DateTime.UtcNow < until) return;
             t.Stop();
             host.UpdateLayout();
             try { Log.Write($"[dev] {what}: " + act()); } catch (Exception ex) { Log.Write($"[dev] {what}: " + ex.Message); }
@@ -156,22 +188,17 @@ public partial class MainWindow
         t.Start();
     }
 
-    static int SlideInMs() => 450;
-
     // ── Librarian ────────────────────────────────────────────────
     /// <summary>A suggestion whose blocks an existing chain already mostly holds: that chain and how much it overlaps.</summary>
     (Chain twin, string overlap)? FindTwinChain(ChainSuggestion s, string name)
     {
+        if (_store.FindChainByTitle(name) is long same && _store.GetChain(same) is { } named) return (named, "has the same name");
         if (s.BlockIds.Count == 0) return null;
-        var want = s.BlockIds.ToHashSet();
-        (Chain c, int n)? best = null;
-        foreach (var c in _store.GetChains())
-        {
-            if (c.Title.Equals(name, StringComparison.OrdinalIgnoreCase)) return (c, "has the same name");
-            int n = _store.GetBlocks(c.Id).Count(b => want.Contains(b.Id));
-            if (n * 2 >= want.Count && (best == null || n > best.Value.n)) best = (c, n);
-        }
-        return best is { } b ? (b.c, $"already holds {b.n} of these {want.Count} blocks") : null;
+        // The chain holding the most of these blocks is a twin once it holds at least half of them.
+        var best = s.BlockIds.Distinct().SelectMany(id => _store.ChainSpotsOf(id).Select(c => c.Item1).Distinct())
+            .GroupBy(c => c).Select(g => (Id: g.Key, N: g.Count())).OrderByDescending(x => x.N).FirstOrDefault();
+        if (best.N * 2 < s.BlockIds.Count || _store.GetChain(best.Id) is not { } twin) return null;
+        return (twin, $"already holds {best.N} of these {s.BlockIds.Count} blocks");
     }
 
     void RetireSuggestionRow(ChainSuggestion s, FrameworkElement card, Action then)
@@ -188,21 +215,10 @@ public partial class MainWindow
         el.BeginAnimation(OpacityProperty, fade);
     }
 
-    void BornLoadIntoPrimary(long chainId, string name)
-    {
-        RemoveBornStrip(); ShowLibrarianPage(false);
-        ActivateChainById(chainId);
-        Status.Text = $"⬆ “{Squash(name, 40)}” is in the 1st.";
-    }
-
-    void BornLoadIntoSecondary(long chainId, string name)
-    {
-        RemoveBornStrip(); ShowLibrarianPage(false);
-        OpenSecondChain(chainId, 0L, false);
-        Status.Text = $"⬇ “{Squash(name, 40)}” is on the 2nd.";
-    }
-
-    void BornBackToMain() { RemoveBornStrip(); ShowLibrarianPage(false); }
+    // The born strip's three ways on, as 72's BornStrip does them.
+    void BornLoadIntoPrimary(long chainId, string name) => new BornStrip { owner = this, chainId = chainId, name = name }.OpenInFirst();
+    void BornLoadIntoSecondary(long chainId, string name) => new BornStrip { owner = this, chainId = chainId, name = name }.OpenInSecond();
+    void BornBackToMain() => new BornStrip { owner = this }.Dismiss();
 
     /// <summary>The pull tab's width in device pixels, where the Librarian card docks beside it.</summary>
     int PullTab_TabWPx() => (int)Math.Round(PullTab.WindowW * (_pullTab?.MonScale ?? 1));
@@ -270,15 +286,19 @@ public partial class MainWindow
         return b;
     }
 
-    Button HeaderPill(string text, string tip, double k, Action click)
+    /// <summary>A pill in the music face's head (a Border, like the classic face's pop-out).</summary>
+    Border HeaderPill(string text, string tip, double k, Action click)
     {
-        var b = new Button
+        var b = new Border
         {
-            Content = new TextBlock { Text = text, FontSize = FontK(11, k), FontWeight = FontWeights.Bold, Foreground = Ui.Brush("#F0F0F4") },
-            ToolTip = tip, Cursor = Cursors.Hand, Focusable = false, Padding = new Thickness(10 * k, 3 * k, 10 * k, 4 * k),
-            Background = Ui.Brush("#33FFFFFF"), BorderThickness = new Thickness(0), Margin = new Thickness(4 * k, 0, 0, 0),
+            Child = new TextBlock { Text = text, FontSize = FontK(11, k), FontWeight = FontWeights.Bold, Foreground = Ui.Brush("#F5B285") },
+            ToolTip = tip, Cursor = Cursors.Hand, Padding = new Thickness(10 * k, 3 * k, 10 * k, 4 * k), CornerRadius = new CornerRadius(10 * k),
+            Background = Ui.Brush("#CC1A1F29"), BorderBrush = Ui.Brush("#5A3A22"), BorderThickness = new Thickness(1), Margin = new Thickness(4 * k, 0, 0, 0),
         };
-        b.Click += (_, e) => { e.Handled = true; click(); };
+        b.MouseEnter += (_, _) => { b.Background = Ui.Brush("#7A3E18"); b.BorderBrush = Ui.Brush("#E1662B"); };
+        b.MouseLeave += (_, _) => { b.Background = Ui.Brush("#CC1A1F29"); b.BorderBrush = Ui.Brush("#5A3A22"); };
+        b.PreviewMouseLeftButtonDown += (_, e) => e.Handled = true;
+        b.MouseLeftButtonUp += (_, e) => { e.Handled = true; click(); };
         return b;
     }
 
@@ -1030,6 +1050,48 @@ public partial class MainWindow
         SetGutterStop(true);
         Status.Text = $"🌐 Site watching — each site you open lands in \"{_store.GetChain(_siteWatchChainId)?.Title ?? "chain"}\". ⏹ Stop ends it.";
         Log.Write("SiteWatch: ON");
+        var watch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        watch.Tick += async (_, _) =>
+        {
+            if (!_siteWatch) { watch.Stop(); return; }
+            try { await SiteWatchTick(); } catch (Exception ex) { Log.Write("SiteWatch: " + ex.Message); }
+        };
+        watch.Start();
+    }
+
+    bool _siteWatchBusy;
+
+    /// <summary>One look at the browser in front: a site not yet kept is photographed (page only,
+    /// when its rect is known) with its link, once its address has held still for one tick.</summary>
+    async Task SiteWatchTick()
+    {
+        if (_siteWatchBusy) return;
+        var cur = Interop.GetForeground();
+        if (cur == null || Interop.GetWindowPid(cur.Hwnd) == _ourPid || !UrlGrabber.IsBrowser(cur.ProcessName)) return;
+        _siteWatchBusy = true;
+        try
+        {
+            var url = await Task.Run(() => UrlOf(cur));
+            if (string.IsNullOrEmpty(url) || !Uri.TryCreate(url, UriKind.Absolute, out var u) || !u.Scheme.StartsWith("http")) return;
+            var host = u.Host.Replace("www.", "");
+            if (_siteSeen.Contains(host)) return;
+            // The address must be the same on two ticks running, so a page still loading isn't kept.
+            if (_sitePendingUrl != url) { _sitePendingUrl = url; return; }
+            _sitePendingUrl = null;
+            var pageRect = await Task.Run(() => PageRectFor(cur, Interop.GetRect(cur.Hwnd)));
+            var block = _capture.CaptureForeground(_siteWatchChainId, cur, pageRect);
+            if (block == null) return;
+            _store.UpdateTarget(block.Id, url);
+            block.Target = url;
+            _store.UpdateOcr(block.Id, (block.OcrText + " " + url).Trim());
+            _siteSeen.Add(host);
+            CaptureSound.Play();
+            Reload(false);
+            Status.Text = $"🌐 {host} kept — {_siteSeen.Count} site(s) so far. ⏹ Stop ends watching.";
+            Log.Write($"SiteWatch: {url} → block {block.Id}");
+            IndexOcrInBackground(block);
+        }
+        finally { _siteWatchBusy = false; }
     }
 
     /// <summary>Video: records a screen (asked when there are several) with its sound until ⏹;
@@ -1182,24 +1244,22 @@ public partial class MainWindow
     /// <summary>What parts 2–20 start once the window is built (the constructor calls this after
     /// InitializeComponent): the lane arrows, the chain chooser's chip, the cleared second lane's
     /// drop and the peek's redraws, the capture launcher, the Librarian's first run and beacon,
-    /// and the music filer.</summary>
+    /// the music filer, the one-time repairs and the first-run demo chains.</summary>
     void StartParts2To20()
     {
-        void Try(string what, Action a) { try { a(); } catch (Exception ex) { Log.Write($"[start] {what}: " + ex.Message); } }
-        Try("lane arrows", WireLaneArrows);
-        Try("chain pick", () => { WireChainPick(); ActiveHost.LayoutUpdated += (_, _) => SlotChainPickIfDetached(); });
-        Try("cleared stage", () =>
-        {
-            WireClearedStageDrop();
-            // Sub-chain rails scrolling sideways move the peek's line with them.
-            ActiveHost.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => SubChainScroll_Changed(e.OriginalSource, e)));
-        });
-        Try("capture launcher", WireCaptureLauncher);
-        Try("librarian", ScheduleLibrarian);
-        Try("librarian beacon", StartLibBeacon);
-        Try("music filer", ScheduleMusicFiler);
-        Try("music registries", RenameMusicRegistries);
-        Try("rebase after restore", RebaseAfterRestoreIfNeeded);
+        WireLaneArrows();
+        WireChainPick();
+        ActiveHost.LayoutUpdated += (_, _) => SlotChainPickIfDetached();
+        WireClearedStageDrop();
+        // Sub-chain rails scrolling sideways move the peek's line with them.
+        ActiveHost.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => SubChainScroll_Changed(e.OriginalSource, e)));
+        WireCaptureLauncher();
+        ScheduleLibrarian();
+        StartLibBeacon();
+        ScheduleMusicFiler();
+        RenameMusicRegistries();
+        RebaseAfterRestoreIfNeeded();
+        SeedDemoChainsOnce();
         // Disk tiles that came with no picture get one drawn from the file.
         BlockVM.DiskPreview = DiskPreviewAsync;
     }
