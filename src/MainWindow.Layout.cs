@@ -45,6 +45,8 @@ public partial class MainWindow
         // The 1st chain is ActiveBox's DataContext (Reload sets it); the host shows it.
         ActiveHost.SetBinding(ContentControl.ContentProperty, new Binding());
         WireTemplateParts();
+        // The lane arrows on the canvas follow the 1st and second lanes' scrolling.
+        WireLaneArrows();
     }
 
     // ── small builders ──
@@ -309,21 +311,22 @@ public partial class MainWindow
         ToolsGroup.Child = Across(DossierBtn, ShowAwakeningToolsBtn, AiKeyBtn, HelpBtn, ClearAllBtn);
 
         // The video toolbar.
-        Label(ApplyTasksBtn, "✔ Apply tasks"); Label(MakeVideoChainBtn, "🎬 Video chain");
+        Label(ApplyTasksBtn, "✨ Apply tasks", "Run the chain's tasks on its blocks"); Label(MakeVideoChainBtn, "🎬 Video chain");
         Label(MakeVideoBtn, "🎬 Make video"); Label(ProduceAllBtn, "▶ Produce all");
         Label(AssembleActiveBtn, "🎞 Assemble"); Label(AddLiveInsertBtn, "🎤 Live insert");
         Label(RevertVideoChainBtn, "↶ Revert"); Label(SummarizeBtn, "📝 Summarize");
         StylePackBox.MinWidth = 120;
         Kids(ToolbarWrap, MakeVideoChainBtn, MakeVideoBtn, ProduceAllBtn, AssembleActiveBtn, AddLiveInsertBtn,
             StylePackBox, RevertVideoChainBtn, SummarizeBtn);
-        EffectsHost.Content ??= ToolbarWrap;
+        // The effects (tasks) button sits in its host, which the Tasks settings switch shows and hides.
+        EffectsHost.Content ??= ApplyTasksBtn;
 
         CommandRowHolder.Margin = new Thickness(8, 2, 8, 2);
         CommandRowHolder.LastChildFill = false;
         Kids(CommandRowHolder, StageHeadCluster, NavArrowsCluster, SearchBox, PrimaryClearBtn, PrimaryLoadChainBtn,
-            ClearBtn, PrimaryCalendarBtn, ApplyTasksBtn, CaptureGroup, ToolsGroup);
+            ClearBtn, PrimaryCalendarBtn, EffectsHost, CaptureGroup, ToolsGroup);
         var rowTwo = new WrapPanel { Margin = new Thickness(8, 0, 8, 2) };
-        Kids(rowTwo, EffectsHost, CategoryBar);
+        Kids(rowTwo, ToolbarWrap, CategoryBar);
         CategoryBar.Rows = 1;
         RootGrid.Children.Add(At(Down(CommandRowHolder, rowTwo), 3));
     }
@@ -403,7 +406,6 @@ public partial class MainWindow
         Label(EmailBtn, "✉ Email"); Label(SendToPeerBtn, "📤 Send"); Label(DeleteBtn, "🗑 Delete");
         SelCountText.VerticalAlignment = VerticalAlignment.Center;
         SelInlineOps.Orientation = Orientation.Horizontal;
-        SelInlineOps.Visibility = Visibility.Collapsed;
         Kids(SelInlineOps, SelCountText, MakeChainFromSearchBtn, CopyToBtn, MoveToBtn, SetRemindersBtn, EmailBtn, SendToPeerBtn, DeleteBtn);
 
         StageDropStrip.Height = 10;
@@ -512,7 +514,6 @@ public partial class MainWindow
         TrailHalo.IsHitTestVisible = false;
         TrailHalo.CornerRadius = new CornerRadius(14);
         Kids(TrailFromPanel, TrailHalo, TrailCapsule);
-        TrailFromPanel.Visibility = Visibility.Collapsed;
         TrailFromPanel.HorizontalAlignment = HorizontalAlignment.Left;
         TrailFromPanel.VerticalAlignment = VerticalAlignment.Top;
 
@@ -777,7 +778,6 @@ public partial class MainWindow
         HoverCaption.TextWrapping = TextWrapping.Wrap;
         WhyBand.Child = WhyBandText;
         MatchStrip.Child = MatchStripText;
-        MatchStrip.Visibility = Visibility.Collapsed;
         HoverImg.Stretch = Stretch.Uniform;
         ZoomHintPill.Child = new TextBlock { Text = "🔍 scroll to zoom", Margin = new Thickness(6, 1, 6, 1) };
         ZoomHintPill.HorizontalAlignment = HorizontalAlignment.Center;
@@ -824,7 +824,6 @@ public partial class MainWindow
         TrailGhost.IsHitTestVisible = false;
         TrailGhost.HorizontalAlignment = HorizontalAlignment.Left;
         TrailGhost.VerticalAlignment = VerticalAlignment.Top;
-        TrailGhost.Visibility = Visibility.Collapsed;
         Overlay(TrailGhost, 0, 7, 46);
         ChainPickPark.Child = ChainPickChip;
         ChainPickPark.HorizontalAlignment = HorizontalAlignment.Left;
@@ -1039,7 +1038,7 @@ public partial class MainWindow
         RootGrid.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((_, e) =>
         {
             for (var d = e.OriginalSource as DependencyObject; d != null && d != RootGrid; d = SafeParent(d))
-                if (d is FrameworkElement { Name: "chainUnderline" } line) { ChainUnderline_Click(line, e); return; }
+                if (d is FrameworkElement { Name: "chainRule" } line) { ChainUnderline_Click(line, e); return; }
         }));
     }
 }
