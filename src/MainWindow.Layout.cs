@@ -188,7 +188,10 @@ public partial class MainWindow
         DayBriefBtn.Cursor = Cursors.Hand;
         TopRightControls.Orientation = Orientation.Horizontal;
         TopRightControls.VerticalAlignment = VerticalAlignment.Center;
-        Kids(TopRightControls, SentPill, SentPopup, bell, SmartChainsSlot, FeatureBtn, DayBriefBtn, BigGear);
+        var hide = new Button();
+        Label(hide, "⇤", "Slide the panel away");
+        hide.Click += Hide_Click;
+        Kids(TopRightControls, SentPill, SentPopup, bell, SmartChainsSlot, FeatureBtn, DayBriefBtn, BigGear, hide);
 
         InstructionsBanner.Margin = new Thickness(8, 0, 8, 2);
         InstructionsBanner.TextWrapping = TextWrapping.Wrap;
@@ -406,7 +409,9 @@ public partial class MainWindow
         Label(EmailBtn, "✉ Email"); Label(SendToPeerBtn, "📤 Send"); Label(DeleteBtn, "🗑 Delete");
         SelCountText.VerticalAlignment = VerticalAlignment.Center;
         SelInlineOps.Orientation = Orientation.Horizontal;
-        Kids(SelInlineOps, SelCountText, MakeChainFromSearchBtn, CopyToBtn, MoveToBtn, SetRemindersBtn, EmailBtn, SendToPeerBtn, DeleteBtn);
+        var selAll = new Button(); Label(selAll, "All", "Tick every block of the active chain"); selAll.Click += SelectAll_Click;
+        var selNone = new Button(); Label(selNone, "None", "Untick every block"); selNone.Click += ClearSel_Click;
+        Kids(SelInlineOps, SelCountText, selAll, selNone, MakeChainFromSearchBtn, CopyToBtn, MoveToBtn, SetRemindersBtn, EmailBtn, SendToPeerBtn, DeleteBtn);
 
         StageDropStrip.Height = 10;
         StageDropStrip.AllowDrop = true;
@@ -791,9 +796,17 @@ public partial class MainWindow
         FxLayer.IsHitTestVisible = false;
         Kids(ImageBox, HoverImg, HighlightLayer, FxLayer, AskLayer, ZoomHintPill, PopupPin);
         Label(HideCorner, "✕", "Hide");
-        HideCorner.HorizontalAlignment = HorizontalAlignment.Right;
+        // The preview's own actions on the hovered block: copy it, rename it; and hide the panel.
+        var hoverCopy = new Button();
+        Label(hoverCopy, "⧉ Copy", "Copy this block");
+        hoverCopy.Click += HoverCopy_Click;
+        var hoverRename = new Button();
+        Label(hoverRename, "✎ Rename", "Rename this block");
+        hoverRename.Click += HoverRename_Click;
+        var hoverBar = Across(hoverCopy, hoverRename, HideCorner);
+        hoverBar.HorizontalAlignment = HorizontalAlignment.Right;
         HoverOverlay.Child = Kids(new DockPanel { Margin = new Thickness(10) },
-            Docked(HideCorner, Dock.Top), Docked(HoverChainBar, Dock.Top), Docked(HoverTitleText, Dock.Top), Docked(WhyBox, Dock.Top),
+            Docked(hoverBar, Dock.Top), Docked(HoverChainBar, Dock.Top), Docked(HoverTitleText, Dock.Top), Docked(WhyBox, Dock.Top),
             Docked(HoverFolderBar, Dock.Top), Docked(FileInfoPanel, Dock.Top), Docked(HoverCaption, Dock.Bottom),
             Docked(WhyBand, Dock.Bottom), Docked(MatchStrip, Dock.Bottom), ImageBox);
         HoverOverlay.Background = (Brush)FindResource("Surface");
@@ -934,6 +947,29 @@ public partial class MainWindow
         Bind(sent, FrameworkElement.ToolTipProperty, "SentTip");
         var sendParcel = RowButton("📤 Send ticked", PeerSendEnabled ? "UntickVis" : null, SendParcel_Click);
         if (!PeerSendEnabled) sendParcel.SetValue(UIElement.VisibilityProperty, Visibility.Collapsed);
+        // Save the stage: into the chain it came from, or as a new chain (asked, with Yes/No/a name).
+        var save = RowButton("💾 Save", "SaveIntoVis", StageSave_Click);
+        Bind(save, FrameworkElement.ToolTipProperty, "SaveIntoTip");
+        var saveAsk = Make(typeof(StackPanel), Text("Save as a new chain?"),
+            RowButton("Yes", null, SaveAskYes_Click), RowButton("No", null, SaveAskNo_Click),
+            RowButton("Name it…", null, StageSaveAs_Click));
+        saveAsk.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        Bind(saveAsk, UIElement.VisibilityProperty, "SaveAskVis");
+        // A bench (a playlist on the stage): its transport.
+        var phone = RowButton("📱", null, BenchPhone_Click);
+        Bind(phone, UIElement.OpacityProperty, "BenchPhoneOpacity");
+        Bind(phone, FrameworkElement.ToolTipProperty, "BenchPhoneTip");
+        var bench = Make(typeof(StackPanel), RowButton("⏮", null, BenchPrev_Click), RowButton("", null, BenchPlay_Click, labelPath: "BenchPlayGlyph"),
+            RowButton("⏹", null, BenchStop_Click), RowButton("⏭", null, BenchNext_Click), phone);
+        bench.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        Bind(bench, UIElement.VisibilityProperty, "BenchVis");
+        // An inactive chain's section opens and closes on the shelf.
+        var section = Text("▸ Open");
+        section.SetBinding(FrameworkElement.TagProperty, new Binding());
+        section.SetValue(FrameworkElement.CursorProperty, Cursors.Hand);
+        section.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+        Bind(section, UIElement.VisibilityProperty, "TypeTagVis");
+        section.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(StageSection_Click));
         var controls = Make(typeof(StackPanel),
             Tagged(typeof(Border), "StageHeadSlot"),
             Tagged(typeof(Border), "PickSlot"),
@@ -943,7 +979,12 @@ public partial class MainWindow
             RowButton("➜ Move ticked", "UntickVis", MoveTicked_Click),
             RowButton("🎵 Play ticked", "UntickVis", PlayMusic_Click),
             sendParcel,
+            RowButton("🎛 Add to list", "UntickVis", AddToList_Click),
             RowButton("🎬 ＋ Producer", "StudioVis", AddProducer_Click),
+            RowButton("🎞 ＋ Assembler", "StudioVis", AddAssembler_Click),
+            RowButton("📋", "ActiveVis", ChainPaste_Click),
+            RowButton("", "UndoHideVis", StageUndoHide_Click, labelPath: "UndoHideText"),
+            save, saveAsk, bench, section,
             busy,
             RowButton("⏹ Stop", "BusyVis", StopChainWork_Click),
             nest);
@@ -976,10 +1017,33 @@ public partial class MainWindow
         Bind(title, UIElement.OpacityProperty, "TitleOpacity");
         title.SetBinding(FrameworkElement.TagProperty, new Binding());
         title.SetValue(FrameworkElement.CursorProperty, Cursors.Hand);
-        title.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(ChainDrag_Down));
-        title.AddHandler(UIElement.MouseMoveEvent, new MouseEventHandler(ChainDrag_Move));
+        Bind(title, UIElement.VisibilityProperty, "LabelVis");
+        // Press and drag the title to take the chain to a stage, the shelf or the favourites; click it to open it.
+        title.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(ChainTitle_DragArm));
+        title.AddHandler(UIElement.MouseMoveEvent, new MouseEventHandler(ChainTitle_DragStart));
         title.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(ChainTitle_Click));
-        var chipRow = Make(typeof(StackPanel), Text(null, "ChipGlyph"), title);
+        // The chip's glyph is the handle for nesting: drag it onto another chain.
+        var glyph = Text(null, "ChipGlyph");
+        glyph.SetBinding(FrameworkElement.TagProperty, new Binding());
+        glyph.SetValue(FrameworkElement.CursorProperty, Cursors.SizeAll);
+        glyph.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(ChainDrag_Down));
+        glyph.AddHandler(UIElement.MouseMoveEvent, new MouseEventHandler(ChainDrag_Move));
+        // The name box of a chain being named (a new one, or an unsaved one being saved).
+        var nameBox = Bind(Make(typeof(TextBox)), UIElement.VisibilityProperty, "NamingVis");
+        nameBox.SetValue(FrameworkElement.MinWidthProperty, 180.0);
+        nameBox.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+        nameBox.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler(BenchNameBox_TextChanged));
+        nameBox.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(BenchNameBox_Loaded));
+        nameBox.AddHandler(UIElement.KeyDownEvent, new KeyEventHandler(BenchNameBox_KeyDown));
+        nameBox.AddHandler(UIElement.LostKeyboardFocusEvent, new KeyboardFocusChangedEventHandler(BenchNameBox_LostFocus));
+        // The title's history (the chains this place showed before).
+        var history = Text("▾");
+        history.SetValue(FrameworkElement.CursorProperty, Cursors.Hand);
+        history.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+        history.SetValue(FrameworkElement.ToolTipProperty, "Chains shown here before");
+        history.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(TitleHistory_Press));
+        history.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(TitleHistory_Click));
+        var chipRow = Make(typeof(StackPanel), glyph, title, nameBox, history);
         chipRow.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
         var chip = Tagged(typeof(Border), "LegendChip", chipRow);
         chip.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Left);
@@ -1027,18 +1091,24 @@ public partial class MainWindow
         return template;
     }
 
-    /// <summary>The block tile's own buttons (BlockTemplate in App.xaml can't name the window's
-    /// handlers): the chain underline opens the block's chain, the remind button its quick remind.</summary>
+    /// <summary>The block tile's own parts (BlockTemplate in App.xaml can't name the window's
+    /// handlers): the chain rule opens the block's chain, the live tag plays, the keyword tag opens
+    /// the keyword card, the remind button the quick remind.</summary>
     private void WireTemplateParts()
     {
         RootGrid.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((_, e) =>
         {
             if (e.OriginalSource is Button { Name: "quickRemindBtn" } b) QuickRemind_Click(b, e);
+            else if (e.OriginalSource is Button { Name: "keyTagBtn" } k) KeyTag_Click(k, e);
         }));
         RootGrid.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((_, e) =>
         {
             for (var d = e.OriginalSource as DependencyObject; d != null && d != RootGrid; d = SafeParent(d))
+            {
                 if (d is FrameworkElement { Name: "chainRule" } line) { ChainUnderline_Click(line, e); return; }
+                if (d is FrameworkElement { Tag: "LivePlay" } live) { LivePlay_Click(live, e); return; }
+                if (d is FrameworkElement { Tag: BlockVM }) return;
+            }
         }));
     }
 }
