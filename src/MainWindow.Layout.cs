@@ -47,6 +47,14 @@ public partial class MainWindow
         WireTemplateParts();
         // The lane arrows on the canvas follow the 1st and second lanes' scrolling.
         WireLaneArrows();
+        // The markup's own element events (MainWindow.60 holds their handlers): the head's controls
+        // and the stage head re-seat in the chains' slots as layout changes; the ask panel hands
+        // typing back to the search box and stands Kilo down when it hides.
+        ActiveBox.LayoutUpdated += HeaderLayoutUpdated;
+        SecondFrame.LayoutUpdated += StageHeadLayoutUpdated;
+        ToolbarWrap.SizeChanged += ToolbarSizeChanged;
+        AskPanel.MouseDown += AskPanelMouseDown;
+        AskPanel.IsVisibleChanged += AskPanelVisibleChanged;
     }
 
     // ── small builders ──
