@@ -109,6 +109,7 @@ public partial class MainWindow
             Child = Down(Across(DayMonthPrevBtn, DayMonthTitle, DayMonthNextBtn), DayGrid, DayGridNote),
         };
         DayStrip.Padding = new Thickness(8, 2, 8, 2);
+        DayStrip.BorderThickness = new Thickness(0, 0, 0, 1);
         DayStrip.Child = Across(DayPrev, DayPick, DayNext, DayPopup);
         RootGrid.Children.Add(At(DayStrip, 0));
     }
@@ -117,7 +118,8 @@ public partial class MainWindow
     private static ControlTemplate TextButtonTemplate(string name, string text, string? pathName = null)
     {
         var border = new FrameworkElementFactory(typeof(Border));
-        border.SetValue(Border.BackgroundProperty, Brushes.Transparent);
+        border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+        border.SetValue(Border.CornerRadiusProperty, new CornerRadius(10));
         border.SetValue(Border.PaddingProperty, new Thickness(8, 3, 8, 3));
         var row = new FrameworkElementFactory(typeof(StackPanel));
         row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
@@ -496,6 +498,7 @@ public partial class MainWindow
         TrailInnerTitle.Children.Add(TrailTitleHost);
         TrailKinds.Orientation = Orientation.Horizontal;
         TrailFold.Template = TextButtonTemplate("TrailFoldLabel", "Fold", "TrailFoldArrow");
+        TrailFold.Background = Brushes.Transparent;
         TrailFold.Cursor = Cursors.Hand;
         Label(ViewedLeft, "‹"); Label(ViewedRight, "›");
         ViewedStrip.Orientation = Orientation.Horizontal;
