@@ -16,7 +16,6 @@ public partial class MainWindow
     {
         Background = (Brush)FindResource("Bg");
         FontFamily = (FontFamily)FindResource("Sans");
-        Width = 1280; Height = 860;
         WindowRoot.Children.Add(SlideShot);
         SlideShot.Visibility = Visibility.Collapsed;
         SlideShot.HorizontalAlignment = HorizontalAlignment.Left;
@@ -155,7 +154,15 @@ public partial class MainWindow
         CallSignChip.Margin = new Thickness(8, 0, 0, 0);
         BoastRow.Orientation = Orientation.Horizontal;
         Kids(BoastRow, TaglineText, CallSignChip, VersionLabel);
-        BoastFitBorder.Child = BoastRow;
+        // The instructions banner holds the boast row's place until the first instruction moves to
+        // the status line (ShowUpperInstructions), which brings the boast row back.
+        BoastRow.Visibility = Visibility.Collapsed;
+        InstructionsLead.Text = "✦ Everything you capture lands in chains — ";
+        InstructionsAccent.Text = "search it above, or capture with the hotkey.";
+        InstructionsAccent.Foreground = (Brush)FindResource("Info");
+        InstructionsBanner.TextWrapping = TextWrapping.Wrap;
+        InstructionsBanner.VerticalAlignment = VerticalAlignment.Center;
+        BoastFitBorder.Child = Kids(new Grid(), BoastRow, InstructionsBanner);
         BoastFitBorder.VerticalAlignment = VerticalAlignment.Center;
 
         Label(SentPill, "✉ Sent", "The emails you sent");
@@ -203,11 +210,9 @@ public partial class MainWindow
         hide.Click += Hide_Click;
         Kids(TopRightControls, SentPill, SentPopup, bell, SmartChainsSlot, FeatureBtn, DayBriefBtn, BigGear, hide);
 
-        InstructionsBanner.Margin = new Thickness(8, 0, 8, 2);
-        InstructionsBanner.TextWrapping = TextWrapping.Wrap;
         var bar = new DockPanel { Margin = new Thickness(8, 2, 8, 2), LastChildFill = true };
         Kids(bar, Docked(TopRightControls, Dock.Right), Docked(TopicBar, Dock.Left), BoastFitBorder);
-        RootGrid.Children.Add(At(Down(bar, InstructionsBanner), 1));
+        RootGrid.Children.Add(At(bar, 1));
     }
 
     // ── Favorites shelf and chain accordion ──
@@ -269,6 +274,8 @@ public partial class MainWindow
         ChainAccordionCount.VerticalAlignment = VerticalAlignment.Center;
         Label(SearchTextClearBtn, "✕", "Clear the search");
         Label(YouTubeChip, "▶ YouTube"); Label(KiloChip, "Kilo"); Label(AskResultsChip, "💬 Ask");
+        // The YouTube and ask-results chips come up when the code has something for them.
+        YouTubeChip.Visibility = AskResultsChip.Visibility = Visibility.Collapsed;
         Placeholder.Text = "Search everything…";
         Placeholder.Foreground = (Brush)FindResource("Text3");
         Placeholder.IsHitTestVisible = false;
@@ -399,6 +406,7 @@ public partial class MainWindow
         Kids(SecondChainWrap, SecondSeam, SecondFrame);
         Label(SecondReopenBtn, "⛓ Reopen the second chain");
         SecondReopenBtn.HorizontalAlignment = HorizontalAlignment.Left;
+        SecondReopenBtn.Visibility = Visibility.Collapsed;   // the code keeps the reopen chip hidden
 
         // The drive hits card (files on disk that match the search).
         DriveHitsArrow.Text = "▾";
