@@ -466,13 +466,14 @@ public partial class MainWindow
 
         // The chain point and pin warning layers sit over the chains.
         ChainPointArrow.Children.Add(new TextBlock { Text = "➜", FontSize = 28, Foreground = (Brush)FindResource("Info") });
+        ChainPointArrow.Width = ChainPointArrow.Height = 36;   // the code places the arrow by its size
         ChainPointArrow.RenderTransformOrigin = new Point(0.5, 0.5);
         ChainPointLayer.Children.Add(ChainPointArrow);
         ChainPointLayer.IsHitTestVisible = false;
         ChainPointLayer.Visibility = Visibility.Collapsed;
         PinWarnArrow.Children.Add(new TextBlock { Text = "⬆", FontSize = 28, Foreground = Brushes.IndianRed });
         PinWarnArrow.RenderTransformOrigin = new Point(0.5, 0.5);
-        PinWarnArrow.HorizontalAlignment = HorizontalAlignment.Center;
+        PinWarnArrow.HorizontalAlignment = HorizontalAlignment.Left;   // the code places it by its margin
         PinWarnArrow.VerticalAlignment = VerticalAlignment.Top;
         PinWarnLayer.Children.Add(PinWarnArrow);
         PinWarnLayer.IsHitTestVisible = false;
@@ -486,7 +487,7 @@ public partial class MainWindow
         EmptyState.VerticalAlignment = VerticalAlignment.Center;
         EmptyState.Visibility = Visibility.Collapsed;
 
-        var stage = Kids(new Grid(), ChainRailColumn, LaneArrowLayer, ChainPointLayer, PinWarnLayer, EmptyState);
+        var stage = Kids(new Grid(), ChainRailColumn, LaneArrowLayer, EmptyState);
         RootGrid.Children.Add(At(stage, 4));
     }
 
@@ -813,7 +814,7 @@ public partial class MainWindow
         PopupPin.VerticalAlignment = VerticalAlignment.Top;
         HighlightLayer.IsHitTestVisible = false;
         FxLayer.IsHitTestVisible = false;
-        Kids(ImageBox, HoverImg, HighlightLayer, FxLayer, AskLayer, ZoomHintPill, PopupPin);
+        Kids(ImageBox, HoverImg, HighlightLayer, ZoomHintPill, PopupPin);
         Label(HideCorner, "✕", "Hide");
         // The preview's own actions on the hovered block: copy it, rename it; and hide the panel.
         var hoverCopy = new Button();
@@ -851,6 +852,12 @@ public partial class MainWindow
         WhyLayer.Children.Add(WhyCard);
         WhyLayer.IsHitTestVisible = false;
         Overlay(WhyLayer, 0, 7, 45);
+        // The window-wide layers: the pointer at a chain, the pin warning, the cards by the shelf
+        // (AskLayer), and the tile effects (FxLayer).
+        Overlay(ChainPointLayer, 0, 7, 41);
+        Overlay(PinWarnLayer, 0, 7, 42);
+        Overlay(AskLayer, 0, 7, 43);
+        Overlay(FxLayer, 0, 7, 44);
         TrailGhostImg.Width = 140;
         TrailGhost.Child = TrailGhostImg;
         TrailGhost.IsHitTestVisible = false;
