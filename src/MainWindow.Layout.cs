@@ -836,7 +836,7 @@ public partial class MainWindow
         HoverOverlay.Margin = new Thickness(0);
         HoverOverlay.VerticalAlignment = VerticalAlignment.Top;
         HoverOverlay.Visibility = Visibility.Collapsed;
-        Overlay(HoverOverlay, 3, 3, 40);
+        Overlay(HoverOverlay, 0, 7, 40);   // the code sets its margins against the whole grid
         // The keyword card is a popup the code fills and places itself.
         LowerHost.Children.Add(KeywordPopup);
 
