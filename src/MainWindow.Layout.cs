@@ -958,7 +958,28 @@ public partial class MainWindow
         var ghost = Bind(Text(null, "StageTitlePretty"), UIElement.VisibilityProperty, "GhostVis");
         ghost.SetValue(FrameworkElement.MarginProperty, new Thickness(8));
         ghost.SetValue(TextBlock.FontStyleProperty, FontStyles.Italic);
-        var body = Make(typeof(Grid), laneScroll, ghost);
+        // The sub-chain panel under the lane (a chain tile opened in place, or a peek), after the
+        // lane in tree order so the lane stays the first scroller the code finds.
+        var subLanePanel = Make(typeof(StackPanel));
+        subLanePanel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        var subLane = Bind(Make(typeof(ItemsControl)), ItemsControl.ItemsSourceProperty, "SubChainBlocks");
+        subLane.SetValue(ItemsControl.ItemTemplateProperty, (DataTemplate)FindResource("BlockTemplate"));
+        subLane.SetValue(ItemsControl.ItemsPanelProperty, new ItemsPanelTemplate(subLanePanel));
+        var subScroll = Make(typeof(ScrollViewer), subLane);
+        subScroll.Name = "subChainScroll";
+        subScroll.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
+        subScroll.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Disabled);
+        var subTitle = Bind(Text(null, "SubChainTitle"), TextBlock.ForegroundProperty, "SubChainBrush");
+        subTitle.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
+        var subBox = Make(typeof(Border), Make(typeof(StackPanel), subTitle, subScroll));
+        subBox.Name = "subChainBox";
+        subBox.SetValue(Border.BorderThicknessProperty, new Thickness(2));
+        subBox.SetValue(Border.CornerRadiusProperty, new CornerRadius(10));
+        subBox.SetValue(Border.PaddingProperty, new Thickness(8, 4, 8, 4));
+        subBox.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 4, 8, 4));
+        Bind(subBox, Border.BorderBrushProperty, "SubChainBrush");
+        Bind(subBox, UIElement.VisibilityProperty, "SubChainVis");
+        var body = Make(typeof(StackPanel), Make(typeof(Grid), laneScroll, ghost), subBox);
 
         // The header row: the nav and search seats on the left; the chain's own controls on the right.
         var nest = Text("🔗 Nest here");
@@ -1024,9 +1045,25 @@ public partial class MainWindow
         header.SetValue(DockPanel.LastChildFillProperty, false);
         header.SetValue(DockPanel.DockProperty, Dock.Top);
         header.SetValue(FrameworkElement.MarginProperty, new Thickness(12, 18, 12, 4));
+        // The filter bar (a tick per category on the lane), yielding to the statement about the
+        // block under the mouse.
+        var chipBox = Make(typeof(CheckBox));
+        Bind(chipBox, ContentControl.ContentProperty, "Label");
+        chipBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.TwoWay });
+        chipBox.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 10, 0));
+        var chipsPanel = Make(typeof(WrapPanel));
+        var filters = Bind(Make(typeof(ItemsControl)), ItemsControl.ItemsSourceProperty, "FilterChips");
+        filters.SetValue(ItemsControl.ItemTemplateProperty, new DataTemplate { VisualTree = chipBox });
+        filters.SetValue(ItemsControl.ItemsPanelProperty, new ItemsPanelTemplate(chipsPanel));
+        Bind(filters, UIElement.VisibilityProperty, "FilterBarVis");
+        var statement = Bind(Text(null, "HoverStatement"), UIElement.VisibilityProperty, "HoverStatementVis");
+        statement.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+        var filterRow = Make(typeof(Grid), filters, statement);
+        filterRow.SetValue(DockPanel.DockProperty, Dock.Top);
+        filterRow.SetValue(FrameworkElement.MarginProperty, new Thickness(12, 0, 12, 4));
         var undoSlot = Tagged(typeof(Border), "UndoSlot");
         undoSlot.SetValue(DockPanel.DockProperty, Dock.Bottom);
-        var cardBody = Make(typeof(DockPanel), header, undoSlot, body);
+        var cardBody = Make(typeof(DockPanel), header, filterRow, undoSlot, body);
 
         var card = Tagged(typeof(Border), "CardBorder", cardBody);
         card.Name = "cardFrame";
