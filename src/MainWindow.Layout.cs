@@ -1173,6 +1173,18 @@ public partial class MainWindow
                 if (d is FrameworkElement { Tag: BlockVM }) return;
             }
         }));
+        // The keyword tag's hover: pointing back at it keeps its card, leaving it closes the card soon.
+        FrameworkElement? overKeyTag = null;
+        RootGrid.AddHandler(MouseMoveEvent, new MouseEventHandler((_, e) =>
+        {
+            var tag = e.OriginalSource as DependencyObject;
+            while (tag != null && tag is not Button { Name: "keyTagBtn" } && tag is not FrameworkElement { Tag: BlockVM }) tag = SafeParent(tag);
+            var now = tag is Button { Name: "keyTagBtn" } b ? b : null;
+            if (ReferenceEquals(now, overKeyTag)) return;
+            if (overKeyTag != null) KeyTag_Leave(overKeyTag, e);
+            overKeyTag = now;
+            if (now != null) KeyTag_Enter(now, e);
+        }));
     }
 }
 
