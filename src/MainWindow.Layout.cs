@@ -1163,6 +1163,7 @@ public partial class MainWindow
         {
             if (e.OriginalSource is Button { Name: "quickRemindBtn" } b) QuickRemind_Click(b, e);
             else if (e.OriginalSource is Button { Name: "keyTagBtn" } k) KeyTag_Click(k, e);
+            else if (e.OriginalSource is Button { Name: "benchRemoveBtn" } r) BenchTrackRemove_Click(r, e);
         }));
         RootGrid.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((_, e) =>
         {
