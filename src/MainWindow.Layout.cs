@@ -1156,7 +1156,7 @@ public partial class MainWindow
 
     /// <summary>The block tile's own parts (BlockTemplate in App.xaml can't name the window's
     /// handlers): the chain rule opens the block's chain, the live tag plays, the keyword tag opens
-    /// the keyword card, the remind button the quick remind.</summary>
+    /// the keyword card, the remind button the quick remind, a bench track's ✕ its removal.</summary>
     private void WireTemplateParts()
     {
         RootGrid.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((_, e) =>
