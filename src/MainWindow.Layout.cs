@@ -16,7 +16,6 @@ public partial class MainWindow
     {
         Background = (Brush)FindResource("Bg");
         FontFamily = (FontFamily)FindResource("Sans");
-        Width = 1280; Height = 860;
         WindowRoot.Children.Add(SlideShot);
         SlideShot.Visibility = Visibility.Collapsed;
         SlideShot.HorizontalAlignment = HorizontalAlignment.Left;
@@ -45,6 +44,16 @@ public partial class MainWindow
         // The 1st chain is ActiveBox's DataContext (Reload sets it); the host shows it.
         ActiveHost.SetBinding(ContentControl.ContentProperty, new Binding());
         WireTemplateParts();
+        // The lane arrows on the canvas follow the 1st and second lanes' scrolling.
+        WireLaneArrows();
+        // The markup's own element events (MainWindow.60 holds their handlers): the head's controls
+        // and the stage head re-seat in the chains' slots as layout changes; the ask panel hands
+        // typing back to the search box and stands Kilo down when it hides.
+        ActiveBox.LayoutUpdated += HeaderLayoutUpdated;
+        SecondFrame.LayoutUpdated += StageHeadLayoutUpdated;
+        ToolbarWrap.SizeChanged += ToolbarSizeChanged;
+        AskPanel.MouseDown += AskPanelMouseDown;
+        AskPanel.IsVisibleChanged += AskPanelVisibleChanged;
     }
 
     // ── small builders ──
@@ -99,6 +108,7 @@ public partial class MainWindow
             Child = Down(Across(DayMonthPrevBtn, DayMonthTitle, DayMonthNextBtn), DayGrid, DayGridNote),
         };
         DayStrip.Padding = new Thickness(8, 2, 8, 2);
+        DayStrip.BorderThickness = new Thickness(0, 0, 0, 1);
         DayStrip.Child = Across(DayPrev, DayPick, DayNext, DayPopup);
         RootGrid.Children.Add(At(DayStrip, 0));
     }
@@ -107,7 +117,8 @@ public partial class MainWindow
     private static ControlTemplate TextButtonTemplate(string name, string text, string? pathName = null)
     {
         var border = new FrameworkElementFactory(typeof(Border));
-        border.SetValue(Border.BackgroundProperty, Brushes.Transparent);
+        border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+        border.SetValue(Border.CornerRadiusProperty, new CornerRadius(10));
         border.SetValue(Border.PaddingProperty, new Thickness(8, 3, 8, 3));
         var row = new FrameworkElementFactory(typeof(StackPanel));
         row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
@@ -143,7 +154,15 @@ public partial class MainWindow
         CallSignChip.Margin = new Thickness(8, 0, 0, 0);
         BoastRow.Orientation = Orientation.Horizontal;
         Kids(BoastRow, TaglineText, CallSignChip, VersionLabel);
-        BoastFitBorder.Child = BoastRow;
+        // The instructions banner holds the boast row's place until the first instruction moves to
+        // the status line (ShowUpperInstructions), which brings the boast row back.
+        BoastRow.Visibility = Visibility.Collapsed;
+        InstructionsLead.Text = "✦ Everything you capture lands in chains — ";
+        InstructionsAccent.Text = "search it above, or capture with the hotkey.";
+        InstructionsAccent.Foreground = (Brush)FindResource("Info");
+        InstructionsBanner.TextWrapping = TextWrapping.Wrap;
+        InstructionsBanner.VerticalAlignment = VerticalAlignment.Center;
+        BoastFitBorder.Child = Kids(new Grid(), BoastRow, InstructionsBanner);
         BoastFitBorder.VerticalAlignment = VerticalAlignment.Center;
 
         Label(SentPill, "✉ Sent", "The emails you sent");
@@ -186,13 +205,14 @@ public partial class MainWindow
         DayBriefBtn.Cursor = Cursors.Hand;
         TopRightControls.Orientation = Orientation.Horizontal;
         TopRightControls.VerticalAlignment = VerticalAlignment.Center;
-        Kids(TopRightControls, SentPill, SentPopup, bell, SmartChainsSlot, FeatureBtn, DayBriefBtn, BigGear);
+        var hide = new Button();
+        Label(hide, "⇤", "Slide the panel away");
+        hide.Click += Hide_Click;
+        Kids(TopRightControls, SentPill, SentPopup, bell, SmartChainsSlot, FeatureBtn, DayBriefBtn, BigGear, hide);
 
-        InstructionsBanner.Margin = new Thickness(8, 0, 8, 2);
-        InstructionsBanner.TextWrapping = TextWrapping.Wrap;
         var bar = new DockPanel { Margin = new Thickness(8, 2, 8, 2), LastChildFill = true };
         Kids(bar, Docked(TopRightControls, Dock.Right), Docked(TopicBar, Dock.Left), BoastFitBorder);
-        RootGrid.Children.Add(At(Down(bar, InstructionsBanner), 1));
+        RootGrid.Children.Add(At(bar, 1));
     }
 
     // ── Favorites shelf and chain accordion ──
@@ -254,6 +274,8 @@ public partial class MainWindow
         ChainAccordionCount.VerticalAlignment = VerticalAlignment.Center;
         Label(SearchTextClearBtn, "✕", "Clear the search");
         Label(YouTubeChip, "▶ YouTube"); Label(KiloChip, "Kilo"); Label(AskResultsChip, "💬 Ask");
+        // The YouTube and ask-results chips come up when the code has something for them.
+        YouTubeChip.Visibility = AskResultsChip.Visibility = Visibility.Collapsed;
         Placeholder.Text = "Search everything…";
         Placeholder.Foreground = (Brush)FindResource("Text3");
         Placeholder.IsHitTestVisible = false;
@@ -309,21 +331,22 @@ public partial class MainWindow
         ToolsGroup.Child = Across(DossierBtn, ShowAwakeningToolsBtn, AiKeyBtn, HelpBtn, ClearAllBtn);
 
         // The video toolbar.
-        Label(ApplyTasksBtn, "✔ Apply tasks"); Label(MakeVideoChainBtn, "🎬 Video chain");
+        Label(ApplyTasksBtn, "✨ Apply tasks", "Run the chain's tasks on its blocks"); Label(MakeVideoChainBtn, "🎬 Video chain");
         Label(MakeVideoBtn, "🎬 Make video"); Label(ProduceAllBtn, "▶ Produce all");
         Label(AssembleActiveBtn, "🎞 Assemble"); Label(AddLiveInsertBtn, "🎤 Live insert");
         Label(RevertVideoChainBtn, "↶ Revert"); Label(SummarizeBtn, "📝 Summarize");
         StylePackBox.MinWidth = 120;
         Kids(ToolbarWrap, MakeVideoChainBtn, MakeVideoBtn, ProduceAllBtn, AssembleActiveBtn, AddLiveInsertBtn,
             StylePackBox, RevertVideoChainBtn, SummarizeBtn);
-        EffectsHost.Content ??= ToolbarWrap;
+        // The effects (tasks) button sits in its host, which the Tasks settings switch shows and hides.
+        EffectsHost.Content ??= ApplyTasksBtn;
 
         CommandRowHolder.Margin = new Thickness(8, 2, 8, 2);
         CommandRowHolder.LastChildFill = false;
         Kids(CommandRowHolder, StageHeadCluster, NavArrowsCluster, SearchBox, PrimaryClearBtn, PrimaryLoadChainBtn,
-            ClearBtn, PrimaryCalendarBtn, ApplyTasksBtn, CaptureGroup, ToolsGroup);
+            ClearBtn, PrimaryCalendarBtn, EffectsHost, CaptureGroup, ToolsGroup);
         var rowTwo = new WrapPanel { Margin = new Thickness(8, 0, 8, 2) };
-        Kids(rowTwo, EffectsHost, CategoryBar);
+        Kids(rowTwo, ToolbarWrap, CategoryBar);
         CategoryBar.Rows = 1;
         RootGrid.Children.Add(At(Down(CommandRowHolder, rowTwo), 3));
     }
@@ -383,6 +406,7 @@ public partial class MainWindow
         Kids(SecondChainWrap, SecondSeam, SecondFrame);
         Label(SecondReopenBtn, "⛓ Reopen the second chain");
         SecondReopenBtn.HorizontalAlignment = HorizontalAlignment.Left;
+        SecondReopenBtn.Visibility = Visibility.Collapsed;   // the code keeps the reopen chip hidden
 
         // The drive hits card (files on disk that match the search).
         DriveHitsArrow.Text = "▾";
@@ -403,8 +427,9 @@ public partial class MainWindow
         Label(EmailBtn, "✉ Email"); Label(SendToPeerBtn, "📤 Send"); Label(DeleteBtn, "🗑 Delete");
         SelCountText.VerticalAlignment = VerticalAlignment.Center;
         SelInlineOps.Orientation = Orientation.Horizontal;
-        SelInlineOps.Visibility = Visibility.Collapsed;
-        Kids(SelInlineOps, SelCountText, MakeChainFromSearchBtn, CopyToBtn, MoveToBtn, SetRemindersBtn, EmailBtn, SendToPeerBtn, DeleteBtn);
+        var selAll = new Button(); Label(selAll, "All", "Tick every block of the active chain"); selAll.Click += SelectAll_Click;
+        var selNone = new Button(); Label(selNone, "None", "Untick every block"); selNone.Click += ClearSel_Click;
+        Kids(SelInlineOps, SelCountText, selAll, selNone, MakeChainFromSearchBtn, CopyToBtn, MoveToBtn, SetRemindersBtn, EmailBtn, SendToPeerBtn, DeleteBtn);
 
         StageDropStrip.Height = 10;
         StageDropStrip.AllowDrop = true;
@@ -441,13 +466,14 @@ public partial class MainWindow
 
         // The chain point and pin warning layers sit over the chains.
         ChainPointArrow.Children.Add(new TextBlock { Text = "➜", FontSize = 28, Foreground = (Brush)FindResource("Info") });
+        ChainPointArrow.Width = ChainPointArrow.Height = 36;   // the code places the arrow by its size
         ChainPointArrow.RenderTransformOrigin = new Point(0.5, 0.5);
         ChainPointLayer.Children.Add(ChainPointArrow);
         ChainPointLayer.IsHitTestVisible = false;
         ChainPointLayer.Visibility = Visibility.Collapsed;
         PinWarnArrow.Children.Add(new TextBlock { Text = "⬆", FontSize = 28, Foreground = Brushes.IndianRed });
         PinWarnArrow.RenderTransformOrigin = new Point(0.5, 0.5);
-        PinWarnArrow.HorizontalAlignment = HorizontalAlignment.Center;
+        PinWarnArrow.HorizontalAlignment = HorizontalAlignment.Left;   // the code places it by its margin
         PinWarnArrow.VerticalAlignment = VerticalAlignment.Top;
         PinWarnLayer.Children.Add(PinWarnArrow);
         PinWarnLayer.IsHitTestVisible = false;
@@ -461,7 +487,7 @@ public partial class MainWindow
         EmptyState.VerticalAlignment = VerticalAlignment.Center;
         EmptyState.Visibility = Visibility.Collapsed;
 
-        var stage = Kids(new Grid(), ChainRailColumn, LaneArrowLayer, ChainPointLayer, PinWarnLayer, EmptyState);
+        var stage = Kids(new Grid(), ChainRailColumn, LaneArrowLayer, EmptyState);
         RootGrid.Children.Add(At(stage, 4));
     }
 
@@ -481,6 +507,7 @@ public partial class MainWindow
         TrailInnerTitle.Children.Add(TrailTitleHost);
         TrailKinds.Orientation = Orientation.Horizontal;
         TrailFold.Template = TextButtonTemplate("TrailFoldLabel", "Fold", "TrailFoldArrow");
+        TrailFold.Background = Brushes.Transparent;
         TrailFold.Cursor = Cursors.Hand;
         Label(ViewedLeft, "‹"); Label(ViewedRight, "›");
         ViewedStrip.Orientation = Orientation.Horizontal;
@@ -512,7 +539,6 @@ public partial class MainWindow
         TrailHalo.IsHitTestVisible = false;
         TrailHalo.CornerRadius = new CornerRadius(14);
         Kids(TrailFromPanel, TrailHalo, TrailCapsule);
-        TrailFromPanel.Visibility = Visibility.Collapsed;
         TrailFromPanel.HorizontalAlignment = HorizontalAlignment.Left;
         TrailFromPanel.VerticalAlignment = VerticalAlignment.Top;
 
@@ -777,7 +803,6 @@ public partial class MainWindow
         HoverCaption.TextWrapping = TextWrapping.Wrap;
         WhyBand.Child = WhyBandText;
         MatchStrip.Child = MatchStripText;
-        MatchStrip.Visibility = Visibility.Collapsed;
         HoverImg.Stretch = Stretch.Uniform;
         ZoomHintPill.Child = new TextBlock { Text = "🔍 scroll to zoom", Margin = new Thickness(6, 1, 6, 1) };
         ZoomHintPill.HorizontalAlignment = HorizontalAlignment.Center;
@@ -789,11 +814,19 @@ public partial class MainWindow
         PopupPin.VerticalAlignment = VerticalAlignment.Top;
         HighlightLayer.IsHitTestVisible = false;
         FxLayer.IsHitTestVisible = false;
-        Kids(ImageBox, HoverImg, HighlightLayer, FxLayer, AskLayer, ZoomHintPill, PopupPin);
+        Kids(ImageBox, HoverImg, HighlightLayer, ZoomHintPill, PopupPin);
         Label(HideCorner, "✕", "Hide");
-        HideCorner.HorizontalAlignment = HorizontalAlignment.Right;
+        // The preview's own actions on the hovered block: copy it, rename it; and hide the panel.
+        var hoverCopy = new Button();
+        Label(hoverCopy, "⧉ Copy", "Copy this block");
+        hoverCopy.Click += HoverCopy_Click;
+        var hoverRename = new Button();
+        Label(hoverRename, "✎ Rename", "Rename this block");
+        hoverRename.Click += HoverRename_Click;
+        var hoverBar = Across(hoverCopy, hoverRename, HideCorner);
+        hoverBar.HorizontalAlignment = HorizontalAlignment.Right;
         HoverOverlay.Child = Kids(new DockPanel { Margin = new Thickness(10) },
-            Docked(HideCorner, Dock.Top), Docked(HoverChainBar, Dock.Top), Docked(HoverTitleText, Dock.Top), Docked(WhyBox, Dock.Top),
+            Docked(hoverBar, Dock.Top), Docked(HoverChainBar, Dock.Top), Docked(HoverTitleText, Dock.Top), Docked(WhyBox, Dock.Top),
             Docked(HoverFolderBar, Dock.Top), Docked(FileInfoPanel, Dock.Top), Docked(HoverCaption, Dock.Bottom),
             Docked(WhyBand, Dock.Bottom), Docked(MatchStrip, Dock.Bottom), ImageBox);
         HoverOverlay.Background = (Brush)FindResource("Surface");
@@ -803,7 +836,7 @@ public partial class MainWindow
         HoverOverlay.Margin = new Thickness(0);
         HoverOverlay.VerticalAlignment = VerticalAlignment.Top;
         HoverOverlay.Visibility = Visibility.Collapsed;
-        Overlay(HoverOverlay, 3, 3, 40);
+        Overlay(HoverOverlay, 0, 7, 40);   // the code sets its margins against the whole grid
         // The keyword card is a popup the code fills and places itself.
         LowerHost.Children.Add(KeywordPopup);
 
@@ -819,12 +852,17 @@ public partial class MainWindow
         WhyLayer.Children.Add(WhyCard);
         WhyLayer.IsHitTestVisible = false;
         Overlay(WhyLayer, 0, 7, 45);
+        // The window-wide layers: the pointer at a chain, the pin warning, the cards by the shelf
+        // (AskLayer), and the tile effects (FxLayer).
+        Overlay(ChainPointLayer, 0, 7, 41);
+        Overlay(PinWarnLayer, 0, 7, 42);
+        Overlay(AskLayer, 0, 7, 43);
+        Overlay(FxLayer, 0, 7, 44);
         TrailGhostImg.Width = 140;
         TrailGhost.Child = TrailGhostImg;
         TrailGhost.IsHitTestVisible = false;
         TrailGhost.HorizontalAlignment = HorizontalAlignment.Left;
         TrailGhost.VerticalAlignment = VerticalAlignment.Top;
-        TrailGhost.Visibility = Visibility.Collapsed;
         Overlay(TrailGhost, 0, 7, 46);
         ChainPickPark.Child = ChainPickChip;
         ChainPickPark.HorizontalAlignment = HorizontalAlignment.Left;
@@ -920,7 +958,28 @@ public partial class MainWindow
         var ghost = Bind(Text(null, "StageTitlePretty"), UIElement.VisibilityProperty, "GhostVis");
         ghost.SetValue(FrameworkElement.MarginProperty, new Thickness(8));
         ghost.SetValue(TextBlock.FontStyleProperty, FontStyles.Italic);
-        var body = Make(typeof(Grid), laneScroll, ghost);
+        // The sub-chain panel under the lane (a chain tile opened in place, or a peek), after the
+        // lane in tree order so the lane stays the first scroller the code finds.
+        var subLanePanel = Make(typeof(StackPanel));
+        subLanePanel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        var subLane = Bind(Make(typeof(ItemsControl)), ItemsControl.ItemsSourceProperty, "SubChainBlocks");
+        subLane.SetValue(ItemsControl.ItemTemplateProperty, (DataTemplate)FindResource("BlockTemplate"));
+        subLane.SetValue(ItemsControl.ItemsPanelProperty, new ItemsPanelTemplate(subLanePanel));
+        var subScroll = Make(typeof(ScrollViewer), subLane);
+        subScroll.Name = "subChainScroll";
+        subScroll.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
+        subScroll.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Disabled);
+        var subTitle = Bind(Text(null, "SubChainTitle"), TextBlock.ForegroundProperty, "SubChainBrush");
+        subTitle.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
+        var subBox = Make(typeof(Border), Make(typeof(StackPanel), subTitle, subScroll));
+        subBox.Name = "subChainBox";
+        subBox.SetValue(Border.BorderThicknessProperty, new Thickness(2));
+        subBox.SetValue(Border.CornerRadiusProperty, new CornerRadius(10));
+        subBox.SetValue(Border.PaddingProperty, new Thickness(8, 4, 8, 4));
+        subBox.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 4, 8, 4));
+        Bind(subBox, Border.BorderBrushProperty, "SubChainBrush");
+        Bind(subBox, UIElement.VisibilityProperty, "SubChainVis");
+        var body = Make(typeof(StackPanel), Make(typeof(Grid), laneScroll, ghost), subBox);
 
         // The header row: the nav and search seats on the left; the chain's own controls on the right.
         var nest = Text("🔗 Nest here");
@@ -935,6 +994,29 @@ public partial class MainWindow
         Bind(sent, FrameworkElement.ToolTipProperty, "SentTip");
         var sendParcel = RowButton("📤 Send ticked", PeerSendEnabled ? "UntickVis" : null, SendParcel_Click);
         if (!PeerSendEnabled) sendParcel.SetValue(UIElement.VisibilityProperty, Visibility.Collapsed);
+        // Save the stage: into the chain it came from, or as a new chain (asked, with Yes/No/a name).
+        var save = RowButton("💾 Save", "SaveIntoVis", StageSave_Click);
+        Bind(save, FrameworkElement.ToolTipProperty, "SaveIntoTip");
+        var saveAsk = Make(typeof(StackPanel), Text("Save as a new chain?"),
+            RowButton("Yes", null, SaveAskYes_Click), RowButton("No", null, SaveAskNo_Click),
+            RowButton("Name it…", null, StageSaveAs_Click));
+        saveAsk.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        Bind(saveAsk, UIElement.VisibilityProperty, "SaveAskVis");
+        // A bench (a playlist on the stage): its transport.
+        var phone = RowButton("📱", null, BenchPhone_Click);
+        Bind(phone, UIElement.OpacityProperty, "BenchPhoneOpacity");
+        Bind(phone, FrameworkElement.ToolTipProperty, "BenchPhoneTip");
+        var bench = Make(typeof(StackPanel), RowButton("⏮", null, BenchPrev_Click), RowButton("", null, BenchPlay_Click, labelPath: "BenchPlayGlyph"),
+            RowButton("⏹", null, BenchStop_Click), RowButton("⏭", null, BenchNext_Click), phone);
+        bench.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        Bind(bench, UIElement.VisibilityProperty, "BenchVis");
+        // An inactive chain's section opens and closes on the shelf.
+        var section = Text("▸ Open");
+        section.SetBinding(FrameworkElement.TagProperty, new Binding());
+        section.SetValue(FrameworkElement.CursorProperty, Cursors.Hand);
+        section.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+        Bind(section, UIElement.VisibilityProperty, "TypeTagVis");
+        section.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(StageSection_Click));
         var controls = Make(typeof(StackPanel),
             Tagged(typeof(Border), "StageHeadSlot"),
             Tagged(typeof(Border), "PickSlot"),
@@ -944,7 +1026,12 @@ public partial class MainWindow
             RowButton("➜ Move ticked", "UntickVis", MoveTicked_Click),
             RowButton("🎵 Play ticked", "UntickVis", PlayMusic_Click),
             sendParcel,
+            RowButton("🎛 Add to list", "UntickVis", AddToList_Click),
             RowButton("🎬 ＋ Producer", "StudioVis", AddProducer_Click),
+            RowButton("🎞 ＋ Assembler", "StudioVis", AddAssembler_Click),
+            RowButton("📋", "ActiveVis", ChainPaste_Click),
+            RowButton("", "UndoHideVis", StageUndoHide_Click, labelPath: "UndoHideText"),
+            save, saveAsk, bench, section,
             busy,
             RowButton("⏹ Stop", "BusyVis", StopChainWork_Click),
             nest);
@@ -958,9 +1045,25 @@ public partial class MainWindow
         header.SetValue(DockPanel.LastChildFillProperty, false);
         header.SetValue(DockPanel.DockProperty, Dock.Top);
         header.SetValue(FrameworkElement.MarginProperty, new Thickness(12, 18, 12, 4));
+        // The filter bar (a tick per category on the lane), yielding to the statement about the
+        // block under the mouse.
+        var chipBox = Make(typeof(CheckBox));
+        Bind(chipBox, ContentControl.ContentProperty, "Label");
+        chipBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.TwoWay });
+        chipBox.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 10, 0));
+        var chipsPanel = Make(typeof(WrapPanel));
+        var filters = Bind(Make(typeof(ItemsControl)), ItemsControl.ItemsSourceProperty, "FilterChips");
+        filters.SetValue(ItemsControl.ItemTemplateProperty, new DataTemplate { VisualTree = chipBox });
+        filters.SetValue(ItemsControl.ItemsPanelProperty, new ItemsPanelTemplate(chipsPanel));
+        Bind(filters, UIElement.VisibilityProperty, "FilterBarVis");
+        var statement = Bind(Text(null, "HoverStatement"), UIElement.VisibilityProperty, "HoverStatementVis");
+        statement.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+        var filterRow = Make(typeof(Grid), filters, statement);
+        filterRow.SetValue(DockPanel.DockProperty, Dock.Top);
+        filterRow.SetValue(FrameworkElement.MarginProperty, new Thickness(12, 0, 12, 4));
         var undoSlot = Tagged(typeof(Border), "UndoSlot");
         undoSlot.SetValue(DockPanel.DockProperty, Dock.Bottom);
-        var cardBody = Make(typeof(DockPanel), header, undoSlot, body);
+        var cardBody = Make(typeof(DockPanel), header, filterRow, undoSlot, body);
 
         var card = Tagged(typeof(Border), "CardBorder", cardBody);
         card.Name = "cardFrame";
@@ -977,10 +1080,33 @@ public partial class MainWindow
         Bind(title, UIElement.OpacityProperty, "TitleOpacity");
         title.SetBinding(FrameworkElement.TagProperty, new Binding());
         title.SetValue(FrameworkElement.CursorProperty, Cursors.Hand);
-        title.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(ChainDrag_Down));
-        title.AddHandler(UIElement.MouseMoveEvent, new MouseEventHandler(ChainDrag_Move));
+        Bind(title, UIElement.VisibilityProperty, "LabelVis");
+        // Press and drag the title to take the chain to a stage, the shelf or the favourites; click it to open it.
+        title.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(ChainTitle_DragArm));
+        title.AddHandler(UIElement.MouseMoveEvent, new MouseEventHandler(ChainTitle_DragStart));
         title.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(ChainTitle_Click));
-        var chipRow = Make(typeof(StackPanel), Text(null, "ChipGlyph"), title);
+        // The chip's glyph is the handle for nesting: drag it onto another chain.
+        var glyph = Text(null, "ChipGlyph");
+        glyph.SetBinding(FrameworkElement.TagProperty, new Binding());
+        glyph.SetValue(FrameworkElement.CursorProperty, Cursors.SizeAll);
+        glyph.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(ChainDrag_Down));
+        glyph.AddHandler(UIElement.MouseMoveEvent, new MouseEventHandler(ChainDrag_Move));
+        // The name box of a chain being named (a new one, or an unsaved one being saved).
+        var nameBox = Bind(Make(typeof(TextBox)), UIElement.VisibilityProperty, "NamingVis");
+        nameBox.SetValue(FrameworkElement.MinWidthProperty, 180.0);
+        nameBox.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+        nameBox.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler(BenchNameBox_TextChanged));
+        nameBox.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(BenchNameBox_Loaded));
+        nameBox.AddHandler(UIElement.KeyDownEvent, new KeyEventHandler(BenchNameBox_KeyDown));
+        nameBox.AddHandler(UIElement.LostKeyboardFocusEvent, new KeyboardFocusChangedEventHandler(BenchNameBox_LostFocus));
+        // The title's history (the chains this place showed before).
+        var history = Text("▾");
+        history.SetValue(FrameworkElement.CursorProperty, Cursors.Hand);
+        history.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+        history.SetValue(FrameworkElement.ToolTipProperty, "Chains shown here before");
+        history.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(TitleHistory_Press));
+        history.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(TitleHistory_Click));
+        var chipRow = Make(typeof(StackPanel), glyph, title, nameBox, history);
         chipRow.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
         var chip = Tagged(typeof(Border), "LegendChip", chipRow);
         chip.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Left);
@@ -1028,18 +1154,37 @@ public partial class MainWindow
         return template;
     }
 
-    /// <summary>The block tile's own buttons (BlockTemplate in App.xaml can't name the window's
-    /// handlers): the chain underline opens the block's chain, the remind button its quick remind.</summary>
+    /// <summary>The block tile's own parts (BlockTemplate in App.xaml can't name the window's
+    /// handlers): the chain rule opens the block's chain, the live tag plays, the keyword tag opens
+    /// the keyword card, the remind button the quick remind, a bench track's ✕ its removal.</summary>
     private void WireTemplateParts()
     {
         RootGrid.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((_, e) =>
         {
             if (e.OriginalSource is Button { Name: "quickRemindBtn" } b) QuickRemind_Click(b, e);
+            else if (e.OriginalSource is Button { Name: "keyTagBtn" } k) KeyTag_Click(k, e);
+            else if (e.OriginalSource is Button { Name: "benchRemoveBtn" } r) BenchTrackRemove_Click(r, e);
         }));
         RootGrid.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((_, e) =>
         {
             for (var d = e.OriginalSource as DependencyObject; d != null && d != RootGrid; d = SafeParent(d))
-                if (d is FrameworkElement { Name: "chainUnderline" } line) { ChainUnderline_Click(line, e); return; }
+            {
+                if (d is FrameworkElement { Name: "chainRule" } line) { ChainUnderline_Click(line, e); return; }
+                if (d is FrameworkElement { Tag: "LivePlay" } live) { LivePlay_Click(live, e); return; }
+                if (d is FrameworkElement { Tag: BlockVM }) return;
+            }
+        }));
+        // The keyword tag's hover: pointing back at it keeps its card, leaving it closes the card soon.
+        FrameworkElement? overKeyTag = null;
+        RootGrid.AddHandler(MouseMoveEvent, new MouseEventHandler((_, e) =>
+        {
+            var tag = e.OriginalSource as DependencyObject;
+            while (tag != null && tag is not Button { Name: "keyTagBtn" } && tag is not FrameworkElement { Tag: BlockVM }) tag = SafeParent(tag);
+            var now = tag is Button { Name: "keyTagBtn" } b ? b : null;
+            if (ReferenceEquals(now, overKeyTag)) return;
+            if (overKeyTag != null) KeyTag_Leave(overKeyTag, e);
+            overKeyTag = now;
+            if (now != null) KeyTag_Enter(now, e);
         }));
     }
 }
