@@ -110,12 +110,12 @@ public sealed class LibrarianFeed : Window
         Foot($"{followers.Count} look-alike{(followers.Count == 1 ? "" : "s")} followed your lesson.");
     }
 
-    public void ShowSummary(int newN, int done, List<string> pieces, DateTime at, string? extra, Action replay, Action close)
+    public void ShowSummary(int newN, int done, List<string> pieces, DateTime at, int newShelves, Action replay, Action close)
     {
         _tick.Stop(); _body.Children.Clear();
         _body.Children.Add(Line($"{newN:N0} new picture{(newN == 1 ? "" : "s")} since {at.ToLocalTime():g} — {done:N0} sorted.", 13.5, true));
         if (pieces.Count > 0) _body.Children.Add(Line("Shelves: " + string.Join(", ", pieces.Take(8)), 12, false));
-        if (!string.IsNullOrEmpty(extra)) _body.Children.Add(Line(extra!, 12, false));
+        if (newShelves > 0) _body.Children.Add(Line($"{newShelves:N0} new shel{(newShelves == 1 ? "f" : "ves")} made.", 12, false));
         var row = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         row.Children.Add(Btn("▶ Show me", replay));
         row.Children.Add(Btn("Later", close));

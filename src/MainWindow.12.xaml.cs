@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         var blocks = _store.BlocksAfter(Math.Max(0L, _store.MaxBlockId() - 40L)).Where(b => !Block.IsMachinery(b.Proc))
             .TakeLast(2).ToList();
         if (blocks.Count == 0) return "no blocks";
-        ShowGeminiCard(blocks, streaming: false);
+        ShowGeminiCard(blocks, false);
         try
         {
             var card = _geminiCard!;

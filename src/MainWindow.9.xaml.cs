@@ -287,7 +287,7 @@ namespace Recall
                 foreach (var (id, oldPath, newPath) in moved)
                 {
                     if (already.Contains(newPath)) { shared++; Log.Write($"[refind] block {id}: its file moved to {newPath}, which already has its own block — left as it is"); continue; }
-                    var b = _store.GetBlocksByIds(new() { id }).FirstOrDefault();
+                    var b = _store.GetBlocksByIds(new List<long> { id }).FirstOrDefault();
                     // This re-reads the block and skips it if its target changed since the scan,
                     // so a newer edit is not overwritten.
                     if (b is null || !string.Equals(b.Target, oldPath, StringComparison.Ordinal)) continue;

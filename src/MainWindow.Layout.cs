@@ -586,18 +586,10 @@ public partial class MainWindow
     private void LayOutSettings()
     {
         // The pills run in the order of the cards (10, phone, peers, 5); each carries its card's key.
-        var cards = new (string Key, string Text, Border Card)[]
-        {
-            ("summon", "⇤ Summon", SetCardSummon), ("myfiles", "📁 My files", SetCardMyFiles), ("update", "⟳ Update", SetCardUpdate),
-            ("pro", "💎 Pro", SetCardPro), ("menus", "☰ Menus", SetCardMenus), ("tasks", "✔ Tasks", SetCardTasks),
-            ("startup", "⏻ Startup", SetCardStartup), ("privacy", "🔒 Privacy", SetCardPrivacy), ("app", "▣ App", SetCardApp),
-            ("email", "✉ Email", SetCardEmail), ("phone", "📱 Phone", SetCardPhone), ("peers", "📡 Peers", SetCardPeers),
-            ("feed", "☀ Feed", SetCardFeed), ("cloud", "☁ Cloud", SetCardCloud), ("locations", "📂 Locations", SetCardLocations),
-            ("backups", "💾 Backups", SetCardBackups), ("connections", "🔌 Connections", SetCardConnections),
-        };
+        var cards = SettingsCards();
         var pills = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
         var order = SettingsPillsLead.Concat(new[] { PillPhone, PillPeers }).Concat(SettingsPillsTail).ToArray();
-        for (int i = 0; i < order.Length && i < cards.Length; i++)
+        for (int i = 0; i < order.Length && i < cards.Count; i++)
         {
             order[i].Tag = cards[i].Key;
             Label(order[i], cards[i].Text);

@@ -667,17 +667,13 @@ public partial class MainWindow
         Log.Write("[help] ▶ " + path);
     }
 
-    /// <summary>The music face's top bar: back/forward through the chains played, the list's
-    /// name (click to rename) and the way to every list.</summary>
+    /// <summary>The music face's top bar: the list's name (click to rename) and the way to every
+    /// list (EnsureMusicTrailBtns adds back/forward through the chains played).</summary>
     FrameworkElement BuildListBar(double k, double bar)
     {
         var dock = new DockPanel { LastChildFill = true, Height = bar, VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(6 * k, 4 * k, 6 * k, 0) };
         Grid.SetColumnSpan(dock, 4);
-        _musicBackBtn = CornerBtn("‹", "Back to the chain before", "#F0F0F4", "#33FFFFFF", () => MusicTrailStep(-1));
-        _musicFwdBtn = CornerBtn("›", "Forward to the next chain", "#F0F0F4", "#33FFFFFF", () => MusicTrailStep(1));
-        dock.Children.Add(_musicBackBtn);
-        dock.Children.Add(_musicFwdBtn);
         var lists = HeaderPill("☰ LISTS", "Every music list", k, () => ShowAllMusicLists());
         DockPanel.SetDock(lists, Dock.Right);
         dock.Children.Add(lists);

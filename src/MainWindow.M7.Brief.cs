@@ -106,10 +106,15 @@ public partial class MainWindow
     // ── settings ──
 
     /// <summary>The settings cards: the key a card's pill carries in its Tag, and its title.</summary>
-    private static List<(string, string)> SettingsCards() => new()
+    /// <summary>The settings cards in pill order (ten, phone, peers, five): key, card, pill label.</summary>
+    private List<(string Key, Border Card, string Text)> SettingsCards() => new()
     {
-        ("pro", "💎 Pro"), ("privacy", "🔒 Privacy"), ("never", "🚫 Never record"), ("peers", "📡 Peers"),
-        ("phone", "📱 Phone"), ("startup", "⏻ Start with Windows"), ("usage", "📡 Check-in"), ("sound", "🔔 Sounds"),
+        ("summon", SetCardSummon, "⇤ Summon"), ("myfiles", SetCardMyFiles, "📁 My files"), ("update", SetCardUpdate, "⟳ Update"),
+        ("pro", SetCardPro, "💎 Pro"), ("menus", SetCardMenus, "☰ Menus"), ("tasks", SetCardTasks, "✔ Tasks"),
+        ("startup", SetCardStartup, "⏻ Startup"), ("privacy", SetCardPrivacy, "🔒 Privacy"), ("app", SetCardApp, "▣ App"),
+        ("email", SetCardEmail, "✉ Email"), ("phone", SetCardPhone, "📱 Phone"), ("peers", SetCardPeers, "📡 Peers"),
+        ("feed", SetCardFeed, "☀ Feed"), ("cloud", SetCardCloud, "☁ Cloud"), ("locations", SetCardLocations, "📂 Locations"),
+        ("backups", SetCardBackups, "💾 Backups"), ("connections", SetCardConnections, "🔌 Connections"),
     };
 
     private void TrailResize_Tick(object? sender, EventArgs e)

@@ -100,7 +100,7 @@ public partial class MainWindow
     private void LandedBeacon(string chainName, bool withSound = true)
     {
         try { if (withSound) CaptureSound.Play(); } catch { }
-        TabBurst("✓ " + (chainName.Length > 22 ? chainName[..21] + "…" : chainName), true, 0);
+        ShowTabBeacon("✓ " + (chainName.Length > 22 ? chainName[..21] + "…" : chainName), true, 0);
     }
 
     private static string SanitizeFileName(string name)

@@ -430,6 +430,7 @@ public partial class MainWindow
         var badge = _llBadge;
         _llBadge = null;
         _llAnchor = null;
+        RightClickClaim.Release();
         try { badge?.Close(); } catch (Exception ex) { Log.Write("[zalvemex] badge close: " + ex.Message); }
         if (_llHidGui)
         {

@@ -438,7 +438,7 @@ public partial class MainWindow : Window
             { if (!string.IsNullOrEmpty(blocks[k].Target) && File.Exists(blocks[k].Target)) above.Insert(0, blocks[k]); continue; }
             // Any other "__"-prefixed proc is machinery and never becomes content, and neither do
             // factory artifacts.
-            if (blocks[k].Proc.StartsWith("__") || IsFactoryArtifact(blocks[k])) continue;      // machinery, not content
+            if (blocks[k].Proc.StartsWith("__") || IsFactoryArtifact(blocks[k], true)) continue;      // machinery, not content
             above.Insert(0, blocks[k]);
         }
         if (above.Count == 0) return "🎬 Nothing above the producer to render — add blocks first.";

@@ -435,7 +435,7 @@ public partial class MainWindow
 
             _secondPlaylistId = 0;
         }
-        OpenSecondChain(vm.HomeChainId, scrollTo: 0, flash: true);
+        OpenSecondChain(vm.HomeChainId, 0, true);
     }
 
     /// <summary>Gently point the • at a chain's rail row. sticky = destination marker

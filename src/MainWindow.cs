@@ -314,7 +314,7 @@ public partial class MainWindow
         }
         // swapFirst is passed through to AddBlockToTypedPlaylist; if the add is refused, no
         // animation or reload happens.
-        if (!AddBlockToTypedPlaylist(pl, src, swapFirst: true)) return;
+        if (!AddBlockToTypedPlaylist(pl, src, true)) return;
         Log.Write($"[bench] click → fly-in: block {src.Id} \"{Trunc(src.Title, 40)}\" → playlist {pl.Id} \"{Trunc(pl.Title, 40)}\"");
         // The stage may be scrolled away or minimised — nothing to fly to: the Bench still did the work.
         if (srcTile == null || !srcTile.IsVisible || !SecondHost.IsVisible)
@@ -496,7 +496,7 @@ public partial class MainWindow
                 return id;
             }, () => Status.Text = copy ? "⧉ Copy cancelled — nothing copied." : "⇢ Move cancelled — nothing moved.",
                () => Status.Text = copy ? "⧉ They're already there — nothing copied." : "⇢ They're already there — nothing moved.",
-               fromChain, shortcutAllowed: true, copyOnly: copy);
+               fromChain, moveMode: true, copyMode: copy);
             // ids is never empty here, because the empty case already returned with the tick
             // prompt.
             var cardFirst = _store.GetBlock(ids[0]);

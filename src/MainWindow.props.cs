@@ -187,7 +187,7 @@ public partial class MainWindow
         }
         ScoutSay(run, "☁ Gemini is picking the best part…");
         var askParts = new List<GeminiClient.Part> { new(askText.ToString()) };
-        var thumb = await web.ShotAsync(null, fullPage: true, ct);
+        var thumb = await web.ShotAsync(null, true, ct);
         if (thumb is {Length: > 0}) askParts.Add(new GeminiClient.Part(null, thumb, "image/jpeg"));
         var picked = ScoutJson.Parse(await ScoutAskAsync(key, ScoutPickSystem, askParts, ct));
         // With no usable reply, section 0 and confidence 0 fall through to the "nothing fits" path
@@ -225,7 +225,7 @@ public partial class MainWindow
             sectionText = ScoutJson.Str(pl, "text");
             // Height is capped at 2400 px so a very tall section doesn't make an oversized shot.
             var px = ScoutJson.Num(pl, "x"); var py = ScoutJson.Num(pl, "y"); var pw = ScoutJson.Num(pl, "w"); var ph = Math.Min(ScoutJson.Num(pl, "h"), 2400.0);
-            if (pw > 4 && ph > 4) try { sectionPng = await web.ShotAsync(new Rect(Math.Max(0, px), Math.Max(0, py), pw, ph), fullPage: false, ct); } catch (OperationCanceledException) { throw; } catch (Exception e) { Log.Write("[scout] shot: " + e.Message); }
+            if (pw > 4 && ph > 4) try { sectionPng = await web.ShotAsync(new Rect(Math.Max(0, px), Math.Max(0, py), pw, ph), false, ct); } catch (OperationCanceledException) { throw; } catch (Exception e) { Log.Write("[scout] shot: " + e.Message); }
         }
         var htmlJson = "";
         if (picker is not null && await web.EvalStringAsync(picker, ct) == "ok") {

@@ -383,7 +383,7 @@ namespace Recall
 
             // If this run has no source tile (a timed auto-advance), there's no comet to wait
             // for — the window flies in right away.
-            if (srcTile == null) { OpenSecondChain(chainId, vm.Source.Id, launch: true); return; }
+            if (srcTile == null) { OpenSecondChain(chainId, vm.Source.Id, true); return; }
 
             // what do we know this run? the color of the chain receiving the block, and whether
             // its second window is already up.

@@ -30,6 +30,46 @@ public static class RightClickClaim
 
     public static void PauseFollow(bool on) => FollowPaused = on;
 
+    const int WM_RBUTTONDOWN = 0x0204, WM_RBUTTONUP = 0x0205;
+    [StructLayout(LayoutKind.Sequential)] struct MSLLHOOKSTRUCT { public int X, Y, MouseData, Flags, Time; public IntPtr Extra; }
+    static IntPtr _ringHook;
+    static HookProc? _ringProc;
+    static Action<int, int>? _onRight;
+
+    /// <summary>Claims every right click while the ZalveMex capture is on: the click never reaches the
+    /// app behind, and its screen point goes to <paramref name="onRightClick"/>. Installed on the
+    /// badge's thread (<paramref name="hwnd"/> is the badge); <see cref="Release"/> lets go.</summary>
+    public static void Install(nint hwnd, Action<int, int> onRightClick)
+    {
+        _onRight = onRightClick;
+        if (_ringHook != IntPtr.Zero) return;
+        _ringProc = OnRight;
+        using var me = Process.GetCurrentProcess();
+        _ringHook = SetWindowsHookEx(WH_MOUSE_LL, _ringProc, GetModuleHandle(me.MainModule?.ModuleName), 0);
+        if (_ringHook == IntPtr.Zero) Log.Write("[claim] right-click hook refused: " + Marshal.GetLastWin32Error());
+    }
+
+    public static void Release()
+    {
+        _onRight = null;
+        if (_ringHook != IntPtr.Zero) { UnhookWindowsHookEx(_ringHook); _ringHook = IntPtr.Zero; }
+    }
+
+    static IntPtr OnRight(int code, IntPtr wParam, IntPtr lParam)
+    {
+        if (code >= 0 && _onRight is { } go && ((int)wParam == WM_RBUTTONDOWN || (int)wParam == WM_RBUTTONUP))
+        {
+            if ((int)wParam == WM_RBUTTONUP)
+            {
+                var m = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
+                LastCarriedAt = Environment.TickCount64;
+                go(m.X, m.Y);
+            }
+            return (IntPtr)1;
+        }
+        return CallNextHookEx(_ringHook, code, wParam, lParam);
+    }
+
     /// <summary>Swallow the next left button-up anywhere (within 3 s), then let go of the mouse.</summary>
     public static void EatNextLeftUp()
     {
