@@ -2,6 +2,10 @@ using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
+// Many tests point process-wide environment (ZALVEMEX_DATA_DIR, ZALVEMEX_RELAY, XDG_DATA_HOME) at
+// their own folders: the classes run one at a time so none sees another's setting.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Recall.Tests;
 
 static class TestPorts
