@@ -46,8 +46,9 @@ public class PhotoTests
 
     static string Write(string name, byte[] bytes)
     {
-        // Not under /tmp: a temp folder is where app clutter lives, so the judge would refuse it.
-        var dir = Path.Combine(AppContext.BaseDirectory, "photos", Guid.NewGuid().ToString("N"));
+        // Not under a temp or cache folder (where app clutter lives, so the judge would refuse it),
+        // wherever the tests themselves were built: a folder in the home directory.
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "recall-test-photos", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         var p = Path.Combine(dir, name);
         File.WriteAllBytes(p, bytes);
