@@ -24,7 +24,7 @@ public partial class MainWindow : Window
 
     // "Ask about these" — sends the question and the selected blocks either to a free AI or to
     // Gemini with YOUR key, stored locally. Nothing is sent until you press Ask.
-    private async void AskGemini()
+    private async Task AskGemini()
     {
         // Only one question at a time; the finally block resets _busy on every exit path,
         // including cancellation and errors.

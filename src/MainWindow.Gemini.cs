@@ -611,108 +611,22 @@ public partial class MainWindow
         bool busy = false;
         string lastAnswer = "";
         string? lastPdf = null;
-        System.Threading.CancellationTokenSource? cts = null;
-
-        void Say(string text) { errText.Text = text; errText.Visibility = Visibility.Visible; }
-
-        // Ask about the blocks: Gemini on your key (words, pictures and PDFs), or a free AI on
-        // the Kilo Gateway (words only); the answer is shown, made into a PDF and saved as a block.
+        // Ask about the blocks through 71's AskGemini: the card's controls and choices are handed
+        // to it, and its answer and PDF come back for the copy and PDF buttons.
         async Task GeminiGoAsync(List<Block> about, bool freeAi)
         {
             if (busy) return;
-            errText.Visibility = Visibility.Collapsed;
-            string q = ask.Text.Trim();
-            if (q.Length == 0) { Say("Type a question first — or tap one of the ideas under the box."); ask.Focus(); return; }
-            string? key = null;
-            if (!freeAi)
-            {
-                if (keyBox.Text.Trim().Length > 0)
-                {
-                    _store.SetSetting("geminiApiKey", keyBox.Text.Trim());
-                    _store.SetSetting("gemini:model", "");
-                    _store.SetSetting("gemini:flashes", "");
-                    Log.Write("[gemini] key saved");
-                }
-                key = GeminiClient.KeyFrom(_store);
-                if (key is null)
-                {
-                    keyPanel.Visibility = Visibility.Visible;
-                    Say("Paste your free Gemini key first (step 2).");
-                    keyBox.Focus();
-                    return;
-                }
-            }
             busy = true;
-            cts?.Cancel();
-            var mine = cts = new System.Threading.CancellationTokenSource();
-            askBtnText.Text = "✦  Reading…";
-            askBtn.Opacity = 0.75;
-            answerBox.Visibility = Visibility.Visible;
-            answerHead.Text = $"{(freeAi ? "✦  A FREE AI IS READING " : "✦  GEMINI IS READING ")}{(about.Count == 1 ? "1 BLOCK" : $"{about.Count} BLOCKS")}…";
-            answerText.Text = "";
-            answerHead.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0.35, TimeSpan.FromMilliseconds(650)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever });
-            var sw = System.Diagnostics.Stopwatch.StartNew();
             try
             {
-                string answer; string model = "";
-                if (freeAi)
-                {
-                    var (text, modelUsed, err) = await KiloGateway.AskAsync(GeminiSystem, FreeAiText(about, q), mine.Token);
-                    if (mine.IsCancellationRequested) return;
-                    if (text is null)
-                    {
-                        answerBox.Visibility = Visibility.Collapsed;
-                        Say("The free AI didn't answer just now — free models get busy. Press Ask again in a moment.");
-                        Log.Write($"[free-ai] no answer in {sw.ElapsedMilliseconds} ms: {err}");
-                        return;
-                    }
-                    answer = text;
-                    model = modelUsed.Contains('/') ? modelUsed[(modelUsed.IndexOf('/') + 1)..].Replace(":free", "") : modelUsed;
-                }
-                else
-                {
-                    var parts = await Task.Run(() => GeminiParts(about, q), mine.Token);
-                    answer = await GeminiClient.AskAsync(key!, _store, GeminiSystem, parts, mine.Token);
-                }
-                if (mine.IsCancellationRequested) return;
-                lastAnswer = answer;
-                answerHead.BeginAnimation(OpacityProperty, null);
-                answerHead.Opacity = 1;
-                lastPdf = await Task.Run(() => MakeAnswerPdf(q, answer, about, freeAi ? $"a free AI ({model})" : "Google Gemini"));
-                long newId = SaveGeminiAnswer(q, answer, about, out string topic, freeAi ? model : null, lastPdf);
-                string by = freeAi ? $"FREE AI · {model.ToUpperInvariant()}" : who;
-                answerHead.Text = newId > 0
-                    ? $"✦  {by} · {sw.Elapsed.TotalSeconds:0.#} s · SAVED AS A BLOCK IN “{Trunc(topic, 30).ToUpperInvariant()}”"
-                    : $"✦  {by} · {sw.Elapsed.TotalSeconds:0.#} s";
-                RenderMarkdownLite(answerText, answer);
-                keyPanel.Visibility = Visibility.Collapsed;
-                changeKey.Visibility = freeAi ? Visibility.Collapsed : Visibility.Visible;
-                copyBtn.Visibility = againBtn.Visibility = Visibility.Visible;
-                pdfBtn.Visibility = lastPdf != null ? Visibility.Visible : Visibility.Collapsed;
-                Log.Write($"{logTag} asked about {about.Count} block(s){(freeAi ? $" via {model}" : "")} in {sw.ElapsedMilliseconds} ms → {answer.Length} chars, saved as block {newId}");
+                (_blocks, _free, _who, _logTag) = (about, freeAi, who, logTag);
+                (_ask, _keyBox, _keyPanel, _askBtn, _askBtnText) = (ask, keyBox, keyPanel, askBtn, askBtnText);
+                (_answerBox, _answerHead, _answerText, _errText) = (answerBox, answerHead, answerText, errText);
+                (_changeKey, _copyBtn, _pdfBtn, _againBtn) = (changeKey, copyBtn, pdfBtn, againBtn);
+                await AskGemini();
+                (lastAnswer, lastPdf) = (_lastAnswer, _lastPdf);
             }
-            catch (OperationCanceledException) { }
-            catch (GeminiClient.GeminiException ge)
-            {
-                answerBox.Visibility = Visibility.Collapsed;
-                Say(ge.Message);
-                if (ge.Kind == "key") { keyPanel.Visibility = Visibility.Visible; keyBox.Focus(); }
-                Log.Write($"[gemini] {ge.Kind}: {ge.Message}");
-            }
-            catch (Exception ex)
-            {
-                answerBox.Visibility = Visibility.Collapsed;
-                Say("Something went wrong talking to Gemini — " + ex.Message);
-                Log.Write("[gemini] ask: " + ex);
-            }
-            finally
-            {
-                busy = false;
-                askBtnText.Text = "✦  Ask";
-                askBtn.Opacity = 1;
-                answerHead.BeginAnimation(OpacityProperty, null);
-                answerHead.Opacity = 1;
-            }
+            finally { busy = false; }
         }
 
         // Copy the answer: its words, or (asPdf) its PDF as a file on the clipboard; the button
