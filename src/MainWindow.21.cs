@@ -570,6 +570,7 @@ public partial class MainWindow : Window
             e.Handled = true;
             StopTour("a click");
         };
+        PreviewKeyDown += (_, e) => { if (TourKey(e.Key)) e.Handled = true; };
     }
 
     /// <summary>

@@ -1156,6 +1156,7 @@ public partial class MainWindow
             if (e.OriginalSource is Button { Name: "quickRemindBtn" } b) QuickRemind_Click(b, e);
             else if (e.OriginalSource is Button { Name: "keyTagBtn" } k) KeyTag_Click(k, e);
             else if (e.OriginalSource is Button { Name: "benchRemoveBtn" } r) BenchTrackRemove_Click(r, e);
+            else if (e.OriginalSource is Button { Name: "sendToBtn" } s) SendTo_Click(s, e);
         }));
         RootGrid.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((_, e) =>
         {
@@ -1177,6 +1178,18 @@ public partial class MainWindow
             if (overKeyTag != null) KeyTag_Leave(overKeyTag, e);
             overKeyTag = now;
             if (now != null) KeyTag_Enter(now, e);
+        }));
+        // The SEND TO chip's hover opens the send-to card; leaving it lets the card close soon.
+        FrameworkElement? overSendTo = null;
+        RootGrid.AddHandler(MouseMoveEvent, new MouseEventHandler((_, e) =>
+        {
+            var d = e.OriginalSource as DependencyObject;
+            while (d != null && d is not Button { Name: "sendToBtn" } && d is not FrameworkElement { Tag: BlockVM }) d = SafeParent(d);
+            var now = d as Button;
+            if (ReferenceEquals(now, overSendTo)) return;
+            if (overSendTo != null) SendTo_Leave(overSendTo, e);
+            overSendTo = now;
+            if (now != null) SendTo_Enter(now, e);
         }));
     }
 }

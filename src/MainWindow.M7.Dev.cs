@@ -192,16 +192,21 @@ public partial class MainWindow
     }
 
     /// <summary>dev:judge — every recent search re-run, with how many hits each gets now (a words
-    /// suffix "…off" leaves that part out: semoff, picoff).</summary>
+    /// suffix "…off" switches that search switch off for the run: gateoff, subjectoff, alloff…).</summary>
     private async void SearchJudgeAsync(string? off)
     {
         var queries = (_store.GetSetting("searchHistory") ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries).Take(20).ToList();
         if (queries.Count == 0) { Log.Write("[judge] no searches to judge"); return; }
-        foreach (var q in queries)
+        bool switched = off != null && SetSearchSwitch(off, false);
+        try
         {
-            var hits = await Task.Run(() => HybridSearch(q));
-            Log.Write($"[judge] \"{q}\" → {hits.Count} hit(s){(off != null ? $" ({off} off)" : "")}: " + string.Join(" · ", hits.Take(5).Select(h => Trunc(h.Title ?? "", 30))));
+            foreach (var q in queries)
+            {
+                var hits = await Task.Run(() => HybridSearch(q));
+                Log.Write($"[judge] \"{q}\" → {hits.Count} hit(s){(off != null ? $" ({off} off)" : "")}: " + string.Join(" · ", hits.Take(5).Select(h => Trunc(h.Title ?? "", 30))));
+            }
         }
+        finally { if (switched) SetSearchSwitch(off!, true); }
         Status.Text = $"⚖ {queries.Count} search(es) judged — see the log.";
     }
 

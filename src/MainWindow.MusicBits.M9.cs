@@ -29,6 +29,7 @@ public partial class MainWindow
         if (_musicNow != null) _musicNow.Text = string.IsNullOrWhiteSpace(track.Title) ? "♪" : ListName(track.Title);
         if (_musicArtist != null) _musicArtist.Text = SongArtists(track).Artist;
         if (_musicFloat != null && _musicBlock != null) _musicFloat.Title = ListName(_musicBlock.Title) + " — " + ListName(track.Title);
+        PaintTrackArt(track);
     }
 
     /// <summary>The song count badge on the player's header.</summary>
