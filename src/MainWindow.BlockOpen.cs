@@ -423,6 +423,14 @@ public partial class MainWindow
             JumpToOwningChain(vm);
             return;
         }
+        // A web grab opens here, in its own viewer, at 100%.
+        if (vm.Source.AppName == "Web grab" && File.Exists(vm.Source.Target ?? "") && OpenWebGrab(vm.Source))
+        {
+            HideHover();
+            Status.Text = $"Opened \"{vm.Source.Title}\".";
+            JumpToOwningChain(vm);
+            return;
+        }
         if (BlockOpener.Open(vm.Source))
         {
             HideHover();

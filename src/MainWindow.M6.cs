@@ -818,16 +818,19 @@ public partial class MainWindow
             return b;
         }
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
-        buttons.Children.Add(B("Cancel", false, false));
+        var cancel = B("Cancel", false, false);
+        buttons.Children.Add(cancel);
         buttons.Children.Add(B("Save with no time", true, true));
         buttons.Children.Add(B("Pick a time →", true, false));
         w.Content = new StackPanel
         {
             Margin = new Thickness(18),
-            Children = { new TextBlock { Text = "⏰ What should I remind you about?", FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) }, box, buttons },
+            Children = { new TextBlock { Text = "⏰ What should I remind you about?", FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) }, box, ReminderCaptureRow(w, box, cancel), buttons },
         };
         w.Loaded += (_, _) => { box.Focus(); box.CaretIndex = box.Text.Length; };
-        return w.ShowDialog() == true ? (box.Text.Trim(), noTime) : ("", false);
+        if (w.ShowDialog() == true) return (box.Text.Trim(), noTime);
+        // Closed after a box was captured: the box is kept as a no-time reminder note.
+        return _reminderShotPath != null ? (box.Text.Trim() is { Length: > 0 } t ? t : "📸 Captured box", true) : ("", false);
     }
 }
 

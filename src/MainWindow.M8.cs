@@ -274,7 +274,7 @@ public partial class MainWindow
             if (scope == DeleteScope.Chain)
             {
                 if (ctxId > 0) w._store.RemoveBlocksFromChain(ctxId, ids);
-                else if (libOnly) foreach (var vm in libSel) w.LibRailRemove(vm);
+                else if (libOnly) w.LibRailRemoveMany(libSel);
                 Log.Write($"[delete] {ids.Count} block(s) taken off \"{ctxName}\" (kept in memory)");
                 w.Status.Text = $"Removed {ids.Count} block{(ids.Count == 1 ? "" : "s")} from “{ctxName}” — still in your memory.";
             }

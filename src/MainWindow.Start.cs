@@ -24,6 +24,8 @@ public partial class MainWindow
         StartParts2To20();
         ChainList.ItemsSource = _chains;
         PreviewMouseWheel += Window_PreviewMouseWheel;
+        // Ctrl+V outside a text field pastes onto the chain the next drop lands in.
+        KeyDown += (_, e) => { if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control && !TypingInAField()) { e.Handled = true; PasteClipboardToChain(ActiveDropChainId()); } };
         WireBlockCards();
         HoverOverlay.MouseEnter += HoverOverlay_MouseEnter;
         HoverOverlay.MouseLeave += HoverOverlay_MouseLeave;
@@ -93,7 +95,7 @@ public partial class MainWindow
         pulse.Tick += (_, _) => { if (!Pulse.Off(_store)) Pulse.SendIfDue(_store, UsagePayload); };
         pulse.Start();
         // The new-file sentry: files that appear under the index roots are indexed as they land.
-        _feed = new DailyFeed(_store, ThumbnailLater, ReloadIfSlidOut);
+        _feed = new DailyFeed(_store, ThumbnailLater, ReloadIfSlidOut, SuggestForFeed);
         _feed.Start();
         // The capture tab on the left edge of the home screen (click: capture chooser; drag: another screen).
         _tab = new EdgeTab(this);

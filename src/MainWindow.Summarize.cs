@@ -296,6 +296,7 @@ public partial class MainWindow
         list.Children.Add(new TextBlock { Text = "✦  SMART CHAINS — BUILT FOR YOU", FontSize = 10.5, FontWeight = FontWeights.Black, Foreground = Ui.Brush("#7D8BA6"),
             Margin = new Thickness(12, 4, 0, 6) });
         var (sentLine, laterLine, listsLine) = FavoriteLines(); // what each list holds — as this build computes it
+        list.AddLine("yesterdayswork", FavRow("\uE81C", "#0E9F6E", "#2F6FE4", "Yesterday's Work", "the files, sites and programs you really spent time in", WorkLine(), () => ShowYesterdaysWork(false)));
         list.AddLine("sent", FavRow("\uE715", "#2D6CDF", "#5B3FE0", "Sent", "every email you sent, newest first", sentLine, ShowSentOnFirst));
         list.AddLine("reminders", FavRow("\uE823", "#FFB43C", "#F2683A", "Reminders", "what's coming, soonest first", laterLine, () => ShowReminders_Click(this, new RoutedEventArgs())));
         list.AddLine("musiclists", FavRow("\uE8D6", "#43B02A", "#0E9F6E", "Music Chains", "all your music chains, on the 1st", listsLine, () => ShowAllMusicLists()));
