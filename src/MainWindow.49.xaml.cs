@@ -51,6 +51,7 @@ public partial class MainWindow : Window
     {
         _relatedDropped.Clear(); _relatedDroppedFrom = null; // a fresh trash supersedes an older undoable pull-out
         PruneViewStops(ids);
+        LibRailDrop(ids);   // trashed blocks leave the Librarian's suggestions too
         // Drops are recorded only while a result view is open; the clear above still runs, so an
         // older pull-out can never be put back after a new trash.
         if (_related is not var (q, blocks, query) || ids.Count == 0) return;

@@ -53,12 +53,9 @@ public partial class MainWindow
         Loaded -= MainWindow_Loaded;
         BootMark("window: loaded");
         _edgeHwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-        RebaseAfterRestoreIfNeeded();
         LoadSettingsCard();
         ApplyCloudRoots(false);
-        RenameMusicRegistries();
         CleanLeftoverMix();
-        SeedDemoChainsOnce();
         LinkOldReceipts();
         MigrateEmailReceipts();
         LoadStage();
