@@ -141,7 +141,8 @@ public partial class MainWindow : Window
     {
         _ = Task.Run(() =>
         {
-            try { _libTotals = BgStore.Use(s => s.LibTotals()); }
+            // Once every picture has been read, the feed speaks of the library as cataloged.
+            try { _libTotals = BgStore.Use(s => { var t = s.LibTotals(); if (t.Item2 > 0 && t.Item1 >= t.Item2) s.SetSetting("liblive:cataloged", "1"); return t; }); }
             catch { }
         });
         return _libTotals;

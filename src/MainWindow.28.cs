@@ -24,6 +24,7 @@ public partial class MainWindow
         // Clears any cancel left over from a previous run, so that stale flag can't stop this one.
         // The Busy and FFmpeg checks above return before this line, so they never touch the flag.
         VideoKit.ResetCancel();                       // fresh run — a cancel only applies to it
+        _store.SetSetting("factory:used", "1");       // the usage check-in's factory flag
 
         // Re-assemble: clear the previous run's outputs first (the assembler block itself is kept).
         string atag = $"assembler:{assemblerId}";

@@ -664,6 +664,7 @@ public partial class MainWindow
         if (path == null) { Status.Text = $"📖 “{Trunc(b.Title ?? "", 40)}” — its video file isn't here."; return; }
         var fv = new FloatingVideo(path, TimeSpan.Zero, true, b.Title ?? Path.GetFileNameWithoutExtension(path));
         fv.Show();
+        _store.SetSetting("help:watched:" + b.Id, "1");   // the shelf's ✓ watched
         Log.Write("[help] ▶ " + path);
     }
 
@@ -1046,6 +1047,7 @@ public partial class MainWindow
         _siteSeen.Clear();
         _sitePendingUrl = null;
         _siteWatch = true;
+        _store.SetSetting("siteWatch:used", "1");   // the usage check-in's siteWatch flag
         UpdateRecordButton();
         SetGutterStop(true);
         Status.Text = $"🌐 Site watching — each site you open lands in \"{_store.GetChain(_siteWatchChainId)?.Title ?? "chain"}\". ⏹ Stop ends it.";
