@@ -1127,6 +1127,11 @@ public partial class MainWindow
             _audioTap.Start(dir);
             _recBorder = new RecordBorder(r);
             _recBorder.Show();
+            // The on-screen ⏹ STOP (never in the take) and what was playing when the recording began.
+            _recStop = new StopOverlay(r, 0, null);
+            _recStop.StopRequested += StopOngoingCapture;
+            _recStop.Show();
+            _ = Task.Run(ProtectedStreamInView).ContinueWith(t => Dispatcher.BeginInvoke(() => { if (_screenRec != null && t.IsCompletedSuccessfully) _recWatching = t.Result; }));
             UpdateRecordButton();
             SetGutterStop(true);
             Status.Text = "🎥 Recording the screen with its sound — ⏹ Stop saves it into the chain.";

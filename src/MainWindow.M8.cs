@@ -392,17 +392,23 @@ public partial class MainWindow
         Log.Write($"[capture] block {blockId} moved from chain {fromChain} to {toChain}");
     }
 
-    /// <summary>After a shot of a browser, the page's address becomes the block's target (off the
-    /// UI thread), so clicking the block opens the page.</summary>
+    /// <summary>After a shot of a program, what it shows becomes the block's target (off the UI
+    /// thread): a browser's page address, Explorer's selected item, or the open file the window's
+    /// title names — so clicking the block opens it again.</summary>
     private void ResolveTargetInBackground(Block block)
     {
-        if (!string.IsNullOrEmpty(block.Target) || block.Hwnd == 0 || !UrlGrabber.IsBrowser(block.Proc)) return;
+        if (!string.IsNullOrEmpty(block.Target) || block.Hwnd == 0) return;
         var hwnd = block.Hwnd;
+        var proc = block.Proc ?? "";
+        var title = block.WindowTitle ?? "";
         _ = Task.Run(() =>
         {
             try
             {
-                var url = UrlGrabber.GetUrl(hwnd);
+                var url = UrlGrabber.IsBrowser(proc) ? UrlGrabber.GetUrl(hwnd)
+                    : proc.Equals("explorer", StringComparison.OrdinalIgnoreCase) ? ShellFile.SelectedPath(hwnd)
+                    : NativeHandles.GetOpenFiles((int)Interop.GetWindowPid(hwnd))
+                        .FirstOrDefault(f => title.Contains(Path.GetFileName(f), StringComparison.OrdinalIgnoreCase));
                 if (string.IsNullOrEmpty(url)) return;
                 BgStore.Use(s => s.UpdateTarget(block.Id, url));
                 block.Target = url;
