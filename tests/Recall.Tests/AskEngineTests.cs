@@ -41,4 +41,47 @@ public class AskEngineTests
         reply = "no json here";
         Assert.Null(await AskEngine.NameChainAsync("a b"));
     }
+
+    // Ask my blocks: the answer comes back without its thinking and citation marks, and only
+    // blocks that were sent count as cited.
+    [Fact]
+    public async Task AnAnswerCitesOnlyTheBlocksItWasGiven()
+    {
+        using var ollama = new OllamaStub(_ => "<think>the bill says it</think>The plumber charged $180 [block 7] [block 99].");
+        var blocks = new List<(Block, string, string?)>
+        {
+            (new Block { Id = 7, Title = "Plumber invoice", OcrText = "Invoice total $180" }, "House", null),
+            (new Block { Id = 8, Title = "Grocery list", OcrText = "eggs milk" }, "", null),
+        };
+        var r = await AskEngine.AskAsync("what did the plumber charge?", blocks);
+        Assert.Equal("The plumber charged $180.", r.Answer);
+        Assert.Equal(new long[] { 7 }, r.CitedIds);
+        Assert.Contains("[block 7] Plumber invoice", ollama.Requests.Single());
+    }
+
+    // Captions for pictures lose the model's lead-in; digests are one line, without quotes.
+    [Fact]
+    public async Task CaptionsAndDigestsAreOneCleanLine()
+    {
+        string reply = "Here's a description of the image:\nA red kayak on a dock.";
+        using var ollama = new OllamaStub(_ => reply);
+        Assert.Equal("A red kayak on a dock.", await AskEngine.SeeAsync(new byte[] { 1, 2, 3 }));
+        reply = "<think>hmm</think>\"Dentist bill from Dr Ray,\nMarch 2026, $120\"";
+        Assert.Equal("Dentist bill from Dr Ray, March 2026, $120", await AskEngine.DigestAsync("bill", null, "ocr"));
+        reply = "   ";
+        Assert.Null(await AskEngine.SeeAsync(new byte[] { 1 }));
+    }
+
+    // A receipt's total is the first amount with two decimals; a decimal comma becomes a dot.
+    [Fact]
+    public async Task AReceiptTotalIsReadOrRefused()
+    {
+        string reply = "Total: 175.84";
+        using var ollama = new OllamaStub(_ => reply);
+        Assert.Equal("175.84", await AskEngine.ReadTotalAsync(new byte[] { 1 }));
+        reply = "12,50";
+        Assert.Equal("12.50", await AskEngine.ReadTotalAsync(new byte[] { 1 }));
+        reply = "NONE";
+        Assert.Null(await AskEngine.ReadTotalAsync(new byte[] { 1 }));
+    }
 }

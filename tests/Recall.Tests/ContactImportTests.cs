@@ -38,4 +38,17 @@ public class ContactImportTests : IDisposable
             "BEGIN:VCARD\nEMAIL:nobody\nEND:VCARD\n");
         Assert.Equal(2, ContactImport.FromVcf(_store, vcf));
     }
+
+    // Mail kept in the vault: every From/To/Cc mailbox becomes a contact, once.
+    [Fact]
+    public void SavedMailGivesItsSendersAndRecipients()
+    {
+        var files = Path.Combine(_dir, "files", "mail");
+        Directory.CreateDirectory(files);
+        Write(Path.Combine("files", "mail", "a.eml"), "From: Ada Lovelace <ada@example.org>\r\nTo: bob@example.com, Cy <cy@example.com>\r\n" +
+            "Cc: ada@example.org\r\nSubject: engines\r\n\r\nHello\r\n");
+        Assert.Equal(4, ContactImport.FromVaultEmails(_store, Path.Combine(_dir, "files")));
+        Assert.Equal(new[] { ("ada@example.org", "Ada Lovelace") }, _store.SearchContacts("lovelace", 5));
+        Assert.Single(_store.SearchContacts("ada@", 5));
+    }
 }

@@ -35,4 +35,24 @@ public class PdfReportTests
         }
         finally { File.Delete(path); }
     }
+
+    // Plain text (demo chains, notes, --pdf-test) becomes Letter pages of wrapped lines.
+    [Fact]
+    public async Task PlainTextBecomesAPagedPdfWithEveryWord()
+    {
+        GlobalFontSettings.FontResolver ??= new PdfSharp.Snippets.Font.FailsafeFontResolver();
+        var text = "Heron log\n\n" + string.Join("\n", Enumerable.Range(1, 70).Select(i => $"Day {i}: the heron stood in the shallows by the reeds.")) +
+                   "\n" + new string('x', 300);
+        var path = Path.Combine(Path.GetTempPath(), "zmx-text-" + Guid.NewGuid().ToString("N") + ".pdf");
+        try
+        {
+            TextPdf.Create(text, path);
+            var read = await PdfText.ReadAsync(path);
+            Assert.True(read.Pages >= 2);
+            Assert.Contains("Heron log", read.Text);
+            Assert.Contains("Day 70", read.Text);
+            Assert.Equal(300, read.Text.Count(c => c == 'x'));     // a word wider than a line is cut, not lost
+        }
+        finally { File.Delete(path); }
+    }
 }

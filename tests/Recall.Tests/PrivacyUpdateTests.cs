@@ -25,4 +25,22 @@ public class PrivacyUpdateTests
         Assert.False(UpdateService.IsCrashLoop(spread, now));
         Assert.False(UpdateService.IsCrashLoop(rapid.Skip(1).ToList(), now));
     }
+
+    // The start's rollback guard as App.OnStartup runs it: the version before an update is the
+    // target, and only the fourth quick launch of the updated version asks for the rollback.
+    [Fact]
+    public void QuickRelaunchesOfAnUpdatedVersionAskForTheOneBefore()
+    {
+        Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", Directory.CreateTempSubdirectory("zmx-update-").FullName);
+        using var store = new Store();
+        store.SetSetting("update:version", "0.9.0");            // what ran before this version
+        for (int launch = 0; launch < 3; launch++)
+        {
+            Assert.False(UpdateService.ShouldRollBackOnLaunch(store, out _));
+            UpdateService.RememberVersion(store);
+            UpdateService.MarkLaunchAttempt(store);
+        }
+        Assert.True(UpdateService.ShouldRollBackOnLaunch(store, out var target));
+        Assert.Equal("0.9.0", target);
+    }
 }

@@ -24,4 +24,20 @@ public class ReminderTests
     [Fact]
     public void OneOffHasNoNext() =>
         Assert.Null(ReminderMath.Next(new Reminder { Repeat = ReminderRepeat.Once, DueUtc = DateTime.UtcNow }));
+
+    // The other series: a month, whole hours from EveryMinutes (at least one), minutes (at least one),
+    // each said in words on the reminder card.
+    [Fact]
+    public void EachRepeatStepsByItsOwnUnitAndSaysSo()
+    {
+        var jan31 = new DateTime(2026, 1, 31, 9, 0, 0, DateTimeKind.Utc);
+        Reminder R(ReminderRepeat r, int every = 0) => new() { Repeat = r, EveryMinutes = every, DueUtc = jan31 };
+        Assert.Equal(new DateTime(2026, 2, 28, 9, 0, 0, DateTimeKind.Utc), ReminderMath.Step(R(ReminderRepeat.Monthly), jan31));
+        Assert.Equal(jan31.AddHours(3), ReminderMath.Step(R(ReminderRepeat.Hourly, 180), jan31));
+        Assert.Equal(jan31.AddHours(1), ReminderMath.Step(R(ReminderRepeat.Hourly, 30), jan31));
+        Assert.Equal(jan31.AddMinutes(1), ReminderMath.Step(R(ReminderRepeat.Minutes, 0), jan31));
+        Assert.Equal(new[] { "every month", "every 3 hours", "every hour", "every 15 minutes", "once" },
+            new[] { R(ReminderRepeat.Monthly), R(ReminderRepeat.Hourly, 180), R(ReminderRepeat.Hourly, 90),
+                    R(ReminderRepeat.Minutes, 15), R(ReminderRepeat.Once) }.Select(ReminderMath.Words));
+    }
 }

@@ -296,4 +296,35 @@ public class StoreTests(VaultFixture fx)
         }
         finally { IndexRules.Save(S, Array.Empty<string>(), Array.Empty<string>()); Directory.Delete(root, true); }
     }
+
+    [Fact]
+    public void ShotsAreSealedOnDiskAndPlaintextOnesAreSweptIn()
+    {
+        byte[] png = { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 1, 2, 3, 4 };
+        var sealedShot = Path.Combine(S.ShotsDir, "sealed.png");
+        ShotCrypto.EncryptToFile(png, sealedShot);
+        Assert.NotEqual(png[..4], File.ReadAllBytes(sealedShot)[..4]);
+        Assert.Equal(png, ShotCrypto.DecryptFile(sealedShot));
+
+        var oldShot = Path.Combine(S.ShotsDir, "old.png");
+        File.WriteAllBytes(oldShot, png);
+        Assert.Equal(png, ShotCrypto.DecryptFile(oldShot));     // plaintext still reads before the sweep
+        ShotCrypto.MigratePlaintext(S.ShotsDir);
+        Assert.NotEqual(png, File.ReadAllBytes(oldShot));
+        Assert.Equal(png, ShotCrypto.DecryptFile(oldShot));
+    }
+
+    // A vault restored on a new PC: paths recorded under the old data folder are re-homed once.
+    [Fact]
+    public void RestoredVaultPathsAreReHomedToThisDataFolder()
+    {
+        const string old = @"C:\Users\ann\AppData\Local\TotalRecall";
+        var id = S.AddBlock(new Block { Title = "from the old pc", AppName = "Note", OcrText = "",
+            ScreenshotPath = old + @"\shots\a.png", Target = old + @"\files\b.pdf" }, S.GetOrCreateChainByTitle("tests")).Id;
+        Assert.Equal((1, 1), S.RebaseVaultPaths());
+        var b = S.GetBlock(id)!;
+        Assert.Equal(S.ShotsDir.TrimEnd('\\') + @"\a.png", b.ScreenshotPath);
+        Assert.Equal(S.FilesDir.TrimEnd('\\') + @"\b.pdf", b.Target);
+        Assert.Equal((0, 0), S.RebaseVaultPaths());
+    }
 }
