@@ -1,7 +1,7 @@
 // Stand-in for the Ollama server (http://127.0.0.1:11434) that AskEngine talks to; for tests only.
 // It speaks Ollama's own shapes: POST /api/chat → {"model","message":{"role":"assistant","content"},"done":true}
-// with the content the test hands it, and GET /api/tags → the model names the test hands it. It thinks nothing
-// itself. Requests are kept in Requests so a test can read what was sent.
+// with the content the test hands it, POST /api/generate → {"model","response","done":true} likewise, and
+// GET /api/tags → the model names the test hands it. It thinks nothing itself. Requests are kept in Requests so a test can read what was sent.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -20,6 +20,7 @@ public sealed class OllamaStub : IDisposable
     {
         _reply = reply; _models = models;
         _http.Prefixes.Add("http://127.0.0.1:11434/");
+        _http.Prefixes.Add("http://localhost:11434/");     // AiResearch names the host so
         _http.Start();
         _ = Task.Run(Serve);
     }
@@ -36,6 +37,8 @@ public sealed class OllamaStub : IDisposable
             {
                 "/api/chat" => new { model = JsonDocument.Parse(body).RootElement.GetProperty("model").GetString(),
                                      message = new { role = "assistant", content = _reply(body) }, done = true },
+                "/api/generate" => new { model = JsonDocument.Parse(body).RootElement.GetProperty("model").GetString(),
+                                         response = _reply(body), done = true },
                 "/api/tags" => new { models = _models.Select(m => new { name = m, model = m }) },
                 _ => new { error = "not found" },
             };

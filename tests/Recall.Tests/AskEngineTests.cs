@@ -84,4 +84,35 @@ public class AskEngineTests
         reply = "NONE";
         Assert.Null(await AskEngine.ReadTotalAsync(new byte[] { 1 }));
     }
+
+    // AI research on a block, local motor: the first installed model gets the skill and the notes.
+    [Fact]
+    public async Task LocalResearchUsesTheFirstInstalledModel()
+    {
+        using var store = TempStore();
+        using var ollama = new OllamaStub(_ => "  Herons hunt by standing still.  ", "llama3.2:3b", "qwen3:8b");
+        Assert.Equal("Herons hunt by standing still.", await AiResearch.RunAsync("ollama", "heron notes", store, "Find facts."));
+        var sent = ollama.Requests.Last();
+        Assert.Contains("\"model\":\"llama3.2:3b\"", sent);
+        Assert.Contains("Find facts.\\n\\nNOTES:\\nheron notes", sent);
+    }
+
+    // The paid motors refuse without the user's own key; a motor nobody knows is an error.
+    [Fact]
+    public async Task ResearchWithoutAKeyOrAServerIsRefused()
+    {
+        foreach (var env in new[] { "ANTHROPIC_API_KEY", "OPENAI_API_KEY", "GEMINI_API_KEY" }) Environment.SetEnvironmentVariable(env, null);
+        using var store = TempStore();
+        foreach (var motor in new[] { "claude", "openai", "gemini" })
+            Assert.Contains("key", (await Assert.ThrowsAsync<InvalidOperationException>(() => AiResearch.RunAsync(motor, "x", store))).Message);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => AiResearch.RunAsync("Claude", "x", store));
+        using (new OllamaStub(_ => "unused"))     // a server with no models pulled
+            Assert.Contains("isn't running", (await Assert.ThrowsAsync<InvalidOperationException>(() => AiResearch.RunAsync("ollama", "x", store))).Message);
+    }
+
+    static Store TempStore()
+    {
+        Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", Directory.CreateTempSubdirectory("zmx-ai-").FullName);
+        return new Store();
+    }
 }
