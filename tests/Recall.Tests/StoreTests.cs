@@ -327,4 +327,24 @@ public class StoreTests(VaultFixture fx)
         Assert.Equal(S.FilesDir.TrimEnd('\\') + @"\b.pdf", b.Target);
         Assert.Equal((0, 0), S.RebaseVaultPaths());
     }
+
+    // The never-record list: what matches a site, a program or a title is never stored, its shot goes.
+    [Fact]
+    public void NeverRecordPlacesAreNotKept()
+    {
+        Privacy.SaveNever(S, new[] { "https://www.mybank.com/login", @"C:\Apps\Quicken.exe", "x" });
+        try
+        {
+            Privacy.Load(S);
+            Assert.Equal(new[] { "mybank.com", "Quicken" }, Privacy.NeverList);
+            var chain = S.GetOrCreateChainByTitle("tests");
+            var shot = Path.Combine(S.ShotsDir, "bank.png");
+            File.WriteAllBytes(shot, new byte[] { 1 });
+            Assert.Equal(0, S.AddBlock(new Block { Title = "balance", Target = "https://online.mybank.com/acct", ScreenshotPath = shot }, chain).Id);
+            Assert.False(File.Exists(shot));
+            Assert.Equal(0, S.AddBlock(new Block { Title = "budget", Proc = "quicken" }, chain).Id);
+            Assert.NotEqual(0, S.AddBlock(new Block { Title = "budget", Target = "https://notmybank.com/" }, chain).Id);
+        }
+        finally { Privacy.SaveNever(S, Array.Empty<string>()); }
+    }
 }
