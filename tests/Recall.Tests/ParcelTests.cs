@@ -104,4 +104,17 @@ public class ParcelTests : IDisposable
         using var za = new ZipArchive(ms, ZipArchiveMode.Read);
         Assert.Throws<InvalidDataException>(() => Parcel.Unpack(za).ToList());
     }
+
+    // A share for a peer (ApiPeerShare): the upload lists which block became which item.
+    [Fact]
+    public async Task AListedUploadNamesEachBlockItCarries()
+    {
+        using var store = new Store();
+        var page = new Block { Id = 9, Title = "A page", Target = "https://example.com/a" };
+        var up = await Parcel.UploadAsListedAsync(new Block?[] { FileBlock("notes.txt", "hello"), null, page }, "Shared", store, CancellationToken.None);
+        Assert.Equal(new[] { (7L, "notes.txt", true), (9L, "A page", true) }, up.Items.Select(i => (i.BlockId, i.Title, i.ReadOk)));
+        Assert.Equal(0, up.Dropped);
+        Assert.StartsWith(_relay.BaseUrl.TrimEnd('/') + "/p#", up.Url);
+        Assert.NotEmpty(_relay.AllParts());
+    }
 }
