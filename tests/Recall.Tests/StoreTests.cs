@@ -347,4 +347,33 @@ public class StoreTests(VaultFixture fx)
         }
         finally { Privacy.SaveNever(S, Array.Empty<string>()); }
     }
+
+    // Cancelling a block's reminders offers an undo that reopens exactly the rows it closed.
+    [Fact]
+    public void CancelledRemindersComeBackOnUndo()
+    {
+        var id = Add("renew the passport");
+        var open = S.AddReminder(id, DateTime.UtcNow.AddDays(2), ReminderMode.Subtle, "renew");
+        var settled = S.AddReminder(id, DateTime.UtcNow.AddDays(3), ReminderMode.Subtle, "old");
+        S.MarkReminderDone(settled);
+        var ids = S.PendingReminderIds(id);
+        Assert.Equal(1, S.CancelRemindersFor(id));
+        Assert.DoesNotContain(S.GetPendingReminders(), r => r.BlockId == id);
+        Assert.Equal(1, S.ReopenReminders(ids));
+        Assert.Equal(new[] { open }, S.GetPendingReminders().Where(r => r.BlockId == id).Select(r => r.Id));
+        Assert.Equal(new[] { settled }, S.CancelledFutureReminders(id).Select(c => c.id));
+    }
+
+    // The Working History trail: one entry per block, newest look first, trash left out.
+    [Fact]
+    public void TheViewedTrailKeepsTheLatestLookAndSkipsTheTrash()
+    {
+        long a = Add("trail osprey"), b = Add("trail kite"), c = Add("trail wren");
+        foreach (var id in new[] { a, b, c, a }) { S.LogViewed(id); Thread.Sleep(2); }
+        S.SoftDelete(new[] { c });
+        Assert.Equal(new[] { a, b }, S.GetViewedBetween(DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1), 50)
+            .Select(x => x.Id).Where(x => x == a || x == b || x == c));
+        S.RemoveViewed(a);
+        Assert.DoesNotContain(S.GetViewedTrail(50), x => x.Id == a);
+    }
 }
