@@ -74,4 +74,22 @@ public class VideoTests
         }
         finally { File.Delete(srt); }
     }
+
+    // The video's look: the chosen pack with the project's overrides laid over a copy of it.
+    [Fact]
+    public void TheProjectStyleIsThePackWithItsOverrides()
+    {
+        Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", Directory.CreateTempSubdirectory("zmx-style-").FullName);
+        using var store = new Store();
+        store.SetSetting("stylePack", " DOC ");
+        foreach (var (k, v) in new[] { ("sp.pace", "fast"), ("sp.kenBurnsZoom", "1.5"), ("sp.grain", "heavy"), ("sp.letterbox", "true"), ("sp.sfx", "1") })
+            store.SetSetting(k, v);
+        var p = StylePack.Effective(store);
+        Assert.Equal(("documentary", VideoKit.Pace.Fast, 1.5, 9.0, false, true), (p.Id, p.Pace, p.KenBurnsZoom, p.Grain, p.Letterbox, p.Sfx));
+        Assert.Equal(1.06, StylePack.Documentary.KenBurnsZoom);
+        StylePack.ClearOverrides(store);
+        Assert.Same(StylePack.Documentary, StylePack.Effective(store));
+        store.SetSetting("stylePack", "unknown");
+        Assert.Same(StylePack.NewsExplainer, StylePack.Effective(store));
+    }
 }
