@@ -84,4 +84,15 @@ public class BlockOpenerTests : IDisposable
         Assert.False(BlockOpener.Open(new Block { Id = 3, Target = "https://example.com" }));
         Assert.Null(BlockOpener.LastNote);
     }
+
+    // A block's Details: what is known about its window and program, one line each, blanks left out.
+    [Fact]
+    public void DetailsListWhatIsKnownAndLeaveOutTheBlanks()
+    {
+        var b = new Block { AppName = "Notepad", WindowTitle = "todo.txt - Notepad", Proc = "", Target = MakeFile("todo.txt"),
+                            CreatedUtc = new DateTime(2026, 12, 11, 15, 4, 5, DateTimeKind.Utc) };
+        var lines = BlockMeta.Gather(b).Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        Assert.Equal(new[] { "App: Notepad", "Window title: todo.txt - Notepad", "Reopen target: " + b.Target,
+                             "Captured: " + b.CreatedLocal.ToString("dddd, MMMM d, yyyy  h:mm:ss tt") }, lines);
+    }
 }
