@@ -376,4 +376,31 @@ public class StoreTests(VaultFixture fx)
         S.RemoveViewed(a);
         Assert.DoesNotContain(S.GetViewedTrail(50), x => x.Id == a);
     }
+
+    // The whole-document PDF catch-up (StartPdfFullBackfill's store side): an indexed PDF is queued,
+    // its full read is kept, and a finished one is not queued again.
+    [Fact]
+    public async Task IndexedPdfsAreReadWholeOnce()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "zmx-pdfs-" + Guid.NewGuid().ToString("N"));
+        var pdf = Path.Combine(root, "ferry.pdf");
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new PdfSharp.Snippets.Font.FailsafeFontResolver();   // no Segoe UI here
+        TextPdf.Create("Ferry timetable\n\nThe last ferry to Skye leaves at nine.", pdf);
+        IndexRules.Save(S, new[] { root }, Array.Empty<string>());
+        try
+        {
+            ScanIndex.InvalidateKnown();
+            await ScanIndex.EnumerateAsync(new[] { root });
+            foreach (var f in S.ScanPending(24).Where(f => f.Path == pdf))
+                S.ScanSetContent(f.Id, f.Name, await ScanIndex.ExtractTextAsync(f.Path, f.Size), null);
+            S.PdfBackfillBegin();
+            var (id, path, name, _) = Assert.Single(S.PdfBackfillBatch(1000), q => q.Path == pdf);
+            S.ScanSetPdfText(id, name, (await PdfText.ReadAsync(path)).Text);
+            Assert.DoesNotContain(S.PdfBackfillBatch(1000), q => q.Path == pdf);
+            Assert.Contains(S.ScanSearchFts("skye", 10), h => h.Item1.Path == pdf);
+            S.PdfBackfillBegin();
+            Assert.DoesNotContain(S.PdfBackfillBatch(1000), q => q.Path == pdf);
+        }
+        finally { IndexRules.Save(S, Array.Empty<string>(), Array.Empty<string>()); Directory.Delete(root, true); }
+    }
 }
