@@ -403,4 +403,36 @@ public class StoreTests(VaultFixture fx)
         }
         finally { IndexRules.Save(S, Array.Empty<string>(), Array.Empty<string>()); Directory.Delete(root, true); }
     }
+
+    // What the librarian and the Deep Look keep on a block: its meaning (nearest blocks by
+    // embedding, itself and the trash left out), its digest, and why a document was kept.
+    [Fact]
+    public void MeaningsDigestsAndReasonsAreKeptPerBlock()
+    {
+        long a = Add("sea kayak plan"), b = Add("kayak paddles"), c = Add("tax form"), d = Add("kayak trailer");
+        S.SetEmbedding(a, new[] { 1f, 0f, 0f }); S.SetEmbedding(b, new[] { 0.9f, 0.1f, 0f });
+        S.SetEmbedding(c, new[] { 0f, 1f, 0f }); S.SetEmbedding(d, new[] { 1f, 0.05f, 0f });
+        S.SoftDelete(new[] { d });
+        Assert.Equal(new[] { b }, S.FindRelated(a, null!, 5, 0.5f).Select(x => x.Id));
+        Assert.DoesNotContain(S.BlocksNeedingEmbedding(500), x => x.Id == a);
+
+        S.SetDigest(b, "Two carbon paddles, 220 cm"); S.SetDigest(c, "");
+        Assert.Equal(new Dictionary<long, string> { [b] = "Two carbon paddles, 220 cm" }, S.GetDigests(new[] { a, b, c }));
+
+        var doc = Add("lease", target: Path.Combine(fx.Dir, "lease.pdf"));
+        Assert.Contains(doc, S.DocsWithoutReason(500));
+        S.SetReason(doc, "the flat's lease");
+        Assert.DoesNotContain(doc, S.DocsWithoutReason(500));
+    }
+
+    // Opening a block from a search counts as a pick of it for that query.
+    [Fact]
+    public void OpensFromASearchCountAsPicksForThatQuery()
+    {
+        long a = Add("pick heron"), b = Add("pick egret");
+        S.LogOpen(a, "birds", true); S.LogOpen(a, "birds", true); S.LogOpen(b, "birds", true); S.LogOpen(b, null, false);
+        var picks = S.PicksFor("birds");
+        Assert.True(picks[a] > picks[b] && picks[b] > 0.9);
+        Assert.Empty(S.PicksFor("fish"));
+    }
 }
