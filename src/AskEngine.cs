@@ -523,7 +523,7 @@ public static class AskEngine
             // Takes the first amount with 1-6 digits and exactly two decimals, e.g. "Total:
             // 1,234.56" yields "234.56" because the thousands comma breaks the run, and "12,50"
             // becomes "12.50". A "NONE" reply has no match and returns null.
-            var m = Regex.Match(text, @"\d{1,6}[.,]\d{2}");
+            var m = Regex.Match(text, @"\d{1,6}[.,]\d{2}(?!\d)");
             return m.Success ? m.Value.Replace(',', '.') : null;
         }
         catch (OperationCanceledException)

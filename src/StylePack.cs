@@ -192,9 +192,9 @@ public sealed record StylePack
         static double? D(Store s, string k)
         {
             var v = s.GetSetting(k);
-            // NumberStyles.Any with the invariant culture takes "1.5" but not "1,5"; unparseable
+            // NumberStyles.Float with the invariant culture takes "1.5" but not "1,5"; unparseable
             // or empty text yields null, so a bad value quietly keeps the pack's own number.
-            return double.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : null;
+            return double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
         }
         static bool? B(Store s, string k)
         {

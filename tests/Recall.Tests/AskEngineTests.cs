@@ -81,6 +81,8 @@ public class AskEngineTests
         Assert.Equal("175.84", await AskEngine.ReadTotalAsync(new byte[] { 1 }));
         reply = "12,50";
         Assert.Equal("12.50", await AskEngine.ReadTotalAsync(new byte[] { 1 }));
+        reply = "Total: 1,234.56";   // the thousands comma breaks the run: the amount after it is read
+        Assert.Equal("234.56", await AskEngine.ReadTotalAsync(new byte[] { 1 }));
         reply = "NONE";
         Assert.Null(await AskEngine.ReadTotalAsync(new byte[] { 1 }));
     }
