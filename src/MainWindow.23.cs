@@ -348,9 +348,7 @@ public partial class MainWindow
             } catch { }
             _float = null;
         }
-        // Turning the button on only logs. The window is closed and never re-created, so _float
-        // stays null afterwards.
-        if (on) Log.Write("[orb] retired — not shown (STOP lives on the pull tab and the capture list)");
+        if (on) { _float = new FloatingCapture(this); _float.Show(); }
     }
 
     public void ToggleFloatingButton()

@@ -1374,6 +1374,12 @@ namespace Recall
                     : MusicArtAudit(ids.Equals("fix", StringComparison.OrdinalIgnoreCase))));
                 return;
             }
+            if (q.Trim().StartsWith("dev:chainshot", StringComparison.OrdinalIgnoreCase))
+            {
+                _suppressRecall = true; RecallBox.Clear(); _suppressRecall = false;
+                _ = DevChainshot(q.Trim()["dev:chainshot".Length..].Trim());
+                return;
+            }
             if (q.Trim().StartsWith("dev:libwhy", StringComparison.OrdinalIgnoreCase))
             {
                 // The Librarian's basis for handling one block (nothing written):
@@ -1509,7 +1515,7 @@ namespace Recall
             if (q.Trim().Equals("dev:sendto", StringComparison.OrdinalIgnoreCase))
             {
                 _suppressRecall = true; RecallBox.Clear(); _suppressRecall = false;
-                // The block before the newest is taken as the photo.
+                // The newest block is taken as the photo.
                 AskSendTo(_store.MaxBlockId() - 1);   // newest gloss = the photo — the SAME door the Ask uses
                 return;
             }

@@ -336,7 +336,8 @@ public partial class MainWindow
             catch (Exception ex) { Status.Text = "Couldn't open it: " + ex.Message; }
             return;
         }
-        if (vm.IsProducer || vm.IsAssembler) return;
+        if (vm.IsProducer) { HideHover(); new ProducerConfig(_store, vm.Source.Id) { Owner = this }.Show(); return; }
+        if (vm.IsAssembler) { HideHover(); new AssembleConfig(_store) { Owner = this }.Show(); return; }
         if (vm.IsLive)
         {
             HideHover();

@@ -595,7 +595,7 @@ public partial class MainWindow
     {
         if (msg == WM_HOTKEY && wParam.ToInt32() == HOTKEY_ID)
         {
-            DoCapture(null, ActiveDropChainId(), true, true);
+            if (DoCapture(null, ActiveDropChainId(), true, true) is { } shot) new CapturePopup(shot).Show();
             handled = true;
         }
         return IntPtr.Zero;

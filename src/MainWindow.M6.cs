@@ -937,6 +937,7 @@ public partial class MainWindow
     /// File: click a file in Explorer or on the desktop and it becomes a block.</summary>
     private async Task PointGrab(string kind)
     {
+        if (kind == "file") { await GrabFilesAsync(); return; }
         bool file = kind == "file";
         var what = file ? "FILE" : "PROGRAM";
         var step = StepAsideForCapture(what);
@@ -1135,6 +1136,7 @@ public partial class MainWindow
     {
         if (_llBadge != null) { StopZalveMexCapture("pointer chip"); return; }
         _llBadge = ZalveMexBadge.Spawn(false, hwnd => RightClickClaim.Install(hwnd, (x, y) => Dispatcher.BeginInvoke(() => OpenZalveMexRing(x, y))));
+        SystemCursorSkin.Apply();
         _llBadge.Says("ZalveMex Capture", " — right-click anywhere for the ring");
         UpdateRecordButton();
         Status.Text = "🎯 ZalveMex Capture is riding your pointer — right-click anywhere for the ring.";

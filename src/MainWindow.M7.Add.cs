@@ -8,7 +8,7 @@ namespace Recall;
 // The ⊕ Add chooser's targets and the watchers' ingest (MainWindow.42.xaml.cs, issue 7).
 public partial class MainWindow
 {
-    private void OpenInbox_Click(object sender, RoutedEventArgs e) => OpenInboxFolder();
+    private void OpenInbox_Click(object sender, RoutedEventArgs e) => new DropWindow(this) { Owner = this }.Show();
 
     /// <summary>A file that arrived from outside (a synced Drive folder): copied into the vault
     /// and added to the chain, with a status line naming where it came from.</summary>
@@ -154,21 +154,22 @@ public partial class MainWindow
 
     /// <summary>Thumbnail candidates for the chain's video: the title over each layout (with a face
     /// card when there is one), each scored; the best is set on upload.</summary>
-    private void SuggestThumbnails_Click(object sender, RoutedEventArgs e)
+    private async void SuggestThumbnails_Click(object sender, RoutedEventArgs e)
     {
         long cid = ActiveDropChainId();
         var chain = _store.GetChain(cid);
         if (chain == null) { Status.Text = "Open the video's chain first."; return; }
         string title = ChainDisplayName(chain.Title);
+        var dir = await ArtDirector.DirectAsync(ApiKeyOrNull() ?? "", title, Trunc(string.Join("\n", _store.GetBlocks(cid).Select(b => b.Title + " " + b.OcrText)), 6000));
         var faceBlock = _store.GetBlocks(cid).Concat(_store.GetBlocks(_store.GetOrCreateChainByTitle("😀 Faces")))
-            .FirstOrDefault(b => b.Proc == Block.FaceProc && File.Exists(b.ScreenshotPath ?? ""));
+            .OrderByDescending(b => b.Target == dir.Emotion).FirstOrDefault(b => b.Proc == Block.FaceProc && File.Exists(b.ScreenshotPath ?? ""));
         byte[]? face = faceBlock != null ? ShotCrypto.DecryptFile(faceBlock.ScreenshotPath!) : null;
         int made = 0;
         for (int v = 0; v < 4; v++)
         {
             try
             {
-                var png = ThumbnailKit.Compose(title, face, v);
+                var png = ThumbnailKit.Compose(dir.Headline, face, v);
                 string shot = Path.Combine(_store.ShotsDir, $"{Guid.NewGuid():N}.png");
                 ShotCrypto.EncryptToFile(png, shot);
                 var b = _store.AddBlock(new Block

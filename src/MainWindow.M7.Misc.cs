@@ -51,18 +51,19 @@ public partial class MainWindow
         catch (Exception ex) { Log.Write("[mail] offer: " + ex.Message); }
     }
 
-    /// <summary>The SEND TO card for one block (the newest capture): it is ticked and the card opens at the search box.</summary>
-    private void AskSendTo(long blockId)
+    /// <summary>The SEND TO card for what a capture just made (every block newer than the id taken
+    /// before it): they are ticked and the card opens at the search box.</summary>
+    private void AskSendTo(long afterId)
     {
-        var vm = _chains.SelectMany(c => c.Blocks).Concat(SecondHost.Content is ChainVM s ? s.Blocks : Enumerable.Empty<BlockVM>())
-            .FirstOrDefault(b => b.Source.Id == blockId);
-        if (vm == null)
+        var fresh = _chains.SelectMany(c => c.Blocks).Concat(SecondHost.Content is ChainVM s ? s.Blocks : Enumerable.Empty<BlockVM>())
+            .Where(b => b.Source.Id > afterId).ToList();
+        if (fresh.Count == 0)
         {
             Reload(false);
-            vm = _chains.SelectMany(c => c.Blocks).FirstOrDefault(b => b.Source.Id == blockId);
+            fresh = _chains.SelectMany(c => c.Blocks).Where(b => b.Source.Id > afterId).ToList();
         }
-        if (vm == null) { Status.Text = "That block isn't on a rail to send."; return; }
-        vm.IsSelected = true;
+        if (fresh.Count == 0) { Status.Text = "That block isn't on a rail to send."; return; }
+        foreach (var vm in fresh) vm.IsSelected = true;
         ShowSendTo(RecallBox);
     }
 

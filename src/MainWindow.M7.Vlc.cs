@@ -22,6 +22,7 @@ public partial class MainWindow
         close.MouseLeftButtonUp += (_, e) => { e.Handled = true; StopVlcVideo(true); };
         var bar = new StackPanel { Orientation = Orientation.Horizontal };
         bar.Children.Add(_vlcGlyph); bar.Children.Add(_vlcTime); bar.Children.Add(close);
+        var pop = new TextBlock { Text = "⧉", FontSize = 13, Foreground = Brushes.White, Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0), ToolTip = "Pop out — keeps playing in its own window" }; pop.MouseLeftButtonUp += (_, e) => { e.Handled = true; PopOutVlcVideo(); }; bar.Children.Insert(2, pop);
         _vlcBar = new Border { Visibility = Visibility.Collapsed, VerticalAlignment = VerticalAlignment.Bottom,
             Background = Ui.Brush("#CC0B111C"), CornerRadius = new CornerRadius(9), Margin = new Thickness(7),
             Padding = new Thickness(10, 6, 10, 6), Child = bar };

@@ -431,6 +431,7 @@ public partial class MainWindow
         _llBadge = null;
         _llAnchor = null;
         RightClickClaim.Release();
+        SystemCursorSkin.Restore();
         try { badge?.Close(); } catch (Exception ex) { Log.Write("[zalvemex] badge close: " + ex.Message); }
         if (_llHidGui)
         {
