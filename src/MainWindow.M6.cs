@@ -662,7 +662,10 @@ public partial class MainWindow
     {
         var path = HelpVideoPath(b);
         if (path == null) { Status.Text = $"📖 “{Trunc(b.Title ?? "", 40)}” — its video file isn't here."; return; }
+        CloseHelpPlayer(true);
         var fv = new FloatingVideo(path, TimeSpan.Zero, true, b.Title ?? Path.GetFileNameWithoutExtension(path));
+        _helpPlayer = fv;
+        fv.Closed += (_, _) => { if (_helpPlayer == fv) _helpPlayer = null; };
         fv.Show();
         Log.Write("[help] ▶ " + path);
     }
@@ -818,16 +821,19 @@ public partial class MainWindow
             return b;
         }
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
-        buttons.Children.Add(B("Cancel", false, false));
+        var cancel = B("Cancel", false, false);
+        buttons.Children.Add(cancel);
         buttons.Children.Add(B("Save with no time", true, true));
         buttons.Children.Add(B("Pick a time →", true, false));
         w.Content = new StackPanel
         {
             Margin = new Thickness(18),
-            Children = { new TextBlock { Text = "⏰ What should I remind you about?", FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) }, box, buttons },
+            Children = { new TextBlock { Text = "⏰ What should I remind you about?", FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) }, box, ReminderCaptureRow(w, box, cancel), buttons },
         };
         w.Loaded += (_, _) => { box.Focus(); box.CaretIndex = box.Text.Length; };
-        return w.ShowDialog() == true ? (box.Text.Trim(), noTime) : ("", false);
+        if (w.ShowDialog() == true) return (box.Text.Trim(), noTime);
+        // A captured box outlives Cancel as a no-time note (the Cancel button's tooltip says so).
+        return _reminderShotPath != null && box.Text.Trim().Length > 0 ? (box.Text.Trim(), true) : ("", false);
     }
 }
 

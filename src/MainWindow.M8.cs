@@ -392,17 +392,22 @@ public partial class MainWindow
         Log.Write($"[capture] block {blockId} moved from chain {fromChain} to {toChain}");
     }
 
-    /// <summary>After a shot of a browser, the page's address becomes the block's target (off the
-    /// UI thread), so clicking the block opens the page.</summary>
+    /// <summary>After a shot of a window, what it showed (a page's address, a file) becomes the
+    /// block's target (off the UI thread), so clicking the block opens it.</summary>
     private void ResolveTargetInBackground(Block block)
     {
-        if (!string.IsNullOrEmpty(block.Target) || block.Hwnd == 0 || !UrlGrabber.IsBrowser(block.Proc)) return;
+        if (!string.IsNullOrEmpty(block.Target) || block.Hwnd == 0) return;
         var hwnd = block.Hwnd;
+        string proc = block.Proc ?? "", title = block.WindowTitle ?? "";
         _ = Task.Run(() =>
         {
             try
             {
-                var url = UrlGrabber.GetUrl(hwnd);
+                // A browser gives its page's address, Explorer its selected item, another program
+                // the open file its window title names.
+                var url = UrlGrabber.IsBrowser(proc) ? UrlGrabber.GetUrl(hwnd)
+                    : proc.Equals("explorer", StringComparison.OrdinalIgnoreCase) ? ShellFile.SelectedPath(hwnd)
+                    : NativeHandles.GetOpenFiles((int)Interop.GetWindowPid(hwnd)).FirstOrDefault(f => title.Contains(Path.GetFileName(f), StringComparison.OrdinalIgnoreCase));
                 if (string.IsNullOrEmpty(url)) return;
                 BgStore.Use(s => s.UpdateTarget(block.Id, url));
                 block.Target = url;
@@ -629,6 +634,7 @@ public partial class MainWindow
         var p = _helpPlayer;
         if (p == null) return;
         _helpPlayer = null;
+        if (p is Window w) { w.Close(); return; }
         foreach (var me in VisualsOf<MediaElement>(p)) { try { me.Stop(); me.Close(); } catch { } }
         void Remove() { if (p.Parent is Panel host) host.Children.Remove(p); }
         if (instant) { Remove(); return; }
