@@ -423,6 +423,9 @@ public partial class MainWindow
             JumpToOwningChain(vm);
             return;
         }
+        // A web grab opens here, in its own viewer (the route card says so).
+        if (vm.Source.AppName == "Web grab" && File.Exists(vm.Source.Target ?? "") && OpenWebGrab(vm.Source))
+        { HideHover(); Status.Text = $"Opened \"{vm.Source.Title}\"."; JumpToOwningChain(vm); return; }
         if (BlockOpener.Open(vm.Source))
         {
             HideHover();

@@ -491,6 +491,7 @@ public partial class MainWindow
         bool video = _screenRec != null;
         bool any = video || _siteWatch || _autoCapture || _llBadge != null;
         SetGutterStop(video);
+        _tab?.SetRecording(any);
         RecordBtn.Content = any ? "⏹ Stop" : "⏺ Record";
         RecordBtn.ToolTip = !any ? "Start capturing"
             : "Stop " + (video ? "the screen recording" : _siteWatch ? "site watching" : _autoCapture ? "the timed captures" : "ZalveMex Capture");
