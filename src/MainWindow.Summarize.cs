@@ -288,6 +288,7 @@ public partial class MainWindow
         // Escape reaches this handler only while focus is inside the popup.
         popup.KeyDown += (_, ev) => { if (ev.Key == Key.Escape) popup.IsOpen = false; }; // Escape closes it
         popup.IsOpen = true;
+        if (smart) ShineSmartChains();
         Log.Write("[favorites] menu opened");
     }
     private Border FavoritesCard(Action close) // the popup body — the lists, each with a live readout of what it holds
