@@ -407,7 +407,7 @@ public partial class MainWindow
                 // the open file its window title names.
                 var url = UrlGrabber.IsBrowser(proc) ? UrlGrabber.GetUrl(hwnd)
                     : proc.Equals("explorer", StringComparison.OrdinalIgnoreCase) ? ShellFile.SelectedPath(hwnd)
-                    : NativeHandles.GetOpenFiles((int)Interop.GetWindowPid(hwnd)).FirstOrDefault(f => title.Contains(Path.GetFileName(f), StringComparison.OrdinalIgnoreCase));
+                    : NativeHandles.GetOpenFiles((int)Interop.GetWindowPid(hwnd)).FirstOrDefault(f => Path.GetFileName(f) is { Length: > 0 } n && title.Contains(n, StringComparison.OrdinalIgnoreCase));
                 if (string.IsNullOrEmpty(url)) return;
                 BgStore.Use(s => s.UpdateTarget(block.Id, url));
                 block.Target = url;
