@@ -336,7 +336,8 @@ public partial class MainWindow
             catch (Exception ex) { Status.Text = "Couldn't open it: " + ex.Message; }
             return;
         }
-        if (vm.IsProducer || vm.IsAssembler) return;
+        if (vm.IsProducer) { HideHover(); new ProducerConfig(_store, vm.Source.Id) { Owner = this }.Show(); return; }
+        if (vm.IsAssembler) { HideHover(); new AssembleConfig(_store) { Owner = this }.Show(); return; }
         if (vm.IsLive)
         {
             HideHover();
@@ -422,6 +423,9 @@ public partial class MainWindow
             JumpToOwningChain(vm);
             return;
         }
+        // A web grab opens here, in its own viewer (the route card says so).
+        if (vm.Source.AppName == "Web grab" && File.Exists(vm.Source.Target ?? "") && OpenWebGrab(vm.Source))
+        { HideHover(); Status.Text = $"Opened \"{vm.Source.Title}\"."; JumpToOwningChain(vm); return; }
         if (BlockOpener.Open(vm.Source))
         {
             HideHover();
