@@ -348,7 +348,6 @@ public partial class MainWindow
             } catch { }
             _float = null;
         }
-        // Turning the button on creates the orb afresh.
         if (on) { _float = new FloatingCapture(this); _float.Show(); }
     }
 

@@ -662,7 +662,10 @@ public partial class MainWindow
     {
         var path = HelpVideoPath(b);
         if (path == null) { Status.Text = $"📖 “{Trunc(b.Title ?? "", 40)}” — its video file isn't here."; return; }
+        CloseHelpPlayer(true);
         var fv = new FloatingVideo(path, TimeSpan.Zero, true, b.Title ?? Path.GetFileNameWithoutExtension(path));
+        _helpPlayer = fv;
+        fv.Closed += (_, _) => { if (_helpPlayer == fv) _helpPlayer = null; };
         fv.Show();
         _store.SetSetting("help:watched:" + b.Id, "1");   // the shelf's ✓ watched
         Log.Write("[help] ▶ " + path);
@@ -830,8 +833,8 @@ public partial class MainWindow
         };
         w.Loaded += (_, _) => { box.Focus(); box.CaretIndex = box.Text.Length; };
         if (w.ShowDialog() == true) return (box.Text.Trim(), noTime);
-        // Closed after a box was captured: the box is kept as a no-time reminder note.
-        return _reminderShotPath != null ? (box.Text.Trim() is { Length: > 0 } t ? t : "📸 Captured box", true) : ("", false);
+        // A captured box outlives Cancel as a no-time note (the Cancel button's tooltip says so).
+        return _reminderShotPath != null && box.Text.Trim().Length > 0 ? (box.Text.Trim(), true) : ("", false);
     }
 }
 

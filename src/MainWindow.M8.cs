@@ -392,23 +392,22 @@ public partial class MainWindow
         Log.Write($"[capture] block {blockId} moved from chain {fromChain} to {toChain}");
     }
 
-    /// <summary>After a shot of a program, what it shows becomes the block's target (off the UI
-    /// thread): a browser's page address, Explorer's selected item, or the open file the window's
-    /// title names — so clicking the block opens it again.</summary>
+    /// <summary>After a shot of a window, what it showed (a page's address, a file) becomes the
+    /// block's target (off the UI thread), so clicking the block opens it.</summary>
     private void ResolveTargetInBackground(Block block)
     {
         if (!string.IsNullOrEmpty(block.Target) || block.Hwnd == 0) return;
         var hwnd = block.Hwnd;
-        var proc = block.Proc ?? "";
-        var title = block.WindowTitle ?? "";
+        string proc = block.Proc ?? "", title = block.WindowTitle ?? "";
         _ = Task.Run(() =>
         {
             try
             {
+                // A browser gives its page's address, Explorer its selected item, another program
+                // the open file its window title names.
                 var url = UrlGrabber.IsBrowser(proc) ? UrlGrabber.GetUrl(hwnd)
                     : proc.Equals("explorer", StringComparison.OrdinalIgnoreCase) ? ShellFile.SelectedPath(hwnd)
-                    : NativeHandles.GetOpenFiles((int)Interop.GetWindowPid(hwnd))
-                        .FirstOrDefault(f => title.Contains(Path.GetFileName(f), StringComparison.OrdinalIgnoreCase));
+                    : NativeHandles.GetOpenFiles((int)Interop.GetWindowPid(hwnd)).FirstOrDefault(f => Path.GetFileName(f) is { Length: > 0 } n && title.Contains(n, StringComparison.OrdinalIgnoreCase));
                 if (string.IsNullOrEmpty(url)) return;
                 BgStore.Use(s => s.UpdateTarget(block.Id, url));
                 block.Target = url;
@@ -492,6 +491,7 @@ public partial class MainWindow
         bool video = _screenRec != null;
         bool any = video || _siteWatch || _autoCapture || _llBadge != null;
         SetGutterStop(video);
+        _tab?.SetRecording(any);
         RecordBtn.Content = any ? "⏹ Stop" : "⏺ Record";
         RecordBtn.ToolTip = !any ? "Start capturing"
             : "Stop " + (video ? "the screen recording" : _siteWatch ? "site watching" : _autoCapture ? "the timed captures" : "ZalveMex Capture");
@@ -635,6 +635,7 @@ public partial class MainWindow
         var p = _helpPlayer;
         if (p == null) return;
         _helpPlayer = null;
+        if (p is Window w) { w.Close(); return; }
         foreach (var me in VisualsOf<MediaElement>(p)) { try { me.Stop(); me.Close(); } catch { } }
         void Remove() { if (p.Parent is Panel host) host.Children.Remove(p); }
         if (instant) { Remove(); return; }

@@ -296,4 +296,143 @@ public class StoreTests(VaultFixture fx)
         }
         finally { IndexRules.Save(S, Array.Empty<string>(), Array.Empty<string>()); Directory.Delete(root, true); }
     }
+
+    [Fact]
+    public void ShotsAreSealedOnDiskAndPlaintextOnesAreSweptIn()
+    {
+        byte[] png = { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 1, 2, 3, 4 };
+        var sealedShot = Path.Combine(S.ShotsDir, "sealed.png");
+        ShotCrypto.EncryptToFile(png, sealedShot);
+        Assert.NotEqual(png[..4], File.ReadAllBytes(sealedShot)[..4]);
+        Assert.Equal(png, ShotCrypto.DecryptFile(sealedShot));
+
+        var oldShot = Path.Combine(S.ShotsDir, "old.png");
+        File.WriteAllBytes(oldShot, png);
+        Assert.Equal(png, ShotCrypto.DecryptFile(oldShot));     // plaintext still reads before the sweep
+        ShotCrypto.MigratePlaintext(S.ShotsDir);
+        Assert.NotEqual(png, File.ReadAllBytes(oldShot));
+        Assert.Equal(png, ShotCrypto.DecryptFile(oldShot));
+    }
+
+    // A vault restored on a new PC: paths recorded under the old data folder are re-homed once.
+    [Fact]
+    public void RestoredVaultPathsAreReHomedToThisDataFolder()
+    {
+        const string old = @"C:\Users\ann\AppData\Local\TotalRecall";
+        var id = S.AddBlock(new Block { Title = "from the old pc", AppName = "Note", OcrText = "",
+            ScreenshotPath = old + @"\shots\a.png", Target = old + @"\files\b.pdf" }, S.GetOrCreateChainByTitle("tests")).Id;
+        Assert.Equal((1, 1), S.RebaseVaultPaths());
+        var b = S.GetBlock(id)!;
+        Assert.Equal(S.ShotsDir.TrimEnd('\\') + @"\a.png", b.ScreenshotPath);
+        Assert.Equal(S.FilesDir.TrimEnd('\\') + @"\b.pdf", b.Target);
+        Assert.Equal((0, 0), S.RebaseVaultPaths());
+    }
+
+    // The never-record list: what matches a site, a program or a title is never stored, its shot goes.
+    [Fact]
+    public void NeverRecordPlacesAreNotKept()
+    {
+        Privacy.SaveNever(S, new[] { "https://www.mybank.com/login", @"C:\Apps\Quicken.exe", "x" });
+        try
+        {
+            Privacy.Load(S);
+            Assert.Equal(new[] { "mybank.com", "Quicken" }, Privacy.NeverList);
+            var chain = S.GetOrCreateChainByTitle("tests");
+            var shot = Path.Combine(S.ShotsDir, "bank.png");
+            File.WriteAllBytes(shot, new byte[] { 1 });
+            Assert.Equal(0, S.AddBlock(new Block { Title = "balance", Target = "https://online.mybank.com/acct", ScreenshotPath = shot }, chain).Id);
+            Assert.False(File.Exists(shot));
+            Assert.Equal(0, S.AddBlock(new Block { Title = "budget", Proc = "quicken" }, chain).Id);
+            Assert.NotEqual(0, S.AddBlock(new Block { Title = "budget", Target = "https://notmybank.com/" }, chain).Id);
+        }
+        finally { Privacy.SaveNever(S, Array.Empty<string>()); }
+    }
+
+    // Cancelling a block's reminders offers an undo that reopens exactly the rows it closed.
+    [Fact]
+    public void CancelledRemindersComeBackOnUndo()
+    {
+        var id = Add("renew the passport");
+        var open = S.AddReminder(id, DateTime.UtcNow.AddDays(2), ReminderMode.Subtle, "renew");
+        var settled = S.AddReminder(id, DateTime.UtcNow.AddDays(3), ReminderMode.Subtle, "old");
+        S.MarkReminderDone(settled);
+        var ids = S.PendingReminderIds(id);
+        Assert.Equal(1, S.CancelRemindersFor(id));
+        Assert.DoesNotContain(S.GetPendingReminders(), r => r.BlockId == id);
+        Assert.Equal(1, S.ReopenReminders(ids));
+        Assert.Equal(new[] { open }, S.GetPendingReminders().Where(r => r.BlockId == id).Select(r => r.Id));
+        Assert.Equal(new[] { settled }, S.CancelledFutureReminders(id).Select(c => c.id));
+    }
+
+    // The Working History trail: one entry per block, newest look first, trash left out.
+    [Fact]
+    public void TheViewedTrailKeepsTheLatestLookAndSkipsTheTrash()
+    {
+        long a = Add("trail osprey"), b = Add("trail kite"), c = Add("trail wren");
+        foreach (var id in new[] { a, b, c, a }) { S.LogViewed(id); Thread.Sleep(2); }
+        S.SoftDelete(new[] { c });
+        Assert.Equal(new[] { a, b }, S.GetViewedBetween(DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1), 50)
+            .Select(x => x.Id).Where(x => x == a || x == b || x == c));
+        S.RemoveViewed(a);
+        Assert.DoesNotContain(S.GetViewedTrail(50), x => x.Id == a);
+    }
+
+    // The whole-document PDF catch-up (StartPdfFullBackfill's store side): an indexed PDF is queued,
+    // its full read is kept, and a finished one is not queued again.
+    [Fact]
+    public async Task IndexedPdfsAreReadWholeOnce()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "zmx-pdfs-" + Guid.NewGuid().ToString("N"));
+        var pdf = Path.Combine(root, "ferry.pdf");
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new PdfSharp.Snippets.Font.FailsafeFontResolver();   // no Segoe UI here
+        TextPdf.Create("Ferry timetable\n\nThe last ferry to Skye leaves at nine.", pdf);
+        IndexRules.Save(S, new[] { root }, Array.Empty<string>());
+        try
+        {
+            ScanIndex.InvalidateKnown();
+            await ScanIndex.EnumerateAsync(new[] { root });
+            foreach (var f in S.ScanPending(24).Where(f => f.Path == pdf))
+                S.ScanSetContent(f.Id, f.Name, await ScanIndex.ExtractTextAsync(f.Path, f.Size), null);
+            S.PdfBackfillBegin();
+            var (id, path, name, _) = Assert.Single(S.PdfBackfillBatch(1000), q => q.Path == pdf);
+            S.ScanSetPdfText(id, name, (await PdfText.ReadAsync(path)).Text);
+            Assert.DoesNotContain(S.PdfBackfillBatch(1000), q => q.Path == pdf);
+            Assert.Contains(S.ScanSearchFts("skye", 10), h => h.Item1.Path == pdf);
+            S.PdfBackfillBegin();
+            Assert.DoesNotContain(S.PdfBackfillBatch(1000), q => q.Path == pdf);
+        }
+        finally { IndexRules.Save(S, Array.Empty<string>(), Array.Empty<string>()); Directory.Delete(root, true); }
+    }
+
+    // What the librarian and the Deep Look keep on a block: its meaning (nearest blocks by
+    // embedding, itself and the trash left out), its digest, and why a document was kept.
+    [Fact]
+    public void MeaningsDigestsAndReasonsAreKeptPerBlock()
+    {
+        long a = Add("sea kayak plan"), b = Add("kayak paddles"), c = Add("tax form"), d = Add("kayak trailer");
+        S.SetEmbedding(a, new[] { 1f, 0f, 0f }); S.SetEmbedding(b, new[] { 0.9f, 0.1f, 0f });
+        S.SetEmbedding(c, new[] { 0f, 1f, 0f }); S.SetEmbedding(d, new[] { 1f, 0.05f, 0f });
+        S.SoftDelete(new[] { d });
+        Assert.Equal(new[] { b }, S.FindRelated(a, null!, 5, 0.5f).Select(x => x.Id));
+        Assert.DoesNotContain(S.BlocksNeedingEmbedding(500), x => x.Id == a);
+
+        S.SetDigest(b, "Two carbon paddles, 220 cm"); S.SetDigest(c, "");
+        Assert.Equal(new Dictionary<long, string> { [b] = "Two carbon paddles, 220 cm" }, S.GetDigests(new[] { a, b, c }));
+
+        var doc = Add("lease", target: Path.Combine(fx.Dir, "lease.pdf"));
+        Assert.Contains(doc, S.DocsWithoutReason(500));
+        S.SetReason(doc, "the flat's lease");
+        Assert.DoesNotContain(doc, S.DocsWithoutReason(500));
+    }
+
+    // Opening a block from a search counts as a pick of it for that query.
+    [Fact]
+    public void OpensFromASearchCountAsPicksForThatQuery()
+    {
+        long a = Add("pick heron"), b = Add("pick egret");
+        S.LogOpen(a, "birds", true); S.LogOpen(a, "birds", true); S.LogOpen(b, "birds", true); S.LogOpen(b, null, false);
+        var picks = S.PicksFor("birds");
+        Assert.True(picks[a] > picks[b] && picks[b] > 0.9);
+        Assert.Empty(S.PicksFor("fish"));
+    }
 }
