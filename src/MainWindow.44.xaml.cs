@@ -102,6 +102,7 @@ public partial class MainWindow : System.Windows.Window
             _captureServer.MusicArt = ApiMusicArt;
             _captureServer.MusicEdit = (route, body) => Dispatcher.Invoke(() => ApiMusicEdit(route, body));
             _captureServer.Start();
+            WritePairingInfo();   // the phone's pairing.txt: this server's host:port and code
         }
         catch (Exception ex) { Log.Write("StartCaptureServer failed: " + ex.Message); }
         WireEngage();

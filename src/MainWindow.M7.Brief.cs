@@ -41,6 +41,10 @@ public partial class MainWindow
     private HashSet<string> BriefMuted() =>
         (_store.GetSetting("brief:muted") ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
+    private static string BriefDoneKey(DateTime d) => "brief:done:" + d.ToString("yyyy-MM-dd");
+    private HashSet<string> BriefDone(DateTime d) =>
+        (_store.GetSetting(BriefDoneKey(d)) ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
+
     private void OpenDayBrief(DateTime day)
     {
         var win = new DayBriefWindow(
@@ -50,7 +54,16 @@ public partial class MainWindow
             (b, anchor) => OpenReminderDialogFor(new BlockVM(b)),
             BriefMuted,
             (k, on) => { var m = BriefMuted(); if (on) m.Add(k); else m.Remove(k); _store.SetSetting("brief:muted", string.Join("\n", m)); },
-            AppLedger) { Owner = this };
+            AppLedger)
+        {
+            Owner = this,
+            // The greeting's name is the call name the SEND card keeps; the day's dealt-with
+            // surprises are kept per day, one key a line.
+            CallName = () => ShareCallName, SaveCallName = n => ShareCallName = n,
+            DoneFor = BriefDone,
+            MarkDone = (d, k) => { var s = BriefDone(d); s.Add(k); _store.SetSetting(BriefDoneKey(d), string.Join("\n", s)); },
+            UnmarkDone = (d, k) => { var s = BriefDone(d); s.Remove(k); _store.SetSetting(BriefDoneKey(d), string.Join("\n", s)); },
+        };
         _store.SetSetting("brief:lastShown", DateTime.Today.ToString("yyyy-MM-dd"));
         win.Show();
     }
