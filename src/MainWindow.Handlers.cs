@@ -170,7 +170,8 @@ public partial class MainWindow
     private void ShowAwakening_Click(object sender, RoutedEventArgs e)
     {
         SettingsPopup.IsOpen = false;
-        new AwakeningWindow(_store, _embed) { Owner = this }.Show();
+        // Once a scan has completed ("awakened"), the window shows the mirror of what it found.
+        new AwakeningWindow(_store, _embed, _store.GetSetting("awakened") == "1") { Owner = this }.Show();
     }
 
     private void RollBack_Click(object sender, RoutedEventArgs e)

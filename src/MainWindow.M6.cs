@@ -1033,6 +1033,8 @@ public partial class MainWindow
     {
         secs = Math.Max(1, secs);
         _store.SetSetting("orbIntervalSecs", secs.ToString());
+        CaptureIntervalBox.Text = secs.ToString();   // ApplyCaptureInterval times the shots from the box, in seconds
+        CaptureIntervalUnit.SelectedIndex = 0;
         _autoCapture = true;
         _store.SetSetting("autoCapture", "1");
         if (_chains.Count > 0) _chains[0].IsRecording = true;
