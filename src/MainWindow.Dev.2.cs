@@ -16,10 +16,10 @@ public partial class MainWindow
     /// </summary>
     private async void DevChainTile(string words)
     {
-        // A leading "shot " hands the rest of the words to DevChainShot; the five characters
+        // A leading "shot " hands the rest of the words to DevChainshot; the five characters
         // sliced off are "shot " itself.
         if (words.StartsWith("shot ", StringComparison.OrdinalIgnoreCase))
-        { await DevChainShot(words[5..].Trim()); return; }
+        { await DevChainshot(words[5..].Trim()); return; }
         // Kept before anything changes so the finally block can restore it, even after an early
         // return or an exception.
         var saved = RecallBox.Text;

@@ -11,7 +11,7 @@ using System.Windows.Threading;
 
 namespace Recall;
 
-// MainWindow fields and constants of parts 2–20 (issue 6): the capture menu, Memory Day
+// MainWindow fields and constants: the capture menu, Memory Day
 // calendar and day strip, ALERT lamp, peek rail, pick mode, librarian, music face and video,
 // second lane, send/parcel, Pro preview.
 public partial class MainWindow
@@ -215,7 +215,7 @@ public partial class MainWindow
 
 public partial class MainWindow
 {
-    // Named in parts 10, 12 and 17, declared nowhere and owned by no one.
+    // The preview writes' gate and count, and the Librarian's beacon and feed state.
     readonly SemaphoreSlim _previewGate = new(2);
     int _previewWrites;
     DateTime _libBeaconAt;

@@ -11,7 +11,7 @@ using Rectangle = System.Drawing.Rectangle;
 
 namespace Recall;
 
-// MainWindow fields and constants used by MainWindow parts 21–50 (issue 7).
+// MainWindow fields and constants.
 public partial class MainWindow
 {
     // ── constants ──

@@ -8,7 +8,7 @@ using System.Windows.Threading;
 
 namespace Recall;
 
-// MainWindow fields and constants used by parts 51–78: chain settings, e-mail, hover preview and
+// MainWindow fields and constants: chain settings, e-mail, hover preview and
 // Working History trail, YouTube in search and the stream player, captures and recordings, the
 // live take, tours, the Gemini / free-AI ask and the update flight.
 public partial class MainWindow

@@ -13,7 +13,7 @@ using System.Windows.Threading;
 
 namespace Recall;
 
-// Members parts 2–20 call that no file wrote: small helpers worked out from their callers.
+// Small MainWindow helpers.
 public partial class MainWindow
 {
     // ── Memory Day calendar ──────────────────────────────────────
@@ -1237,7 +1237,7 @@ public partial class MainWindow
         BuildCaptureGutter();
     }
 
-    /// <summary>What parts 2–20 start once the window is built (the constructor calls this after
+    /// <summary>What starts once the window is built (the constructor calls this after
     /// InitializeComponent): the lane arrows, the chain chooser's chip, the cleared second lane's
     /// drop and the peek's redraws, the capture launcher, the Librarian's first run and beacon,
     /// the music filer, the one-time repairs and the first-run demo chains.</summary>

@@ -5,7 +5,7 @@ using Microsoft.Win32;
 
 namespace Recall;
 
-// The ⊕ Add chooser's targets and the watchers' ingest (MainWindow.42.xaml.cs, issue 7).
+// The ⊕ Add chooser's targets and the watchers' ingest (MainWindow.42.xaml.cs).
 public partial class MainWindow
 {
     private void OpenInbox_Click(object sender, RoutedEventArgs e) => OpenInboxFolder();

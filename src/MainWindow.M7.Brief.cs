@@ -7,7 +7,7 @@ using System.Windows.Threading;
 
 namespace Recall;
 
-// Day Brief, what happens after the panel slides out, settings cards (issue 7).
+// Day Brief, what happens after the panel slides out, settings cards.
 public partial class MainWindow
 {
     static string BriefKey(DateTime day) => "brief:" + day.ToString("yyyy-MM-dd");

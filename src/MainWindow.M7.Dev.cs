@@ -10,7 +10,7 @@ using System.Windows.Media.Imaging;
 
 namespace Recall;
 
-// The search box's dev: doors and prompt-built chains (MainWindow.47.xaml.cs, issue 7).
+// The search box's dev: doors and prompt-built chains (MainWindow.47.xaml.cs).
 public partial class MainWindow
 {
     /// <summary>"make a chain of …", "build a chain about …": the matching blocks become a new chain.</summary>

@@ -7,7 +7,7 @@ using System.Windows.Media.Imaging;
 
 namespace Recall;
 
-// Music list naming, YouTube windows, the video's intro/outro cards, the phone's music search (issue 7).
+// Music list naming, YouTube windows, the video's intro/outro cards, the phone's music search.
 public partial class MainWindow
 {
     /// <summary>A freshly made music list opens its name box, so it can be named at once.</summary>

@@ -10,7 +10,7 @@ internal static class DigestHarvester
     public const int ThrillMusic = 1;
 }
 
-// Mail offers, send-to for one block, group drops, deletes and the stage title (issue 7).
+// Mail offers, send-to for one block, group drops, deletes and the stage title.
 public partial class MainWindow
 {
     /// <summary>An email that arrived: a parcel link in it opens the parcel; anything else is filed

@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace Recall;
 
-// Web Scout's plan: what the concept is read from, the plan prompt, and picture search (issue 7).
+// Web Scout's plan: what the concept is read from, the plan prompt, and picture search.
 public partial class MainWindow
 {
     const string ScoutPlanSystem = """

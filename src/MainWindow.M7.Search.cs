@@ -6,7 +6,7 @@ using System.Windows;
 
 namespace Recall;
 
-// Search lane pieces (disk files, file lists, chain tiles) and the money ledger (issue 7).
+// Search lane pieces (disk files, file lists, chain tiles) and the money ledger.
 public partial class MainWindow
 {
     /// <summary>The CLIP model files: the onnx models sit under onnx/, the tokenizer at the repo root

@@ -7,7 +7,7 @@ using System.Windows.Threading;
 
 namespace Recall;
 
-// SEND TO card (MainWindow.30.xaml.cs): its state and its actions (issue 7).
+// SEND TO card (MainWindow.30.xaml.cs): its state and its actions.
 public partial class MainWindow
 {
     private FrameworkElement? _sendToAnchor;

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 namespace Recall;
 
-// Stage, drafts, pickers and the smart-chains menu: pieces parts 21–50 call (issue 7).
+// Stage, drafts, pickers and the smart-chains menu.
 public partial class MainWindow
 {
     /// <summary>The id a laid-open tile's expanded tiles carry in ExpandedFrom: a portal's chain as

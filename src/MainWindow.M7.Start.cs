@@ -2,7 +2,7 @@ namespace Recall;
 
 public partial class MainWindow
 {
-    /// <summary>What parts 21–50 keep between runs, loaded once the vault is open: the never-record
+    /// <summary>What the window keeps between runs, loaded once the vault is open: the never-record
     /// list (every capture and the work history check it) and the favourites shelf.</summary>
     private void RestoreSavedLists()
     {

@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 namespace Recall;
 
-// The VLC tile's controls and the five tour steps nothing wrote (issue 7).
+// The VLC tile's controls and the five tour steps.
 public partial class MainWindow
 {
     private TextBlock? _vlcTime;

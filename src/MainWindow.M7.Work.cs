@@ -4,7 +4,7 @@ using System.Windows;
 
 namespace Recall;
 
-// Working History / Yesterday's Work helpers and the back/forward trail's clear stops (issue 7).
+// Working History / Yesterday's Work helpers and the back/forward trail's clear stops.
 public partial class MainWindow
 {
     static readonly string[] LeisureWords =

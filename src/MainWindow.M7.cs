@@ -10,7 +10,7 @@ using System.Windows.Threading;
 
 namespace Recall;
 
-// Helpers the MainWindow parts 21–50 call and nothing declared (issue 7).
+// Small MainWindow helpers.
 public partial class MainWindow
 {
     // ── chains ──

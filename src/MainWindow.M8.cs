@@ -11,10 +11,10 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Recall;
 
-// Members parts 51–78 call that were written nowhere: the capture helpers (full screen, Get the URL,
+// The capture helpers (full screen, Get the URL,
 // the ZalveMex ring, the YouTube click catcher), the screen recording's finish, the live take's
 // landing, the Working History trail's ghost and tag, the hover card's type line, the stream
-// player's buttons and messages, and small joins to code that exists under other names.
+// player's buttons and messages.
 public partial class MainWindow
 {
     // ── Gemini / free-AI card (71) ──

@@ -181,33 +181,4 @@ public partial class MainWindow
         rw = rows.Count;
         return rows.Count;
     }
-
-    /// <summary>dev:chaintile shot &lt;words&gt; — the search's first chain tile opened in place,
-    /// drawn off screen with what follows it (chaintileshot.png), then folded again.</summary>
-    private async Task DevChainShot(string words)
-    {
-        var saved = RecallBox.Text;
-        try
-        {
-            if (words.Length < 2) { Log.Write("[dev] chaintile shot: which words?"); return; }
-            RecallBox.Text = words;
-            for (int i = 0; i < 40; i++)
-            {
-                await Task.Delay(150);
-                if (string.Equals(_transientSearch?.Trim(), words, StringComparison.OrdinalIgnoreCase)
-                    && ActiveLane()?.Blocks.Any(b => b.IsChainHit) == true) break;
-            }
-            var lane = ActiveLane();
-            var tile = lane?.Blocks.FirstOrDefault(b => b.IsChainHit && !b.IsChainMore);
-            if (lane == null || tile == null) { Log.Write($"[dev] chaintile shot: \"{words}\" shows no chain tile"); return; }
-            if (!tile.ListOpen) ToggleChainOpen(tile);
-            var blocks = lane.FilteredBlocks; int at = blocks.IndexOf(tile);
-            var part = blocks.Skip(Math.Max(0, at - 1)).Take(7).ToList();
-            var path = DrawTilesOffScreen(part, "chaintileshot.png");
-            Log.Write($"[dev] chaintile shot → {path}: {part.Count(b => ChainDrill.MapsTo(tile.ChainHitId, b))} follow \"{tile.ChainHitName}\"");
-            if (tile.ListOpen) ToggleChainOpen(tile);
-        }
-        catch (Exception ex) { Log.Write("dev:chaintile shot: " + ex.Message); }
-        finally { RecallBox.Text = saved ?? ""; }
-    }
 }

@@ -7,7 +7,7 @@ namespace Recall.Tests;
 [Collection("process-env")]
 public class BlockOpenerTests : IDisposable
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("m9-open-").FullName;
+    readonly string _dir = Directory.CreateTempSubdirectory("zmx-open-").FullName;
     readonly List<string> _launched = new();
     readonly Func<string, bool> _realLaunch = BlockOpener.Launch;
 

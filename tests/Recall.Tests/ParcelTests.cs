@@ -10,7 +10,7 @@ namespace Recall.Tests;
 public class ParcelTests : IDisposable
 {
     readonly ParcelRelayStub _relay = new(TestPorts.Free());
-    readonly string _dir = Directory.CreateTempSubdirectory("w11-parcel-").FullName;
+    readonly string _dir = Directory.CreateTempSubdirectory("zmx-parcel-").FullName;
 
     public ParcelTests()
     {

@@ -12,7 +12,7 @@ public class PosterFetchTests : IDisposable
 {
     readonly HttpListener _http = new();
     readonly string _base;
-    readonly string _dir = Directory.CreateTempSubdirectory("m9-poster-").FullName;
+    readonly string _dir = Directory.CreateTempSubdirectory("zmx-poster-").FullName;
     readonly string _realBase = PosterFetch.SearchBase;
     int _searchStatus = 200;
     string? _lastTerm;

@@ -7,7 +7,7 @@ namespace Recall.Tests;
 [Collection("process-env")]
 public class ProTests : IDisposable
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("w11-pro-").FullName;
+    readonly string _dir = Directory.CreateTempSubdirectory("zmx-pro-").FullName;
     readonly LicenceServerStub _server = new(TestPorts.Free());
 
     public ProTests() => Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", _dir);

@@ -66,7 +66,7 @@ public class VideoTests
         VideoKit.AddCaptionCues(cues, "ignored", 5, 5);      // an empty span adds nothing
         Assert.Equal(2, cues.Count);
         Assert.Equal((3600.0, 3603.0, "one two three four five six"), cues[0]);
-        var srt = Path.Combine(Path.GetTempPath(), $"w11-{Guid.NewGuid():N}.srt");
+        var srt = Path.Combine(Path.GetTempPath(), $"zmx-{Guid.NewGuid():N}.srt");
         try
         {
             VideoKit.WriteSrt(new[] { (3661.5, 3662.9996, "Hello") }, srt);
