@@ -264,7 +264,8 @@ public partial class Store
         foreach (var chunk in ids.Distinct().Chunk(400))
         {
             using var c = _db.CreateCommand();
-            c.CommandText = $"SELECT b.id FROM blocks b WHERE b.id IN ({string.Join(",", chunk)}) AND {PicWhere} AND b.id IN (SELECT rowid FROM blocks_fts)";
+            c.CommandText = $"SELECT b.id FROM blocks b WHERE b.id IN ({string.Join(",", chunk.Select((_, i) => "$i" + i))}) AND {PicWhere} AND b.id IN (SELECT rowid FROM blocks_fts)";
+            for (int i = 0; i < chunk.Length; i++) c.Parameters.AddWithValue("$i" + i, chunk[i]);
             using var r = c.ExecuteReader();
             while (r.Read()) set.Add(r.GetInt64(0));
         }

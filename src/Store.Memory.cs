@@ -106,7 +106,8 @@ public partial class Store
         foreach (var chunk in blockIds.Distinct().Chunk(400))
         {
             using var c = _db.CreateCommand();
-            c.CommandText = "SELECT id, digest FROM blocks WHERE digest IS NOT NULL AND digest <> '' AND id IN (" + string.Join(",", chunk) + ")";
+            c.CommandText = "SELECT id, digest FROM blocks WHERE digest IS NOT NULL AND digest <> '' AND id IN (" + string.Join(",", chunk.Select((_, i) => "$i" + i)) + ")";
+            for (int i = 0; i < chunk.Length; i++) c.Parameters.AddWithValue("$i" + i, chunk[i]);
             using var r = c.ExecuteReader();
             while (r.Read()) map[r.GetInt64(0)] = r.GetString(1);
         }
@@ -260,7 +261,8 @@ public partial class Store
         foreach (var chunk in blockIds.Distinct().Chunk(400))
         {
             using var c = _db.CreateCommand();
-            c.CommandText = "SELECT block_id, fre, last_at FROM block_use WHERE block_id IN (" + string.Join(",", chunk) + ")";
+            c.CommandText = "SELECT block_id, fre, last_at FROM block_use WHERE block_id IN (" + string.Join(",", chunk.Select((_, i) => "$i" + i)) + ")";
+            for (int i = 0; i < chunk.Length; i++) c.Parameters.AddWithValue("$i" + i, chunk[i]);
             using var r = c.ExecuteReader();
             while (r.Read()) map[r.GetInt64(0)] = Math.Log(1 + r.GetDouble(1) * Decay(r.GetInt64(2), now)) * 0.1;
         }
