@@ -574,7 +574,13 @@ public partial class MainWindow
         {
             var name = Path.GetFileName(path.TrimEnd('\\'));
             var b = _store.AddBlock(BuildImportedBlock(name, path, name), chain);
-            if (!Directory.Exists(path)) ThumbnailInBackground(b, path);
+            if (!Directory.Exists(path))
+                _ = Task.Run(async () =>
+                {
+                    // The grabbed file's face: drawn from the file, else its type icon.
+                    if (await GrabFaceAsync(path) is { } face)
+                        await Dispatcher.InvokeAsync(() => { b.ScreenshotPath = face; _store.UpdateScreenshotPath(b.Id, face); Reload(false); });
+                });
             IndexOcrInBackground(b);
         }
         CaptureSound.Play();

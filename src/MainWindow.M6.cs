@@ -934,44 +934,27 @@ public partial class MainWindow
 public partial class MainWindow
 {
     /// <summary>Program: click a window and it is photographed with its address or file.
-    /// File: click a file in Explorer or on the desktop and it becomes a block.</summary>
+    /// File: the finder (<see cref="GrabFilesAsync"/>) — click files in Explorer or on the desktop.</summary>
     private async Task PointGrab(string kind)
     {
-        bool file = kind == "file";
-        var what = file ? "FILE" : "PROGRAM";
+        if (kind == "file") { await GrabFilesAsync(); return; }
+        const string what = "PROGRAM";
         var step = StepAsideForCapture(what);
         try
         {
-            var tag = new CursorTag(file ? "Click the File " : "Click the Program ", "you want Captured", "right-click cancels");
+            var tag = new CursorTag("Click the Program ", "you want Captured", "right-click cancels");
             tag.Show();
             int x, y;
             try { (x, y) = await GlobalMouseHook.NextClickAsync(OverHideCorner); }
             finally { tag.Close(); }
-            if (x == int.MinValue) { Status.Text = file ? "File capture cancelled." : "Program capture cancelled."; return; }
+            if (x == int.MinValue) { Status.Text = "Program capture cancelled."; return; }
             await Task.Delay(80);
             var root = Interop.RootWindowFromPoint(x, y);
             if (root != IntPtr.Zero && Interop.GetWindowPid(root) == _ourPid) root = Interop.TopOtherAppWindowAt(x, y);
             if (root == IntPtr.Zero) { Status.Text = "Nothing there to capture."; return; }
             _lastClipScreenPx = Interop.MonitorBoundsAt(x, y, false);
             long chain = ActiveDropChainId();
-            if (file && ShellFile.PathAtPoint(root, x, y) is { } path && (File.Exists(path) || Directory.Exists(path)))
-            {
-                var name = Path.GetFileName(path.TrimEnd('\\'));
-                var b = _store.AddBlock(BuildImportedBlock(name, path, name), chain);
-                CaptureSound.Play();
-                Reload(false);
-                Status.Text = $"✓ \"{Trunc(name, 40)}\" → \"{_store.GetChain(chain)?.Title ?? "chain"}\"";
-                if (!Directory.Exists(path))
-                    _ = Task.Run(async () =>
-                    {
-                        // The grabbed file's face: drawn from the file, else its type icon.
-                        if (await GrabFaceAsync(path) is { } face)
-                            await Dispatcher.InvokeAsync(() => { b.ScreenshotPath = face; _store.UpdateScreenshotPath(b.Id, face); Reload(false); });
-                    });
-                IndexOcrInBackground(b);
-                return;
-            }
-            // A program (or a click that found no file): its window is photographed as it stands.
+            // The program's window is photographed as it stands.
             Interop.ForceForeground(root);
             await Task.Delay(250);
             var cur = Interop.Describe(root);

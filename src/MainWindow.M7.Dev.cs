@@ -220,8 +220,7 @@ public partial class MainWindow
         try
         {
             const int W = 960, H = 540;
-            var dv = new DrawingVisual();
-            using (var dc = dv.RenderOpen())
+            var png = OfficeThumb.Draw(W, H, dc =>
             {
                 dc.DrawRectangle(new SolidColorBrush(Color.FromRgb(0x14, 0x14, 0x18)), null, new Rect(0, 0, W, H));
                 var tf = new Typeface("Segoe UI");
@@ -232,15 +231,9 @@ public partial class MainWindow
                 dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(0x44, 0x44, 0x4C)), null, new Rect(48, H - 90, W - 96, 8), 4, 4);
                 dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(0xE5, 0x09, 0x14)), null, new Rect(48, H - 90, (W - 96) * frac, 8), 4, 4);
                 dc.DrawText(T($"{Clock(TimeSpan.FromSeconds(posSec))} / {Clock(TimeSpan.FromSeconds(durSec))}", 22, Brushes.Gainsboro), new Point(48, H - 70));
-            }
-            var rtb = new RenderTargetBitmap(W, H, 96, 96, PixelFormats.Pbgra32);
-            rtb.Render(dv);
-            var enc = new PngBitmapEncoder();
-            enc.Frames.Add(BitmapFrame.Create(rtb));
-            using var ms = new MemoryStream();
-            enc.Save(ms);
+            });
             string shot = Path.Combine(_store.ShotsDir, $"{Guid.NewGuid():N}.png");
-            ShotCrypto.EncryptToFile(ms.ToArray(), shot);
+            ShotCrypto.EncryptToFile(png, shot);
             return shot;
         }
         catch (Exception ex) { Log.Write("watch card: " + ex.Message); return null; }

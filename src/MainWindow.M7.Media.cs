@@ -40,8 +40,7 @@ public partial class MainWindow
     private static byte[] CtaCardPng(string title, string line, string channel, bool outro)
     {
         const int W = 1920, H = 1080;
-        var dv = new DrawingVisual();
-        using (var dc = dv.RenderOpen())
+        return OfficeThumb.Draw(W, H, dc =>
         {
             var bg = new LinearGradientBrush(outro ? Color.FromRgb(0x5B, 0x3F, 0xE0) : Color.FromRgb(0x0F, 0x15, 0x22),
                                              outro ? Color.FromRgb(0xE1, 0x66, 0x2B) : Color.FromRgb(0x2D, 0x6C, 0xDF), 30);
@@ -58,14 +57,7 @@ public partial class MainWindow
             dc.DrawText(sub, new Point(120, top + big.Height + 40));
             if (!string.IsNullOrWhiteSpace(channel))
                 dc.DrawText(Text(channel, body, 40, new SolidColorBrush(Color.FromArgb(0xAA, 0xFF, 0xFF, 0xFF))), new Point(120, H - 120));
-        }
-        var rtb = new RenderTargetBitmap(W, H, 96, 96, PixelFormats.Pbgra32);
-        rtb.Render(dv);
-        var enc = new PngBitmapEncoder();
-        enc.Frames.Add(BitmapFrame.Create(rtb));
-        using var ms = new MemoryStream();
-        enc.Save(ms);
-        return ms.ToArray();
+        });
     }
 
     /// <summary>The phone's music search: songs whose title, artist or album holds every word of

@@ -100,8 +100,6 @@ public partial class MainWindow
         }
     }
 
-    private void DeleteSelected() => DeleteTickedBlocks();
-
     /// <summary>Captures routed to ⏰ Reminders: they move there, and one without a reminder gets the reminder dialog.</summary>
     private void SendReminderHome(IReadOnlyList<long> ids, long reminderChainId)
     {

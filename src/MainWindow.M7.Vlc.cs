@@ -10,7 +10,7 @@ public partial class MainWindow
 {
     private TextBlock? _vlcTime;
 
-    /// <summary>The VLC tile's bar: play/pause, time, stop — shown while the mouse is over the tile.</summary>
+    /// <summary>The VLC tile's bar: play/pause, time, pop out, stop — shown while the mouse is over the tile.</summary>
     private void BuildVlcBar()
     {
         _vlcGlyph = new TextBlock { Text = "⏸", FontSize = 14, Foreground = Brushes.White, Cursor = Cursors.Hand,
@@ -20,8 +20,12 @@ public partial class MainWindow
         var close = new TextBlock { Text = "✕", FontSize = 13, Foreground = Ui.Brush("#F2B8B0"), Cursor = Cursors.Hand,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0), ToolTip = "Stop and take it off the strip" };
         close.MouseLeftButtonUp += (_, e) => { e.Handled = true; StopVlcVideo(true); };
+        var pop = new TextBlock { Text = "⧉", FontSize = 13, Foreground = Ui.Brush("#BCD2F2"), Cursor = Cursors.Hand,
+            VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0),
+            ToolTip = "Float the movie in its own window — it keeps playing even when ZalveMex hides" };
+        pop.MouseLeftButtonUp += (_, e) => { e.Handled = true; PopOutVlcVideo(); };
         var bar = new StackPanel { Orientation = Orientation.Horizontal };
-        bar.Children.Add(_vlcGlyph); bar.Children.Add(_vlcTime); bar.Children.Add(close);
+        bar.Children.Add(_vlcGlyph); bar.Children.Add(_vlcTime); bar.Children.Add(pop); bar.Children.Add(close);
         _vlcBar = new Border { Visibility = Visibility.Collapsed, VerticalAlignment = VerticalAlignment.Bottom,
             Background = Ui.Brush("#CC0B111C"), CornerRadius = new CornerRadius(9), Margin = new Thickness(7),
             Padding = new Thickness(10, 6, 10, 6), Child = bar };

@@ -67,8 +67,7 @@ public partial class MainWindow
         BuildTrailKindChips();
         WireChainDropTargets();
         WireBenchDrop();
-        LoadFavourites();
-        BuildFavShelf();
+        RestoreSavedLists();
         WireKiloSearch();
         PrewarmCurtain();
         BootMark("window: first screen built");

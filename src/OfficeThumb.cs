@@ -198,7 +198,8 @@ public static class OfficeThumb
             new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, weight, FontStretches.Normal), size, brush, 1.0)
         { MaxTextWidth = Math.Max(1, maxW) };
 
-    static byte[] Draw(int w, int h, Action<DrawingContext> paint)
+    /// <summary>A w×h picture drawn by <paramref name="paint"/>, as PNG bytes.</summary>
+    internal static byte[] Draw(int w, int h, Action<DrawingContext> paint)
     {
         var dv = new DrawingVisual();
         using (var dc = dv.RenderOpen()) paint(dc);

@@ -541,16 +541,4 @@ public partial class Store
         while (r.Read()) ids.Add(r.GetInt64(0));
         return ids;
     }
-
-    /// <summary>Every chain, newest first.</summary>
-    public List<Chain> GetChains()
-    {
-        var list = new List<Chain>();
-        using var c = _db.CreateCommand();
-        c.CommandText = "SELECT id,title,kind,created FROM chains ORDER BY created DESC";
-        using var r = c.ExecuteReader();
-        while (r.Read())
-            list.Add(new Chain { Id = r.GetInt64(0), Title = r.GetString(1), Kind = (ChainKind)r.GetInt32(2), CreatedUtc = DateTime.FromFileTimeUtc(r.GetInt64(3)) });
-        return list;
-    }
 }

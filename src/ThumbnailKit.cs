@@ -42,7 +42,7 @@ public static class ThumbnailKit
                 double ph = H * (cutout is null ? 0.86 : 1.0), pw = ph * pic.PixelWidth / Math.Max(1, pic.PixelHeight);
                 pw = Math.Min(pw, W * 0.48);
                 double px = faceLeft ? 20 : W - pw - 20, py = H - ph;
-                if (cutout is null) { py = (H - ph) / 2; dc.DrawRectangle(Brush(p.Accent), null, new Rect(px - 8, py - 8, pw + 16, ph + 16)); }
+                if (cutout is null) { py = (H - ph) / 2; dc.DrawRectangle(Ui.Brush(p.Accent), null, new Rect(px - 8, py - 8, pw + 16, ph + 16)); }
                 dc.DrawImage(pic, new Rect(px, py, pw, ph));
                 textW = W - pw - 140;
                 if (faceLeft) textX = pw + 80;
@@ -54,14 +54,14 @@ public static class ThumbnailKit
             {
                 ft = new FormattedText(words, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
                     new Typeface(new FontFamily("Impact, Arial Black, Segoe UI"), FontStyles.Normal, FontWeights.Black, FontStretches.Normal),
-                    size, Brush(p.Ink), 1.0) { MaxTextWidth = Math.Max(50, textW), TextAlignment = TextAlignment.Left };
+                    size, Ui.Brush(p.Ink), 1.0) { MaxTextWidth = Math.Max(50, textW), TextAlignment = TextAlignment.Left };
                 size -= 6;
             } while (ft.Height > H - 140 && size > 40);
             double ty = (H - ft.Height) / 2;
             var outline = ft.BuildGeometry(new Point(textX, ty));
             dc.DrawGeometry(null, new Pen(new SolidColorBrush(Color.FromArgb(0xCC, 0, 0, 0)), 10) { LineJoin = PenLineJoin.Round }, outline);
-            dc.DrawGeometry(Brush(p.Ink), null, outline);
-            dc.DrawRectangle(Brush(p.Accent), null, new Rect(textX, ty + ft.Height + 18, Math.Min(textW, 260), 14));
+            dc.DrawGeometry(Ui.Brush(p.Ink), null, outline);
+            dc.DrawRectangle(Ui.Brush(p.Accent), null, new Rect(textX, ty + ft.Height + 18, Math.Min(textW, 260), 14));
         }
         var rtb = new RenderTargetBitmap(W, H, 96, 96, PixelFormats.Pbgra32);
         rtb.Render(dv);
@@ -92,7 +92,6 @@ public static class ThumbnailKit
     }
 
     static Color C(string hex) => (Color)ColorConverter.ConvertFromString(hex);
-    static SolidColorBrush Brush(string hex) => new(C(hex));
 
     static byte[] Png(BitmapSource bmp)
     {
