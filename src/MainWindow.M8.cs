@@ -628,22 +628,12 @@ public partial class MainWindow
         var p = _helpPlayer;
         if (p == null) return;
         _helpPlayer = null;
-        foreach (var me in VisualsOf<MediaElement>(p)) { try { me.Stop(); me.Close(); } catch { } }
+        foreach (var me in Descendants<MediaElement>(p)) { try { me.Stop(); me.Close(); } catch { } }
         void Remove() { if (p.Parent is Panel host) host.Children.Remove(p); }
         if (instant) { Remove(); return; }
         var fade = new DoubleAnimation(0, TimeSpan.FromMilliseconds(180));
         fade.Completed += (_, _) => Remove();
         p.BeginAnimation(OpacityProperty, fade);
-    }
-
-    private static IEnumerable<T> VisualsOf<T>(DependencyObject d) where T : DependencyObject
-    {
-        for (int i = 0, n = VisualTreeHelper.GetChildrenCount(d); i < n; i++)
-        {
-            var c = VisualTreeHelper.GetChild(d, i);
-            if (c is T t) yield return t;
-            foreach (var x in VisualsOf<T>(c)) yield return x;
-        }
     }
 
     // ── the YouTube click catcher (77) ──
