@@ -89,9 +89,9 @@ public partial class MainWindow
 public partial class MainWindow
 {
     /// <summary>The reminder box's "📸 Capture a box" row (MainWindow.Capture.2.cs does the
-    /// capture): a button, the hint under it and the captured picture. The reminder dialog adds
-    /// it under its note box.</summary>
-    internal FrameworkElement ReminderCaptureRow(Window win, TextBox box, FrameworkElement cancelBtn)
+    /// capture): a button, the hint under it and the captured picture. The reminder's text window
+    /// (AskReminderText) adds it under its note box.</summary>
+    private FrameworkElement ReminderCaptureRow(Window win, TextBox box, FrameworkElement cancelBtn, out ReminderCapture cap)
     {
         var hint = new TextBlock
         {
@@ -100,9 +100,9 @@ public partial class MainWindow
         };
         var preview = new Image { MaxHeight = 140, Stretch = System.Windows.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left };
         var frame = new Border { Child = preview, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 6, 0, 0), BorderBrush = Ui.Brush("#2B3A52"), BorderThickness = new Thickness(1) };
-        var cap = new ReminderCapture { owner = this, win = win, box = box, hint = hint, cancelBtn = cancelBtn, shotFrame = frame, shotPreview = preview };
+        var rc = cap = new ReminderCapture { owner = this, win = win, box = box, hint = hint, cancelBtn = cancelBtn, shotFrame = frame, shotPreview = preview };
         var btn = new Button { Content = "📸 Capture a box", Padding = new Thickness(12, 4, 12, 5), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
-        btn.Click += async (_, _) => { btn.IsEnabled = false; try { await cap.CaptureBoxAsync(); } finally { btn.IsEnabled = true; } };
+        btn.Click += async (_, _) => { btn.IsEnabled = false; try { await rc.CaptureBoxAsync(); } finally { btn.IsEnabled = true; } };
         return new StackPanel { Children = { btn, hint, frame } };
     }
 }

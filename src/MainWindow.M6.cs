@@ -818,16 +818,20 @@ public partial class MainWindow
             return b;
         }
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
-        buttons.Children.Add(B("Cancel", false, false));
+        var cancel = B("Cancel", false, false);
+        buttons.Children.Add(cancel);
         buttons.Children.Add(B("Save with no time", true, true));
         buttons.Children.Add(B("Pick a time →", true, false));
+        var capture = ReminderCaptureRow(w, box, cancel, out var cap);
         w.Content = new StackPanel
         {
             Margin = new Thickness(18),
-            Children = { new TextBlock { Text = "⏰ What should I remind you about?", FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) }, box, buttons },
+            Children = { new TextBlock { Text = "⏰ What should I remind you about?", FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) }, box, capture, buttons },
         };
         w.Loaded += (_, _) => { box.Focus(); box.CaretIndex = box.Text.Length; };
-        return w.ShowDialog() == true ? (box.Text.Trim(), noTime) : ("", false);
+        if (w.ShowDialog() == true) return (box.Text.Trim(), noTime);
+        // Cancel after a captured box keeps it, as a note with no time.
+        return cap.boxCaptured ? (box.Text.Trim(), true) : ("", false);
     }
 }
 
