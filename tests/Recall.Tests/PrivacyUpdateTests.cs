@@ -3,6 +3,7 @@ using Xunit;
 
 namespace Recall.Tests;
 
+[Collection("process-env")]
 public class PrivacyUpdateTests
 {
     // What is typed into the never-record box is kept as the thing's name.
@@ -13,6 +14,36 @@ public class PrivacyUpdateTests
     [InlineData("  Quicken  ", "Quicken")]
     public void NeverRecordEntriesAreBoiledDownToTheirName(string typed, string kept) =>
         Assert.Equal(kept, Privacy.CleanNever(typed));
+
+    // The quiet list saved in the vault is read again at start: a site covers its sub-domains,
+    // a program matches by name, and neither matches the other kind.
+    [Fact]
+    public void TheQuietListIsReadBackAtStart()
+    {
+        var dir = Directory.CreateTempSubdirectory("zmx-quiet-").FullName;
+        Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", dir);
+        try
+        {
+            using (var before = new Store())
+            {
+                Privacy.Load(before);                       // a fresh vault: nothing is off limits
+                Assert.False(Privacy.OffLimitsUrl("https://login.mybank.com/"));
+                before.SetSetting(Privacy.SettingKey, "mybank.com\nQuicken");   // what the last run saved
+            }
+            using var store = new Store();
+            Privacy.Load(store);
+            Assert.True(Privacy.OffLimitsUrl("https://login.mybank.com/accounts"));
+            Assert.False(Privacy.OffLimitsUrl("https://notmybank.com/"));
+            Assert.True(Privacy.OffLimitsProgram("quicken.exe"));
+            Assert.False(Privacy.OffLimitsProgram("mybank.com"));
+            Privacy.SaveNever(store, Array.Empty<string>());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ZALVEMEX_DATA_DIR", null);
+            try { Directory.Delete(dir, true); } catch { }
+        }
+    }
 
     // Three launches of an updated version, each within two minutes of the last, roll it back.
     [Fact]
