@@ -45,7 +45,7 @@ public static class FileMeta
 
         var fi = new FileInfo(path);
         if (!fi.Exists) return list;
-        list.Add(("Size", HumanSize(fi.Length)));
+        list.Add(("Size", MainWindow.HumanSize(fi.Length)));
         list.Add(("Type", fi.Extension.TrimStart('.').ToUpperInvariant() + " file"));
         list.Add(("Date modified", fi.LastWriteTime.ToString("g")));
         list.Add(("Date created", fi.CreationTime.ToString("g")));
@@ -68,12 +68,4 @@ public static class FileMeta
         }
         catch (Exception ex) { Log.Write("[filemeta] snippet: " + ex.Message); return ""; }
     }
-
-    private static string HumanSize(long b) => b switch
-    {
-        < 1024 => b + " bytes",
-        < 1024 * 1024 => (b / 1024.0).ToString("0.#") + " KB",
-        < 1024L * 1024 * 1024 => (b / 1048576.0).ToString("0.#") + " MB",
-        _ => (b / 1073741824.0).ToString("0.##") + " GB",
-    };
 }

@@ -163,7 +163,7 @@ public partial class MainWindow : Window
         FileInfoDetails.Children.Add(grid);
     }
 
-    static string HumanSize(long bytes)
+    internal static string HumanSize(long bytes)
     {
         string[] units = { "B", "KB", "MB", "GB", "TB" };
         double n = bytes; int i = 0;

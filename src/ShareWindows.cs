@@ -37,9 +37,6 @@ internal static class DialogKit
         foreach (var i in items) p.Children.Add(i);
         return p;
     }
-
-    public static string Size(long bytes) =>
-        bytes >= 1 << 20 ? $"{bytes / (double)(1 << 20):0.#} MB" : bytes >= 1024 ? $"{bytes / 1024.0:0} KB" : $"{bytes} bytes";
 }
 
 /// <summary>SEND card: who the chain goes to (a saved associate, or a new name + address) and
@@ -97,7 +94,7 @@ public sealed class ShareOfferWindow : Window
         Topmost = true;
         var root = new StackPanel { Margin = new Thickness(18) };
         root.Children.Add(DialogKit.Text($"📨 {from} sends you “{title}”", 15, true));
-        root.Children.Add(DialogKit.Text($"{count} block{(count == 1 ? "" : "s")} · {DialogKit.Size(bytes)} · via {via}"));
+        root.Children.Add(DialogKit.Text($"{count} block{(count == 1 ? "" : "s")} · {MainWindow.HumanSize(bytes)} · via {via}"));
         var yes = DialogKit.Btn("Accept", true); var no = DialogKit.Btn("Decline");
         yes.Click += (_, _) => { Accepted = true; Close(); };
         no.Click += (_, _) => Close();
