@@ -659,7 +659,7 @@ public sealed class DayBriefWindow : Window
         return row;
     }
 
-    private static string SiteOf(string url)
+    internal static string SiteOf(string url)
     {
         try { return new Uri(url).Host.Replace("www.", ""); } catch { return url; }
     }

@@ -110,7 +110,7 @@ namespace Recall
                     // Shots are grouped by site for web addresses, by lower-cased path for other
                     // targets, and by window title when there is no target.
                     var docs = proc.GroupBy(b => !string.IsNullOrWhiteSpace(b.Target)
-                            ? (b.Target!.StartsWith("http") ? SiteOf(b.Target) : b.Target.ToLowerInvariant())
+                            ? (b.Target!.StartsWith("http") ? DayBriefWindow.SiteOf(b.Target) : b.Target.ToLowerInvariant())
                             : "w:" + (b.WindowTitle ?? b.Title))
                         .Select(d => (First: d.OrderByDescending(b => b.CreatedUtc).First(), Count: d.Count()))
                         .OrderByDescending(d => d.Count).Take(3).ToList();

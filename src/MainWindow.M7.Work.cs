@@ -41,11 +41,6 @@ public partial class MainWindow
     /// <summary>The key a process is counted under in the per-app seconds ledger.</summary>
     private static string LedgerName(string? proc) => Path.GetFileNameWithoutExtension((proc ?? "").Trim()).ToLowerInvariant();
 
-    private static string SiteOf(string url)
-    {
-        try { return new Uri(url).Host.Replace("www.", ""); } catch { return url; }
-    }
-
     string DayFile(string kind, DateTime day) => Path.Combine(_store.DataDir, "work", $"{kind}-{day:yyyy-MM-dd}.json");
 
     /// <summary>Seconds per program (ledger name) for a day, as saved in work/apps-DAY.json.</summary>
