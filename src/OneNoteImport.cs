@@ -87,7 +87,7 @@ public sealed class OneNoteImport : IDisposable
         catch { return null; }
     }
 
-    static string StripHtml(string html) => WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]+>", "")).Trim();
+    internal static string StripHtml(string html) => WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]+>", "")).Trim();
 
     /// <summary>
     /// Releases the COM reference so this process stops holding the OneNote instance; a failed

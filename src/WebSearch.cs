@@ -40,7 +40,7 @@ public static class WebSearch
             foreach (var r in doc.RootElement.GetProperty("query").GetProperty("search").EnumerateArray())
             {
                 var title = r.GetProperty("title").GetString() ?? "";
-                var snip = Plain(r.TryGetProperty("snippet", out var s) ? s.GetString() ?? "" : "");
+                var snip = OneNoteImport.StripHtml(r.TryGetProperty("snippet", out var s) ? s.GetString() ?? "" : "");
                 list.Add(new WebHit(title, "https://en.wikipedia.org/wiki/" + Uri.EscapeDataString(title.Replace(' ', '_')), snip, "Wikipedia"));
             }
         }
@@ -64,12 +64,11 @@ public static class WebSearch
                 if (m.Success) url = Uri.UnescapeDataString(m.Groups[1].Value);
                 if (url.StartsWith("//")) url = "https:" + url;
                 if (!url.StartsWith("http") || url.Contains("duckduckgo.com/y.js")) continue;   // ads
-                list.Add(new WebHit(Plain(links[i].Groups[2].Value), url, i < snips.Count ? Plain(snips[i].Groups[1].Value) : "", "Web"));
+                list.Add(new WebHit(OneNoteImport.StripHtml(links[i].Groups[2].Value), url, i < snips.Count ? OneNoteImport.StripHtml(snips[i].Groups[1].Value) : "", "Web"));
             }
         }
         catch (Exception ex) { Log.Write("[websearch] duckduckgo: " + ex.Message); }
         return list;
     }
 
-    static string Plain(string html) => WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]+>", "")).Trim();
 }
