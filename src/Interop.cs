@@ -367,6 +367,9 @@ public static class Interop
     /// <summary>Leaves the window out of screenshots and recordings (Win10 2004+). True on success.</summary>
     public static bool ExcludeFromCapture(nint hwnd) => hwnd != 0 && SetWindowDisplayAffinity(hwnd, WDA_EXCLUDEFROMCAPTURE);
 
+    /// <summary>Puts an excluded window back into screenshots.</summary>
+    public static bool IncludeInCapture(nint hwnd) => hwnd != 0 && SetWindowDisplayAffinity(hwnd, WDA_NONE);
+
     /// <summary>True when the window's capture affinity is the default (it shows in captures).</summary>
     public static bool CaptureAffinityNone(nint hwnd) => GetWindowDisplayAffinity(hwnd, out uint a) && a == WDA_NONE;
 

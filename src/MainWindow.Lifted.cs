@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
@@ -32,14 +31,12 @@ public partial class MainWindow
     /// <summary>Undoes PanelOutOfShots' capture exclusions when the shot is taken.</summary>
     public sealed class ShotGuard(List<nint> excluded) : IDisposable
     {
-        [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
-
         public bool Any => excluded.Count > 0;
 
         public void Dispose()
         {
             foreach (var w in excluded)
-                try { SetWindowDisplayAffinity(w, 0); } catch { }   // WDA_NONE: back in captures
+                try { Interop.IncludeInCapture(w); } catch { }
             excluded.Clear();
         }
     }
