@@ -1228,7 +1228,7 @@ public partial class MainWindow
     /// InitializeComponent): the lane arrows, the chain chooser's chip, the cleared second lane's
     /// drop and the peek's redraws, the capture launcher, the Librarian's first run and beacon,
     /// the music filer, the one-time repairs and the first-run demo chains.</summary>
-    void StartParts2To20()
+    void StartWindowParts()
     {
         WireLaneArrows();
         WireChainPick();

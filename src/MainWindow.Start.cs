@@ -21,7 +21,7 @@ public partial class MainWindow
         SystemCursorSwap.RestoreIfLeftSwapped(_store);
         InitializeComponent();
         Title = "ZalveMex";
-        StartParts2To20();
+        StartWindowParts();
         ChainList.ItemsSource = _chains;
         PreviewMouseWheel += Window_PreviewMouseWheel;
         WireBlockCards();
