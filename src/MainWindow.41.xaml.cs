@@ -56,7 +56,7 @@ namespace Recall
             // a DIFFERENT URL mid-dwell means a video is being skipped
             // through, and the dwell starts over. Only the video that
             // survives the window opens the ask.
-            string? url = BrowserUrl.TryGet(fg.Hwnd);
+            string? url = UrlGrabber.GetUrl(fg.Hwnd);
             // Without an address-bar URL there is nothing to fetch, so the tick waits for the next
             // one.
             if (url == null)

@@ -1,31 +1,11 @@
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
-using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace Recall;
-
-/// <summary>The address in a browser window's address bar, read through UI Automation (Chrome,
-/// Edge, Brave, Opera, Vivaldi, Firefox); null when none can be read.</summary>
-internal static class BrowserUrl
-{
-    public static string? TryGet(IntPtr hwnd)
-    {
-        try
-        {
-            var root = AutomationElement.FromHandle(hwnd);
-            var edit = root.FindFirst(TreeScope.Descendants, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Edit));
-            if (edit == null || !edit.TryGetCurrentPattern(ValuePattern.Pattern, out var p)) return null;
-            var v = ((ValuePattern)p).Current.Value?.Trim();
-            if (string.IsNullOrEmpty(v) || v.Contains(' ')) return null;
-            return v.Contains("://") ? v : "https://" + v;
-        }
-        catch (Exception ex) { Log.Write("BrowserUrl: " + ex.Message); return null; }
-    }
-}
 
 /// <summary>Picture checks on saved stills.</summary>
 internal static class User32Shot
