@@ -13,7 +13,7 @@ using System.Windows.Threading;
 
 namespace Recall;
 
-// Members parts 2–20 call that no file wrote: small helpers worked out from their callers.
+// Small MainWindow helpers.
 public partial class MainWindow
 {
     // ── Memory Day calendar ──────────────────────────────────────
@@ -826,15 +826,16 @@ public partial class MainWindow
         buttons.Children.Add(cancel);
         buttons.Children.Add(B("Save with no time", true, true));
         buttons.Children.Add(B("Pick a time →", true, false));
+        var capture = ReminderCaptureRow(w, box, cancel, out var cap);
         w.Content = new StackPanel
         {
             Margin = new Thickness(18),
-            Children = { new TextBlock { Text = "⏰ What should I remind you about?", FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) }, box, ReminderCaptureRow(w, box, cancel), buttons },
+            Children = { new TextBlock { Text = "⏰ What should I remind you about?", FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) }, box, capture, buttons },
         };
         w.Loaded += (_, _) => { box.Focus(); box.CaretIndex = box.Text.Length; };
         if (w.ShowDialog() == true) return (box.Text.Trim(), noTime);
-        // A captured box outlives Cancel as a no-time note (the Cancel button's tooltip says so).
-        return _reminderShotPath != null && box.Text.Trim().Length > 0 ? (box.Text.Trim(), true) : ("", false);
+        // Cancel after a captured box keeps it, as a note with no time.
+        return cap.boxCaptured ? (box.Text.Trim(), true) : ("", false);
     }
 }
 
@@ -941,45 +942,27 @@ public partial class MainWindow
 public partial class MainWindow
 {
     /// <summary>Program: click a window and it is photographed with its address or file.
-    /// File: click a file in Explorer or on the desktop and it becomes a block.</summary>
+    /// File: the finder (<see cref="GrabFilesAsync"/>) — click files in Explorer or on the desktop.</summary>
     private async Task PointGrab(string kind)
     {
         if (kind == "file") { await GrabFilesAsync(); return; }
-        bool file = kind == "file";
-        var what = file ? "FILE" : "PROGRAM";
+        const string what = "PROGRAM";
         var step = StepAsideForCapture(what);
         try
         {
-            var tag = new CursorTag(file ? "Click the File " : "Click the Program ", "you want Captured", "right-click cancels");
+            var tag = new CursorTag("Click the Program ", "you want Captured", "right-click cancels");
             tag.Show();
             int x, y;
             try { (x, y) = await GlobalMouseHook.NextClickAsync(OverHideCorner); }
             finally { tag.Close(); }
-            if (x == int.MinValue) { Status.Text = file ? "File capture cancelled." : "Program capture cancelled."; return; }
+            if (x == int.MinValue) { Status.Text = "Program capture cancelled."; return; }
             await Task.Delay(80);
             var root = Interop.RootWindowFromPoint(x, y);
             if (root != IntPtr.Zero && Interop.GetWindowPid(root) == _ourPid) root = Interop.TopOtherAppWindowAt(x, y);
             if (root == IntPtr.Zero) { Status.Text = "Nothing there to capture."; return; }
             _lastClipScreenPx = Interop.MonitorBoundsAt(x, y, false);
             long chain = ActiveDropChainId();
-            if (file && ShellFile.PathAtPoint(root, x, y) is { } path && (File.Exists(path) || Directory.Exists(path)))
-            {
-                var name = Path.GetFileName(path.TrimEnd('\\'));
-                var b = _store.AddBlock(BuildImportedBlock(name, path, name), chain);
-                CaptureSound.Play();
-                Reload(false);
-                Status.Text = $"✓ \"{Trunc(name, 40)}\" → \"{_store.GetChain(chain)?.Title ?? "chain"}\"";
-                if (!Directory.Exists(path))
-                    _ = Task.Run(async () =>
-                    {
-                        // The grabbed file's face: drawn from the file, else its type icon.
-                        if (await GrabFaceAsync(path) is { } face)
-                            await Dispatcher.InvokeAsync(() => { b.ScreenshotPath = face; _store.UpdateScreenshotPath(b.Id, face); Reload(false); });
-                    });
-                IndexOcrInBackground(b);
-                return;
-            }
-            // A program (or a click that found no file): its window is photographed as it stands.
+            // The program's window is photographed as it stands.
             Interop.ForceForeground(root);
             await Task.Delay(250);
             var cur = Interop.Describe(root);
@@ -1254,11 +1237,11 @@ public partial class MainWindow
         BuildCaptureGutter();
     }
 
-    /// <summary>What parts 2–20 start once the window is built (the constructor calls this after
+    /// <summary>What starts once the window is built (the constructor calls this after
     /// InitializeComponent): the lane arrows, the chain chooser's chip, the cleared second lane's
     /// drop and the peek's redraws, the capture launcher, the Librarian's first run and beacon,
     /// the music filer, the one-time repairs and the first-run demo chains.</summary>
-    void StartParts2To20()
+    void StartWindowParts()
     {
         WireLaneArrows();
         WireChainPick();

@@ -10,7 +10,7 @@ internal static class DigestHarvester
     public const int ThrillMusic = 1;
 }
 
-// Mail offers, send-to for one block, group drops, deletes and the stage title (issue 7).
+// Mail offers, send-to for one block, group drops, deletes and the stage title.
 public partial class MainWindow
 {
     /// <summary>An email that arrived: a parcel link in it opens the parcel; anything else is filed
@@ -100,8 +100,6 @@ public partial class MainWindow
             UpdateNavButtons();
         }
     }
-
-    private void DeleteSelected() => DeleteTickedBlocks();
 
     /// <summary>Captures routed to ⏰ Reminders: they move there, and one without a reminder gets the reminder dialog.</summary>
     private void SendReminderHome(IReadOnlyList<long> ids, long reminderChainId)

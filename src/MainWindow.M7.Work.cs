@@ -4,7 +4,7 @@ using System.Windows;
 
 namespace Recall;
 
-// Working History / Yesterday's Work helpers and the back/forward trail's clear stops (issue 7).
+// Working History / Yesterday's Work helpers and the back/forward trail's clear stops.
 public partial class MainWindow
 {
     static readonly string[] LeisureWords =
@@ -40,11 +40,6 @@ public partial class MainWindow
 
     /// <summary>The key a process is counted under in the per-app seconds ledger.</summary>
     private static string LedgerName(string? proc) => Path.GetFileNameWithoutExtension((proc ?? "").Trim()).ToLowerInvariant();
-
-    private static string SiteOf(string url)
-    {
-        try { return new Uri(url).Host.Replace("www.", ""); } catch { return url; }
-    }
 
     string DayFile(string kind, DateTime day) => Path.Combine(_store.DataDir, "work", $"{kind}-{day:yyyy-MM-dd}.json");
 

@@ -11,10 +11,10 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Recall;
 
-// Members parts 51–78 call that were written nowhere: the capture helpers (full screen, Get the URL,
+// The capture helpers (full screen, Get the URL,
 // the ZalveMex ring, the YouTube click catcher), the screen recording's finish, the live take's
 // landing, the Working History trail's ghost and tag, the hover card's type line, the stream
-// player's buttons and messages, and small joins to code that exists under other names.
+// player's buttons and messages.
 public partial class MainWindow
 {
     // ── Gemini / free-AI card (71) ──
@@ -635,23 +635,12 @@ public partial class MainWindow
         var p = _helpPlayer;
         if (p == null) return;
         _helpPlayer = null;
-        if (p is Window w) { w.Close(); return; }
-        foreach (var me in VisualsOf<MediaElement>(p)) { try { me.Stop(); me.Close(); } catch { } }
+        foreach (var me in Descendants<MediaElement>(p)) { try { me.Stop(); me.Close(); } catch { } }
         void Remove() { if (p.Parent is Panel host) host.Children.Remove(p); }
         if (instant) { Remove(); return; }
         var fade = new DoubleAnimation(0, TimeSpan.FromMilliseconds(180));
         fade.Completed += (_, _) => Remove();
         p.BeginAnimation(OpacityProperty, fade);
-    }
-
-    private static IEnumerable<T> VisualsOf<T>(DependencyObject d) where T : DependencyObject
-    {
-        for (int i = 0, n = VisualTreeHelper.GetChildrenCount(d); i < n; i++)
-        {
-            var c = VisualTreeHelper.GetChild(d, i);
-            if (c is T t) yield return t;
-            foreach (var x in VisualsOf<T>(c)) yield return x;
-        }
     }
 
     // ── the YouTube click catcher (77) ──
