@@ -13,98 +13,17 @@ namespace Recall;
 
 public partial class MainWindow : Window
 {
-    /// <summary>Looks for the missing covers of music blocks, first in the file itself, then on
-    /// the web. A dry run only reports; with <paramref name="fix"/> the found art is written.</summary>
+    /// <summary>Checks the covers music blocks wear against the file's own art, then the web. A dry
+    /// run only reports; with <paramref name="fix"/> a snapshot is written first and covers change.</summary>
     private string MusicArtAudit(bool fix)
     {
         // Only one audit runs at a time; the flag is cleared in the finally block, so a failed run
         // never leaves it set.
         if (_artAuditRunning) return "already running";
         _artAuditRunning = true;
-        // The work runs in the background and the method returns at once, so the caller only gets
-        // a started message; results arrive as [musicart] log lines.
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                // Only music blocks with a stored screenshot path and a poster state of 0, 1 or
-                // null are picked up.
-                var rows = await OffUi(st =>
-                {
-                    var list = new List<(long Id, string Title, string Path, byte State)>();
-                    using var cmd = st.Connection.CreateCommand();
-                    cmd.CommandText =
-                        "SELECT id,text,screenshot_path FROM blocks WHERE microthrill=@m "
-                        + "AND screenshot_path IS NOT NULL AND screenshot_path <> '' "
-                        + "AND (media_poster_state IN (0,1) OR media_poster_state IS NULL)";
-                    cmd.Parameters.AddWithValue("@m", DigestHarvester.ThrillMusic);
-                    using var rd = cmd.ExecuteReader();
-                    while (rd.Read())
-                        list.Add((rd.GetInt64(0), rd.IsDBNull(1) ? "" : rd.GetString(1),
-                            rd.IsDBNull(2) ? "" : rd.GetString(2), 0));
-                    return list;
-                });
-                int on = 0, off = 0, recovered = 0, restored = 0, tagged = 0;
-                foreach (var r in rows)
-                {
-                    // Blocks whose file is gone are skipped without being counted in any total.
-                    if (!File.Exists(r.Path)) continue;
-                    // the file's own embedded picture comes first
-                    var embedded = await Task.Run(() => EmbeddedCover(r.Path));
-                    if (embedded != null)
-                    {
-                        // In a dry run the embedded cover is still handed to PendingPoster, but
-                        // with an empty tag, and counts as tagged rather than restored.
-                        if (fix) _store.UpdateScreenshotPath(r.Id, r.Path);
-                        Log.Write(_store.PendingPoster("music.lab", r.Id, PosterKindMusicArt,
-                            embedded, fix ? "posterchecker-embedded" : ""));
-                        if (fix) restored++;
-                        else tagged++;
-                        continue;
-                    }
-                    try
-                    {
-                        var (album, artist, track) = PhoneSongParts(r.Title, r.Path, "");
-                        var bytes = await PosterFetch.FetchMusicAsync(artist, track, album);
-                        // On and off count web lookups in both modes; a thrown lookup counts as
-                        // off, so one bad song does not stop the audit.
-                        if (bytes != null)
-                        {
-                            on++;
-                            if (fix)
-                            {
-                                // the recovered art replaces the stored cover at the same path
-                                _store.UpdateScreenshotPath(r.Id, r.Path);
-                                Log.Write(_store.PendingPoster("music.lab", r.Id, PosterKindMusicArt,
-                                    bytes, "posterchecker-recovered"));
-                                recovered++;
-                            }
-                        }
-                        else off++;
-                    }
-                    catch { off++; }
-                }
-                // After a fix the row and poster caches are cleared so the window shows the new
-                // covers instead of cached ones.
-                if (fix)
-                {
-                    _rowCache.Clear();
-                    _posterCache.Clear();
-                }
-                Log.Write($"[musicart] {(fix ? "fix" : "dry-run")}: "
-                    + (fix
-                        ? $"restored {restored} from the file itself, recovered {recovered} from the web, no comet source had art"
-                        : $"tagged {tagged} from the file itself, {on} found on the web, no comet source had art"));
-            }
-            catch (Exception ex)
-            {
-                Log.Write("[musicart] audit: " + ex.Message);
-            }
-            finally
-            {
-                _artAuditRunning = false;
-            }
-        });
+        // The work (69: AuditMusicArtAsync, which clears the flag when done) runs in the background
+        // and the method returns at once; results arrive as [musicart] log lines.
+        _ = Task.Run(() => AuditMusicArtAsync(fix));
         return fix ? "fix started — see [musicart] lines" : "dry run started — see [musicart] lines";
     }
 

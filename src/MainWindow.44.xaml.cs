@@ -98,7 +98,7 @@ public partial class MainWindow : System.Windows.Window
             _captureServer.PhoneOutboxAck = body => Dispatcher.Invoke(() => PhoneOutboxAck(body));
             _captureServer.PhoneDebug = (body, from) => PhoneDebug(body, from);
             _captureServer.PhoneDebugPair = (body, from) => PhoneDebugPair(body, from);
-            _captureServer.MusicQuery = ApiMusicQuery;          // v2.16: runs off the UI thread
+            _captureServer.MusicQuery = q => { var idx = SongIndexNow(); return MusicSearchJson(idx, LikedTargetsBg(idx), q, 100); };   // v2.16: runs off the UI thread
             _captureServer.MusicArt = ApiMusicArt;
             _captureServer.MusicEdit = (route, body) => Dispatcher.Invoke(() => ApiMusicEdit(route, body));
             _captureServer.Start();

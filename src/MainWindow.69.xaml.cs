@@ -38,7 +38,7 @@ namespace Recall
                         // The snapshot is written before any change, so every block's old cover
                         // path can be restored from it if the fix goes wrong.
                         string snapshot = Path.Combine(BgStore.Use(s => s.DataDir), $"musicart-snapshot-{DateTime.Now:yyyyMMdd-HHmmss}.json");
-                        File.WriteAllText(snapshot, JsonSerializer.Serialize(rows.Select(r => new { Id = r.Item1, Path = r.Item4 })));
+                        File.WriteAllText(snapshot, JsonSerializer.Serialize(rows.Select(r => new { id = r.Item1, shot = r.Item4 })));
                         Log.Write($"[musicart] snapshot of {rows.Count} cover path(s) → {snapshot}");
                     }
 

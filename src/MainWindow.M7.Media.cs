@@ -68,23 +68,39 @@ public partial class MainWindow
         return ms.ToArray();
     }
 
-    /// <summary>The phone's music search: songs whose title, artist or album holds every word of
-    /// the query, as JSON (id, title, artist, album); runs off the UI thread on its own store connection.</summary>
-    private string ApiMusicQuery(string query)
+    private static SongIndex _songIndex;
+    private static (long, int) _songIndexStamp;
+
+    /// <summary>The phone's song index (63: SongIndex), built once per library change — a new
+    /// or removed block — and reused by every later search until then. Runs off the UI thread.</summary>
+    private static SongIndex SongIndexNow()
     {
-        try
+        lock (_songIndexGate)
         {
-            var words = (query ?? "").ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 0) return "{\"ok\":true,\"songs\":[]}";
-            var songs = BgStore.Use(s => s.Search(string.Join(" ", words), 200, true))
-                .Where(b => b.Proc != PlaylistProc && (IsPlayableSong(b) || IsYouTubeTrack(b)))
-                .Select(b => (b, parts: PhoneSongParts(b.Title ?? "", b.Target ?? "", b.OcrText ?? "")))
-                .Where(x => words.All(w => (x.parts.Title + " " + x.parts.Artist + " " + x.parts.Album).ToLowerInvariant().Contains(w)))
-                .Take(100)
-                .Select(x => new { id = x.b.Id, title = x.parts.Title, artist = x.parts.Artist, album = x.parts.Album })
-                .ToList();
-            return System.Text.Json.JsonSerializer.Serialize(new { ok = true, songs });
+            var stamp = BgStore.Use(s => (s.MaxBlockId(), s.CountAllBlocks()));
+            if (_songIndex != null && stamp == _songIndexStamp) return _songIndex;
+            var rows = BgStore.Use(s => s.SongRows());
+            var idx = new SongIndex { At = DateTime.UtcNow };
+            foreach (var r in rows) idx.TargetOf[r.Item1] = r.Item3;
+            foreach (var g in rows.GroupBy(r => r.Item3, StringComparer.OrdinalIgnoreCase))
+            {
+                var lead = g.First();
+                var (title, artist, album) = PhoneSongParts(lead.Item2, lead.Item3, lead.Item5);
+                idx.Songs.Add(new PhoneSong(lead.Item1, title, artist, album, lead.Item3,
+                    Path.GetExtension(lead.Item3).TrimStart('.').ToLowerInvariant(), g.Any(r => r.Item4.Length > 0), Fold(title), Fold(artist),
+                    ArtistKey(artist), Words(title), Words(artist), Words(album), g.Count()));
+            }
+            foreach (var g in idx.Songs.Where(s => s.AKey.Length > 0).GroupBy(s => s.AKey))
+            {
+                string name = g.GroupBy(s => s.Artist).OrderByDescending(x => x.Count()).First().Key;
+                idx.Artists.Add(new PhoneArtist(g.Key, name, Words(name), g.Count(), g.FirstOrDefault(s => s.HasArt)?.Id ?? 0));
+                foreach (var al in g.Where(s => ArtistKey(s.Album).Length > 0).GroupBy(s => ArtistKey(s.Album)))
+                    idx.Albums.Add(new PhoneAlbum(al.Key, g.Key, al.First().Album, Words(al.First().Album), al.Count(),
+                        al.FirstOrDefault(s => s.HasArt)?.Id ?? 0));
+            }
+            Log.Write($"[phone-music] song index: {idx.Songs.Count} song(s), {idx.Artists.Count} artist(s), {idx.Albums.Count} album(s)");
+            _songIndexStamp = stamp;
+            return _songIndex = idx;
         }
-        catch (Exception ex) { return System.Text.Json.JsonSerializer.Serialize(new { ok = false, error = ex.Message }); }
     }
 }

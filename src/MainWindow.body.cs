@@ -435,7 +435,7 @@ public partial class MainWindow
 
             _secondPlaylistId = 0;
         }
-        OpenSecondChain(vm.HomeChainId, 0, true);
+        StageShow((FrameworkElement)sender, vm, vm.HomeChainId);   // the show: name plate, then the comet into the chain
     }
 
     /// <summary>Gently point the • at a chain's rail row. sticky = destination marker

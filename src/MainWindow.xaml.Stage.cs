@@ -453,7 +453,7 @@ namespace Recall
             After(380, gen, () =>
             {
                 // by now the fade is done: put up the empty staging sheet and scroll to the block.
-                SecondHost.Content = emptyVm;
+                new StageHandoff { owner = this, vm = vm, chainId = chainId, emptyVm = emptyVm, wasOpen = wasOpen }.RevealEmptyStage();
                 Dispatcher.BeginInvoke(new Action(() => SecondChainWrap.UpdateLayout()),
                                        System.Windows.Threading.DispatcherPriority.Background);
                 var crossSt = CrossChainInfo(chainId, vm);
