@@ -156,8 +156,6 @@ public partial class MainWindow
     private double _chipsCompactW;
     private bool _fitQueued;
     private Stopwatch? _swTrail;
-    private readonly Dictionary<string, object> _rowCache = new();
-    private readonly Dictionary<string, object> _posterCache = new();
     private (DateTime, List<WorkPick>)? _workCache;
     private DateTime _workCacheFor;
     private DateTime? _workQuietDay;

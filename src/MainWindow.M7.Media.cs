@@ -87,7 +87,7 @@ public partial class MainWindow
                 var lead = g.First();
                 var (title, artist, album) = PhoneSongParts(lead.Item2, lead.Item3, lead.Item5);
                 idx.Songs.Add(new PhoneSong(lead.Item1, title, artist, album, lead.Item3,
-                    Path.GetExtension(lead.Item3).TrimStart('.').ToLowerInvariant(), g.Any(r => r.Item4.Length > 0), Fold(title), Fold(artist),
+                    Path.GetExtension(lead.Item3).TrimStart('.').ToLowerInvariant(), g.Any(r => r.Item4.Length > 0 && SafeExists(r.Item4)), Fold(title), Fold(artist),
                     ArtistKey(artist), Words(title), Words(artist), Words(album), g.Count()));
             }
             foreach (var g in idx.Songs.Where(s => s.AKey.Length > 0).GroupBy(s => s.AKey))

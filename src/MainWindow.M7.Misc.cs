@@ -4,12 +4,6 @@ using System.Windows.Media;
 
 namespace Recall;
 
-/// <summary>Kinds the block "microthrill" column marks for the digest; music rows carry <see cref="ThrillMusic"/>.</summary>
-internal static class DigestHarvester
-{
-    public const int ThrillMusic = 1;
-}
-
 // Mail offers, send-to for one block, group drops, deletes and the stage title (issue 7).
 public partial class MainWindow
 {
