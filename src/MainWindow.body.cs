@@ -435,7 +435,7 @@ public partial class MainWindow
 
             _secondPlaylistId = 0;
         }
-        StageShow((FrameworkElement)sender, vm, vm.HomeChainId);   // the show: name plate, then the comet into the chain
+        StageShow(FindTile((FrameworkElement)sender) ?? (FrameworkElement)sender, vm, vm.HomeChainId);   // the show: the block's tile rides into its chain
     }
 
     /// <summary>Gently point the • at a chain's rail row. sticky = destination marker
