@@ -1371,7 +1371,7 @@ namespace Recall
                 var ids = q.Trim()["dev:musicart".Length..].Trim();
                 Log.Write("[dev] musicart " + (ids.StartsWith("restore", StringComparison.OrdinalIgnoreCase)
                     ? MusicArtRestore(ids["restore".Length..].Trim())
-                    : MusicArtAudit(ids.Equals("fix", StringComparison.OrdinalIgnoreCase))));
+                    : MusicArtAuditStart(ids.Equals("fix", StringComparison.OrdinalIgnoreCase))));
                 return;
             }
             if (q.Trim().StartsWith("dev:chainshot", StringComparison.OrdinalIgnoreCase))

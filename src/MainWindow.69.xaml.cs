@@ -17,6 +17,16 @@ namespace Recall
 {
     public partial class MainWindow : Window
     {
+        /// <summary>dev:musicart's audit: AuditMusicArtAsync checks the covers music blocks wear and
+        /// writes the snapshot "dev:musicart restore" reads; one runs at a time, in the background.</summary>
+        private string MusicArtAuditStart(bool fix)
+        {
+            if (_artAuditRunning) return "already running";
+            _artAuditRunning = true;
+            _ = Task.Run(() => AuditMusicArtAsync(fix));
+            return fix ? "fix started — see [musicart] lines" : "dry run started — see [musicart] lines";
+        }
+
         private async Task AuditMusicArtAsync(bool fix)
         {
             int alreadyOwn = 0, toOwn = 0, fromWeb = 0, refound = 0, takenOff = 0, unplugged = 0, noArtist = 0;
@@ -38,7 +48,7 @@ namespace Recall
                         // The snapshot is written before any change, so every block's old cover
                         // path can be restored from it if the fix goes wrong.
                         string snapshot = Path.Combine(BgStore.Use(s => s.DataDir), $"musicart-snapshot-{DateTime.Now:yyyyMMdd-HHmmss}.json");
-                        File.WriteAllText(snapshot, JsonSerializer.Serialize(rows.Select(r => new { Id = r.Item1, Path = r.Item4 })));
+                        File.WriteAllText(snapshot, JsonSerializer.Serialize(rows.Select(r => new { id = r.Item1, shot = r.Item4 })));
                         Log.Write($"[musicart] snapshot of {rows.Count} cover path(s) → {snapshot}");
                     }
 
