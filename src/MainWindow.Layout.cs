@@ -240,7 +240,7 @@ public partial class MainWindow
         ChainAccordion.Padding = new Thickness(8, 2, 8, 2);
         ChainAccordion.Child = ChainAccordionHead;
 
-        // The capture menu drops from the capture head (MainWindow.M6 sets its target).
+        // The capture menu drops from the capture head (MainWindow.Launcher sets its target).
         CaptureMenuRule.Height = 1;
         CaptureMenuRule.Background = (Brush)FindResource("Border");
         CaptureMenuRule.Margin = new Thickness(0, 4, 0, 4);
