@@ -44,8 +44,6 @@ public partial class MainWindow
         // The 1st chain is ActiveBox's DataContext (Reload sets it); the host shows it.
         ActiveHost.SetBinding(ContentControl.ContentProperty, new Binding());
         WireTemplateParts();
-        // The lane arrows on the canvas follow the 1st and second lanes' scrolling.
-        WireLaneArrows();
         // The markup's own element events (MainWindow.60 holds their handlers): the head's controls
         // and the stage head re-seat in the chains' slots as layout changes; the ask panel hands
         // typing back to the search box and stands Kilo down when it hides.

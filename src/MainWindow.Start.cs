@@ -35,8 +35,6 @@ public partial class MainWindow
         // The free-AI answer (Kilo) arms as you type and stands down on Enter or when the ask panel goes.
         RecallBox.TextChanged += KiloTextChanged;
         RecallBox.AddHandler(KeyDownEvent, new KeyEventHandler(KiloKeyDown), true);
-        AskPanel.IsVisibleChanged += AskPanelVisibleChanged;
-        AskPanel.MouseDown += AskPanelMouseDown;
 
         // Vault upkeep that needs no window: day chains named by date, the run-at-login default,
         // the external-drive mirror and the automatic snapshots.
