@@ -608,6 +608,7 @@ public partial class MainWindow
         ProKeyBox.MinWidth = 240;
         Label(ProActivateBtn, "Activate"); Label(ProManageBtn, "Manage");
         ProSlots1.Content ??= "1 chain"; ProSlots2.Content ??= "2 chains"; ProSlots3.Content ??= "3 chains";
+        ProSlots1.Tag = "1"; ProSlots2.Tag = "2"; ProSlots3.Tag = "3";   // ProSlots_Changed reads the count from the Tag
         ProSlotsRow.Orientation = Orientation.Horizontal;
         Kids(ProSlotsRow, ProSlots1, ProSlots2, ProSlots3);
         ProStatus.TextWrapping = TextWrapping.Wrap;
