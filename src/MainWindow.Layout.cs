@@ -151,7 +151,7 @@ public partial class MainWindow
         CallSignChip.Child = CallSignText;
         CallSignChip.Margin = new Thickness(8, 0, 0, 0);
         BoastRow.Orientation = Orientation.Horizontal;
-        Kids(BoastRow, TaglineText, CallSignChip, VersionLabel);
+        Kids(BoastRow, VersionLabel);
         // The instructions banner holds the boast row's place until the first instruction moves to
         // the status line (ShowUpperInstructions), which brings the boast row back.
         BoastRow.Visibility = Visibility.Collapsed;
@@ -160,7 +160,6 @@ public partial class MainWindow
         InstructionsAccent.Foreground = (Brush)FindResource("Info");
         InstructionsBanner.TextWrapping = TextWrapping.Wrap;
         InstructionsBanner.VerticalAlignment = VerticalAlignment.Center;
-        BoastFitBorder.Child = Kids(new Grid(), BoastRow, InstructionsBanner);
         BoastFitBorder.VerticalAlignment = VerticalAlignment.Center;
 
         Label(SentPill, "✉ Sent", "The emails you sent");
@@ -208,9 +207,17 @@ public partial class MainWindow
         hide.Click += Hide_Click;
         Kids(TopRightControls, SentPill, SentPopup, bell, SmartChainsSlot, FeatureBtn, DayBriefBtn, BigGear, hide);
 
-        var bar = new DockPanel { Margin = new Thickness(8, 2, 8, 2), LastChildFill = true };
-        Kids(bar, Docked(TopRightControls, Dock.Right), Docked(TopicBar, Dock.Left), BoastFitBorder);
-        RootGrid.Children.Add(At(bar, 1));
+        // One bar holds it all: the boast sits centred over the whole bar, between the topics,
+        // tagline and call-sign chip on the left and the buttons on the right (FitBoast measures
+        // them all against the boast row's parent).
+        var bar = new Grid { Margin = new Thickness(8, 2, 8, 2) };
+        foreach (var w in new[] { GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto })
+            bar.ColumnDefinitions.Add(new ColumnDefinition { Width = w });
+        BoastRow.HorizontalAlignment = HorizontalAlignment.Center;
+        Kids(bar, At(Across(TopicBar, TaglineText, CallSignChip), 0, 0), At(InstructionsBanner, 0, 1),
+            At(BoastRow, 0, 0, 1, 3), At(TopRightControls, 0, 2));
+        BoastFitBorder.Child = bar;
+        RootGrid.Children.Add(At(BoastFitBorder, 1));
     }
 
     // ── Favorites shelf and chain accordion ──
