@@ -519,8 +519,12 @@ public partial class MainWindow
         ViewedScroll.HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden;
         ViewedScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
         ViewedScroll.Content = ViewedStrip;
-        var head = Kids(new DockPanel { Margin = new Thickness(8, 2, 8, 2) },
-            Docked(TrailFold, Dock.Right), Docked(TrailInnerTitle, Dock.Left), TrailKinds);
+        // The trail bar is a grid (BuildTrailCalendar floats its day row in it): the chips on the
+        // left, the title in the middle, the fold on the right.
+        TrailKinds.HorizontalAlignment = HorizontalAlignment.Left;
+        TrailInnerTitle.HorizontalAlignment = HorizontalAlignment.Center;
+        TrailFold.HorizontalAlignment = HorizontalAlignment.Right;
+        var head = Kids(new Grid { Margin = new Thickness(8, 2, 8, 2) }, TrailKinds, TrailInnerTitle, TrailFold);
         ViewedLeft.HorizontalAlignment = HorizontalAlignment.Left;
         ViewedLeft.VerticalAlignment = VerticalAlignment.Center;
         ViewedRight.HorizontalAlignment = HorizontalAlignment.Right;
@@ -548,7 +552,7 @@ public partial class MainWindow
         TrailFromPanel.VerticalAlignment = VerticalAlignment.Top;
 
         var body = Kids(new DockPanel(), Docked(head, Dock.Top), lane);
-        ViewedHost.Child = Kids(new Grid(), body, TrailTagLayer, TrailFromPanel);
+        ViewedHost.Child = Kids(new Grid(), body, Kids(TrailTagLayer, TrailFromPanel));   // ShowTrailProvenance places the tag on its canvas
         HelpCenterPanel.Visibility = Visibility.Collapsed;
         HelpCenterPanel.Background = (Brush)FindResource("Surface");
         Kids(LowerHost, ViewedHost, HelpCenterPanel);
@@ -861,7 +865,7 @@ public partial class MainWindow
         TrailGhost.IsHitTestVisible = false;
         TrailGhost.HorizontalAlignment = HorizontalAlignment.Left;
         TrailGhost.VerticalAlignment = VerticalAlignment.Top;
-        Overlay(TrailGhost, 0, 7, 46);
+        Overlay(Kids(new Canvas { IsHitTestVisible = false }, TrailGhost), 0, 7, 46);   // ShowTrailGhost places it on its canvas
         ChainPickPark.Child = ChainPickChip;
         ChainPickPark.HorizontalAlignment = HorizontalAlignment.Left;
         ChainPickPark.VerticalAlignment = VerticalAlignment.Top;
