@@ -166,6 +166,9 @@ public static class MirrorBackup
             var dir = Path.GetDirectoryName(PendingPath)!;
             var dbPath = Path.Combine(dir, "vault.db");
             if (!File.Exists(src)) { Log.Write("Restore: snapshot missing (" + src + ") — aborted"); return; }
+            // The start's rollback check opened the vault; its pooled connection still holds the
+            // file and its WAL open, so the pool is emptied before the swap.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             // The displaced vault is copied aside first; a second restore in the same minute
             // overwrites that copy.
             if (File.Exists(dbPath)) File.Copy(dbPath, Path.Combine(dir, "vault-pre-restore-" + DateTime.Now.ToString("yyyy-MM-dd-HHmm") + ".trauto"), overwrite: true);
