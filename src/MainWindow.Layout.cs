@@ -1095,6 +1095,7 @@ public partial class MainWindow
         glyph.AddHandler(UIElement.MouseMoveEvent, new MouseEventHandler(ChainDrag_Move));
         // The name box of a chain being named (a new one, or an unsaved one being saved).
         var nameBox = Bind(Make(typeof(TextBox)), UIElement.VisibilityProperty, "NamingVis");
+        nameBox.SetValue(FrameworkElement.TagProperty, "PlNameBox");   // the naming code finds the box by this tag
         nameBox.SetValue(FrameworkElement.MinWidthProperty, 180.0);
         nameBox.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
         nameBox.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler(BenchNameBox_TextChanged));
