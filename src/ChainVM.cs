@@ -645,6 +645,7 @@ public class ChainVM : INotifyPropertyChanged
         _chips = null;
         OnChanged(nameof(FilteredBlocks));
         OnChanged(nameof(FilterChips));
+        OnChanged(nameof(FilterBarVis));   // the bar shows once the lane has a category to tick
     }
 
     /// The filtered view, as something the rail can hold onto — a chip toggle moves, adds and

@@ -147,6 +147,8 @@ public partial class MainWindow
         VersionLabel.Foreground = (Brush)FindResource("Text3");
         VersionLabel.Margin = new Thickness(8, 0, 0, 0);
         VersionLabel.VerticalAlignment = VerticalAlignment.Center;
+        VersionLabel.Text = UpdateService.CurrentVersion;
+        TaglineText.Text = "Your computer's photographic memory";   // the tagline the curtain and the film title carry
         TaglineText.VerticalAlignment = VerticalAlignment.Center;
         CallSignChip.Child = CallSignText;
         CallSignChip.Margin = new Thickness(8, 0, 0, 0);
@@ -1012,11 +1014,18 @@ public partial class MainWindow
             RowButton("⏹", null, BenchStop_Click), RowButton("⏭", null, BenchNext_Click), phone);
         bench.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
         Bind(bench, UIElement.VisibilityProperty, "BenchVis");
-        // An inactive chain's section opens and closes on the shelf.
-        var section = Text("▸ Open");
+        // An inactive chain's type tag (its icon and kind, in the kind's colours): it opens and
+        // closes the chain's section on the shelf.
+        var typeRow = Make(typeof(StackPanel), Text(null, "TypeIcon"), Bind(Text(null, "TypeTag"), TextBlock.ForegroundProperty, "TypeTagFg"));
+        typeRow.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        var section = Make(typeof(Border), typeRow);
         section.SetBinding(FrameworkElement.TagProperty, new Binding());
+        Bind(section, Border.BackgroundProperty, "TypeTagBg");
+        section.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
+        section.SetValue(Border.PaddingProperty, new Thickness(6, 1, 6, 1));
         section.SetValue(FrameworkElement.CursorProperty, Cursors.Hand);
         section.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+        section.SetValue(FrameworkElement.ToolTipProperty, "Open or close this chain's section");
         Bind(section, UIElement.VisibilityProperty, "TypeTagVis");
         section.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(StageSection_Click));
         var controls = Make(typeof(StackPanel),
@@ -1024,7 +1033,7 @@ public partial class MainWindow
             Tagged(typeof(Border), "PickSlot"),
             Tagged(typeof(Border), "SelOpsSlot"),
             sent,
-            RowButton("☑ Tick all", "SelectAllVis", SelectAllRail_Click, tagChain: true),
+            Bind(RowButton("", "SelectAllVis", SelectAllRail_Click, tagChain: true, labelPath: "SelectAllText"), FrameworkElement.ToolTipProperty, "SelectAllTip"),
             RowButton("➜ Move ticked", "UntickVis", MoveTicked_Click),
             RowButton("🎵 Play ticked", "UntickVis", PlayMusic_Click),
             sendParcel,
@@ -1145,8 +1154,19 @@ public partial class MainWindow
         Bind(badge, UIElement.VisibilityProperty, "CountVis");
         badge.AddHandler(FrameworkElement.SizeChangedEvent, new SizeChangedEventHandler(RailBadge_SizeChanged));
 
+        // The red frame a chain flashes when a reminder brings it back (FlashRed).
+        var flash = Make(typeof(Border));
+        flash.SetValue(Border.CornerRadiusProperty, new CornerRadius(12));
+        flash.SetValue(Border.BorderThicknessProperty, new Thickness(3));
+        var red = new SolidColorBrush(Color.FromRgb(0xD3, 0x2F, 0x2F));
+        red.Freeze();
+        flash.SetValue(Border.BorderBrushProperty, red);
+        flash.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 12, 0, 0));
+        flash.SetValue(UIElement.IsHitTestVisibleProperty, false);
+        flash.SetBinding(UIElement.VisibilityProperty, new Binding("FlashRed") { Converter = new BooleanToVisibilityConverter() });
+
         // The row takes block drops (Chain_DragOver/DragLeave/Drop read its DataContext).
-        var root = Make(typeof(Grid), card, chip, favTab, smartSlot, badge);
+        var root = Make(typeof(Grid), card, flash, chip, favTab, smartSlot, badge);
         root.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 4, 0, 8));
         root.SetValue(UIElement.AllowDropProperty, true);
         root.AddHandler(UIElement.DragOverEvent, new DragEventHandler(Chain_DragOver));

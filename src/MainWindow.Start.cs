@@ -110,6 +110,10 @@ public partial class MainWindow
         reminders.Tick += (_, _) => CheckReminders();
         reminders.Start();
         CheckReminders();
+        // The reminder badges on the tiles count down each second.
+        var countdown = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        countdown.Tick += (_, _) => { foreach (var vm in _reminderLive) vm.TickReminder(); };
+        countdown.Start();
         // One-shot repairs and sweeps, a minute in; each tick stops its own timer.
         foreach (EventHandler tick in new EventHandler[] { StartupRepairsTick, CloudRescanTick, PictureSweepTick, GrabFaceRepairTick })
         {
