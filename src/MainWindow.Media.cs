@@ -63,7 +63,7 @@ public partial class MainWindow
     private static SongIndex _songIndex;
     private static (long, int) _songIndexStamp;
 
-    /// <summary>The phone's song index (63: SongIndex), built once per library change — a new
+    /// <summary>The phone's song index (a SongIndex), built once per library change — a new
     /// or removed block — and reused by every later search until then. Runs off the UI thread.</summary>
     private static SongIndex SongIndexNow()
     {
