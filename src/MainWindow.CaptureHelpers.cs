@@ -144,7 +144,7 @@ public partial class MainWindow
         long cid = _store.PrimaryChainForBlock(b.Id);
         var chain = cid > 0 ? _store.GetChain(cid) : null;
         TrailFromText.Text = chain != null ? "from  " + ChainDisplayName(chain.Title) : "not in a chain";
-        TrailFromPanel.Tag = b;
+        TrailFromPanel.Tag = cid;   // the Open button shows this chain
         if (TrailFromPanel.Parent is Canvas layer && tile.IsVisible)
         {
             var at = tile.TranslatePoint(new Point(0, tile.ActualHeight), layer);
